@@ -27,6 +27,13 @@ namespace Common
         }
         public static MessageBoxResult MessageBoxShow(MainWindow _parent, string msg, string caption, MessageBoxButtons btn, MessageBoxType er)
         {
+            // Windows live on the UI thread: a call from another thread is posted there and
+            // reports Ok without waiting.
+            if (!Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+            {
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => MessageBoxShow(_parent, msg, caption, btn, er));
+                return MessageBoxResult.Ok;
+            }
             K_MessageBox window = new K_MessageBox(msg, caption, btn, er);
 
             // Nothing is shown for a hidden parent, and None tells the caller the message was not
@@ -54,6 +61,13 @@ namespace Common
 
         public static MessageBoxResult MessageBoxShow(MainWindow _parent, string msg, string caption, MessageBoxButtons btn, MessageBoxType er, bool isWait)
         {
+            if (!Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+            {
+                if (isWait)
+                    return Avalonia.Threading.Dispatcher.UIThread.Invoke(() => MessageBoxShow(_parent, msg, caption, btn, er, true));
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => MessageBoxShow(_parent, msg, caption, btn, er, false));
+                return MessageBoxResult.Ok;
+            }
             K_MessageBox window = new K_MessageBox(msg, caption, btn, er);
 
             if (er == MessageBoxType.Success
@@ -64,13 +78,14 @@ namespace Common
                 return MessageBoxResult.Ok;
             }
 
+            // Sleeping here would block the UI thread the dialog needs, so the wait runs a nested
+            // dispatcher loop until the window closes.
+            var closed = new System.Threading.CancellationTokenSource();
+            window.Closed += (_, _) => closed.Cancel();
             window.ShowDialog(_parent);
             if (isWait)
             {
-                do
-                {
-                    System.Threading.Thread.Sleep(100);
-                } while (window.dataResult == MessageBoxResult.None);
+                Avalonia.Threading.Dispatcher.UIThread.MainLoop(closed.Token);
             }
 
             return window.dataResult;

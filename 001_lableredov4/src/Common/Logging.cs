@@ -17,10 +17,10 @@ namespace Common
         /// Запись данных об исключениях
         /// </summary>
         /// <param name="message"></param>
-        /// <param name="location"></param>
-        public static void LogCatch(string message, string location)
+        /// <param name="context"></param>
+        public static void LogCatch(string message, string context)
         {
-            // Appends one line: a leading space, date and time, a comma, the location in
+            // Appends one line: a leading space, date and time, a comma, the context in
             // parentheses, then the message.
             DateTime dt = DateTime.Now;
             string workPath = Path.Combine(workDir, "Log");
@@ -32,7 +32,7 @@ namespace Common
             {
                 File.AppendAllText(Path.Combine(workPath,
                                                 $"LogCatch.txt"),
-                $" {dt.ToShortDateString()} {dt.ToLongTimeString()},({location}) {message}\r\n");
+                $" {dt.ToShortDateString()} {dt.ToLongTimeString()},({context}) {message}\r\n");
             }
             catch { }
         }
@@ -41,8 +41,8 @@ namespace Common
         /// Запись данных об исключениях
         /// </summary>
         /// <param name="ex"></param>
-        /// <param name="location"></param>
-        public static void LogCatch(Exception ex, string location)
+        /// <param name="context"></param>
+        public static void LogCatch(Exception ex, string context)
         {
             // Records only the message of the exception and of its first inner exception. The text
             // "null" marks a missing inner exception. Stack traces are not logged.
@@ -56,7 +56,7 @@ namespace Common
             {
                 File.AppendAllText(Path.Combine(workPath,
                                                 $"LogCatch.txt"),
-                $" {dt.ToShortDateString()} {dt.ToLongTimeString()},({location}) {message}\r\n");
+                $" {dt.ToShortDateString()} {dt.ToLongTimeString()},({context}) {message}\r\n");
             }
             catch { }
         }

@@ -417,7 +417,7 @@ namespace Printers
                                                                     hRecalc,
                                                                     Direction,
                                                                     field.Content+"4",
-                                                                    field.Wmm > 0 ? $"{0x02}0515" : "00000"
+                                                                    field.Wmm > 0 ? $"{(char)0x02}0515" : "00000"
                                                                     );
                                         dataByte.AddRange(encoding.GetBytes(dataTex));
                                         // The caption is written only when Addin is above zero.
@@ -428,10 +428,10 @@ namespace Printers
                                             int fAddInXpos;
                                             int fAddInYpos;
                                             // With Wmm above zero, the caption is moved
-                                            // ITF14.Length * FontSize dots along the bar
+                                            // FREE_17.Length * FontSize dots along the bar
                                             // direction. With Wmm at zero it starts at the code's
                                             // own anchor.
-                                            int widthClear = field.Wmm > 0 ? ITF14.Length * field.FontSize : 0;
+                                            int widthClear = field.Wmm > 0 ? FREE_17.Length * field.FontSize : 0;
                                             int heightClear = 0;
                                             // The caption is placed at the bar's lower edge,
                                             // measured from the anchor along the rotated height.

@@ -351,10 +351,7 @@ namespace Printers
                                 }
                                 else
                                 {
-                                    // When the buffer field does not parse, this flag is set to
-                                    // true, while each of the other three fields sets it to false
-                                    // when it does not parse.
-                                    result.isNotErrors = true;
+                                    result.isNotErrors = false;
                                 }
 
                                 if (int.TryParse(multistatus[4], out int labelinbuf))

@@ -868,6 +868,73 @@ namespace ShildConverter
         }
 
         /// <summary>
+        /// Tells why a barcode field could not be drawn: the content is checked the way the
+        /// generator of its format (DrawBarCodeField) takes it. "" means no error was found.
+        /// </summary>
+        public static string TestForBarCodeError(string sFormat, string content)
+        {
+            string data = content ?? "";
+            if (data.Trim() == "")
+                return "Нет данных для штрих-кода";
+            try
+            {
+                switch ((sFormat ?? "").ToUpper())
+                {
+                    case "EAN13":
+                        return TestDigitCount(sFormat, data, 12);
+                    case "EAN13+5":
+                        return TestDigitCount(sFormat, data, 17);
+                    case "EAN8":
+                        return TestDigitCount(sFormat, data, 7);
+                    case "ITF14":
+                        return TestDigitCount(sFormat, data, 13);
+                    case "SSCC":
+                        return TestDigitCount(sFormat, data, 18);
+                    case "GS1 DATAMATRIX":
+                        return Bar_DMatrix.DataMatrix(data, out _, out string eval) ? "" : $"Штрих-код {sFormat}: {eval}";
+                    case "GS1 DATABAR":
+                        string text = data.Replace(";(", "[").Replace('(', '[').Replace(')', ']');
+                        new DatabarEncoder(Symbology.DatabarExpandedStacked, text, string.Empty, CompositeMode.CCA, 22).EncodeData();
+                        return "";
+                    case "QRCODE":
+                    case "GS1 QRCODE":
+                        new ZXing.BarcodeWriterGeneric
+                        {
+                            Format = BarcodeFormat.QR_CODE,
+                            Options = new ZXing.QrCode.QrCodeEncodingOptions
+                            {
+                                ErrorCorrection = ZXing.QrCode.Internal.ErrorCorrectionLevel.L,
+                                DisableECI = true,
+                                GS1Format = sFormat.ToUpper() == "GS1 QRCODE"
+                            }
+                        }.Encode(data);
+                        return "";
+                    case "GS1-128":
+                    case "CODE-128":
+                        new ZXing.BarcodeWriterGeneric
+                        {
+                            Format = BarcodeFormat.CODE_128,
+                            Options = new ZXing.Common.EncodingOptions { GS1Format = false }
+                        }.Encode(sFormat.ToUpper() == "GS1-128" ? ReplaceSkb(data) : data);
+                        return "";
+                    default:
+                        return $"Неизвестный тип штрих-кода: {sFormat}";
+                }
+            }
+            catch (Exception ex)
+            {
+                return $"Штрих-код {sFormat}: {ex.Message}";
+            }
+        }
+
+        private static string TestDigitCount(string sFormat, string data, int count)
+        {
+            if (data.Length == count && TestForDigits(data))
+                return "";
+            return $"Штрих-код {sFormat}: нужно {count} цифр, получено \"{data}\"";
+        }
+
+        /// <summary>
         /// Проверяет, являются ли входные данные кодом GS1-128
         /// </summary>
         /// <param name="sdata">входные данные</param>
@@ -1440,23 +1507,23 @@ namespace ShildConverter
                                 tmp = tmp.Substring(8, tmp.Length - 8);
                             }
                             break;
-                        // Only 3103 and 3102 set the weight; the loop skips 9 characters for
-                        // either of them. Both branches take five digits, and 3102 pads them to
-                        // six with a trailing '0', so "3102" + "01234" stores "012340". Any other
-                        // 31xx leaves the earlier weight text in place.
+                        // Only 3103 and 3102 set the weight; the loop skips 10 characters for
+                        // either of them. Both branches take six digits, and 3102 gets a trailing
+                        // '0' (grams), so "3102" + "001234" stores "0012340". Any other 31xx
+                        // leaves the earlier weight text in place.
                         case "31":
-                            if (tmp.Length < 9) { tmp = ""; }
+                            if (tmp.Length < 10) { tmp = ""; }
                             else
                             {
                                 if (tmp.Substring(2, 2) == "03")
                                 {
-                                    gs1.s3103_Wegth = tmp.Substring(4, 5);
+                                    gs1.s3103_Wegth = tmp.Substring(4, 6);
                                 }
                                 else if (tmp.Substring(2, 2) == "02")
                                 {
-                                    gs1.s3103_Wegth = tmp.Substring(4, 5).PadRight(6, '0');
+                                    gs1.s3103_Wegth = tmp.Substring(4, 6) + "0";
                                 }
-                                tmp = tmp.Substring(9, tmp.Length - 9);
+                                tmp = tmp.Substring(10, tmp.Length - 10);
                             }
 
                             int W;

@@ -77,6 +77,32 @@ namespace ShildConverter
         }
         
         /// <summary>
+        /// GS1 modulo-10 check digit of a digit string of any length, weighted as in SSCC_AddKC
+        /// (the rightmost digit weighs 3). Returns false for an empty string or a non-digit.
+        /// </summary>
+        public static bool TryGetModulo10(string digits, out int check)
+        {
+            check = 0;
+            if (string.IsNullOrEmpty(digits))
+            {
+                return false;
+            }
+            int sum = 0;
+            for (int i = digits.Length - 1; i >= 0; i--)
+            {
+                int d = digits[i] - 48;
+                if (d < 0 || d > 9)
+                {
+                    return false;
+                }
+                sum += d * (((digits.Length - i) % 2) == 1 ? 3 : 1);
+            }
+            check = sum % 10;
+            if (check != 0) { check = 10 - check; }
+            return true;
+        }
+        
+        /// <summary>
         /// Takes 12 digits and appends the EAN-13 check digit. Returns null and an empty sResult on
         /// bad input.
         /// </summary>

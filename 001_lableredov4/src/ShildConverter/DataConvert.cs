@@ -8,7 +8,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
-using static lable_redo_v4.ExtendetBarCode;
 
 namespace ShildConverter
 {

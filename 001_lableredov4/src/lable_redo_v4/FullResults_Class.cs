@@ -3,7 +3,6 @@ using Common;
 using ReactiveUI;
 using SkiaSharp;
 using Microsoft.Data.Sqlite;
-using DynamicData;
 
 using System;
 using System.Collections.Generic;

@@ -77,6 +77,7 @@ namespace lable_redo_v4
         public bool isSelected;
         public DateTime WorkDate = DateTime.Now;
         public string lastGs1Databar = "";
+        public int Shrink;
         //-------------------
         public ProductionClass(long _shild)
         {
@@ -338,11 +339,9 @@ namespace lable_redo_v4
         }
         public Printers.PrinterModels GetPrinterModel()
         {
-            // The match ignores case and substrings, so "godex g500" maps to GODEX. GODEX is
-            // checked before TSC.
-            if (Model.ToUpper().Contains("GODEX")) return Printers.PrinterModels.GODEX;
-            if (Model.ToUpper().Contains("TSC")) return Printers.PrinterModels.TSC;
-            return Printers.PrinterModels.UNDEFINED;
+            // The catalog rule: the match ignores case and substrings, so "godex g500" maps to
+            // GODEX; TSC is checked first and ARNI uses the TSC commands.
+            return Common.PrinterModelCatalog.Get(Model).CodeGenerationModel;
         }
     }
     #endregion
@@ -406,6 +405,12 @@ namespace lable_redo_v4
         public string Customer = "";
 
         public int isUseCamera = 1;
+
+        public string OrderGTIN = "";
+        public int WeightBoxMax;
+        public int ShildId;
+        public int ShildResumeId;
+        public int ShildPallettId;
 
         public OrderClass()
         {
@@ -819,13 +824,13 @@ namespace lable_redo_v4
                         // Only 3103 and 3102 set the weight text. For 3102 a "0" is appended. Any
                         // other 31xx keeps whatever weight text was set before.
                         case "31":
-                            if (sdtemp.Length < 9) sdtemp = "";
+                            if (sdtemp.Length < 10) sdtemp = "";
                             else
                             {
                                 if (sdtemp.Substring(2, 2) == "03")
-                                    crest.s3103_Wegth = sdtemp.Substring(4, 5);
-                                else if (sdtemp.Substring(2, 2) == "02") crest.s3103_Wegth = sdtemp.Substring(4, 5) + "0";
-                                sdtemp = sdtemp.Substring(9, sdtemp.Length - 9);
+                                    crest.s3103_Wegth = sdtemp.Substring(4, 6);
+                                else if (sdtemp.Substring(2, 2) == "02") crest.s3103_Wegth = sdtemp.Substring(4, 6) + "0";
+                                sdtemp = sdtemp.Substring(10, sdtemp.Length - 10);
                             }
                             // Weight becomes -1 whenever the weight text is empty or not numeric.
                             // This includes a 31 segment that is too short.

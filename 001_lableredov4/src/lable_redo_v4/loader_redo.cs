@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using DynamicData;
 
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using System.IO;
 using Avalonia.Media.Imaging;
 using System.Net;
 using Avalonia.Threading;
-using static Common.Common_Functions.System_Printers;
 using Common;
 using System.Transactions;
 
@@ -225,7 +224,7 @@ namespace sql_lr4
             }
             catch (Exception ex)
             {
-                Logging.LogSqlCatch(ex, "MSSQL: isDBChanged");
+                Logging.LogSqlCatch(ex, "MSSQL: CheckDB");
                 Common_Class.MessageBoxShow(mParent, ex.Message);
                 return false;
             }

@@ -8,8 +8,7 @@ using lable_redo_v4;
 using lable_redo_v4.Views;
 using Microsoft.Data.SqlClient;
 
-using static lable_redo_v4.Common.Common_SQL;
-using static lable_redo_v4.Common.Common_Class;
+using static Common.Common_Class;
 using System.Text;
 
 namespace sql_lr4

@@ -4,6 +4,7 @@ using System.Data;
 using lable_redo_v4;
 using Microsoft.Data.SqlClient;
 using Avalonia.Threading;
+using Views = lable_redo_v4.Views;
 
 namespace sql_lr4
 {

@@ -1,4 +1,3 @@
-using FluentFTP;
 using lable_redo_v4;
 using lable_redo_v4.Views;
 using MySql.Data.MySqlClient;
@@ -8,7 +7,6 @@ using System.Data;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using static Common.Globals;
 
 
 namespace sql_lr4
@@ -165,7 +163,7 @@ namespace sql_lr4
                         else { 
                             // Only the Cnt lowest ids are deleted, so the copy with the highest id
                             // survives.
-                            QCommand = string.Format("delete from sCripto where id in (select id from sCripto where {1} and gtin = @gtin and Serial = @serial and CRIPTO91 = @s91 and CRIPTO92 = @s92 and CRIPTO93 = @s93 order by id limit {0})", rEl.Cnt, converted); 
+                            QCommand = string.Format("delete from sCripto where {1} and gtin = @gtin and Serial = @serial and CRIPTO91 = @s91 and CRIPTO92 = @s92 and CRIPTO93 = @s93 order by id limit {0}", rEl.Cnt, converted); 
                         }
                         sCommand = new MySqlCommand(QCommand, sqConnection);
                         MySqlParameter param = new MySqlParameter();
@@ -333,12 +331,11 @@ namespace sql_lr4
             // to 1. The marker must be a value no other row holds, or those rows are also returned
             // and set to 1.
             sqCommand = new MySqlCommand($"update sCripto set isUsed = {marker} " +
-                $"where id in (  SELECT id  " +
-                $"from sCripto where GTIN like @gtin " +
+                $"where GTIN like @gtin " +
                 $"and isUsed=0 and isCheck=0 and isSend=0 and isEnable=1 " +
                 $"and (ifnull(CodeLife, 0) = 0 or DATE_ADD(CodeDate, INTERVAL CodeLife DAY) >= NOW()) " +  
                 $"order by CodeDate " +
-                $"LIMIT {CNT})", sqConnection);
+                $"LIMIT {CNT}", sqConnection);
             sqCommand.Parameters.AddWithValue("@gtin", GTIN);
             // When no free code matches, the method returns an empty list rather than null. Null
             // is left to the callers to mean a connection or query failure.
@@ -470,7 +467,7 @@ namespace sql_lr4
 
                     // The table is rebuilt from the definition in getTableCripto. It starts with
                     // only the identity column, and each field is then added by its own ALTER.
-                    var Q = $"CREATE TABLE {_table.tName}({ _table.tIdentity} INTEGER PRIMARY KEY generated always as identity NOT NULL)";
+                    var Q = $"CREATE TABLE {_table.tName}({ _table.tIdentity} INT NOT NULL AUTO_INCREMENT PRIMARY KEY)";
                     bool ret = MySQL_Exec(sqCommand, Q);
                     Common.Logging.LogSqlCatch($"Create table {_table.tName} = {ret}\r\n", "FlushCriptoDB");
 

@@ -9,7 +9,6 @@ namespace sql_lr4
     using System.Security.Cryptography.X509Certificates;
 
     using Avalonia.Logging;
-    using bzXmlClassBinding;
     using CommunityToolkit.Mvvm.DependencyInjection;
 
     using Common;
@@ -104,10 +103,8 @@ namespace sql_lr4
                                     case "ISPRINTED": result.isPrinted = GetValueInt(val, TypeField); break;
                                     case "ISUSED": result.isUsed = GetValueInt(val, TypeField); break;
 
-                                    // Both date columns write DateWork, so whichever of the two
-                                    // comes later in the select wins.
                                     case "PALLETTDATE": result.DateWork = (DateTime)val; break;
-                                    case "CREATEDATE": result.DateWork = (DateTime)val; break;
+                                    case "CREATEDATE": result.rDate = (DateTime)val; break;
 
                                     case "ISUPLOAD": result.isUpload = GetValueInt(val, TypeField); break;
                                     case "ORDERUUID": result.OrderUUID = GetValueGuid(val, TypeField); break;

@@ -1,7 +1,6 @@
 using Avalonia.Threading;
 using Common;
 using lable_redo_v4;
-using lable_redo_v4.PgSQL;
 using lable_redo_v4.Views;
 using Npgsql;
 using System;
@@ -77,9 +76,9 @@ namespace sql_lr4
                     // version checked above.
                     if (GetVersion(sqConnection, out VersionMajor, out VersionMinor))
                     {
-                        // Any 4.x structure, and 5.x below 5.32, has to be upgraded before data
+                        // Any 4.x structure, and 5.x below 5.40, has to be upgraded before data
                         // can be saved into it.
-                        if ((VersionMajor == 4) || ((VersionMajor == 5) && (VersionMinor < 32)))
+                        if ((VersionMajor == 4) || ((VersionMajor == 5) && (VersionMinor < 40)))
                         {
                             // Without a forced update the save stops and nothing is written, so an
                             // old structure is never half-filled with new data.
@@ -108,7 +107,7 @@ namespace sql_lr4
                                 }
                                 _ = Dispatcher.UIThread.InvokeAsync(() =>
                                 {
-                                    _ = Common_Class.MessageBoxShow(mParent, $"Структура БД обновлена до версии {5}.{32}.",
+                                    _ = Common_Class.MessageBoxShow(mParent, $"Структура БД обновлена до версии {5}.{40}.",
                                     "Обновление БД",
                                     K_MessageBox.MessageBoxButtons.Ok,
                                     K_MessageBox.MessageBoxType.Success);

@@ -723,17 +723,18 @@ internal class SQL_SQLite {
     /// Saves only the differences between mShild and the baseline in mShildRestored, which must
     /// have been set by an earlier RestoreData or StoreNewData. The order is printers, products,
     /// labels, then fields, and within each group deletions run before updates and inserts. On
-    /// success the saved model becomes the new baseline; on any early false the baseline is left as
+    /// success the saved model becomes the new baseline; on any failed result the baseline is left as
     /// it was.
     /// </summary>
-    public bool StoreData(ref lable_redo_v4.DataBaseClass mShild, bool isForcedUpdate) {
+    public Common.DatabaseSaveResult StoreData(ref lable_redo_v4.DataBaseClass mShild, bool isForcedUpdate, bool overwriteConflicts) {
+        var saveResult = new Common.DatabaseSaveResult();
         try {
             /*     Открытие канала передачи*/
 
             using (var sqConnection = new Microsoft.Data.Sqlite.SqliteConnection(StringConnection)) {
                 sqConnection.Open();
                 if (sqConnection.State != System.Data.ConnectionState.Open)
-                    return false;
+                    return Common.DatabaseSaveResult.Fail("Ошибка подключения к SQLite.");
 
                 var version = 0;
                 var revision = 0;
@@ -743,17 +744,11 @@ internal class SQL_SQLite {
                     // versions are saved as they are.
                     if (version == 4 || (version == 5 && revision < 40)) {
                         if (!isForcedUpdate)
-                            return false;
+                            return Common.DatabaseSaveResult.Fail("Необходимо обновить структуру БД перед сохранением.");
 
                         bool mIsUpdate;
-                        if (!CreateOrTestDB(sqConnection, true, out mIsUpdate)) {
-                            // Post is used because this method may run off the UI thread. The
-                            // dialog appears later and does not hold up the method.
-                            Avalonia.Threading.Dispatcher.UIThread.Post(() => {
-                                Common.Common_Class.MessageBoxShow(mParent, "Ошибка создания структуры БД.", "Обновление БД");
-                            });
-                            return false;
-                        }
+                        if (!CreateOrTestDB(sqConnection, true, out mIsUpdate))
+                            return Common.DatabaseSaveResult.Fail("Ошибка создания структуры БД.");
 
                         Avalonia.Threading.Dispatcher.UIThread.Post(() => {
                             Common.Common_Class.MessageBoxShow(mParent, $"Структура БД обновлена до версии {5}.{40}.", "Обновление БД",
@@ -769,13 +764,15 @@ internal class SQL_SQLite {
 
                 else {
                     /* Ошибка получения версии таблиц */
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() => {
-                        Common.Common_Class.MessageBoxShow(mParent, "Ошибка БД", "Ошибка БД");
-                    });
                     // An unreadable sVer stops the save. Unlike StoreNewData, no structure is
                     // created here.
-                    return false;
+                    return Common.DatabaseSaveResult.Fail("Ошибка получения версии БД.");
                 }
+
+                // Записи, изменённые и здесь, и другим пользователем, сначала проверяются все
+                // сразу: при конфликте без overwriteConflicts ничего не записывается.
+                if (!CheckStoreConflicts(sqConnection, mShild, overwriteConflicts, saveResult))
+                    return saveResult;
 
                 /*Сохранение принтеров*/
                 for (var i = 0; i < mShild.printer.Count; i++) {
@@ -826,7 +823,7 @@ internal class SQL_SQLite {
                         // written so far stay in the file.
                         if (mShild.printer[i].id < 0) {
                             mShild.printer[i].id = 0;
-                            return false;
+                            return Common.DatabaseSaveResult.Fail("Не удалось сохранить принтер.");
                         }
                     }
                 }
@@ -867,7 +864,7 @@ internal class SQL_SQLite {
                         mShild.productions[i].ID = ProductionInsert(mParent, mShild.productions[i], sqConnection);
                         if (mShild.productions[i].ID < 0) {
                             mShild.productions[i].ID = 0;
-                            return false;
+                            return Common.DatabaseSaveResult.Fail("Не удалось сохранить продукцию.");
                         }
                     }
                 }
@@ -908,7 +905,7 @@ internal class SQL_SQLite {
 
                         if (mShild.shild[i].id < 0) {
                             mShild.shild[i].id = 0;
-                            return false;
+                            return Common.DatabaseSaveResult.Fail("Не удалось сохранить этикетку.");
                         }
 
                         // Fields of a label just inserted that have no id and no ShildID are bound
@@ -982,23 +979,102 @@ internal class SQL_SQLite {
                         mShild.fields[i].id = FieldInsert(mParent, mShild.fields[i], sqConnection);
                         if (mShild.fields[i].id < 0) {
                             mShild.fields[i].id = 0;
-                            return false;
+                            return Common.DatabaseSaveResult.Fail("Не удалось создать поле этикетки.");
                         }
                     }
             }
         }
         /* END OF Открытия канала*/
         catch (Exception e) {
-            Common.Logging.LogSqlCatch(e, "StoreNewData");
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => {
-                Common.Common_Class.MessageBoxShow(mParent, e.Message);
-            });
-            return false;
+            Common.Logging.LogSqlCatch(e, "StoreData");
+            return Common.DatabaseSaveResult.Fail(e.Message);
         }
 
         // The saved model is copied, so later edits to mShild do not alter the baseline.
         mShildRestored = lable_redo_v4.DataBaseClass.Copy(mShild);
-        return true;
+        saveResult.Success = true;
+        return saveResult;
+    }
+
+    /// <summary>
+    /// Проверка перед сохранением: запись, изменённая здесь (по отношению к базовой копии), сверяется с
+    /// её текущим состоянием в файле. Если другой пользователь изменил те же поля или удалил запись,
+    /// добавляется конфликт; изменения других полей переносятся в mShild, чтобы не затереть их.
+    /// С overwriteConflicts конфликты не фиксируются, совпадающие поля остаются нашими.
+    /// Возвращает false, если есть конфликты.
+    /// </summary>
+    private bool CheckStoreConflicts(Microsoft.Data.Sqlite.SqliteConnection sqConnection, lable_redo_v4.DataBaseClass mShild,
+        bool overwriteConflicts, Common.DatabaseSaveResult saveResult) {
+        var dbFields = ReadFields(sqConnection) ?? [];
+        Common.GFonts.FillGogexIndex(ref dbFields, mShildRestored.gfonts ?? []);
+
+        var dbPrinters = ReadPrinters(sqConnection);
+        foreach (var item in mShild.printer.Where(p => p.id > 0 && !p.isDeleted))
+            CheckStoreConflict(item, mShildRestored.printer.FirstOrDefault(p => p.id == item.id), dbPrinters.FirstOrDefault(p => p.id == item.id),
+                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Принтер", item.Name, item.id, Guid.Empty);
+        var dbProductions = ReadProduction(sqConnection);
+        foreach (var item in mShild.productions.Where(p => p.ID > 0 && !p.isDeleted))
+            CheckStoreConflict(item, mShildRestored.productions.FirstOrDefault(p => p.ID == item.ID), dbProductions.FirstOrDefault(p => p.ID == item.ID),
+                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Продукт", item.Name, item.ID, item.UniqueId);
+        var dbShilds = ReadShilds(sqConnection) ?? [];
+        foreach (var item in mShild.shild.Where(p => p.id > 0 && !p.isDeleted))
+            CheckStoreConflict(item, mShildRestored.shild.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
+                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId);
+        foreach (var item in mShild.fields.Where(p => p.id > 0 && !p.isDeleted))
+            CheckStoreConflict(item, mShildRestored.fields.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
+                (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId);
+
+        return saveResult.Conflicts.Count == 0;
+    }
+
+    private static void CheckStoreConflict<T>(T current, T? original, T? stored, Func<T, T, bool> isEqual, bool overwriteConflicts,
+        Common.DatabaseSaveResult saveResult, string recordType, string recordName, long recordDbId, Guid recordId) where T : class {
+        // Без базовой копии или без собственных изменений сверять нечего.
+        if (original == null || isEqual(current, original))
+            return;
+
+        if (stored == null) {
+            if (!overwriteConflicts) {
+                var conflict = new Common.DatabaseSaveConflict { RecordType = recordType, RecordName = recordName, RecordDbId = recordDbId, RecordId = recordId, IsDeleted = true };
+                saveResult.Conflicts.Add(conflict);
+            }
+            return;
+        }
+
+        var members = typeof(T).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+            .Where(f => IsStoredMember(f)).ToList();
+        var overlap = new List<string>();
+        foreach (var member in members) {
+            var originalValue = member.GetValue(original);
+            var storedValue = member.GetValue(stored);
+            if (SameValue(storedValue, originalValue))
+                continue;
+            var currentValue = member.GetValue(current);
+            if (SameValue(currentValue, originalValue))
+                member.SetValue(current, storedValue);
+            else if (!SameValue(currentValue, storedValue))
+                overlap.Add(member.Name);
+        }
+
+        if (overlap.Count > 0 && !overwriteConflicts) {
+            var conflict = new Common.DatabaseSaveConflict { RecordType = recordType, RecordName = recordName, RecordDbId = recordDbId, RecordId = recordId };
+            conflict.Fields.AddRange(overlap);
+            saveResult.Conflicts.Add(conflict);
+        }
+    }
+
+    // Служебные признаки окна в БД не хранятся и не сравниваются.
+    private static bool IsStoredMember(System.Reflection.FieldInfo member) {
+        if (member.Name is "isUpdate" or "isImageUpdate" or "isDeleted" or "isSelected" or "InnerIndex" or "GlobalIndex")
+            return false;
+        var type = member.FieldType;
+        return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Guid) || type == typeof(DateTime) || type == typeof(byte[]);
+    }
+
+    private static bool SameValue(object? a, object? b) {
+        if (a is byte[] x && b is byte[] y)
+            return x.SequenceEqual(y);
+        return Equals(a, b);
     }
 
     /// <summary>
@@ -3952,6 +4028,306 @@ internal class SQL_SQLite {
             Common.Logging.LogSqlCatch(ex, "SQLite: MarkCriptoCodesAsUsed");
             return false;
         }
+    }
+
+    /// <summary>
+    /// Записывает строки таблицы (столбцы как у ReadFreeCriptoCodesForOrder) свободными кодами задания
+    /// targetOrderId одной транзакцией; код, уже записанный в это задание, пропускается. progress
+    /// получает число обработанных строк. Пустая таблица - успех без записи.
+    /// </summary>
+    public bool WriteCriptoCodesForOrder(System.Data.DataTable? criptoTable, long targetOrderId, Guid targetOrderUuid, int lineId, Action<int>? progress) {
+        if (criptoTable == null || criptoTable.Rows.Count == 0)
+            return true;
+        try {
+            using (var sqConnection = new Microsoft.Data.Sqlite.SqliteConnection(StringConnection)) {
+                sqConnection.Open();
+                using (var transaction = sqConnection.BeginTransaction()) {
+                    int count = 0;
+                    foreach (System.Data.DataRow row in criptoTable.Rows) {
+                        using (var cmd = new Microsoft.Data.Sqlite.SqliteCommand(
+                                   "insert into sCripto (PLU, LineId, OrderId, OrderUUId, GTIN, Serial, CRIPTO91, CRIPTO92, CRIPTO93, CRIPTO8005, " +
+                                   "CodeType, CodeLife, uuid, isUsed, isCheck, isSend, isEnable, CodeDate) " +
+                                   "select @plu, @lineId, @orderId, @orderUuid, @gtin, @serial, @c91, @c92, @c93, @c8005, " +
+                                   "@codeType, @codeLife, @uuid, 0, @isCheck, @isSend, @isEnable, @codeDate " +
+                                   "where not exists (select 1 from sCripto where OrderId = @orderId and GTIN = @gtin and Serial = @serial " +
+                                   "and CRIPTO91 = @c91 and CRIPTO92 = @c92 and CRIPTO93 = @c93)", sqConnection, transaction)) {
+                            cmd.Parameters.AddWithValue("@plu", CriptoValue(row, "PLU", 0));
+                            cmd.Parameters.AddWithValue("@lineId", lineId);
+                            cmd.Parameters.AddWithValue("@orderId", targetOrderId);
+                            cmd.Parameters.AddWithValue("@orderUuid", targetOrderUuid.ToString());
+                            cmd.Parameters.AddWithValue("@gtin", CriptoValue(row, "GTIN", ""));
+                            cmd.Parameters.AddWithValue("@serial", CriptoValue(row, "Serial", ""));
+                            cmd.Parameters.AddWithValue("@c91", CriptoValue(row, "CRIPTO91", ""));
+                            cmd.Parameters.AddWithValue("@c92", CriptoValue(row, "CRIPTO92", ""));
+                            cmd.Parameters.AddWithValue("@c93", CriptoValue(row, "CRIPTO93", ""));
+                            cmd.Parameters.AddWithValue("@c8005", CriptoValue(row, "CRIPTO8005", ""));
+                            cmd.Parameters.AddWithValue("@codeType", CriptoValue(row, "CodeType", 0));
+                            cmd.Parameters.AddWithValue("@codeLife", CriptoValue(row, "CodeLife", 0));
+                            cmd.Parameters.AddWithValue("@uuid", CriptoValue(row, "uuid", 0));
+                            cmd.Parameters.AddWithValue("@isCheck", CriptoValue(row, "isCheck", 0));
+                            cmd.Parameters.AddWithValue("@isSend", CriptoValue(row, "isSend", 0));
+                            cmd.Parameters.AddWithValue("@isEnable", CriptoValue(row, "isEnable", 1));
+                            // datetime() в выборке свободных кодов понимает текст "yyyy-MM-dd HH:mm:ss".
+                            var codeDate = CriptoValue(row, "CodeDate", DateTime.Now);
+                            cmd.Parameters.AddWithValue("@codeDate", codeDate is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss") : codeDate);
+                            cmd.ExecuteNonQuery();
+                        }
+
+                        count++;
+                        if (progress != null && (count % 100 == 0 || count == criptoTable.Rows.Count))
+                            progress(count);
+                    }
+
+                    transaction.Commit();
+                    return true;
+                }
+            }
+        }
+        catch (Exception ex) {
+            // Транзакция без Commit откатывается при закрытии.
+            Common.Logging.LogSqlCatch(ex, "SQLite: WriteCriptoCodesForOrder");
+            return false;
+        }
+    }
+
+    // Значение столбца строки кодов; нет столбца или NULL - значение по умолчанию.
+    private static object CriptoValue(System.Data.DataRow row, string column, object defaultValue) {
+        if (!row.Table.Columns.Contains(column) || row[column] == DBNull.Value)
+            return defaultValue;
+        return row[column];
+    }
+
+    //-------------------------------------------------------------------------
+    // Результаты линий (выгрузка из БД линии в эту БД)
+    //-------------------------------------------------------------------------
+    private static string SqliteDate(DateTime date) => date.ToString("yyyy-MM-dd HH:mm:ss");
+
+    private static DateTime ReadDate(object value) =>
+        value is DateTime date ? date : DateTime.TryParse($"{value}", out var parsed) ? parsed : DateTime.Now;
+
+    /// <summary>
+    /// Результаты задания по его UUID: коды (кроме удалённых), отбраковка, короба и паллеты в
+    /// работе (isUsed = 1). Null при ошибке.
+    /// </summary>
+    public lable_redo_v4.FullResults_Class? GetFullResults(Guid orderUuid) {
+        try {
+            using (var sqConnection = new Microsoft.Data.Sqlite.SqliteConnection(StringConnection)) {
+                sqConnection.Open();
+                var result = new lable_redo_v4.FullResults_Class();
+                var uuid = orderUuid.ToString();
+                using (var cmd = new Microsoft.Data.Sqlite.SqliteCommand("select * from DMatrix where OrderUUID = @uuid and isDeleted = 0 order by id", sqConnection)) {
+                    cmd.Parameters.AddWithValue("@uuid", uuid);
+                    using (var rd = cmd.ExecuteReader())
+                        while (rd.Read())
+                            result.listResults.Add(new lable_redo_v4.Results {
+                                ID = Convert.ToInt64(rd["id"]), LineId = Convert.ToInt32(rd["LineId"]), ProdId = Convert.ToInt64(rd["Prod"]),
+                                OrderId = Convert.ToInt64(rd["OrderId"]), OrderUUID = orderUuid, CriptoId = Convert.ToInt64(rd["Cripto"]),
+                                BoxID = Convert.ToInt64(rd["Box"]), BoxNum = Convert.ToInt32(rd["BoxNum"]), PallettID = Convert.ToInt64(rd["Pallett"]),
+                                PallettNum = Convert.ToInt32(rd["PallettNum"]), DateWork = $"{rd["DateWork"]}", CameraData = $"{rd["Code"]}",
+                                Weight = Convert.ToInt32(rd["Weight"]), RealWeight = Convert.ToInt32(rd["RealWeight"]), isRead = Convert.ToInt32(rd["isRead"]),
+                                isClosed = Convert.ToInt32(rd["isClosed"]), isError = Convert.ToInt32(rd["isError"]), isDeleted = Convert.ToInt32(rd["isDeleted"]),
+                                isPrinted = Convert.ToInt32(rd["isPrinted"]), isUpload = Convert.ToInt32(rd["isUpload"]), createDate = ReadDate(rd["CodeDate"])
+                            });
+                }
+                using (var cmd = new Microsoft.Data.Sqlite.SqliteCommand("select * from sReject where OrderUUID = @uuid order by id", sqConnection)) {
+                    cmd.Parameters.AddWithValue("@uuid", uuid);
+                    using (var rd = cmd.ExecuteReader())
+                        while (rd.Read())
+                            result.listRejects.Add(new lable_redo_v4.Rejecting {
+                                ID = Convert.ToInt64(rd["id"]), LineId = Convert.ToInt64(rd["LineId"]), ProdId = Convert.ToInt64(rd["ProductionId"]),
+                                OrderId = Convert.ToInt64(rd["OrderId"]), OrderUUID = orderUuid, WorkDate = $"{rd["DateWork"]}",
+                                ErrorCode = Convert.ToInt32(rd["RejectCode"]), outWeigth = Convert.ToInt32(rd["Weight"]), Code = $"{rd["Code"]}",
+                                isRead = Convert.ToInt32(rd["isRead"]), isClosed = Convert.ToInt32(rd["isClosed"]), isPrinted = Convert.ToInt32(rd["isPrinted"]),
+                                isUpload = Convert.ToInt32(rd["isUpload"]), CurrDate = ReadDate(rd["RejectDate"])
+                            });
+                }
+                using (var cmd = new Microsoft.Data.Sqlite.SqliteCommand("select * from sBoxes where OrderUUID = @uuid and isUsed = 1 order by id", sqConnection)) {
+                    cmd.Parameters.AddWithValue("@uuid", uuid);
+                    using (var rd = cmd.ExecuteReader())
+                        while (rd.Read())
+                            result.listBoxes.Add(new lable_redo_v4.ResultBox {
+                                ID = Convert.ToInt64(rd["id"]), LineId = Convert.ToInt32(rd["LineID"]), ProdId = Convert.ToInt64(rd["ProdID"]),
+                                OrderId = Convert.ToInt64(rd["OrderID"]), OrderUUID = orderUuid, BoxNum = Convert.ToInt32(rd["BoxNum"]),
+                                Weigth = Convert.ToInt32(rd["WeigthBox"]), itemsCount = Convert.ToInt32(rd["Quantity"]), PallettId = Convert.ToInt32(rd["PallettId"]),
+                                PallettNum = Convert.ToInt32(rd["PallettNum"]), isClosed = Convert.ToInt32(rd["isClosed"]), isPrinted = Convert.ToInt32(rd["isPrinted"]),
+                                isUsed = Convert.ToInt32(rd["isUsed"]), isUpload = Convert.ToInt32(rd["isUpload"]),
+                                DateWork = ReadDate(rd["BoxDate"]), rDate = ReadDate(rd["CreateDate"])
+                            });
+                }
+                using (var cmd = new Microsoft.Data.Sqlite.SqliteCommand("select * from sPallett where OrderUUID = @uuid and isUsed = 1 order by id", sqConnection)) {
+                    cmd.Parameters.AddWithValue("@uuid", uuid);
+                    using (var rd = cmd.ExecuteReader())
+                        while (rd.Read())
+                            result.listPallett.Add(new lable_redo_v4.ResultPallett {
+                                ID = Convert.ToInt64(rd["id"]), LineId = Convert.ToInt32(rd["LineID"]), ProdId = Convert.ToInt64(rd["ProdID"]),
+                                OrderId = Convert.ToInt64(rd["OrderID"]), OrderUUID = orderUuid, PallettNum = Convert.ToInt32(rd["PallettNum"]),
+                                Weigth = Convert.ToInt32(rd["Weight"]), BoxCount = Convert.ToInt32(rd["BoxCount"]), ItemsCount = Convert.ToInt32(rd["ItemsCount"]),
+                                isClosed = Convert.ToInt32(rd["isClosed"]), isPrinted = Convert.ToInt32(rd["isPrinted"]), isUsed = Convert.ToInt32(rd["isUsed"]),
+                                isUpload = Convert.ToInt32(rd["isUpload"]), DateWork = ReadDate(rd["PallettDate"]), rDate = ReadDate(rd["CreateDate"])
+                            });
+                }
+                return result;
+            }
+        }
+        catch (Exception ex) {
+            Common.Logging.LogSqlCatch(ex, "SQLite: GetFullResults");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Удаляет все результаты задания (коды, отбраковку, короба, паллеты) одной транзакцией;
+    /// возвращает число удалённых строк или -1.
+    /// </summary>
+    public int DeleteFullResults(Guid orderUuid) {
+        try {
+            using (var sqConnection = new Microsoft.Data.Sqlite.SqliteConnection(StringConnection)) {
+                sqConnection.Open();
+                using (var transaction = sqConnection.BeginTransaction()) {
+                    int deleted = 0;
+                    foreach (var table in new[] { "DMatrix", "sReject", "sBoxes", "sPallett" })
+                        using (var cmd = new Microsoft.Data.Sqlite.SqliteCommand($"delete from {table} where OrderUUID = @uuid", sqConnection, transaction)) {
+                            cmd.Parameters.AddWithValue("@uuid", orderUuid.ToString());
+                            deleted += cmd.ExecuteNonQuery();
+                        }
+                    transaction.Commit();
+                    return deleted;
+                }
+            }
+        }
+        catch (Exception ex) {
+            Common.Logging.LogSqlCatch(ex, "SQLite: DeleteFullResults");
+            return -1;
+        }
+    }
+
+    /// <summary>
+    /// Готовит и выполняет команду для каждой записи одной транзакцией; возвращает число записей,
+    /// -7 для пустого списка и -1 при ошибке (ничего не записано).
+    /// </summary>
+    private int WriteRows<T>(List<T>? rows, Action<Microsoft.Data.Sqlite.SqliteCommand, T> prepare, string location) {
+        if (rows == null || rows.Count == 0)
+            return -7;
+        try {
+            using (var sqConnection = new Microsoft.Data.Sqlite.SqliteConnection(StringConnection)) {
+                sqConnection.Open();
+                using (var transaction = sqConnection.BeginTransaction()) {
+                    foreach (var row in rows)
+                        using (var cmd = new Microsoft.Data.Sqlite.SqliteCommand("", sqConnection, transaction)) {
+                            prepare(cmd, row);
+                            cmd.ExecuteNonQuery();
+                        }
+                    transaction.Commit();
+                    return rows.Count;
+                }
+            }
+        }
+        catch (Exception ex) {
+            Common.Logging.LogSqlCatch(ex, location);
+            return -1;
+        }
+    }
+
+    /// <summary>
+    /// Коды продукции: Box и Pallett 0, isRead 1; в Weight - RealWeight (если не 0), в RealWeight -
+    /// Weight, в DateProduction - GlobalIndex, как у других БД.
+    /// </summary>
+    public int WriteResultProcess(lable_redo_v4.Settings mParam, List<lable_redo_v4.Results> results) {
+        return WriteRows(results, (cmd, rs) => {
+            cmd.CommandText =
+                "insert into DMatrix (LineId, Prod, OrderId, Box, DateWork, DateProduction, Code, isRead, isClosed, isDeleted, Weight, Pallett, " +
+                "BoxNum, PallettNum, Cripto, isPrinted, RealWeight, OrderUUID, CodeDate) values (@lineId, @prod, @orderId, 0, @dateWork, @dateProduction, " +
+                "@code, 1, 0, 0, @weight, 0, @boxNum, @pallettNum, @cripto, @isPrinted, @realWeight, @orderUuid, @codeDate)";
+            var p = cmd.Parameters;
+            p.AddWithValue("@lineId", rs.LineId);
+            p.AddWithValue("@prod", rs.ProdId);
+            p.AddWithValue("@orderId", rs.OrderId);
+            p.AddWithValue("@dateWork", rs.DateWork ?? "");
+            p.AddWithValue("@dateProduction", rs.GlobalIndex);
+            p.AddWithValue("@code", rs.CameraData ?? "");
+            p.AddWithValue("@weight", rs.RealWeight != 0 ? rs.RealWeight : rs.Weight);
+            p.AddWithValue("@boxNum", rs.BoxNum);
+            p.AddWithValue("@pallettNum", rs.PallettNum);
+            p.AddWithValue("@cripto", rs.CriptoId);
+            p.AddWithValue("@isPrinted", rs.isPrinted);
+            p.AddWithValue("@realWeight", rs.Weight);
+            p.AddWithValue("@orderUuid", rs.OrderUUID.ToString());
+            p.AddWithValue("@codeDate", SqliteDate(rs.createDate));
+        }, "SQLite: WriteResultProcess");
+    }
+
+    public int WriteRejectProcess(lable_redo_v4.Settings mParam, List<lable_redo_v4.Rejecting> rejectings) {
+        return WriteRows(rejectings, (cmd, rj) => {
+            cmd.CommandText =
+                "insert into sReject (LineId, ProductionId, OrderId, DateWork, RejectCode, isClosed, Weight, Code, isPrinted, OrderUUID, RejectDate) " +
+                "values (@lineId, @prod, @orderId, @dateWork, @rejectCode, 0, @weight, @code, @isPrinted, @orderUuid, @rejectDate)";
+            var p = cmd.Parameters;
+            p.AddWithValue("@lineId", rj.LineId);
+            p.AddWithValue("@prod", rj.ProdId);
+            p.AddWithValue("@orderId", rj.OrderId);
+            p.AddWithValue("@dateWork", rj.WorkDate ?? "");
+            p.AddWithValue("@rejectCode", rj.ErrorCode);
+            p.AddWithValue("@weight", rj.outWeigth);
+            p.AddWithValue("@code", rj.Code ?? "");
+            p.AddWithValue("@isPrinted", rj.isPrinted);
+            p.AddWithValue("@orderUuid", rj.OrderUUID.ToString());
+            p.AddWithValue("@rejectDate", SqliteDate(rj.CurrDate));
+        }, "SQLite: WriteRejectProcess");
+    }
+
+    /// <summary>
+    /// Короба: запись с id без onlyInsert обновляется (дата короба - текущая), иначе добавляется.
+    /// </summary>
+    public int WriteResultBoxProcess(lable_redo_v4.Settings mParam, List<lable_redo_v4.ResultBox> resultBoxes, bool onlyInsert) {
+        return WriteRows(resultBoxes, (cmd, box) => {
+            var p = cmd.Parameters;
+            p.AddWithValue("@weight", box.Weigth);
+            p.AddWithValue("@quantity", box.itemsCount);
+            p.AddWithValue("@isClosed", box.isClosed);
+            p.AddWithValue("@isPrinted", box.isPrinted);
+            p.AddWithValue("@boxDate", SqliteDate(DateTime.Now));
+            if (box.ID != 0 && !onlyInsert) {
+                cmd.CommandText = "update sBoxes set WeigthBox = @weight, Quantity = @quantity, isClosed = @isClosed, isPrinted = @isPrinted, BoxDate = @boxDate where id = @id";
+                p.AddWithValue("@id", box.ID);
+                return;
+            }
+            cmd.CommandText =
+                "insert into sBoxes (LineID, ProdID, OrderID, BoxNum, PallettNum, WeigthBox, Quantity, isClosed, isPrinted, BoxDate, OrderUUID, CreateDate) " +
+                "values (@lineId, @prod, @orderId, @boxNum, @pallettNum, @weight, @quantity, @isClosed, @isPrinted, @boxDate, @orderUuid, @boxDate)";
+            p.AddWithValue("@lineId", box.LineId);
+            p.AddWithValue("@prod", box.ProdId);
+            p.AddWithValue("@orderId", box.OrderId);
+            p.AddWithValue("@boxNum", box.BoxNum);
+            p.AddWithValue("@pallettNum", box.PallettNum);
+            p.AddWithValue("@orderUuid", box.OrderUUID.ToString());
+        }, "SQLite: WriteResultBoxProcess");
+    }
+
+    /// <summary>
+    /// Паллеты: запись с id без onlyInsert обновляется (дата паллеты - текущая), иначе добавляется.
+    /// </summary>
+    public int WriteResultPallettProcess(lable_redo_v4.Settings mParam, List<lable_redo_v4.ResultPallett> resultPallett, bool onlyInsert) {
+        return WriteRows(resultPallett, (cmd, pallett) => {
+            var p = cmd.Parameters;
+            p.AddWithValue("@weight", pallett.Weigth);
+            p.AddWithValue("@boxCount", pallett.BoxCount);
+            p.AddWithValue("@isClosed", pallett.isClosed);
+            p.AddWithValue("@isPrinted", pallett.isPrinted);
+            p.AddWithValue("@pallettDate", SqliteDate(DateTime.Now));
+            if (pallett.ID != 0 && !onlyInsert) {
+                cmd.CommandText = "update sPallett set Weight = @weight, BoxCount = @boxCount, isClosed = @isClosed, isPrinted = @isPrinted, PallettDate = @pallettDate where id = @id";
+                p.AddWithValue("@id", pallett.ID);
+                return;
+            }
+            cmd.CommandText =
+                "insert into sPallett (LineID, ProdID, OrderID, PallettNum, Weight, BoxCount, isClosed, isPrinted, PallettDate, OrderUUID, CreateDate) " +
+                "values (@lineId, @prod, @orderId, @pallettNum, @weight, @boxCount, @isClosed, @isPrinted, @pallettDate, @orderUuid, @pallettDate)";
+            p.AddWithValue("@lineId", pallett.LineId);
+            p.AddWithValue("@prod", pallett.ProdId);
+            p.AddWithValue("@orderId", pallett.OrderId);
+            p.AddWithValue("@pallettNum", pallett.PallettNum);
+            p.AddWithValue("@orderUuid", pallett.OrderUUID.ToString());
+        }, "SQLite: WriteResultPallettProcess");
     }
 
     //-------------------------------------------------------------------------

@@ -8,6 +8,7 @@ using Common;
 using lable_redo_v4;
 using Avalonia.Threading;
 using System.Data.Common;
+using Views = lable_redo_v4.Views;
 
 namespace sql_lr4
 {

@@ -510,7 +510,7 @@ internal partial class SQL_MySQL
                                 case "ISPRINTED": record.isPrinted = GetValueInt(value, fieldType); break;
                                 case "ISUSED": record.isUsed = GetValueInt(value, fieldType); break;
                                 case "PALLETTDATE": record.DateWork = (DateTime)value; break;
-                                case "CREATEDATE": record.DateWork = (DateTime)value; break;
+                                case "CREATEDATE": record.rDate = (DateTime)value; break;
                                 case "ISUPLOAD": record.isUpload = GetValueInt(value, fieldType); break;
                                 case "ORDERUUID": record.OrderUUID = GetValueGuid(value, fieldType); break;
                             }

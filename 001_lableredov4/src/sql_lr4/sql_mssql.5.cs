@@ -566,7 +566,7 @@ namespace sql_lr4
                                     case "ISPRINTED": Result.isPrinted = GetValueInt(cv, sType); break;
                                     case "ISUSED": Result.isUsed = GetValueInt(cv, sType); break;
                                     case "PALLETTDATE": Result.DateWork = (DateTime)cv; break;
-                                    case "CREATEDATE": Result.DateWork = (DateTime)cv;break;
+                                    case "CREATEDATE": Result.rDate = (DateTime)cv; break;
 
                                     case "ISUPLOAD": Result.isUpload = GetValueInt(cv, sType); break;
                                     case "ORDERUUID": Result.OrderUUID = GetValueGuid(cv, sType); break;

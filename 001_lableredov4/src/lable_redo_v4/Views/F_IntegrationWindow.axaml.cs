@@ -9,7 +9,7 @@ using Avalonia.Layout;
 using sql_lr4;
 using Common;
 using System.Threading.Tasks;
-using K_MessageBox;
+using static lable_redo_v4.Views.K_MessageBox;
 using static Common.Common_Class;
 
 namespace lable_redo_v4.Views
@@ -760,7 +760,7 @@ namespace lable_redo_v4.Views
 
             try
             {
-                SQL_Data sqlData = new SQL_Data(mParent, currentLine.IP_Address, currentLine.DBase, currentLine.Login, currentLine.Pwd, GetLineSqlType(currentLine));
+                SQL_Data sqlData = new SQL_Data(mParent, currentLine.IP_Address, currentLine.DBase.ToLower(), currentLine.Login, currentLine.Pwd, GetLineSqlType(currentLine));
                 // A version result of zero or more counts as reachable. Any exception counts as
                 // unreachable.
                 return sqlData.CheckVersion() >= 0;
@@ -798,7 +798,7 @@ namespace lable_redo_v4.Views
                 // and higher IDs come first. Example: A(inWork 0, isUse 1, ID 5) and B(inWork 0,
                 // isUse 0, ID 7) sort as A, B, and A is chosen.
                 var activeOrders = mShild.orders
-                    .Where(ord => ord.LineID == currentLine.ID && ord.isClosed == 0)
+                    .Where(ord => ord.LineID == currentLine.LineId && ord.isClosed == 0)
                     .OrderByDescending(ord => ord.inWork)
                     .ThenByDescending(ord => ord.isUse)
                     .ThenByDescending(ord => ord.ID)

@@ -19,7 +19,7 @@ using Avalonia.Platform.Storage;
 using SkiaSharp;
 using Avalonia.Media.Imaging;
 using Common;
-using K_MessageBox;
+using static lable_redo_v4.Views.K_MessageBox;
 
 
 namespace lable_redo_v4.Views;
@@ -227,7 +227,7 @@ public partial class F_LableWindow : UserControl
         {
             mParam.LastShildIndexSelected = shild_index;
         }
-        if (mShild == null) return;
+        if (mShild == null || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count) return;
 
         var fieldId = fieldsList_Copies[field_list.SelectedIndex].ID;
         // A never-stored field is dropped locally without asking. Deleting a stored one stores the
@@ -342,9 +342,19 @@ public partial class F_LableWindow : UserControl
         return w.result;
     }
 
+    /// <summary>
+    /// Opens the field type choice modally; FieldTypes.None when it was cancelled.
+    /// </summary>
+    public static async Task<FieldTypes> K_SelectFieldType_Show(MainWindow _parent)
+    {
+        var w = new K_SelectFieldType(_parent);
+        await w.ShowDialog(_parent);
+        return w.result;
+    }
+
     private async void TextFieldAddMarker_Clicked(object? sender, RoutedEventArgs args)
     {
-        if (mShild == null)
+        if (mShild == null || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
         {
             return;
         }
@@ -364,7 +374,7 @@ public partial class F_LableWindow : UserControl
     }
     private async void DatatimeFieldAddMarker_Clicked(object? sender, RoutedEventArgs args)
     {
-        if (mShild == null)
+        if (mShild == null || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
         {
             return;
         }
@@ -379,7 +389,7 @@ public partial class F_LableWindow : UserControl
     }
     private async void BarcodeFieldFormat_Clicked(object? sender, RoutedEventArgs args)
     {
-        if (mShild == null)
+        if (mShild == null || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
         {
             return;
         }
@@ -459,6 +469,7 @@ public partial class F_LableWindow : UserControl
     }
     private void TextareaSplitLines_Clicked(object? sender, RoutedEventArgs args)
     {
+        if (lable_list.SelectedIndex < 0 || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count) return;
         int shild_index = shildsList_Copies[lable_list.SelectedIndex].OriginalIndex;
         int fiedld_index = field_list.SelectedIndex >= 0 ? fieldsList_Copies[field_list.SelectedIndex].OriginalIndex : -1;
 
@@ -537,7 +548,7 @@ public partial class F_LableWindow : UserControl
     }
     private async void TextareaFieldAddMarker_Clicked(object? sender, RoutedEventArgs args)
     {
-        if (mShild == null)
+        if (mShild == null || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
         {
             return;
         }
@@ -552,7 +563,7 @@ public partial class F_LableWindow : UserControl
     }
     private async void ImageLoad_Clicked(object? sender, RoutedEventArgs args)
     {
-        if (mShild == null || mShild.fields == null) return;
+        if (mShild == null || mShild.fields == null || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count) return;
         var fieldIndex = fieldsList_Copies[field_list.SelectedIndex].OriginalIndex;
         var editedField = mShild.fields[fieldIndex];
         var selectedFile = await ShowOpenFileDialogAsync();

@@ -4,14 +4,6 @@ namespace lable_redo_v4.Views;
 
 public partial class F_LableWindow : UserControl
 {
-    private class ShildField_List_Copy
-    {
-        public long ID { get; set; }
-        public string Name { get; set; }
-        
-        public int OriginalIndex { get; set; }
-    }
-
     private async void DeletefieldButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // The selected index must be non-negative (-1 means nothing is selected) and also fall

@@ -3,6 +3,7 @@ using Avalonia.Interactivity;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia.Media.Imaging;
 
 namespace lable_redo_v4.Views;
 
@@ -26,6 +27,10 @@ public partial class F_LableWindow : UserControl
     private bool dbIsLoading;
     private bool isShildSortReversed;
     private bool isFullScreenLabel;
+    // Set while Open_ExtraFields fills the field controls, so their selection and check handlers
+    // do not write the values back into the field. TextChanged comes later (it is posted), so the
+    // text handlers compare with the field instead.
+    private bool isFillingFields;
     K_FullScreenShild mFullScreenShild;
     private Settings mParam;
 
@@ -163,7 +168,7 @@ public partial class F_LableWindow : UserControl
                 RedrawShild();
             }
             selectionStep = 9;
-            LastSelectedShild = lastFieldListSelectedIndex;
+            LastSelectedShild = GetSelectedShildOriginalIndex();
         }
         catch (Exception ex)
         {
@@ -283,6 +288,7 @@ public partial class F_LableWindow : UserControl
         if (mParam != null) mParam.LastShildIndexSelected = lable_list.SelectedIndex;
         if (indexSelectedShild >= 0 && selectedShildOriginalIndex >= 0)
         {
+            LastSelectedShild = selectedShildOriginalIndex;
             FillProductList(selectedShildOriginalIndex);
 
             // Проверяем, что глобальный список mShild заполнен и подходит под выбранный элемент
@@ -376,6 +382,7 @@ public partial class F_LableWindow : UserControl
         ComboBox cb = sender as ComboBox;
 
         int selectedShildOriginalIndex = lable_list.SelectedIndex;
+        if (isFillingFields || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count) return;
         int currField = fieldsList_Copies[field_list.SelectedIndex].OriginalIndex;
 
         if (cb != null && cb.SelectedValue != null
@@ -391,7 +398,7 @@ public partial class F_LableWindow : UserControl
     {
         ComboBox comboBox = sender as ComboBox;
 
-        if (mShild == null)
+        if (mShild == null || isFillingFields || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
         {
             return;
         }
@@ -399,6 +406,461 @@ public partial class F_LableWindow : UserControl
         int currField = fieldsList_Copies[field_list.SelectedIndex].OriginalIndex;
         // Binding choice 0 sets sFormat to "CENTER"; any other choice clears it.
         if (mShild.fields != null) mShild.fields[currField].sFormat = (comboBox != null && comboBox.SelectedIndex == 0) ? "CENTER" : "";
+        RedrawShild();
+    }
+
+    /// <summary>
+    /// Fills field_list and fieldsList_Copies with the non-deleted fields of the label at
+    /// mShild.shild[orig], in mShild.fields order, and selects the first row. -1 clears the list.
+    /// </summary>
+    private void Open_ShildFields(int orig)
+    {
+        fieldsList_Copies.Clear();
+        field_list.Items.Clear();
+
+        if (mShild == null || mShild.shild == null || mShild.fields == null || orig < 0 || orig >= mShild.shild.Count)
+        {
+            return;
+        }
+
+        long shildId = mShild.shild[orig].id;
+        for (int i = 0; i < mShild.fields.Count; i++)
+        {
+            if (mShild.fields[i].isDeleted || mShild.fields[i].ShildID != shildId)
+            {
+                continue;
+            }
+
+            fieldsList_Copies.Add(new ShildField_List_Copy
+            {
+                ID = mShild.fields[i].id,
+                Name = mShild.fields[i].Name,
+                OriginalIndex = i
+            });
+            field_list.Items.Add(mShild.fields[i].Name);
+        }
+
+        field_list.SelectedIndex = fieldsList_Copies.Count > 0 ? 0 : -1;
+    }
+
+    /// <summary>
+    /// Shows the common field controls and the panel for the field's type, filled from the field.
+    /// </summary>
+    private void Open_ExtraFields(FieldClass f)
+    {
+        isFillingFields = true;
+        try
+        {
+            Close_FieldType();
+
+            field_name.Text = f.Name;
+            field_is_show.IsChecked = f.isUse == 1;
+            field_position_x.Text = f.Xmm.ToString();
+            field_position_y.Text = f.Ymm.ToString();
+            field_angle.SelectedIndex = f.Angle switch { 90 => 1, 180 => 2, 270 => 3, _ => 0 };
+
+            switch (f.fType)
+            {
+                case FieldTypes.Text:
+                    text_field_fill.Text = f.Content;
+                    FillFontList(text_field_font, f.FontName);
+                    text_field_font_size.Text = f.FontSize.ToString();
+                    text_field_binding.SelectedIndex = f.sFormat.ToUpper().Contains("CENTER") ? 0 : 1;
+                    text_field_panel.IsVisible = true;
+                    break;
+                case FieldTypes.Box:
+                    textarea_field_fill.Text = f.Content;
+                    FillFontList(textarea_field_font, f.FontName);
+                    textarea_field_font_size.Text = f.FontSize.ToString();
+                    textarea_field_width.Text = f.Wmm.ToString();
+                    textarea_field_binding.SelectedIndex = f.sFormat.ToUpper().Contains("CENTER") ? 0 : 1;
+                    textarea_field_panel.IsVisible = true;
+                    break;
+                case FieldTypes.Data:
+                    datatime_mean.Text = f.Content;
+                    FillFontList(datatime_font, f.FontName);
+                    datatime_font_size.Text = f.FontSize.ToString();
+                    datatime_binding.SelectedIndex = f.sFormat.ToUpper().Contains("CENTER") ? 0 : 1;
+                    datatime_panel.IsVisible = true;
+                    break;
+                case FieldTypes.BarCode:
+                    barcode_field_type.SelectedItem = barcode_field_type.Items.OfType<string>()
+                        .FirstOrDefault(item => item.Equals(f.sFormat, StringComparison.OrdinalIgnoreCase));
+                    barcode_field_mean.Text = f.Content;
+                    barcode_field_font_size.Text = f.FontSize.ToString();
+                    barcode_field_y_size.Text = f.Hmm.ToString();
+                    FillFontList(barcode_field_font, f.FontName);
+                    barcode_field_addin.Text = f.Addin.ToString();
+                    barcode_field_frame.IsChecked = f.Wmm > 0;
+                    int fieldIndex = mShild != null && mShild.fields != null ? mShild.fields.IndexOf(f) : -1;
+                    barcode_field_test_button.Content = new TextBlock
+                    {
+                        Text = barcodeTestPreviewFields.Contains(fieldIndex) ? "Вернуть формат" : "Тестовое значение"
+                    };
+                    ResetBarcodeFieldVisibility();
+                    ShowBarcodeFieldControls(f.sFormat);
+                    barcode_field_panel.IsVisible = true;
+                    break;
+                case FieldTypes.Image:
+                    image_preview.Source = null;
+                    if (f.image != null && f.image.Length > 0)
+                    {
+                        try
+                        {
+                            using (var stream = new MemoryStream(f.image))
+                            {
+                                image_preview.Source = new Bitmap(stream);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Common.Logging.LogCatch(ex, "Open_ExtraFields");
+                        }
+                    }
+                    image_file_name.Text = f.imageName;
+                    image_field_width.Text = f.Wmm.ToString();
+                    image_field_height.Text = f.Hmm.ToString();
+                    image_field_panel.IsVisible = true;
+                    break;
+                case FieldTypes.Graph:
+                    graph_field_width.Text = f.Wmm.ToString();
+                    graph_field_height.Text = f.Hmm.ToString();
+                    graph_field_line.Text = f.FontSize.ToString();
+                    graph_field_panel.IsVisible = true;
+                    break;
+            }
+        }
+        finally
+        {
+            isFillingFields = false;
+        }
+    }
+
+    /// <summary>
+    /// Fills a font combo with the project's fonts and selects the one the field uses; names are
+    /// compared the way the renderer matches them.
+    /// </summary>
+    private void FillFontList(ComboBox fontCombo, string fontName)
+    {
+        fontList_Copies.Clear();
+        fontCombo.Items.Clear();
+        if (mShild == null || mShild.gfonts == null)
+        {
+            return;
+        }
+
+        for (int i = 0; i < mShild.gfonts.Count; i++)
+        {
+            if (mShild.gfonts[i].isDeleted || string.IsNullOrWhiteSpace(mShild.gfonts[i].FontName))
+            {
+                continue;
+            }
+
+            fontList_Copies.Add(new ShildField_List_Copy
+            {
+                ID = mShild.gfonts[i].id,
+                Name = Path.GetFileNameWithoutExtension(mShild.gfonts[i].FontName).ToUpper(),
+                OriginalIndex = i
+            });
+            fontCombo.Items.Add(fontList_Copies[fontList_Copies.Count - 1].Name);
+        }
+
+        fontCombo.SelectedIndex = fontList_Copies.FindIndex(font => font.Name == (fontName ?? "").ToUpper());
+    }
+
+    /// <summary>
+    /// Shows the barcode controls the chosen format uses: every format has a value and a module
+    /// size, linear codes a height, codes with a text line under them a font and its size, ITF14 a
+    /// frame. EAN codes draw their digits in ARIALNB and take no font.
+    /// </summary>
+    private void ShowBarcodeFieldControls(string sFormat)
+    {
+        string format = (sFormat ?? "").ToUpper();
+        bool isSelected = format != "";
+        bool isLinear = isSelected && format != "QRCODE" && format != "GS1 QRCODE" && format != "GS1 DATAMATRIX";
+        bool hasText = format == "GS1-128" || format == "SSCC" || format == "CODE-128" || format == "ITF14" || format == "GS1 DATABAR";
+
+        barcode_field_mean_text.IsVisible = barcode_field_mean.IsVisible = isSelected;
+        barcode_field_test_button.IsVisible = isSelected;
+        barcode_field_font_size_text.IsVisible = barcode_field_font_size.IsVisible = isSelected;
+        barcode_field_y_size_text.IsVisible = barcode_field_y_size.IsVisible = isLinear;
+        barcode_field_font_text.IsVisible = barcode_field_font.IsVisible = hasText;
+        barcode_field_font_size_text_1.IsVisible = barcode_field_addin.IsVisible = hasText;
+        barcode_field_frame.IsVisible = format == "ITF14";
+    }
+
+    private void Close_FieldType()
+    {
+        text_field_panel.IsVisible = false;
+        textarea_field_panel.IsVisible = false;
+        datatime_panel.IsVisible = false;
+        barcode_field_panel.IsVisible = false;
+        image_field_panel.IsVisible = false;
+        graph_field_panel.IsVisible = false;
+    }
+
+    /// <summary>
+    /// Shows the size and gap of the label at mShild.shild[orig]; -1 clears the text.
+    /// </summary>
+    private void Fill_ShildInfo(int orig)
+    {
+        if (mShild == null || mShild.shild == null || orig < 0 || orig >= mShild.shild.Count)
+        {
+            lable_info.Text = "";
+            return;
+        }
+
+        ShildClass shild = mShild.shild[orig];
+        lable_info.Text = $"Размер: {shild.shildWidth} x {shild.shildHeight} мм, зазор: {shild.shildGap} мм";
+    }
+
+    /// <summary>
+    /// Draws the selected label in shild_preview: a copy of the label with copies of its fields in
+    /// use (InnerIndex = field_list row, GlobalIndex = index in mShild.fields), filled from the
+    /// selected product, or a default one, and a test order.
+    /// </summary>
+    private void RedrawShild()
+    {
+        int shildIndex = GetSelectedShildOriginalIndex();
+        ShildClass shild = mShild != null && mShild.shild != null && shildIndex >= 0
+            ? mShild.shild[shildIndex].Copy(false)
+            : new ShildClass();
+
+        for (int row = 0; row < fieldsList_Copies.Count; row++)
+        {
+            FieldClass field = mShild.fields[fieldsList_Copies[row].OriginalIndex];
+            if (field.isUse != 1)
+            {
+                continue;
+            }
+
+            FieldClass copy = field.Copy();
+            copy.InnerIndex = row;
+            copy.GlobalIndex = fieldsList_Copies[row].OriginalIndex;
+            // EAN8 test values must be there before the conversion, as in the full-screen preview.
+            if (barcodeTestPreviewFields.Contains(copy.GlobalIndex) && copy.fType == FieldTypes.BarCode
+                && copy.sFormat.Equals("EAN8", StringComparison.OrdinalIgnoreCase))
+            {
+                copy.Content = "1234567";
+            }
+            shild.Fields.Add(copy);
+        }
+
+        ProductionClass production = mShild != null && mShild.productions != null
+                                     && lable_product.SelectedIndex >= 0 && lable_product.SelectedIndex < productList_Copies.Count
+            ? mShild.productions[productList_Copies[lable_product.SelectedIndex].OriginalIndex]
+            : new ProductionClass(0, true);
+
+        ShildConverter.DataConvert.ConvertDataFromProd(ref shild, new List<FieldClass>(shild.Fields), production,
+            OrderClass.getTest(), 0.0, mParam, null, out string errorLog, out int errorFieldInnerIndex);
+
+        foreach (FieldClass f in shild.Fields)
+        {
+            if (barcodeTestPreviewFields.Contains(f.GlobalIndex) && f.fType == FieldTypes.BarCode)
+            {
+                string testValue = GetBarcodeTestValue(f.sFormat);
+                if (testValue != "")
+                {
+                    f.Content = testValue;
+                }
+            }
+        }
+
+        // A field that failed the conversion is left out of the label, so its error is passed to
+        // the preview, which reports it for the selected field.
+        shild_preview.BarcodeMarkerError = errorFieldInnerIndex >= 0 && errorFieldInnerIndex == field_list.SelectedIndex ? errorLog : "";
+
+        int selectedOriginalIndex = field_list.SelectedIndex >= 0 && field_list.SelectedIndex < fieldsList_Copies.Count
+            ? fieldsList_Copies[field_list.SelectedIndex].OriginalIndex
+            : -1;
+        int PPM = mShild != null && mShild.printer != null && lable_printer.SelectedIndex >= 0 && lable_printer.SelectedIndex < mShild.printer.Count
+            ? mShild.printer[lable_printer.SelectedIndex].PPM
+            : 8;
+
+        shild_preview.RedrawShild(shild, selectedOriginalIndex, PPM, mShild != null ? mShild.gfonts : null);
+    }
+
+    /// <summary>
+    /// Sample content for the barcode test preview; "" keeps the field's own content.
+    /// </summary>
+    private static string GetBarcodeTestValue(string sFormat)
+    {
+        switch (sFormat.ToUpper())
+        {
+            case "EAN8":
+                return "1234567";
+            case "EAN13":
+                return "460123456789";
+            case "EAN13+5":
+                return "46012345678912345";
+            case "ITF14":
+                return "1460123456789";
+            case "SSCC":
+                return "100000000000000001";
+            case "GS1-128":
+            case "GS1 DATAMATRIX":
+            case "GS1 QRCODE":
+            case "GS1 DATABAR":
+                return "(01)04601234567890(17)260101(10)TEST";
+            case "QRCODE":
+            case "CODE-128":
+                return "TEST123456";
+            default:
+                return "";
+        }
+    }
+
+    /// <summary>
+    /// Marks the selected label and its fields deleted; the project store removes them from the
+    /// database.
+    /// </summary>
+    private void DeleteShild()
+    {
+        int shildIndex = GetSelectedShildOriginalIndex();
+        if (mShild == null || mShild.shild == null || shildIndex < 0)
+        {
+            return;
+        }
+
+        long shildId = mShild.shild[shildIndex].id;
+        mShild.shild[shildIndex].isDeleted = true;
+        if (mShild.fields != null)
+        {
+            for (int i = 0; i < mShild.fields.Count; i++)
+            {
+                if (mShild.fields[i].ShildID == shildId && !mShild.fields[i].isDeleted)
+                {
+                    mShild.fields[i].isDeleted = true;
+                    barcodeTestPreviewFields.Remove(i);
+                }
+            }
+        }
+
+        LastSelectedShild = -1;
+        FillShild_List();
+        // With no label left the selection handler does not run, so the label's data is cleared
+        // here.
+        if (lable_list.SelectedIndex < 0)
+        {
+            FillProductList(-1);
+            Open_ShildFields(-1);
+            Fill_ShildInfo(-1);
+            RedrawShild();
+        }
+        Common.ConsoleOut.WriteLine("Этикетка удалена: " + mShild.shild[shildIndex].shildName);
+    }
+
+    /// <summary>
+    /// Adds a new unsaved label (id 0) with a free name and the printer chosen in lable_printer,
+    /// and selects it.
+    /// </summary>
+    private void AddShild_Clicked(object? sender, RoutedEventArgs args)
+    {
+        if (mShild == null || mShild.shild == null)
+        {
+            return;
+        }
+
+        // Names must be unique: the store matches new labels to stored ones by name.
+        string name = "Новая этикетка";
+        int counter = 1;
+        while (mShild.shild.Any(shild => shild.shildName == name))
+        {
+            name = $"Новая этикетка {counter++}";
+        }
+
+        var newShild = new ShildClass { shildName = name };
+        if (mShild.printer != null && lable_printer.SelectedIndex >= 0 && lable_printer.SelectedIndex < mShild.printer.Count)
+        {
+            newShild.PrinterID = mShild.printer[lable_printer.SelectedIndex].id;
+        }
+        mShild.shild.Add(newShild);
+
+        LastSelectedShild = mShild.shild.Count - 1;
+        FillShild_List();
+        Common.ConsoleOut.WriteLine("Этикетка добавлена: " + name);
+    }
+
+    private void LablePrinter_Changed(object? sender, SelectionChangedEventArgs e)
+    {
+        int shildIndex = GetSelectedShildOriginalIndex();
+        if (mShild == null || mShild.shild == null || mShild.printer == null || shildIndex < 0
+            || lable_printer.SelectedIndex < 0 || lable_printer.SelectedIndex >= mShild.printer.Count)
+        {
+            return;
+        }
+
+        long printerId = mShild.printer[lable_printer.SelectedIndex].id;
+        if (mShild.shild[shildIndex].PrinterID == printerId)
+        {
+            return;
+        }
+
+        mShild.shild[shildIndex].PrinterID = printerId;
+        RedrawShild();
+    }
+
+    /// <summary>
+    /// text_field_fill, textarea_field_fill, datatime_mean and barcode_field_mean write the
+    /// selected field's Content.
+    /// </summary>
+    private void FieldContent_Changed(object? sender, TextChangedEventArgs e)
+    {
+        // Only the box on the visible panel belongs to the selected field.
+        if (isFillingFields || sender is not TextBox textBox || !textBox.IsEffectivelyVisible || mShild == null || mShild.fields == null
+            || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
+        {
+            return;
+        }
+
+        FieldClass field = mShild.fields[fieldsList_Copies[field_list.SelectedIndex].OriginalIndex];
+        if (field.Content == (textBox.Text ?? ""))
+        {
+            return;
+        }
+
+        field.Content = textBox.Text ?? "";
+        RedrawShild();
+    }
+
+    private void BarcodeFieldType_Changed(object? sender, SelectionChangedEventArgs e)
+    {
+        if (isFillingFields || mShild == null || mShild.fields == null
+            || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
+        {
+            return;
+        }
+
+        FieldClass field = mShild.fields[fieldsList_Copies[field_list.SelectedIndex].OriginalIndex];
+        if (field.fType != FieldTypes.BarCode)
+        {
+            return;
+        }
+
+        field.sFormat = barcode_field_type.SelectedItem as string ?? "";
+        ResetBarcodeFieldVisibility();
+        ShowBarcodeFieldControls(field.sFormat);
+        RedrawShild();
+    }
+
+    /// <summary>
+    /// Addin is the size of the text under a barcode.
+    /// </summary>
+    private void BarcodeFieldAddin_Changed(object? sender, TextChangedEventArgs e)
+    {
+        if (isFillingFields || !barcode_field_addin.IsEffectivelyVisible || mShild == null || mShild.fields == null
+            || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
+        {
+            return;
+        }
+
+        FieldClass field = mShild.fields[fieldsList_Copies[field_list.SelectedIndex].OriginalIndex];
+        if (!int.TryParse(barcode_field_addin.Text, out int addin) || addin < 0 || field.Addin == addin)
+        {
+            return;
+        }
+
+        field.Addin = addin;
         RedrawShild();
     }
 }

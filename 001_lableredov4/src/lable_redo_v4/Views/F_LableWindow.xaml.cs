@@ -288,7 +288,7 @@ public partial class F_LableWindow : UserControl
     /// Включение / выключение видимости поля на этикетке
     private void ShowField_CheckedChanged(object sender, RoutedEventArgs e)
     {
-        if (field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
+        if (isFillingFields || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count)
         {
             return;
         }

@@ -7,15 +7,11 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using DynamicData;
-using lable_redo_v4.Domain;
-using lable_redo_v4.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using static lable_redo_v4.Domain.K_WrappaData.K_WrapProperties;
-using static lable_redo_v4.Views.K_FieldFormatSettings.MarkerList.Marker;
 
 namespace lable_redo_v4.Views;
 public partial class K_FieldFormatSettings: Window

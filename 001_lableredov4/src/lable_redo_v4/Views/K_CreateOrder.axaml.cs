@@ -7,7 +7,8 @@ using sql_lr4;
 using System.Linq;
 using Common;
 using Avalonia.Markup.Xaml;
-using K_MessageBox;
+using static lable_redo_v4.Views.K_MessageBox;
+using Avalonia.Input;
 using Avalonia.Threading;
 using System.Globalization;
 
@@ -150,7 +151,7 @@ namespace lable_redo_v4.Views
                     {
                         if (item.OrderName == createorder_order_name.Text)
                         {
-                            res = "Такой номер задания уже существует";
+                            res = "Такое имя задания уже существует";
                         }
                     }
                 }
@@ -541,26 +542,14 @@ namespace lable_redo_v4.Views
 
         private async void EditDopParams_Clicked(Object sender, RoutedEventArgs args)
         {
-            // A new order passes a blank OrderClass and an edit passes the stored order. The ten
-            // fields are read back from the dialog however it was closed.
-            OrderClass curOrder = new OrderClass();
-            if (orderId != -1)
+            // The dialog starts from the fields as edited so far in this window.
+            OrderClass curOrder = new OrderClass
             {
-                int index_Orders = -1;
-                mShild.orders ??= new List<OrderClass>();
-                for (int i = 0; i < mShild.orders.Count; i++)
-                {
-                    if (mShild.orders[i].ID == orderId)
-                    {
-                        index_Orders = i;
-                    }
-                }
-                if (index_Orders < 0)
-                {
-                    return;
-                }
-                curOrder = mShild.orders[index_Orders];
-            }
+                OrderField1 = dopParams[0], OrderField2 = dopParams[1], OrderField3 = dopParams[2],
+                OrderField4 = dopParams[3], OrderField5 = dopParams[4], OrderField6 = dopParams[5],
+                OrderField7 = dopParams[6], OrderField8 = dopParams[7], OrderField9 = dopParams[8],
+                OrderField10 = dopParams[9]
+            };
 
             var win = new K_OrderDopParam(mParent, curOrder);
             await win.ShowDialog(this);

@@ -69,7 +69,7 @@ namespace lable_redo_v4.Views
 				storeDB_db_name_static.IsVisible = true;
 
                 storeDB_adress_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.Black);
-                storeDB_adress_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.Black);
+                storeDB_db_name_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.Black);
                 storeDB_user_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.Black);
                 storeDB_pwd_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.Black);
 
@@ -88,7 +88,7 @@ namespace lable_redo_v4.Views
 				storeDB_db_name_static.IsVisible = false;
 
                 storeDB_adress_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.LightGray);
-                storeDB_adress_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.LightGray);
+                storeDB_db_name_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.LightGray);
                 storeDB_user_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.LightGray);
                 storeDB_pwd_static.Foreground = new SolidColorBrush(Avalonia.Media.Colors.LightGray);
 
@@ -234,7 +234,7 @@ namespace lable_redo_v4.Views
 					var saveOptions = new FilePickerSaveOptions
 					{
 						Title = title,
-						DefaultExtension = "db",
+						DefaultExtension = "sld",
 						SuggestedStartLocation = initialDir,
 						SuggestedFileName = suggestedFileName,
 						FileTypeChoices = new[] { new FilePickerFileType("Удаленная БД") { Patterns = new[] { "*.sld" } } }
@@ -801,7 +801,7 @@ namespace lable_redo_v4.Views
 					try
 					{
 
-						using (Microsoft.Data.SqlClient.SqlConnection sqConnection = new Microsoft.Data.SqlClient.SqlConnection(MSSQL_ConnectString.GetConnectionString(tServerName, "master", tLogin, tPwd, connectionTimeout: 200)))
+						using (Microsoft.Data.SqlClient.SqlConnection sqConnection = new Microsoft.Data.SqlClient.SqlConnection(MSSQL_ConnectString.GetConnectionString(tServerName, "master", tLogin, tPwd, timeout: 200)))
 						{
 							sqConnection.OpenAsync().Wait(MSSQL_TIMEOUT);
 							if (sqConnection.State != System.Data.ConnectionState.Open)
@@ -847,7 +847,7 @@ namespace lable_redo_v4.Views
 
 						}
 
-						using (Microsoft.Data.SqlClient.SqlConnection sqConnection = new Microsoft.Data.SqlClient.SqlConnection(MSSQL_ConnectString.GetConnectionString(tServerName, tDBName, tLogin, tPwd, connectionTimeout: 200)))
+						using (Microsoft.Data.SqlClient.SqlConnection sqConnection = new Microsoft.Data.SqlClient.SqlConnection(MSSQL_ConnectString.GetConnectionString(tServerName, tDBName, tLogin, tPwd, timeout: 200)))
 						{
 							sqConnection.OpenAsync().Wait(MSSQL_TIMEOUT);
 							if (sqConnection.State != System.Data.ConnectionState.Open)

@@ -14,24 +14,6 @@ namespace lable_redo_v4.Views
 {
     public partial class K_FieldFormatSettings : Window
     {
-        private void Format_Gs_31_Changed(object? sender, SelectionChangedEventArgs args)
-        {
-            string currentContent = format_gs1_310x.SelectedIndex >= 0? format_gs1_310x.SelectedItem!.ToString()! : "";
-            // Slot 6 of Markers holds the 310x identifier, the same slot used in CheckBox_Changed
-            // and the getCheckBoxes order.
-            Markers[6].Content = currentContent;
-            for (int i = 0; i < markersListCopy.Count; i++)
-            {
-                // The 310x entry is found by the first four characters of its display name.
-                // Substring throws if a name is shorter than four characters, and the loop stops
-                // at the first match.
-                if (markersListCopy[i]?.Name?.Substring(0, 4) == "(310") {  
-                    markersListCopy[i].Name = Markers[6].Code + Markers[6].Content;
-                    break;
-                }
-            }
-            RedrawMarkersList();
-        }
         private void QC_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (!isFilled)

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Styling;
-using lable_redo_v4.Models;
 using System;
 
 namespace lable_redo_v4.Views
@@ -95,6 +94,40 @@ namespace lable_redo_v4.Views
             init_format_ean_content();
             init_format_gs1_content();
             init_format_itf14_content();
+        }
+
+        // Each init_format_* hides its panel (FieldFormat_Show opens the one for the type) and
+        // sets the inputs that no FillInfo* method sets.
+        private void init_format_text_content()
+        {
+            format_text.IsVisible = false;
+            format_text_sign_count.Text = "";
+            format_text_content.Text = Field_Content;
+        }
+
+        private void init_format_datatime_content()
+        {
+            format_datatime.IsVisible = false;
+            // The patterns in Store_Clicked's order, so the stored format selects its own item.
+            format_datatime_marker.SelectedIndex = Array.IndexOf(new[] { "D-M-Y", "D-M-y", "D-M-Y h:m", "D-M-Y h:m:s", "&ддмм&", "&ммдд&" }, Field_Content);
+        }
+
+        private void init_format_ean_content()
+        {
+            format_ean.IsVisible = false;
+            format_ean13p5.Text = "";
+        }
+
+        private void init_format_gs1_content()
+        {
+            format_gs1.IsVisible = false;
+            format_gs1_content.Items.Clear();
+        }
+
+        private void init_format_itf14_content()
+        {
+            format_itf14.IsVisible = false;
+            format_itf14_prefix.SelectedIndex = -1;
         }
 
         private void BuildLayout()

@@ -74,8 +74,8 @@ namespace lable_redo_v4.Views
             InitializeWindowSize();
 
             // The last field that is both selected and in use overrides _selected. If there is
-            // none, _selected is kept.
-            for (int i = 0; i < _shild.Fields.Count; i++) if (_shild.Fields[i].isSelected && _shild.Fields[i].isUse == 1) selectedFieldId = i;
+            // none, _selected is kept. Field indexes here are field_list rows, kept in InnerIndex.
+            for (int i = 0; i < _shild.Fields.Count; i++) if (_shild.Fields[i].isSelected && _shild.Fields[i].isUse == 1) selectedFieldId = _shild.Fields[i].InnerIndex;
 
             RedrawShild(selectedFieldId);
             Closing += OnClosing;
@@ -184,9 +184,9 @@ namespace lable_redo_v4.Views
         public void RedrawShild(int _selected)
         {
             selectedFieldId = _selected;
-            // Leaves exactly one field flagged as selected. An index outside the list clears every
+            // Leaves exactly one field flagged as selected. An index no field has clears every
             // flag.
-            for (int i = 0; i < local_shild.Fields.Count; i++) local_shild.Fields[i].isSelected = i == _selected;
+            for (int i = 0; i < local_shild.Fields.Count; i++) local_shild.Fields[i].isSelected = local_shild.Fields[i].InnerIndex == _selected;
             fullscreen_shild_preview.RedrawShild(local_shild, _selected, PPM, mShild == null ? null : mShild.gfonts);
         }
         #endregion
@@ -195,7 +195,7 @@ namespace lable_redo_v4.Views
         public void OnFieldSelect_Ending(object? sender, FieldSelectArgs e)
         {
             selectedFieldId = e.Index;
-            for (int i = 0; i < local_shild.Fields.Count; i++) local_shild.Fields[i].isSelected = i == selectedFieldId;
+            for (int i = 0; i < local_shild.Fields.Count; i++) local_shild.Fields[i].isSelected = local_shild.Fields[i].InnerIndex == selectedFieldId;
 
             RedrawShild(selectedFieldId);
             OnFieldSelected(selectedFieldId);
@@ -205,12 +205,13 @@ namespace lable_redo_v4.Views
         private void OnFieldMove_Ending(object? sender, FieldMoveArgs e)
         {
 
-            // The drag applies to selectedFieldId, not to an index from the event. When it is out
-            // of range the position is left as it is, but the redraw and FieldMoved still happen.
-            if (selectedFieldId >= 0 && selectedFieldId < local_shild.Fields.Count)
+            // The drag applies to selectedFieldId, not to an index from the event. When no field
+            // has it the position is left as it is, but the redraw and FieldMoved still happen.
+            var movedField = local_shild.Fields.FirstOrDefault(f => f.InnerIndex == selectedFieldId);
+            if (movedField != null)
             {
-                local_shild.Fields[selectedFieldId].Xmm += e.DeltaX;
-                local_shild.Fields[selectedFieldId].Ymm += e.DeltaY;
+                movedField.Xmm += e.DeltaX;
+                movedField.Ymm += e.DeltaY;
                 Common.ConsoleOut.WriteLine($"OnFieldMove_Ending: index = {selectedFieldId} dX={e.DeltaX}, dY={e.DeltaY}");
             }
 
@@ -230,7 +231,7 @@ namespace lable_redo_v4.Views
         {
             // Copies the selection flag from the first field whose GlobalIndex matches. Returns
             // true only when that field's coordinates differed and were copied into fc.
-            if (local_shild != null && innerIndex >= 0 && innerIndex < local_shild.Fields.Count)
+            if (local_shild != null && innerIndex >= 0)
             {
                 foreach (var field in local_shild.Fields)
                 {
@@ -263,8 +264,8 @@ namespace lable_redo_v4.Views
 
             foreach (FieldClass fld in this.local_shild.Fields)
             {
-                // Every local field's id must exist in mShild.fields, or First throws.
-                var f = mShild.fields.First(p => p.id == fld.id);
+                // GlobalIndex is the field's index in mShild.fields, so unsaved fields (id 0) match too.
+                var f = mShild.fields[fld.GlobalIndex];
 
                 f.Xmm = fld.Xmm;
                 f.Ymm = fld.Ymm;

@@ -88,9 +88,9 @@ namespace lable_redo_v4.Views
                         // The type check ignores case. Any value other than MSSQL or PGSQL is
                         // treated as MySQL.
                         dbType = mShild.lines[i].TypeDB.ToUpper() == "MSSQL" ? SqlTypes.MSSQL :
-                                mShild.lines[i].TypeDB.ToUpper() == "PGSQL" ? SqlTypes.PostgreSQL : SqlTypes.MySQL;
+                                mShild.lines[i].TypeDB.ToUpper() == "PGSQL" ? SqlTypes.PgSQL : SqlTypes.MySQL;
                         dbServer = mShild.lines[i].IP_Address;
-                        dbName = mShild.lines[i].DBase;
+                        dbName = mShild.lines[i].DBase.ToLower();
                         dbUser = mShild.lines[i].Login;
                         dbPwd = mShild.lines[i].Pwd;
                     }
@@ -165,7 +165,8 @@ namespace lable_redo_v4.Views
                     // Yields to the dispatcher so the wait cursor can appear before the blocking
                     // database calls that follow.
                     await Task.Yield();
-
+                    try
+                    {
                     List<int> selectedIdsList = new List<int>();
                     foreach (K_UnloadTasksViewModel.UnloadOrderData p in vm.Orders)
                         if (p.Unload) selectedIdsList.Add(p.Num);                    
@@ -183,9 +184,9 @@ namespace lable_redo_v4.Views
                         if (mShild.lines[i].LineId == LineID)
                         {
                             dbType = mShild.lines[i].TypeDB.ToUpper() == "MSSQL" ? SqlTypes.MSSQL :
-                                    mShild.lines[i].TypeDB.ToUpper() == "PGSQL" ? SqlTypes.PostgreSQL : SqlTypes.MySQL;
+                                    mShild.lines[i].TypeDB.ToUpper() == "PGSQL" ? SqlTypes.PgSQL : SqlTypes.MySQL;
                             dbServer = mShild.lines[i].IP_Address;
-                            dbName = mShild.lines[i].DBase;
+                            dbName = mShild.lines[i].DBase.ToLower();
                             dbUser = mShild.lines[i].Login;
                             dbPwd = mShild.lines[i].Pwd;
                         }
@@ -369,6 +370,15 @@ namespace lable_redo_v4.Views
                     // failed.
                     Common.Common_Class.MessageBoxShow(mParent, "Загрузка завершена", "Выгрузка",
                                         K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Information);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed connection or read ends the unload with its message; the window stays open.
+                        Common.Logging.LogCatch(ex, "GetData_Clicked");
+                        Common.Common_Class.MessageBoxShow(mParent, ex.Message, "Выгрузка",
+                                        K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Error);
+                        return;
+                    }
                 }
             }
             // Reached after a finished run or when DataContext is not the view model. Every return

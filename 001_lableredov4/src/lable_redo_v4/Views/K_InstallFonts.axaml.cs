@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Printers;
-using K_MessageBox;
+using static lable_redo_v4.Views.K_MessageBox;
 using System.Runtime.CompilerServices;
 
 namespace lable_redo_v4.Views;
@@ -563,7 +563,7 @@ public partial class K_InstallFonts : Window
 			Common.Common_Class.MessageBoxShow(mParent, "Не выбран принтер");
 			return;
 		}
-		PrinterModels pm = printers[installfonts_printers.SelectedIndex].GetPrinterModel();
+		PrinterModels pm = printers[printer_list_copy[installfonts_printers.SelectedIndex]].GetPrinterModel();
 
 		if (installfonts_fonts_list.SelectedIndex < 0)
 		{
@@ -670,7 +670,7 @@ public partial class K_InstallFonts : Window
 			Common.Common_Class.MessageBoxShow(mParent, "Не выбран принтер");
 			return;
 		}
-		PrinterModels pm = printers[installfonts_printers.SelectedIndex].GetPrinterModel();
+		PrinterModels pm = printers[printer_list_copy[installfonts_printers.SelectedIndex]].GetPrinterModel();
 
 		if (installfonts_fonts_list.SelectedIndex < 0)
 		{
@@ -700,7 +700,7 @@ public partial class K_InstallFonts : Window
 				{
 					// The upload runs on the thread pool so the window stays responsive while the
 					// printer is busy.
-					PrinterDriverIP mTsc = new PrinterDriverIP(printers[installfonts_printers.SelectedIndex]);
+					PrinterDriverIP mTsc = new PrinterDriverIP(printers[printer_list_copy[installfonts_printers.SelectedIndex]]);
 					// Загружаем шрифт в TSC
 					result = await Task.Run(() =>
 					{
@@ -709,7 +709,7 @@ public partial class K_InstallFonts : Window
 				}
 				else if (pm == PrinterModels.GODEX)
 				{
-					PrinterDriverIP mTsc = new PrinterDriverIP(printers[installfonts_printers.SelectedIndex]);
+					PrinterDriverIP mTsc = new PrinterDriverIP(printers[printer_list_copy[installfonts_printers.SelectedIndex]]);
 					// Загружаем шрифт в GODEX
 					if (!TryGetGodexSlot(gf, out char godexSlot))
 					{
@@ -764,7 +764,7 @@ public partial class K_InstallFonts : Window
 			Common.Common_Class.MessageBoxShow(mParent, "Не выбран принтер");
 			return;
 		}
-		PrinterModels pm = printers[installfonts_printers.SelectedIndex].GetPrinterModel();
+		PrinterModels pm = printers[printer_list_copy[installfonts_printers.SelectedIndex]].GetPrinterModel();
 		using (this.SetWaitCursor())
 		{
 			await Task.Delay(10); // Ожидание курсора
@@ -785,7 +785,7 @@ public partial class K_InstallFonts : Window
 				}
 				if (pm == PrinterModels.TSC)
 				{
-					PrinterDriverIP mTsc = new PrinterDriverIP(printers[installfonts_printers.SelectedIndex]);
+					PrinterDriverIP mTsc = new PrinterDriverIP(printers[printer_list_copy[installfonts_printers.SelectedIndex]]);
 					// Загружаем шрифты в TSC
 					bool loadResult = await Task.Run(() =>
 					{
@@ -820,7 +820,7 @@ public partial class K_InstallFonts : Window
 				}
 				else if (pm == PrinterModels.GODEX)
 				{
-					PrinterDriverIP mTsc = new PrinterDriverIP(printers[installfonts_printers.SelectedIndex]);
+					PrinterDriverIP mTsc = new PrinterDriverIP(printers[printer_list_copy[installfonts_printers.SelectedIndex]]);
 					// Загружаем шрифты в GODEX
 					bool loadResult = await Task.Run(() =>
 					{
@@ -883,7 +883,7 @@ public partial class K_InstallFonts : Window
 			Common.Common_Class.MessageBoxShow(mParent, "Не выбран принтер");
 			return;
 		}
-		PrinterModels pm = printers[installfonts_printers.SelectedIndex].GetPrinterModel();
+		PrinterModels pm = printers[printer_list_copy[installfonts_printers.SelectedIndex]].GetPrinterModel();
 		using (this.SetWaitCursor())
 		{
 			await Task.Delay(10); // Ожидание курсора
@@ -893,7 +893,7 @@ public partial class K_InstallFonts : Window
 				List<string> fileList = null; 
 				if (pm == PrinterModels.TSC)
 				{
-					PrinterDriverIP mTsc = new PrinterDriverIP(printers[installfonts_printers.SelectedIndex]);
+					PrinterDriverIP mTsc = new PrinterDriverIP(printers[printer_list_copy[installfonts_printers.SelectedIndex]]);
 					fileList = await Task.Run(() =>
 					{
 						return mTsc.getFileListTsc();
@@ -901,7 +901,7 @@ public partial class K_InstallFonts : Window
 				}
 				else if (pm == PrinterModels.GODEX)
 				{
-					PrinterDriverIP mTsc = new PrinterDriverIP(printers[installfonts_printers.SelectedIndex]);
+					PrinterDriverIP mTsc = new PrinterDriverIP(printers[printer_list_copy[installfonts_printers.SelectedIndex]]);
 					fileList = await Task.Run(() =>
 					{
 						return mTsc.getFontListGodex();
@@ -982,7 +982,7 @@ public partial class K_InstallFonts : Window
 	private async Task DeleteFontsFromPrinterAsync()
 	{
 
-		PrinterModels pm = printers[installfonts_printers.SelectedIndex].GetPrinterModel();
+		PrinterModels pm = printers[printer_list_copy[installfonts_printers.SelectedIndex]].GetPrinterModel();
 		using (this.SetWaitCursor())
 		{
 			await Task.Delay(10); // Ожидание курсора
@@ -990,7 +990,7 @@ public partial class K_InstallFonts : Window
 			{
 				if (pm == PrinterModels.TSC)
 				{
-					PrinterDriverIP mTsc = new PrinterDriverIP(printers[installfonts_printers.SelectedIndex]);
+					PrinterDriverIP mTsc = new PrinterDriverIP(printers[printer_list_copy[installfonts_printers.SelectedIndex]]);
 					// Удаляем шрифты в TSC
 					if (await Task.Run(() =>
 					{
@@ -1004,7 +1004,7 @@ public partial class K_InstallFonts : Window
 				}
 				else if (pm == PrinterModels.GODEX)
 				{
-					PrinterDriverIP mTsc = new PrinterDriverIP(printers[installfonts_printers.SelectedIndex]);
+					PrinterDriverIP mTsc = new PrinterDriverIP(printers[printer_list_copy[installfonts_printers.SelectedIndex]]);
 					// Удаляем шрифты в GODEX
 					if (await Task.Run(() =>
 					{

@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using System;
 using System.Collections.Generic;
 using sql_lr4;
-using sklib;
 using System.Linq;
 using System.Threading;
 using Printers;
@@ -28,7 +27,7 @@ namespace lable_redo_v4.Views
     {
         #region Layout Redrawing
 
-        private void RedrawShild(ComboBox shild_list, ComboBox product_list, ShildImgControl imgControl)
+        private void RedrawShild(ComboBox shild_list, ComboBox product_list, ComboBox printer_list, ShildImgControl imgControl)
         {
             // -1 stands for no selection. index picks the template from mShild.shild, and ID
             // matches fields by their ShildID.
@@ -65,9 +64,8 @@ namespace lable_redo_v4.Views
                 ShildConverter.DataConvert.ConvertDataFromProd(ref newShild, new List<FieldClass>(newShild.Fields), mParam.LastProductIndexSelected >= 0 ? mShild.productions[mParam.LastProductIndexSelected] : new ProductionClass(0L, true), OrderClass.getTest(), 0d, mParam);
             }
 
-            // 8 pages per minute is used as the preview speed when there is no printer list or no
-            // parameters.
-            int SpeedPPM = mShild != null && mShild.printer != null && mShild.printer.Count > 0 && mParam != null ? mShild.printer[mParam.LastPrinterIndexSelected].PPM : 8;
+            // 8 dots per mm is used when no printer is selected.
+            int SpeedPPM = mShild != null && mShild.printer != null && printer_list.SelectedIndex >= 0 && printer_list.SelectedIndex < printersList_Copies.Count ? mShild.printer[printersList_Copies[printer_list.SelectedIndex].index].PPM : 8;
             imgControl.RedrawShild(newShild, 0, SpeedPPM, mShild?.gfonts);
         }
         #endregion
@@ -206,11 +204,14 @@ namespace lable_redo_v4.Views
                 K_TrialPrinting kps = new K_TrialPrinting(mParent);
                 await kps.ShowDialog(mParent);
                 printMode = kps.result;
+                // Cancel, or a close without a choice (Escape), stops the print.
+                if (printMode != Common.PrintModes.Text && printMode != Common.PrintModes.Graph) return;
             }
 
             // Read Settings for prints
             _cancellationTokenSource = new CancellationTokenSource();
             _activePrinter = _printer;
+            onPrintEndingEvent += onPrintEnding;
             PrintLabelsProcess = new Thread(() => PrintLabelsThread(CountToPrint, isPrinterTsc ? PrinterTypes.TSC : PrinterTypes.Godex, ibuf,
                 _printer, printMode, _cancellationTokenSource.Token));
             PrintLabelsProcess.IsBackground = true;
@@ -219,7 +220,6 @@ namespace lable_redo_v4.Views
             printinline_button_print.IsVisible = false;
             printinline_button_cancel.IsVisible = true;
             printinline_button_exit.IsEnabled = false;
-            onPrintEndingEvent += onPrintEnding;
         }
 
         private async void PrintCodesQS(PrinterClass _printer, ShildClass _shild, ProductionClass _product, int _count, int _buf)
@@ -252,8 +252,20 @@ namespace lable_redo_v4.Views
                     K_TrialPrinting kps = new K_TrialPrinting(mParent);
                     await kps.ShowDialog(mParent);
                     printMode = kps.result;
+                    // Cancel, or a close without a choice (Escape), stops the print.
+                    if (printMode != Common.PrintModes.Text && printMode != Common.PrintModes.Graph) return;
                 }
             }
+
+            // Only barcode fields of this label whose format contains GS1 DATAMATRIX count. If
+            // there are several, the last one wins. The check comes before the codes are read,
+            // because reading them marks them as used.
+            int DataMatrixInx = -1;
+            for (int x = 0; x < mShild.fields.Count; x++)
+            {
+                if (mShild.fields[x].ShildID == _shild.id && mShild.fields[x].fType == FieldTypes.BarCode && mShild.fields[x].sFormat.ToUpper().Contains("GS1 DATAMATRIX")) DataMatrixInx = x;
+            }
+            if (DataMatrixInx < 0) { Common.Common_Class.MessageBoxShow(mParent, "Штрих-код \"GS1 Datamatrix\" на этикетке не найден.", "Ошибка печати"); return; }
 
             // Read Settings for prints
             _cancellationTokenSource = new CancellationTokenSource();
@@ -263,16 +275,9 @@ namespace lable_redo_v4.Views
             List<GS1_Content> listGS = mSql?.ReadCodesFromCripto(_product.GTIN, true, _count);
             if (listGS == null) { Common.Common_Class.MessageBoxShow(mParent, "Ошибка получения кодов \"Честный знак\" из БД", "Ошибка печати"); return; }
             printinline_qc_progressbar.Value = 5;
-            int DataMatrixInx = -1;
-            // Only barcode fields whose format contains GS1 DATAMATRIX count. If there are
-            // several, the last one wins.
-            for (int x = 0; x < _shild.Fields.Count; x++)
-            {
-                if (_shild.Fields[x].fType == FieldTypes.BarCode && _shild.Fields[x].sFormat.ToUpper().Contains("GS1 DATAMATRIX")) DataMatrixInx = x;
-            }
-            if (DataMatrixInx < 0) { Common.Common_Class.MessageBoxShow(mParent, "Штрих-код \"GS1 Datamatrix\" на этикетке не найден.", "Ошибка печати"); return; }
             // The combo boxes are passed in so that the shared thread method works with this tab's
             // selection.
+            onPrintEndingEvent += onPrintEnding;
             PrintCodesQSProcess = new Thread(() => PrintCodesQSThread(listGS, isPrinterTsc ? PrinterTypes.TSC : PrinterTypes.Godex, _buf,
                 _printer, printMode, printinline_qc_shilds, printinline_qc_products, printinline_qc_printers, _cancellationTokenSource.Token));
             PrintCodesQSProcess.IsBackground = true;
@@ -281,7 +286,6 @@ namespace lable_redo_v4.Views
             printinline_qc_button_print.IsVisible = false;
             printinline_qc_button_cancel.IsVisible = true;
             printinline_qc_button_exit.IsEnabled = false;
-            onPrintEndingEvent += onPrintEnding;
         }
 
         private async void PrintCodesQSFromFile(PrinterClass _printer, ShildClass _shild, ProductionClass _product, int _count, int _buf)
@@ -297,8 +301,8 @@ namespace lable_redo_v4.Views
             printfromfile_qc_profressbar.Value = 1;
             printfromfile_qc_profressbar.Value = 5;
             int DataMatrixInx = -1;
-            for (int x = 0; x < _shild.Fields.Count; x++) 
-                 if (_shild.Fields[x].fType == FieldTypes.BarCode && _shild.Fields[x].sFormat.ToUpper().Contains("GS1 DATAMATRIX")) DataMatrixInx = x;
+            for (int x = 0; x < mShild.fields.Count; x++) 
+                 if (mShild.fields[x].ShildID == _shild.id && mShild.fields[x].fType == FieldTypes.BarCode && mShild.fields[x].sFormat.ToUpper().Contains("GS1 DATAMATRIX")) DataMatrixInx = x;
             if (DataMatrixInx < 0) { Common.Common_Class.MessageBoxShow(mParent, "Штрих-код \"Datamatrix\" на этикетке не найден.", "Ошибка печати"); return; }
 
             // Check printer
@@ -318,6 +322,8 @@ namespace lable_redo_v4.Views
                 K_TrialPrinting kps = new K_TrialPrinting(mParent);
                 await kps.ShowDialog(mParent);
                 printMode = kps.result;
+                // Cancel, or a close without a choice (Escape), stops the print.
+                if (printMode != Common.PrintModes.Text && printMode != Common.PrintModes.Graph) return;
             }
 
             // Read Settings for prints
@@ -329,6 +335,7 @@ namespace lable_redo_v4.Views
             // order.
             foreach (string codeString in QSCodes) listGS.Add(new GS1_Content(codeString));
 
+            onPrintEndingEvent += onPrintEnding;
             PrintCodesDirectProcess = new Thread(() => PrintCodesQSThread(listGS, isPrinterTsc ? PrinterTypes.TSC : PrinterTypes.Godex, _buf,
                 _printer, printMode, printfromfile_qc_shilds, printfromfile_qc_products, printfromfile_qc_printers, _cancellationTokenSource.Token));
             PrintCodesDirectProcess.IsBackground = true;
@@ -337,7 +344,6 @@ namespace lable_redo_v4.Views
             printfromfile_qc_button_print.IsVisible = false;
             printfromfile_qc_button_cancel.IsVisible = true;
             printfromfile_qc_button_exit.IsEnabled = false;
-            onPrintEndingEvent += onPrintEnding;
         }
 
         #endregion

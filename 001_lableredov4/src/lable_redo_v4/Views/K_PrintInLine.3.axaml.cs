@@ -9,7 +9,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using lable_redo_v4.ShildConverter;
+using ShildConverter;
 using Printers;
 using SkiaSharp;
 using System;
@@ -138,7 +138,7 @@ public partial class K_PrintInLine : Window
                         // layout never receives per-label data.
                         ShildClass tempShild = selectedShild.Copy(true);
                         string TestResult = "";
-                        DataConvert.ConvertDataFromProd(ref tempShild, mShild.fields, production: selectedProduction, OrderClass.getTest(), vol: 0, param: mParent.mParam, gs1_content: vGS, out TestResult);
+                        DataConvert.ConvertDataFromProd(ref tempShild, mShild.fields, selectedProduction, OrderClass.getTest(), 0, mParent.mParam, vGS, out TestResult);
 
                         byte[] byteShild = null;
                         switch (printMode)
@@ -147,7 +147,7 @@ public partial class K_PrintInLine : Window
                                 if (printerType == PrinterTypes.TSC)
                                 {
                                     string sShild;
-                                    FileConvertTSC.CreatePrinterSettings(shildData: tempShild, mPrint: selectedPrinter, this_is_test: false, out sShild);
+                                    FileConvertTSC.CreatePrinterSettings(tempShild, selectedPrinter, false, out sShild);
                                     // In .NET 8 Encoding.Default is UTF-8, so these are the UTF-8
                                     // bytes of the settings text.
                                     byteShild = System.Text.Encoding.Default.GetBytes(sShild);
@@ -164,7 +164,7 @@ public partial class K_PrintInLine : Window
                                 else
                                 {
                                     string sShild;
-                                    FileConvertGodex.CreatePrinterSettings(shildData: tempShild, mPrint: selectedPrinter, this_is_test: false, out sShild);
+                                    FileConvertGodex.CreatePrinterSettings(tempShild, selectedPrinter, false, out sShild);
                                     byteShild = System.Text.Encoding.Default.GetBytes(sShild);
                                     if (!FileConvertGodex.CreatePrinterDataToPrint(tempShild, selectedPrinter, byteShild, out toPrintBytes))
                                     {
@@ -202,9 +202,9 @@ public partial class K_PrintInLine : Window
                                     SKCanvas vSkCanvas = new SKCanvas(vBitmap);
                                     // The drawing size is the unrounded label size. Any padding
                                     // added by the rounding above is left undrawn.
-                                    Size bPpSize = new Size(width: (double)(selectedShild.shildWidth * selectedPrinter.PPM), height: (double)(selectedShild.shildHeight * selectedPrinter.PPM));
+                                    Size bPpSize = new Size(width: (double)(tempShild.shildWidth * selectedPrinter.PPM), height: (double)(tempShild.shildHeight * selectedPrinter.PPM));
                                     List<FieldPositions> fields = new List<FieldPositions>();
-                                    ShildConverter_Class.DrawFields(shild: selectedShild, vSkCanvas, vCanvas: null, size: bPpSize, gFonts: mShild.gfonts, PPMm: selectedPrinter.PPM, ref fields, true);
+                                    ShildConverter_Class.DrawFields(tempShild, vSkCanvas, null, bPpSize, mShild.gfonts, selectedPrinter.PPM, ref fields, true);
                                     ShildBmpInfo bmp_info;
                                     // A byte count of 0 or less from the bitmap conversion is
                                     // treated as a conversion failure.
@@ -213,8 +213,8 @@ public partial class K_PrintInLine : Window
                                         if (printerType == PrinterTypes.TSC)
                                         {
                                             string sShild;
-                                            FileConvertTSC.CreatePrinterSettings(shildData: tempShild, mPrint: selectedPrinter, this_is_test: false, out sShild);
-                                            if (!FileConvertTSC.CreatePrinterDataBmp(bmp_info, settings: sShild, bin_data: out toPrintBytes))
+                                            FileConvertTSC.CreatePrinterSettings(tempShild, selectedPrinter, false, out sShild);
+                                            if (!FileConvertTSC.CreatePrinterDataBmp(bmp_info, sShild, out toPrintBytes))
                                             {
                                                 await Dispatcher.UIThread.InvokeAsync(() =>
                                                 {
@@ -227,8 +227,8 @@ public partial class K_PrintInLine : Window
                                         else
                                         {
                                             string sShild;
-                                            FileConvertGodex.CreatePrinterSettings(shildData: tempShild, mPrint: selectedPrinter, this_is_test: false, out sShild);
-                                            if (!FileConvertGodex.CreatePrinterDataBmp(bmp_info, settings: sShild, out toPrintBytes))
+                                            FileConvertGodex.CreatePrinterSettings(tempShild, selectedPrinter, false, out sShild);
+                                            if (!FileConvertGodex.CreatePrinterDataBmp(bmp_info, sShild, out toPrintBytes))
                                             {
                                                 await Dispatcher.UIThread.InvokeAsync(() =>
                                                 {
@@ -470,18 +470,17 @@ public partial class K_PrintInLine : Window
         ShildClass selectedShild = mShild?.shild != null && comboBox1 is not null && comboBox1.SelectedIndex >= 0 && comboBox1.SelectedIndex < shildsList_Copies.Count()
                         ? mShild.shild[shildsList_Copies[comboBox1.SelectedIndex].index]
                         : null;
-        // A missing layout or product ends the run here without a message and without raising
-        // onPrintEndingEvent.
-        if (selectedShild == null) { return; }
+        if (selectedShild == null) { onPrintEndingEvent?.Invoke(false, "Ошибка выбора этикетки!"); return; }
 
         ProductionClass selectedProduction = mShild?.productions != null && comboBox2 is not null && comboBox2.SelectedIndex >= 0 && comboBox2.SelectedIndex < productsList_Copies.Count()
                         ? mShild.productions[productsList_Copies[comboBox2.SelectedIndex].index]
                         : null;
-        if (selectedProduction == null) { return; }
+        if (selectedProduction == null) { onPrintEndingEvent?.Invoke(false, "Ошибка выбора продукта!"); return; }
 
         PrinterClass selectedPrinter = mShild?.printer != null && comboBox3 is not null && comboBox3.SelectedIndex >= 0 && comboBox3.SelectedIndex < printersList_Copies.Count()
                         ? mShild.printer[printersList_Copies[comboBox3.SelectedIndex].index]
                         : null;
+        if (selectedPrinter == null) { onPrintEndingEvent?.Invoke(false, "Ошибка выбора принтера!"); return; }
         try
         {
             if (File.Exists("stat.txt"))
@@ -514,7 +513,7 @@ public partial class K_PrintInLine : Window
                         vGS.GlobalCount = ++mParent.mParam.GlobalCountForDay;
                         ShildClass tempShild = selectedShild.Copy(true);
                         string TestResult = "";
-                        DataConvert.ConvertDataFromProd(ref tempShild, mShild.fields, production: selectedProduction, OrderClass.getTest(), vol: 0, param: mParent.mParam, gs1_content: vGS, out TestResult);
+                        DataConvert.ConvertDataFromProd(ref tempShild, mShild.fields, selectedProduction, OrderClass.getTest(), 0, mParent.mParam, vGS, out TestResult);
 
                         byte[] byteShild = null;
                         switch (printMode)
@@ -523,7 +522,7 @@ public partial class K_PrintInLine : Window
                                 if (printerType == PrinterTypes.TSC)
                                 {
                                     string sShild;
-                                    FileConvertTSC.CreatePrinterSettings(shildData: tempShild, mPrint: selectedPrinter, this_is_test: false, out sShild);
+                                    FileConvertTSC.CreatePrinterSettings(tempShild, selectedPrinter, false, out sShild);
                                     byteShild = System.Text.Encoding.Default.GetBytes(sShild);
                                     if (!FileConvertTSC.CreatePrinterDataToPrint(tempShild, selectedPrinter, byteShild, out toPrintBytes, mShild.gfonts))
                                     {
@@ -535,7 +534,7 @@ public partial class K_PrintInLine : Window
                                 else
                                 {
                                     string sShild;
-                                    FileConvertGodex.CreatePrinterSettings(shildData: tempShild, mPrint: selectedPrinter, this_is_test: false, out sShild);
+                                    FileConvertGodex.CreatePrinterSettings(tempShild, selectedPrinter, false, out sShild);
                                     byteShild = System.Text.Encoding.Default.GetBytes(sShild);
                                     if (!FileConvertGodex.CreatePrinterDataToPrint(tempShild, selectedPrinter, byteShild, out toPrintBytes))
                                     {
@@ -566,17 +565,17 @@ public partial class K_PrintInLine : Window
                                     }
                                     SKBitmap vBitmap = new SKBitmap(width: sWidth, height: sHeight, colorType: SKColorType.Bgra8888, alphaType: SKAlphaType.Premul);
                                     SKCanvas vSkCanvas = new SKCanvas(vBitmap);
-                                    Size bPpSize = new Size(width: (double)(selectedShild.shildWidth * selectedPrinter.PPM), height: (double)(selectedShild.shildHeight * selectedPrinter.PPM));
+                                    Size bPpSize = new Size(width: (double)(tempShild.shildWidth * selectedPrinter.PPM), height: (double)(tempShild.shildHeight * selectedPrinter.PPM));
                                     List<FieldPositions> fields = new List<FieldPositions>();
-                                    ShildConverter_Class.DrawFields(shild: selectedShild, vSkCanvas, vCanvas: null, size: bPpSize, gFonts: mShild.gfonts, PPMm: selectedPrinter.PPM, ref fields, true);
+                                    ShildConverter_Class.DrawFields(tempShild, vSkCanvas, null, bPpSize, mShild.gfonts, selectedPrinter.PPM, ref fields, true);
                                     ShildBmpInfo bmp_info;
                                     if (DataConvert.GetByteDataFromBitmap(vBitmap, 0, out bmp_info) > 0)
                                     {
                                         if (printerType == PrinterTypes.TSC)
                                         {
                                             string sShild;
-                                            FileConvertTSC.CreatePrinterSettings(shildData: tempShild, mPrint: selectedPrinter, this_is_test: false, out sShild);
-                                            if (!FileConvertTSC.CreatePrinterDataBmp(bmp_info, settings: sShild, bin_data: out toPrintBytes))
+                                            FileConvertTSC.CreatePrinterSettings(tempShild, selectedPrinter, false, out sShild);
+                                            if (!FileConvertTSC.CreatePrinterDataBmp(bmp_info, sShild, out toPrintBytes))
                                             {
                                                 Common.Common_Class.MessageBoxShow(mParent, "Ошибка конвертации данных (qs4).", "Ошибка печати");
                                                 onPrintEndingEvent?.Invoke(false, "Ошибка  конвертации данных печати (qs4).");
@@ -586,8 +585,8 @@ public partial class K_PrintInLine : Window
                                         else
                                         {
                                             string sShild;
-                                            FileConvertGodex.CreatePrinterSettings(shildData: tempShild, mPrint: selectedPrinter, this_is_test: false, out sShild);
-                                            if (!FileConvertGodex.CreatePrinterDataBmp(bmp_info, settings: sShild, out toPrintBytes))
+                                            FileConvertGodex.CreatePrinterSettings(tempShild, selectedPrinter, false, out sShild);
+                                            if (!FileConvertGodex.CreatePrinterDataBmp(bmp_info, sShild, out toPrintBytes))
                                             {
                                                 Common.Common_Class.MessageBoxShow(mParent, "Ошибка конвертации данных (qs4).", "Ошибка печати");
                                                 onPrintEndingEvent?.Invoke(false, "Ошибка  конвертации данных печати (qs4).");
@@ -720,7 +719,7 @@ public partial class K_PrintInLine : Window
                                     vStep = 0;
                                 }
                                 double vPercent = (double)vStep / (double)listGS.Count;
-                                printinline_qc_progressbar.Value = 5 + (int)(vPercent * 95);
+                                (openedWindow == Common.PrintOpenWindow.QCFromFile ? printfromfile_qc_profressbar : printinline_qc_progressbar).Value = 5 + (int)(vPercent * 95);
 
                             };
                             if (!Dispatcher.UIThread.CheckAccess())

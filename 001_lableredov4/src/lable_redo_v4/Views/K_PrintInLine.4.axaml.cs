@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using lable_redo_v4.Models;
 using ReactiveUI;
 
 namespace lable_redo_v4.Views

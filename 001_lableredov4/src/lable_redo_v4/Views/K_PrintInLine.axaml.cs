@@ -133,6 +133,19 @@ public partial class K_PrintInLine : Window
     }
 
     /// <summary>
+    /// While a print runs the window stays open; the print is stopped with "Отмена" first.
+    /// </summary>
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        if (e.CloseReason == WindowCloseReason.WindowClosing && (PrintLabelsProcess != null || PrintCodesQSProcess != null || PrintCodesDirectProcess != null))
+        {
+            e.Cancel = true;
+            Common.Common_Class.MessageBoxShow(mParent, "Идёт печать. Для прерывания нажмите \"Отмена\".", "Печать этикеток");
+        }
+        base.OnClosing(e);
+    }
+
+    /// <summary>
     /// Each mode fills its own panel's combo boxes but shares the three copy lists, so only one
     /// mode's lists must be filled per window instance.
     /// </summary>
@@ -273,9 +286,8 @@ public partial class K_PrintInLine : Window
                 if (printfromfile_qc_products.SelectedIndex >= 0 && printfromfile_qc_products.SelectedIndex < productsList_Copies.Count)
                     FillSildList(productsList_Copies[printfromfile_qc_products.SelectedIndex].index, printfromfile_qc_shilds, shildIndex);
 
-                // This mode fills only the buffer size and takes it from the Dc settings, while
-                // the print handler for it passes the Qs buffer size.
-                printfromfile_qc_bufer.Text = mLocalStored.DcLastPrinterBufferSize.ToString();
+                // This mode fills only the buffer size.
+                printfromfile_qc_bufer.Text = mLocalStored.PpLastPrinterBufferSize.ToString();
                 break;
         }
     }
@@ -325,15 +337,15 @@ public partial class K_PrintInLine : Window
 
     private void Print_Clicked(object sender, RoutedEventArgs args)
     {
-        // Runs before any validation, so the entered values are saved even when the print request
-        // is rejected below; IsChanged is set for the same reason.
-        StoreLoadFile();
-        IsChanged = true;
         if (mShild == null)
             return;
 
         if (printinline_printers.SelectedIndex < 0 || printinline_printers.SelectedIndex >= printersList_Copies.Count || printinline_shilds.SelectedIndex < 0 || printinline_shilds.SelectedIndex >= shildsList_Copies.Count || printinline_products.SelectedIndex < 0 || printinline_products.SelectedIndex >= productsList_Copies.Count)
             return;
+        // Runs once the selection is checked, so the entered values are saved even when the print
+        // request is rejected later; IsChanged is set for the same reason.
+        StoreLoadFile();
+        IsChanged = true;
 
         // The combo box position is mapped through the copy list to the position in the mShild
         // collection; for templates the two differ because FillSildList shows only the matching
@@ -351,20 +363,20 @@ public partial class K_PrintInLine : Window
             return;
 
         // The copies and buffer size come from mLocalStored rather than the text boxes;
-        // StoreLoadFile is called first in this handler so the stored values reflect what the
-        // operator just typed.
+        // StoreLoadFile is called above so the stored values reflect what the operator just
+        // typed.
         PrintCodes(mShild.printer[printerIndex], mShild.shild[shildIndex], mShild.productions[prodIndex], mLocalStored.DcLastPrintCopies, mLocalStored.DcLastPrinterBufferSize);
     }
 
     private void Print_Clicked_QS(object sender, RoutedEventArgs args)
     {
-        StoreLoadFile();
-        IsChanged = true;
         if (mShild == null)
             return;
 
         if (printinline_qc_printers.SelectedIndex < 0 || printinline_qc_printers.SelectedIndex >= printersList_Copies.Count || printinline_qc_shilds.SelectedIndex < 0 || printinline_qc_shilds.SelectedIndex >= shildsList_Copies.Count || printinline_qc_products.SelectedIndex < 0 || printinline_qc_products.SelectedIndex >= productsList_Copies.Count)
             return;
+        StoreLoadFile();
+        IsChanged = true;
 
         int printerIndex = printersList_Copies[printinline_qc_printers.SelectedIndex].index;
         int shildIndex = shildsList_Copies[printinline_qc_shilds.SelectedIndex].index;
@@ -383,13 +395,13 @@ public partial class K_PrintInLine : Window
 
     private void Print_Clicked_QSFromFile(object sender, RoutedEventArgs args)
     {
-        StoreLoadFile();
-        IsChanged = true;
         if (mShild == null)
             return;
 
         if (printfromfile_qc_printers.SelectedIndex < 0 || printfromfile_qc_printers.SelectedIndex >= printersList_Copies.Count || printfromfile_qc_shilds.SelectedIndex < 0 || printfromfile_qc_shilds.SelectedIndex >= shildsList_Copies.Count || printfromfile_qc_products.SelectedIndex < 0 || printfromfile_qc_products.SelectedIndex >= productsList_Copies.Count)
             return;
+        StoreLoadFile();
+        IsChanged = true;
         int printerIndex = printersList_Copies[printfromfile_qc_printers.SelectedIndex].index;
         int shildIndex = shildsList_Copies[printfromfile_qc_shilds.SelectedIndex].index;
         int prodIndex = productsList_Copies[printfromfile_qc_products.SelectedIndex].index;
@@ -402,7 +414,7 @@ public partial class K_PrintInLine : Window
         if (mShild.productions == null)
             return;
 
-        PrintCodesQSFromFile(mShild.printer[printerIndex], mShild.shild[shildIndex], mShild.productions[prodIndex], mLocalStored.QsLastPrintCopies, mLocalStored.QsLastPrinterBufferSize);
+        PrintCodesQSFromFile(mShild.printer[printerIndex], mShild.shild[shildIndex], mShild.productions[prodIndex], mLocalStored.QsLastPrintCopies, mLocalStored.PpLastPrinterBufferSize);
     }
 
     #endregion
@@ -419,7 +431,7 @@ public partial class K_PrintInLine : Window
 
     private void PrintInLine_ShildsChanged(object? sender, SelectionChangedEventArgs args)
     {
-        RedrawShild(printinline_shilds, printinline_products, printinline_shild_preview);
+        RedrawShild(printinline_shilds, printinline_products, printinline_printers, printinline_shild_preview);
     }
 
     private void PrintInLineQC_ProductionChanged(object? sender, SelectionChangedEventArgs args)
@@ -448,7 +460,7 @@ public partial class K_PrintInLine : Window
 
     private void PrintInLineQC_ShildsChanged(object? sender, SelectionChangedEventArgs args)
     {
-        RedrawShild(printinline_qc_shilds, printinline_qc_products, printinline_qc_shild_preview);
+        RedrawShild(printinline_qc_shilds, printinline_qc_products, printinline_qc_printers, printinline_qc_shild_preview);
     }
 
     private void PrintFromFileQC_ProductionChanged(object? sender, SelectionChangedEventArgs args)
@@ -458,7 +470,7 @@ public partial class K_PrintInLine : Window
 
     private void PrintFromFileQC_ShildsChanged(object? sender, SelectionChangedEventArgs args)
     {
-        RedrawShild(printfromfile_qc_shilds, printfromfile_qc_products, printfromfile_qc_shild_preview);
+        RedrawShild(printfromfile_qc_shilds, printfromfile_qc_products, printfromfile_qc_printers, printfromfile_qc_shild_preview);
     }
 
     #endregion

@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Interactivity;
 using System.Threading.Tasks;
 using Common;
-using K_MessageBox;
+using static lable_redo_v4.Views.K_MessageBox;
 
 namespace lable_redo_v4.Views;
 
@@ -123,7 +123,7 @@ public partial class K_ShildSettings : Window
                     "Конфликт сохранения этикетки",
                     MessageBoxButtons.YesNo,
                     MessageBoxType.Question,
-                    noFocus: true);
+                    isCloseOverlay: false);
                 if (answer != MessageBoxResult.Yes)
                 {
                     // If the reload fails, the dialog stays open with the user's input still in

@@ -4,17 +4,13 @@ using Avalonia.Media;
 using Avalonia.Interactivity;
 using lable_redo_v4;
 using Avalonia;
-using lable_redo_v4.Models;
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
-using lable_redo_v4.Models;
 using static System.Net.Mime.MediaTypeNames;
-using lable_redo_v4.Converters;
 using ReactiveUI;
 using System.Reactive;
-using Common = lable_redo_v4.Models.Common;
 
 namespace lable_redo_v4.Views;
 
@@ -24,7 +20,7 @@ public partial class K_TrialPrinting : Window
     /// Set only by the three buttons; closing another way, such as Escape, leaves the enum's
     /// default value.
     /// </summary>
-    public Models.Common.PrintModes result;
+    public Common.PrintModes result;
     public K_TrialPrinting(MainWindow _parent)
     {
         InitializeComponent();

@@ -11,7 +11,7 @@ using Common;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia;
-using static lable_redo_v4.Common.Common_Class;
+using static Common.Common_Class;
 
 namespace lable_redo_v4.Views
 {
@@ -68,6 +68,11 @@ namespace lable_redo_v4.Views
 
         private async void MainWindow_Loaded(object? sender, RoutedEventArgs e)
         {
+            // Проект, переданный в командной строке (args[0] - сама программа)
+            if (args != null && args.Length > 1 && File.Exists(args[1]))
+            {
+                OpenProjectFile(args[1]);
+            }
         }
 
         public void SetVersion_Title(string fileName)

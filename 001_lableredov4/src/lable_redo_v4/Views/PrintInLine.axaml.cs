@@ -15,6 +15,87 @@ namespace lable_redo_v4.Views;
 
 public partial class K_PrintInLine : Window
 {
+    private Grid print_in_line;
+    private ComboBox printinline_products;
+    private ComboBox printinline_printers;
+    private ComboBox printinline_shilds;
+    private TextBox printinline_count;
+    private TextBox printinline_bufer;
+    private ProgressBar printinline_progressbar;
+    private ShildImgControl printinline_shild_preview;
+    private Button printinline_button_print;
+    private Button printinline_button_cancel;
+    private Button printinline_button_exit;
+    private Grid print_in_line_qc;
+    private ComboBox printinline_qc_products;
+    private ComboBox printinline_qc_printers;
+    private ComboBox printinline_qc_shilds;
+    private TextBox printinline_qc_available;
+    private TextBox printinline_qc_count;
+    private TextBox printinline_qc_bufer;
+    private ProgressBar printinline_qc_progressbar;
+    private ShildImgControl printinline_qc_shild_preview;
+    private Button printinline_qc_button_print;
+    private Button printinline_qc_button_cancel;
+    private Button printinline_qc_button_exit;
+    private Grid print_from_file_qc;
+    private TextBox printfromfile_qc_filename;
+    private ComboBox printfromfile_qc_products;
+    private ComboBox printfromfile_qc_printers;
+    private ComboBox printfromfile_qc_shilds;
+    private TextBox printfromfile_qc_available;
+    private TextBox printfromfile_qc_bufer;
+    private ProgressBar printfromfile_qc_profressbar;
+    private ShildImgControl printfromfile_qc_shild_preview;
+    private Button printfromfile_qc_button_cancel;
+    private Button printfromfile_qc_button_print;
+    private Button printfromfile_qc_button_exit;
+
+    /// <summary>
+    /// The window has no .axaml: the layout is built by PopulateLayout and the named controls
+    /// are taken from its name scope.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        PopulateLayout(null, this);
+        var nameScope = NameScope.GetNameScope(this);
+        print_in_line = nameScope.Find<Grid>("print_in_line");
+        printinline_products = nameScope.Find<ComboBox>("printinline_products");
+        printinline_printers = nameScope.Find<ComboBox>("printinline_printers");
+        printinline_shilds = nameScope.Find<ComboBox>("printinline_shilds");
+        printinline_count = nameScope.Find<TextBox>("printinline_count");
+        printinline_bufer = nameScope.Find<TextBox>("printinline_bufer");
+        printinline_progressbar = nameScope.Find<ProgressBar>("printinline_progressbar");
+        printinline_shild_preview = nameScope.Find<ShildImgControl>("printinline_shild_preview");
+        printinline_button_print = nameScope.Find<Button>("printinline_button_print");
+        printinline_button_cancel = nameScope.Find<Button>("printinline_button_cancel");
+        printinline_button_exit = nameScope.Find<Button>("printinline_button_exit");
+        print_in_line_qc = nameScope.Find<Grid>("print_in_line_qc");
+        printinline_qc_products = nameScope.Find<ComboBox>("printinline_qc_products");
+        printinline_qc_printers = nameScope.Find<ComboBox>("printinline_qc_printers");
+        printinline_qc_shilds = nameScope.Find<ComboBox>("printinline_qc_shilds");
+        printinline_qc_available = nameScope.Find<TextBox>("printinline_qc_available");
+        printinline_qc_count = nameScope.Find<TextBox>("printinline_qc_count");
+        printinline_qc_bufer = nameScope.Find<TextBox>("printinline_qc_bufer");
+        printinline_qc_progressbar = nameScope.Find<ProgressBar>("printinline_qc_progressbar");
+        printinline_qc_shild_preview = nameScope.Find<ShildImgControl>("printinline_qc_shild_preview");
+        printinline_qc_button_print = nameScope.Find<Button>("printinline_qc_button_print");
+        printinline_qc_button_cancel = nameScope.Find<Button>("printinline_qc_button_cancel");
+        printinline_qc_button_exit = nameScope.Find<Button>("printinline_qc_button_exit");
+        print_from_file_qc = nameScope.Find<Grid>("print_from_file_qc");
+        printfromfile_qc_filename = nameScope.Find<TextBox>("printfromfile_qc_filename");
+        printfromfile_qc_products = nameScope.Find<ComboBox>("printfromfile_qc_products");
+        printfromfile_qc_printers = nameScope.Find<ComboBox>("printfromfile_qc_printers");
+        printfromfile_qc_shilds = nameScope.Find<ComboBox>("printfromfile_qc_shilds");
+        printfromfile_qc_available = nameScope.Find<TextBox>("printfromfile_qc_available");
+        printfromfile_qc_bufer = nameScope.Find<TextBox>("printfromfile_qc_bufer");
+        printfromfile_qc_profressbar = nameScope.Find<ProgressBar>("printfromfile_qc_profressbar");
+        printfromfile_qc_shild_preview = nameScope.Find<ShildImgControl>("printfromfile_qc_shild_preview");
+        printfromfile_qc_button_cancel = nameScope.Find<Button>("printfromfile_qc_button_cancel");
+        printfromfile_qc_button_print = nameScope.Find<Button>("printfromfile_qc_button_print");
+        printfromfile_qc_button_exit = nameScope.Find<Button>("printfromfile_qc_button_exit");
+    }
+
     /// <summary>
     /// Builds the whole window in code. All three mode sections are created up front, and every
     /// named control goes into one shared name scope. So control names must be unique across all

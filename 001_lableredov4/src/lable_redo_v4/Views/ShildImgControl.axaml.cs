@@ -14,7 +14,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;
 using Common;
-using lable_redo_v4.ShildConverter;
+using ShildConverter;
 using SkiaSharp;
 using Bitmap = Avalonia.Media.Imaging.Bitmap;
 
@@ -29,7 +29,7 @@ public static class CursorHelper
     private static readonly Dictionary<InputElement, (int Count, bool WasSet, Cursor OriginalValue)>
         ActiveWaitCursors = new();
 
-    public static IDisposable SetWaitCursor(Window window)
+    public static IDisposable SetWaitCursor(this Window window)
     {
         // A Window is itself a TopLevel, so the cast serves when no TopLevel is found.
         var topLevel = TopLevel.GetTopLevel(window) ?? (TopLevel)window;
@@ -193,6 +193,11 @@ public partial class ShildImgControl : UserControl
 
     public event Action<int, string>? onBarcodeRenderError;
 
+    static ShildImgControl()
+    {
+        AffectsRender<ShildImgControl>(dataProperty);
+    }
+
     public ShildImgControl()
     {
         InitializeComponent();
@@ -201,7 +206,6 @@ public partial class ShildImgControl : UserControl
         MainCanvas.PointerReleased += onPointerReleased;
         MainCanvas.PointerMoved += onPointerMoved;
         KeyDown += onStepMove;
-        AffectsRender<ShildImgControl>(dataProperty);
     }
 
     public void RedrawShild(ShildClass _selectedShild, int _selectedField, int _selectedPrinterPPM,
@@ -384,7 +388,7 @@ public partial class ShildImgControl : UserControl
                 // Рисуем поля
 
                 var hasSelected = ShildConverter.ShildConverter_Class.DrawFields(mDataShild, canvas, convas_sel,
-                    clipRect, gfonts, SelectedPrinterPPM, ref fieldsPositions);
+                    clipRect, gfonts, SelectedPrinterPPM, ref fieldsPositions, false);
 
                 var barcodeErrorMarker = BarcodeMarkerError;
                 FieldClass selectedBarcodeField = null;

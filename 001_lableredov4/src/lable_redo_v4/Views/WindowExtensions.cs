@@ -4,7 +4,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Common;
-using K_MessageBox;
+using static lable_redo_v4.Views.K_MessageBox;
 
 namespace lable_redo_v4.Views
 {

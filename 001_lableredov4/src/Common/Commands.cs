@@ -1,0 +1,10 @@
+namespace Common
+{
+    /// <summary>
+    /// Commands passed to MainWindow.DataCallbackFunction.
+    /// </summary>
+    public enum Commands
+    {
+        Command_OpenProject
+    }
+}
