@@ -26,10 +26,8 @@ namespace Printers
 
         public PrinterClientIP(string _printerName, string _model)
         {
-            // The TSC check runs second, so a model string containing both names is treated as
-            // TSC.
-            if (_model.ToUpper().Contains("GODEX")) { printerModel = PrinterModels.GODEX; }
-            if (_model.ToUpper().Contains("TSC")) { printerModel = PrinterModels.TSC; }
+            // The catalog rule (PrinterModelCatalog): TSC first, ARNI uses the TSC commands.
+            printerModel = Common.PrinterModelCatalog.Get(_model).CodeGenerationModel;
 
             // получится ли преобразовать строку в IP
             if (IPAddress.TryParse(_printerName, out IPAddress _))

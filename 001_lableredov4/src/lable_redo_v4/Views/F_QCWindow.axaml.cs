@@ -279,7 +279,7 @@ namespace lable_redo_v4.Views
             }
 
             qc_status.Text = isOk
-                ? $"Из файла {sourceName} загружено кодов: {table.Rows.Count}" + (wrongLines > 0 ? $", не распознано строк: {wrongLines}." : ".")
+                ? $"Из файла {sourceName} прочитано кодов: {table.Rows.Count}" + (wrongLines > 0 ? $", не распознано строк: {wrongLines}." : ".")
                 : "Ошибка записи кодов в БД.";
             if (isOk)
                 Common_Class.MessageBoxShow(mParent, qc_status.Text, "Загрузка кодов \"Честный знак\"", MessageBoxButtons.Ok, MessageBoxType.Success);

@@ -177,10 +177,9 @@ namespace lable_redo_v4.Views
             if (_printer == null || _shild == null || _product == null) { Common.Common_Class.MessageBoxShow(mParent, "Не выбраны параметры для печати", "Ошибка печати"); return; }          // Check is Selected items not null
 
             int CountToPrint = _count; if (CountToPrint <= 0) { Common.Common_Class.MessageBoxShow(mParent, "Ошибка ввода количества кодов", "Ошибка печати"); return; }
-            // The model is matched by substring, ignoring case. Anything that is not TSC but
-            // contains GODEX uses the Godex command set.
-            bool isPrinterTsc = _printer.Model.ToUpper().Contains("TSC");
-            if (!_printer.Model.ToUpper().Contains("GODEX") && !isPrinterTsc) { Common.Common_Class.MessageBoxShow(mParent, "Модель принтера не определена или не поддерживается", "Ошибка печати"); return; }
+            // The model follows the catalog rule (PrinterModelCatalog): TSC first, ARNI uses TSC.
+            bool isPrinterTsc = _printer.GetPrinterModel() == PrinterModels.TSC;
+            if (_printer.GetPrinterModel() == PrinterModels.UNDEFINED) { Common.Common_Class.MessageBoxShow(mParent, "Модель принтера не определена или не поддерживается", "Ошибка печати"); return; }
             int ibuf = _buf; if (ibuf <= 0) { Common.Common_Class.MessageBoxShow(mParent, "Ошибка размера буфера печати", "Ошибка печати"); return; }
 
             // Check printer
@@ -230,8 +229,8 @@ namespace lable_redo_v4.Views
             // A request for more codes than MaxFreeQSCount is refused before any codes are read
             // from the database.
             if (_count > MaxFreeQSCount) { Common.Common_Class.MessageBoxShow(mParent, "Количество кодов для печати больше чем доступно.", "Ошибка печати"); return; }
-            bool isPrinterTsc = _printer.Model.ToUpper().Contains("TSC");
-            if (!_printer.Model.ToUpper().Contains("GODEX") && !isPrinterTsc) { Common.Common_Class.MessageBoxShow(mParent, "Модель принтера не определена или не поддерживается", "Ошибка печати"); return; }
+            bool isPrinterTsc = _printer.GetPrinterModel() == PrinterModels.TSC;
+            if (_printer.GetPrinterModel() == PrinterModels.UNDEFINED) { Common.Common_Class.MessageBoxShow(mParent, "Модель принтера не определена или не поддерживается", "Ошибка печати"); return; }
             if (_buf <= 0) { Common.Common_Class.MessageBoxShow(mParent, "Ошибка размера буфера печати", "Ошибка параметров"); return; }
 
             // Check printer
@@ -293,8 +292,8 @@ namespace lable_redo_v4.Views
             // Check input
             if (QSCodes == null || QSCodes.Length == 0) { Common.Common_Class.MessageBoxShow(mParent, "Коды не загружены.", "Ошибка печати"); return; }
             if (_printer == null || _shild == null || _product == null) { Common.Common_Class.MessageBoxShow(mParent, "Не выбраны параметры для печати.", "Ошибка печати"); return; }          // Check is Selected items not null
-            bool isPrinterTsc = _printer.Model.ToUpper().Contains("TSC");
-            if (!_printer.Model.ToUpper().Contains("GODEX") && !isPrinterTsc) { Common.Common_Class.MessageBoxShow(mParent, "Модель принтера не определена или не поддерживается.", "Ошибка печати"); return; }
+            bool isPrinterTsc = _printer.GetPrinterModel() == PrinterModels.TSC;
+            if (_printer.GetPrinterModel() == PrinterModels.UNDEFINED) { Common.Common_Class.MessageBoxShow(mParent, "Модель принтера не определена или не поддерживается.", "Ошибка печати"); return; }
             if (_buf <= 0) { Common.Common_Class.MessageBoxShow(mParent, "Ошибка размера буфера печати", "Ошибка печати"); return; }
 
             // Check for shild has DataMatrix 

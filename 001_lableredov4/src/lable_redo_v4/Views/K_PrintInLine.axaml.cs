@@ -106,6 +106,9 @@ public partial class K_PrintInLine : Window
             print_in_line_qc.IsVisible = false;
             print_from_file_qc.IsVisible = true;
 
+            printfromfile_qc_button_print.IsVisible = true;
+            printfromfile_qc_button_cancel.IsVisible = false;
+
             count = 3;
             height = 2.3;
         }

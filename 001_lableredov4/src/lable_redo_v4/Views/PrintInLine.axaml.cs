@@ -331,7 +331,7 @@ public partial class K_PrintInLine : Window
 
     private static ComboBox CreateComboBox(INameScope scope, string name, Thickness margin)
     {
-        return Named(scope, new ComboBox { Margin = margin }, name);
+        return Named(scope, new ComboBox { Margin = margin, HorizontalAlignment = HorizontalAlignment.Stretch }, name);
     }
 
     private static TextBox CreateTextBox(INameScope scope, string name, Thickness margin, bool isEnabled)
