@@ -195,10 +195,12 @@ public partial class SQL_Data
                 }
             case SqlTypes.PgSQL:
                 {
-                    if (PgSql.StoreData(ref mShild, isForcedUpdate))
+                    var result = new Common.DatabaseSaveResult();
+                    if (PgSql.StoreData(ref mShild, isForcedUpdate, overwriteConflicts, result))
                         return new Common.DatabaseSaveResult { Success = true };
                     log = PgSql.LastStoreError;
-                    return Common.DatabaseSaveResult.Fail(log);
+                    result.ErrorMessage = log;
+                    return result;
                 }
             default: throw NoDataBase();
         }

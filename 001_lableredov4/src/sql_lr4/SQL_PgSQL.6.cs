@@ -20,7 +20,7 @@ namespace sql_lr4
         /// </summary>
         /// <param name="mShild">класс с данными</param>
         /// <returns></returns>
-        public bool StoreData(ref DataBaseClass mShild, bool isForcedUpdate)
+        public bool StoreData(ref DataBaseClass mShild, bool isForcedUpdate, bool overwriteConflicts = false, DatabaseSaveResult? saveResult = null)
         {
             // Cleared on every call so a caller never sees a message left over from an earlier
             // save.
@@ -129,6 +129,11 @@ namespace sql_lr4
                     }
                     // определение изменений
                     if (mShild.printer == null || mShildRestored == null || mShildRestored.printer == null)
+                    {
+                        return false;
+                    }
+                    // Записи, изменённые и здесь, и другим пользователем, проверяются до записи, как в SQLite.
+                    if (saveResult != null && !CheckStoreConflicts(sqConnection, mShild, overwriteConflicts, saveResult))
                     {
                         return false;
                     }
@@ -488,6 +493,34 @@ namespace sql_lr4
             // against what is now in the database.
             mShildRestored = DataBaseClass.Copy(mShild);
             return true;
+        }
+
+        /// <summary>
+        /// Records changed here since RestoreData are compared with the database as SQLite does:
+        /// another user's changes of other fields are taken over, the same fields changed there or
+        /// a deleted record are conflicts. Returns false when there are conflicts.
+        /// </summary>
+        private bool CheckStoreConflicts(NpgsqlConnection sqConnection, DataBaseClass mShild, bool overwriteConflicts, DatabaseSaveResult saveResult)
+        {
+            var restored = mShildRestored!;
+            var dbFields = ReadFields(sqConnection) ?? new List<FieldClass>();
+            Common.GFonts.FillGogexIndex(ref dbFields, restored.gfonts ?? new List<Common.GFonts>());
+            var dbPrinters = ReadPrinters(sqConnection) ?? new List<PrinterClass>();
+            foreach (var item in mShild.printer.Where(p => p.id > 0 && !p.isDeleted))
+                SQL_SQLite.CheckStoreConflict(item, restored.printer.FirstOrDefault(p => p.id == item.id), dbPrinters.FirstOrDefault(p => p.id == item.id),
+                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Принтер", item.Name, item.id, Guid.Empty);
+            var dbProductions = ReadProduction(sqConnection) ?? new List<ProductionClass>();
+            foreach (var item in (mShild.productions ?? new List<ProductionClass>()).Where(p => p.ID > 0 && !p.isDeleted))
+                SQL_SQLite.CheckStoreConflict(item, restored.productions?.FirstOrDefault(p => p.ID == item.ID), dbProductions.FirstOrDefault(p => p.ID == item.ID),
+                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Продукт", item.Name, item.ID, item.UniqueId);
+            var dbShilds = ReadShilds(sqConnection) ?? new List<ShildClass>();
+            foreach (var item in (mShild.shild ?? new List<ShildClass>()).Where(p => p.id > 0 && !p.isDeleted))
+                SQL_SQLite.CheckStoreConflict(item, restored.shild?.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
+                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId);
+            foreach (var item in (mShild.fields ?? new List<FieldClass>()).Where(p => p.id > 0 && !p.isDeleted))
+                SQL_SQLite.CheckStoreConflict(item, restored.fields?.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
+                    (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId);
+            return saveResult.Conflicts.Count == 0;
         }
 
         /// <summary>

@@ -1027,7 +1027,7 @@ internal class SQL_SQLite {
         return saveResult.Conflicts.Count == 0;
     }
 
-    private static void CheckStoreConflict<T>(T current, T? original, T? stored, Func<T, T, bool> isEqual, bool overwriteConflicts,
+    internal static void CheckStoreConflict<T>(T current, T? original, T? stored, Func<T, T, bool> isEqual, bool overwriteConflicts,
         Common.DatabaseSaveResult saveResult, string recordType, string recordName, long recordDbId, Guid recordId) where T : class {
         // Без базовой копии или без собственных изменений сверять нечего.
         if (original == null || isEqual(current, original))
