@@ -162,6 +162,15 @@ public partial class SQL_Data
         if (data.fields.Any(f => f.UniqueId == Guid.Empty) || data.fields.Select(f => f.UniqueId).Distinct().Count() != data.fields.Count)
             return ReferenceSyncResult.Fail("В исходной БД есть поля этикеток без UUID или с повторяющимся UUID.");
 
+        // The line links products and fields to labels by these UUIDs. They are set from the ids,
+        // as PgSQL's UpdateAllUUIDs does, since MySQL does not keep the UUID links.
+        Guid LabelUuid(long id) => data.shild.FirstOrDefault(s => s.id == id)?.UniqueId ?? Guid.Empty;
+        foreach (var p in data.productions)
+            (p.ShildUUID, p.ShildResumeUUID, p.ShildPalletUUID, p.ShildBottomUUID) =
+                (LabelUuid(p.ShildID), LabelUuid(p.ShildResumeID), LabelUuid(p.ShildPalletID), LabelUuid(p.ShildBottomID));
+        foreach (var f in data.fields)
+            f.ShildUUID = LabelUuid(f.ShildID);
+
         snapshot = data;
         return new ReferenceSyncResult { Success = true };
     }
