@@ -18,7 +18,7 @@ public class StorageRulesTests(StorageServers servers)
     }
 
     /// <summary>An order as K_CreateOrder.StoreWindow builds it: ID 0 for a new one.</summary>
-    static OrderClass WindowOrder(long id, int num, string name, DataBaseClass project, int isClosed = 0) => new(id)
+    internal static OrderClass WindowOrder(long id, int num, string name, DataBaseClass project, int isClosed = 0) => new(id)
     {
         OrderNum = num,
         OrderName = name,
