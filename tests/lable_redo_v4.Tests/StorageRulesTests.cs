@@ -168,7 +168,7 @@ public class StorageRulesTests(StorageServers servers)
         Assert.Equal(("Иван Б", "от A"), (final[0].FullName, final[1].Comment));
     }
 
-    void SetVersion(string[] sld, int version, int revision)
+    void Execute(string[] sld, string text)
     {
         System.Data.Common.DbConnection connection = sld[4] switch
         {
@@ -180,10 +180,13 @@ public class StorageRulesTests(StorageServers servers)
         {
             connection.Open();
             using var command = connection.CreateCommand();
-            command.CommandText = $"update sVer set Version = {version}, Revision = {revision}";
-            Assert.Equal(1, command.ExecuteNonQuery());
+            command.CommandText = text;
+            command.ExecuteNonQuery();
         }
     }
+
+    void SetVersion(string[] sld, int version, int revision) =>
+        Execute(sld, $"update sVer set Version = {version}, Revision = {revision}");
 
     [Theory]
     [InlineData(SqlTypes.SQLite)]
@@ -200,5 +203,26 @@ public class StorageRulesTests(StorageServers servers)
             SetVersion(sld, version, revision);
             Assert.Equal(expected, StorageServers.Open(sld).CheckVersion());
         }
+    }
+
+    [Theory]
+    [InlineData(SqlTypes.SQLite)]
+    [InlineData(SqlTypes.PgSQL)]
+    [InlineData(SqlTypes.MySQL)]
+    public void ForcedSaveUpgradesAnOlderStructure(SqlTypes type)
+    {
+        var (sld, sql, _) = NewProject(type);
+        var project = sql.RestoreData(out string log)!;
+        // A 5.39 database that lacks a column of 5.40.
+        Execute(sld, "alter table sProduction drop column GSP");
+        SetVersion(sld, 5, 39);
+        Assert.Equal(0, sql.CheckVersion());
+
+        // MainWindow.GlobalStore asks and, on Yes, saves with isForcedUpdate.
+        project.productions[0].GSP = "ГСП";
+        var saved = sql.StoreData(ref project, true, out log);
+        Assert.True(saved.Success, log);
+        Assert.Equal(1, StorageServers.Open(sld).CheckVersion());
+        Assert.Equal("ГСП", StorageServers.Open(sld).RestoreData(out log)!.productions[0].GSP);
     }
 }
