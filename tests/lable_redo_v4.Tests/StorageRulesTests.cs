@@ -4,8 +4,9 @@ using sql_lr4;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// The storage rules behind orders (T1-T3), ЧЗ codes (Q1, Q2), staff (L2) and the version check,
-/// through SQL_Data as the windows call it, on each back end.
+/// The storage rules behind orders (T1-T3), ЧЗ codes (Q1, Q2), staff (L2), the version check and
+/// the forced upgrade of an older structure (B1-B3), through SQL_Data as the windows call it, on
+/// each back end.
 /// </summary>
 [Collection(StorageCollection.Name)]
 public class StorageRulesTests(StorageServers servers)
