@@ -745,7 +745,7 @@ namespace lable_redo_v4
         /// <summary>
         /// Splits on GS (char 29) and reads AIs from the front of each segment. Fixed-length AIs
         /// (01, 11, 17, 31xx) let the loop continue on the rest of the segment. Variable-length AIs
-        /// (21, 10, 37, 93, 99, 8005) take the rest of the segment and end it. Unknown AIs, and
+        /// (21, 10, 37, 91, 92, 93, 99, 8005) take the rest of the segment and end it. Unknown AIs, and
         /// segments of two characters or fewer, are dropped without an error.
         /// </summary>
         public static GS1_Content DecodeGS1(string sdata)
@@ -783,6 +783,14 @@ namespace lable_redo_v4
                             break;
                         case "37":
                             crest.s37_Qnt = sdtemp.Substring(2, sdtemp.Length - 2);
+                            sdtemp = "";
+                            break;
+                        case "91":
+                            crest.s91_CriptoKey = sdtemp.Substring(2, sdtemp.Length - 2);
+                            sdtemp = "";
+                            break;
+                        case "92":
+                            crest.s92_CriptoTail = sdtemp.Substring(2, sdtemp.Length - 2);
                             sdtemp = "";
                             break;
                         case "93":
