@@ -763,7 +763,7 @@ namespace ShildConverter
                     for (int j = 0; j < Multiplier; j++)
                     {
                         ii = (i * Multiplier) + j;
-                        canvas.DrawLine(new SKPoint(ii, 0), new SKPoint(ii, h), blackPaint); //столбики
+                        canvas.DrawLine(new SKPoint(ii + 0.5f, 0), new SKPoint(ii + 0.5f, h), blackPaint); //столбики
                     }
                 }
                 if (isText)
@@ -902,7 +902,7 @@ namespace ShildConverter
                     for (int j = 0; j < Multiplier; j++)
                     {
                         ii = (i * Multiplier) + j;
-                        canvas.DrawLine(new SKPoint(ii, 0), new SKPoint(ii, h), blackPaint); //столбики
+                        canvas.DrawLine(new SKPoint(ii + 0.5f, 0), new SKPoint(ii + 0.5f, h), blackPaint); //столбики
                     }
                 }
                 else
@@ -1030,7 +1030,7 @@ namespace ShildConverter
                     for (int j = 0; j < Multiplier; j++)
                     {
                         ii = (i * Multiplier) + j;
-                        canvas.DrawLine(new SKPoint(ii, hh), new SKPoint(ii, h), blackPaint); //столбики
+                        canvas.DrawLine(new SKPoint(ii + 0.5f, hh), new SKPoint(ii + 0.5f, h), blackPaint); //столбики
                     }
                 }
                 if (isText)
@@ -1179,7 +1179,7 @@ namespace ShildConverter
                     for (int j = 0; j < Multiplier; j++)
                     {
                         ii = (i * Multiplier) + j;
-                        canvas.DrawLine(new SKPoint(ii, 0), new SKPoint(ii, h), blackPaint); //столбики
+                        canvas.DrawLine(new SKPoint(ii + 0.5f, 0), new SKPoint(ii + 0.5f, h), blackPaint); //столбики
                     }
                 }
                 if (isText)
