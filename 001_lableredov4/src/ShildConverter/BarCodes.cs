@@ -267,7 +267,7 @@ namespace ShildConverter
                 writer.Format = ZXing.BarcodeFormat.CODE_128;
                 writer.Options = new ZXing.Common.EncodingOptions
                 {
-                    GS1Format = false,
+                    GS1Format = true,
                     Margin = 0,
                     Height = HeightPt,
                     NoPadding = true
