@@ -696,7 +696,6 @@ namespace ShildConverter
                                         hasError = true;
                                         continue;
                                     }
-                                    shild.Fields.Add(field);
                                     // After filling, 17 characters go through SSCC_AddKC, whose
                                     // out text becomes the content when the call returns non-null.
                                     // 18 characters are kept. Any other length leaves an empty
