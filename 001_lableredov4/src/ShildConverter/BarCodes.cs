@@ -597,7 +597,7 @@ namespace ShildConverter
             }
 
             // GS1 DataMatrix
-            string PatternDataMatrix = "^\\d{16}21[\\S]+\x1d93\\S+$";
+            string PatternDataMatrix = "^\\d{16}21[\\S]+\u001d(93\\S+|91\\S+\u001d92\\S+)$";
             var regGS1_DM = new Regex(PatternDataMatrix, RegexOptions.Compiled);
             var matchGS1_DM = regGS1_DM.Match(ret);
             if (matchGS1_DM != null && matchGS1_DM.Success)
