@@ -27,13 +27,15 @@ public class PrinterPrintInLineTests : IDisposable
     }
 
     /// <summary>
-    /// K_PrintInLine.PrintCodes checks the printer with driver_status, then PrintLabelsThread sends
+    /// K_PrintInLine.PrintCodes (PrintCodesQSFromFile for ЧЗ codes) checks the printer with driver_status, then PrintLabelsThread sends
     /// the reset (TSC), builds each label, sends it while the printer's buffer has room, polls the
     /// status when the buffer is full or everything is sent, and ends when the printer reports an
     /// empty buffer. A paper or pause warning, where the window waits for the user, ends it here.
     /// </summary>
-    static string PrintInLine(DataBaseClass db, PrinterClass printer, int count, int bufferSize, PrintModes mode, Settings param, CancellationToken token)
+    static string PrintInLine(DataBaseClass db, PrinterClass printer, int count, int bufferSize, PrintModes mode, Settings param, CancellationToken token, List<GS1_Content>? codes = null)
     {
+        // PrintCodesQSThread prints one label per code of its list, PrintLabelsThread count labels.
+        if (codes != null) count = codes.Count;
         bool isTsc = printer.Model.ToUpper().Contains("TSC");
         var driver = new PrinterDriverIP(printer.IP, printer.Model);
         if (!driver.driver_status(out byte[]? ans))
@@ -52,7 +54,13 @@ public class PrinterPrintInLineTests : IDisposable
                 new PrinterDriverIP(printer).ClearPrinter();
                 return "Печать отменена.";
             }
-            byte[]? label = sent < count ? LabelTestData.PrintJob(db, printer, mode, new GS1_Content(++param.GlobalCountForDay), param) : null;
+            byte[]? label = null;
+            if (sent < count)
+            {
+                GS1_Content gs1 = codes?[sent] ?? new GS1_Content(0);
+                gs1.GlobalCount = ++param.GlobalCountForDay;
+                label = LabelTestData.PrintJob(db, printer, mode, gs1, param);
+            }
             bool isOk = false;
             do
             {
@@ -133,6 +141,36 @@ public class PrinterPrintInLineTests : IDisposable
         // ZXing gives the leading FNC1 of a GS1 DataMatrix as GS too.
         var dataMatrix = LabelTestData.Crop(gray, 464, 280, 0, 184, 140);
         Assert.Equal("\x1D" + "01" + LabelTestData.Gtin + "2105test21\x1D" + "93test", LabelTestData.Decode(dataMatrix, 184, 140, BarcodeFormat.DATA_MATRIX)?.Text);
+    }
+
+    /// <summary>
+    /// Job R4: PrintFromFile_OpenFileClicked keeps the CSV lines CheckDataMatrix accepts, and
+    /// PrintCodesQSFromFile prints one label per code with the code in its DataMatrix.
+    /// </summary>
+    [Theory]
+    [InlineData("TSC", PrintModes.Text)]
+    [InlineData("GODEX", PrintModes.Graph)]
+    public void PrintCodesFromFile_PutsEachCodeIntoTheDataMatrixOfItsLabel(string model, PrintModes mode)
+    {
+        var printer = StandIn(model == "TSC");
+        var db = LabelTestData.Project(printer.IP, model);
+        string[] file = ["\"0104601234567893215abcDEF\\u001D93Ab1c\"", "", "not a code", "\"0104601234567893215abcDEG\\u001D93Ab1d\""];
+        var codes = file.Select(line => ShildConverter.BarCodes.CheckDataMatrix(line, true)).Where(code => code != "").ToList();
+
+        string result = PrintInLine(db, db.printer[0], 0, 5, mode, new Settings(), CancellationToken.None, codes.Select(c => new GS1_Content(c)).ToList());
+
+        Assert.Equal("Печать завершена.", result);
+        Assert.Equal(2, printer.Printed);
+        if (mode == PrintModes.Text)
+        {
+            var dataMatrix = printer.Lines.Where(l => l.StartsWith("DMATRIX")).ToList();
+            Assert.Equal(2, dataMatrix.Count);
+            Assert.EndsWith(",\"~10104601234567893215abcDEF~]93Ab1c\"", dataMatrix[0]);
+            Assert.EndsWith(",\"~10104601234567893215abcDEG~]93Ab1d\"", dataMatrix[1]);
+            return;
+        }
+        var gray = LabelTestData.Crop(LabelTestData.GrayFromBits(printer.Bitmap, 58, 320, setBitIsWhite: false), 464, 280, 0, 184, 140);
+        Assert.Equal("\x1D" + codes[1], LabelTestData.Decode(gray, 184, 140, ZXing.BarcodeFormat.DATA_MATRIX)?.Text);
     }
 
     [Theory]
