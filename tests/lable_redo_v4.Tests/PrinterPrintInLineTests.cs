@@ -233,13 +233,12 @@ public class PrinterPrintInLineTests : IDisposable
     public void FullStatus_ReadsLabelsInBufferPaperOutAndPause(string model, bool paperOut, bool paused)
     {
         bool isTsc = model == "TSC";
-        var printer = StandIn(isTsc);
-        printer.Paused = true;
+        var printer = StandIn(isTsc, drainMs: 60000);
+        printer.Paused = paused;
+        printer.PaperOut = paperOut;
         using var client = new PrinterClientIP(printer.IP, model);
         string label = isTsc ? "PRINT 1\r\n" : "^P1\r\nE\r\n";
         for (int i = 0; i < 3; i++) client.sendcommand(Encoding.ASCII.GetBytes(label));
-        printer.Paused = paused;
-        printer.PaperOut = paperOut;
 
         TSC_AdvancedStatus status;
         bool ok = isTsc ? client.TSC_GetPrinterFullStatus(out status) : client.Godex_GetPrinterFullStatus(out status, out _);

@@ -105,9 +105,7 @@ sealed class PrinterStandIn : IDisposable
                 else Command(text, input, net);
             }
         }
-        catch (IOException) { }
-        catch (ObjectDisposedException) { }
-        catch (SocketException) { }
+        catch (Exception) { } // the client left, or the stand-in was disposed
     }
 
     static byte[] Read(Stream input, int count)
