@@ -6,8 +6,8 @@ using ZXing;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs R2 and R7: print in line to a printer stand-in, through the calls K_PrintInLine makes
-/// (PrintCodes, then PrintLabelsThread), and the printer status and buffer clearing they rest on.
+/// Jobs R2, R4 and R7: print in line to a printer stand-in, through the calls K_PrintInLine makes
+/// (its window needs a display), and the printer status and buffer clearing they rest on.
 /// </summary>
 public class PrinterPrintInLineTests : IDisposable
 {
@@ -27,10 +27,11 @@ public class PrinterPrintInLineTests : IDisposable
     }
 
     /// <summary>
-    /// K_PrintInLine.PrintCodes (PrintCodesQSFromFile for ЧЗ codes) checks the printer with driver_status, then PrintLabelsThread sends
-    /// the reset (TSC), builds each label, sends it while the printer's buffer has room, polls the
-    /// status when the buffer is full or everything is sent, and ends when the printer reports an
-    /// empty buffer. A paper or pause warning, where the window waits for the user, ends it here.
+    /// K_PrintInLine.PrintCodes (PrintCodesQSFromFile for ЧЗ codes) checks the printer with
+    /// driver_status, then PrintLabelsThread (PrintCodesQSThread) sends the reset (TSC), builds
+    /// each label, sends it while the printer's buffer has room, polls the status when the buffer
+    /// is full or everything is sent, and ends when the printer reports an empty buffer. A paper
+    /// or pause warning, where the window waits for the user, ends it here.
     /// </summary>
     static string PrintInLine(DataBaseClass db, PrinterClass printer, int count, int bufferSize, PrintModes mode, Settings param, CancellationToken token, List<GS1_Content>? codes = null)
     {
