@@ -53,10 +53,10 @@ namespace ShildConverter
                     {
                         for (int k = 0; k < mult; k++)
                         {
-                            SKPoint p1 = new SKPoint(Startx, Starty);
+                            SKPoint p1 = new SKPoint(Startx + 0.5f, Starty);
                             // Bar height scales by mult as well as width, so each module becomes a
                             // mult-by-mult block; the float RowHeight is truncated before scaling.
-                            SKPoint p2 = new SKPoint(Startx, Starty + (int)sym.RowHeight * mult);
+                            SKPoint p2 = new SKPoint(Startx + 0.5f, Starty + (int)sym.RowHeight * mult);
                             if (rr[j] > 0) canvas.DrawLine(p1, p2, paint);
                             Startx++;
                         }
