@@ -47,6 +47,7 @@ public class BarcodeRenderTests
     [InlineData("SSCC", "04601234567890001", BarcodeFormat.CODE_128, "00046012345678900010", "]C1")]
     [InlineData("ITF14", "1", BarcodeFormat.ITF, "14601234567890", "]I0")]
     [InlineData("QRCODE", "PLU &plu&", BarcodeFormat.QR_CODE, "PLU 123", "]Q1")]
+    [InlineData("GS1 QRCODE", "(01)&gtin&:14(10)L7", BarcodeFormat.QR_CODE, "0104601234567893" + "10L7", "]Q3")]
     [InlineData("GS1 DATABAR", "(01)&gtin&:14(3103)&вес&:6", BarcodeFormat.RSS_EXPANDED, "(01)04601234567893(3103)000000", "]e0")]
     public void Preview_DrawsEachBarcodeReadably(string format, string content, BarcodeFormat zxingFormat, string expected, string symbology)
     {
