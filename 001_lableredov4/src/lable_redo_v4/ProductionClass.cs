@@ -797,14 +797,6 @@ namespace lable_redo_v4
                             crest.s93_CriptoCode = sdtemp.Substring(2, sdtemp.Length - 2);
                             sdtemp = "";
                             break;
-                        case "91":
-                            crest.s91_CriptoKey = sdtemp.Substring(2, sdtemp.Length - 2);
-                            sdtemp = "";
-                            break;
-                        case "92":
-                            crest.s92_CriptoTail = sdtemp.Substring(2, sdtemp.Length - 2);
-                            sdtemp = "";
-                            break;
                         case "99":
                             crest.s99_User = sdtemp.Substring(2, sdtemp.Length - 2);
                             sdtemp = "";
