@@ -106,8 +106,7 @@ public class StorageLineResultsTests(StorageServers servers)
     /// </summary>
     static int TakeResults(SQL_Data main, int orderNum)
     {
-        var line = main.ReadLineInfo()!.Last(l => l.LineId == LineId);
-        var lineDb = new SQL_Data(null!, line.IP_Address, line.DBase.ToLower(), line.Login, line.Pwd, SqlTypes.PgSQL);
+        var lineDb = LineDb(main.ReadLineInfo()!.Last(l => l.LineId == LineId));
         var lineOrders = new DataBaseClass();
         lineDb.ReadOrders(ref lineOrders, false);
         int deleted = 0;
