@@ -31,9 +31,7 @@ public class StorageLineResultsTests(StorageServers servers)
         return main.ReadLineInfo()!.Single(l => l.LineId == LineId);
     }
 
-    /// <summary>The line's database as the line windows open it.</summary>
-    static SQL_Data LineDb(LineInfoClass line) =>
-        new(null!, line.IP_Address, line.DBase.ToLower(), line.Login, line.Pwd, SqlTypes.PgSQL);
+    static SQL_Data LineDb(LineInfoClass line) => StorageLineTests.LineDb(line);
 
     [Theory]
     [InlineData(SqlTypes.SQLite)]

@@ -33,7 +33,8 @@ public class StorageLineTests(StorageServers servers)
         return (main, Assert.Single(main.ReadLineInfo()!));
     }
 
-    static SQL_Data LineDb(LineInfoClass line) =>
+    /// <summary>The line's database as the line windows open it.</summary>
+    internal static SQL_Data LineDb(LineInfoClass line) =>
         new(null!, line.IP_Address, line.DBase.ToLower(), line.Login, line.Pwd, SqlTypes.PgSQL);
 
     /// <summary>K_SynkLines: snapshot of the saved project, line state and version, then the update.</summary>
