@@ -1,0 +1,58 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using lable_redo_v4.Views;
+
+namespace lable_redo_v4.Tests;
+
+/// <summary>Jobs E1 and E3: labels and fields added and deleted in F_LableWindow, then saved.</summary>
+[Collection(UiCollection.Name)]
+public class UiLabelTests : UiSession
+{
+    [AvaloniaFact]
+    public async Task LabelsAndFieldsAreAddedDeletedAndSaved()
+    {
+        var (main, slf) = await OpenSavedProject();
+        Click(Named<Button>(main, "lable_icon_button"));
+        var view = await Panel<F_LableWindow>(main);
+        var labels = Named<ListBox>(view, "lable_list");
+        Assert.Equal(["Этикетка 1"], labels.Items.Cast<string>());
+        Assert.Single(Named<ListBox>(view, "field_list").Items);
+
+        Click(view, "Добавить");
+        Assert.Equal(["Этикетка 1", "Новая этикетка"], labels.Items.Cast<string>());
+        Assert.Equal("Новая этикетка", labels.SelectedItem);
+        Named<TextBox>(view, "lable_search_text").Text = "нов";
+        await WaitUntil(() => labels.Items.Count == 1, "search");
+        Named<TextBox>(view, "lable_search_text").Text = "";
+        await WaitUntil(() => labels.Items.Count == 2, "search cleared");
+
+        // E3: a text field on the new label; the new label is stored first to get its id.
+        Click(Named<Button>(view, "shild_field_add_btn"));
+        Click(await Dialog<K_SelectFieldType>(main), "Текст");
+        var fields = Named<ListBox>(view, "field_list");
+        await WaitUntil(() => fields.Items.Count == 1, "field added");
+        Assert.Equal("Новая этикетка", labels.SelectedItem);
+        var newLabel = Stored(slf).shild.Single(s => s.shildName == "Новая этикетка");
+
+        // Deleting a stored field asks, then saves the project (with the new field) and reopens the panel.
+        labels.SelectedIndex = 0;
+        await WaitUntil(() => fields.Items.Count == 1 && (string)fields.Items[0]! != "", "first label's field");
+        Click(Named<Button>(view, "shild_field_delete_btn"));
+        Click(await MessageBox(main, "удалить поле"), "Да");
+        var old = view;
+        view = await WaitFor(() => Named<ContentControl>(main, "content_container").Content is F_LableWindow v && v != old ? v : null, "panel reopened");
+        var stored = Stored(slf);
+        Assert.DoesNotContain(stored.fields, f => f.ShildID == stored.shild[0].id);
+        Assert.Equal(FieldTypes.Text, Assert.Single(stored.fields, f => f.ShildID == newLabel.id).fType);
+
+        // E1: deleting a label.
+        labels = Named<ListBox>(view, "lable_list");
+        labels.SelectedIndex = labels.Items.Cast<string>().ToList().IndexOf("Этикетка 1");
+        Click(view, "Удалить");
+        Click(await MessageBox(main, "Удалить этикетку Этикетка 1?"), "Да");
+        Assert.Equal(["Новая этикетка"], labels.Items.Cast<string>());
+        Click(main, "Сохранить проект");
+        await WaitUntil(() => Stored(slf).shild.Count == 1, "label deleted in the file");
+        Assert.Equal(newLabel.id, Stored(slf).shild[0].id);
+    }
+}

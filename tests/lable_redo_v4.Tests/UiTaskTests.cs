@@ -1,0 +1,68 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using lable_redo_v4.ViewModels;
+using lable_redo_v4.Views;
+
+namespace lable_redo_v4.Tests;
+
+/// <summary>Jobs T1 and T2: orders listed in F_TaskWindow, created and edited through K_CreateOrder.</summary>
+[Collection(UiCollection.Name)]
+public class UiTaskTests : UiSession
+{
+    static List<OrderClass> StoredOrders(string slf)
+    {
+        var project = new DataBaseClass();
+        Assert.True(new sql_lr4.SQL_Data(null!, slf).ReadOrders(ref project, false));
+        return project.orders;
+    }
+
+    [AvaloniaFact]
+    public async Task OrdersAreListedCreatedAndEdited()
+    {
+        var (main, slf) = await OpenSavedProject(thenStore: (sql, project) =>
+        {
+            Assert.True(sql.UpdateLineInfo(new LineInfoClass(7)));
+            Assert.True(sql.UpdateOrders(new OrderClass(0)
+            {
+                OrderNum = 1, OrderName = "Заказ 1", OrderDate = "01.02.2025", OrderDateDT = new DateTime(2025, 2, 1),
+                LineID = 7, ProductionId = project.productions[0].ID, Customer = "ООО Ромашка",
+            }, false) > 0);
+        });
+        Click(Named<Button>(main, "task_icon_button"));
+        var view = await Panel<F_TaskWindow>(main);
+        var orders = Named<DataGrid>(view, "task_orders");
+        var row = Assert.Single(((F_TaskWindowViewModel)view.DataContext!).Orders);
+        Assert.Equal((1, "Заказ 1", "Товар 1", 7), (row.OrderNumber, row.OrderName, row.OrderProduct, row.OrderLineNumber));
+        orders.SelectedIndex = 0;
+        await WaitUntil(() => ((F_TaskWindowViewModel)view.DataContext!).CurrentOrders.Any(p => p.PropertyValue == "ООО Ромашка"), "order details");
+
+        // T2: a new order with an extra field.
+        Click(view, "Создать");
+        var create = await Dialog<K_CreateOrder>(main);
+        Named<TextBox>(create, "createorder_order_num").Text = "2";
+        Named<TextBox>(create, "createorder_order_name").Text = "Заказ 2";
+        Named<ComboBox>(create, "createorder_line_cb").SelectedIndex = 0;
+        var product = Named<AutoCompleteBox>(create, "createorder_product_cb");
+        product.SelectedItem = product.ItemsSource!.Cast<KeyValuePair<long, string>>().Single(p => p.Value == "Товар 1");
+        Click(create, "Редактировать доп. поля");
+        var extra = await WaitFor(() => OpenWindows(main).OfType<K_OrderDopParam>().FirstOrDefault(), "K_OrderDopParam");
+        extra.GetLogicalDescendants().OfType<TextBox>().First().Text = "партия А";
+        Click(extra, "OK");
+        Click(create, "Сохранить");
+        await WaitUntil(() => ((F_TaskWindowViewModel)view.DataContext!).Orders.Count == 2, "order created");
+        var created = StoredOrders(slf).Single(o => o.OrderName == "Заказ 2");
+        Assert.Equal((2, 7, "партия А"), (created.OrderNum, created.LineID, created.OrderField1));
+
+        // T2: the new order edited.
+        orders.SelectedItem = ((F_TaskWindowViewModel)view.DataContext!).Orders.Single(o => o.OrderName == "Заказ 2");
+        Click(view, "Редактировать");
+        var edit = await Dialog<K_CreateOrder>(main);
+        Assert.Equal("Заказ 2", Named<TextBox>(edit, "createorder_order_name").Text);
+        Named<TextBox>(edit, "createorder_order_name").Text = "Заказ 2б";
+        Click(edit, "Сохранить");
+        await WaitUntil(() => ((F_TaskWindowViewModel)view.DataContext!).Orders.Any(o => o.OrderName == "Заказ 2б"), "order edited");
+        var edited = Assert.Single(StoredOrders(slf), o => o.ID == created.ID);
+        Assert.Equal(("Заказ 2б", "партия А"), (edited.OrderName, edited.OrderField1));
+    }
+}
