@@ -770,6 +770,11 @@ public partial class F_LableWindow : UserControl
         }
 
         var newShild = new ShildClass { shildName = name };
+        // A project without a database can't store a label to get its id, and StoreNewData relinks
+        // fields by the old label id, so there each new label takes its own id below -1 (-1 is "no
+        // label" in products).
+        if (mSql == null)
+            newShild.id = mShild.shild.Select(shild => shild.id).Append(-1).Min() - 1;
         if (mShild.printer != null && lable_printer.SelectedIndex >= 0 && lable_printer.SelectedIndex < mShild.printer.Count)
         {
             newShild.PrinterID = mShild.printer[lable_printer.SelectedIndex].id;
