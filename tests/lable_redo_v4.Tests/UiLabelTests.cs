@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
@@ -54,5 +55,41 @@ public class UiLabelTests : UiSession
         Click(main, "Сохранить проект");
         await WaitUntil(() => Stored(slf).shild.Count == 1, "label deleted in the file");
         Assert.Equal(newLabel.id, Stored(slf).shild[0].id);
+    }
+
+    [AvaloniaFact]
+    public async Task NewLabelsKeepTheirOwnFieldsInAProjectWithoutDatabase()
+    {
+        string slf = Path.Combine(Dir, "new.slf");
+        var main = Start();
+        Click(Named<ContentControl>(main, "content_container"), "Новый проект");
+        await Panel<F_PrintWindow>(main);
+        Click(Named<Button>(main, "lable_icon_button"));
+        Click(await MessageBox(main, "несохраненные изменения"), "Нет");
+        var view = await Panel<F_LableWindow>(main);
+        var labels = Named<ListBox>(view, "lable_list");
+        var fields = Named<ListBox>(view, "field_list");
+
+        foreach (var type in new[] { "Текст", "Штрих-код" })
+        {
+            Click(view, "Добавить");
+            Assert.Empty(fields.Items);
+            Click(Named<Button>(view, "shild_field_add_btn"));
+            Click(await Dialog<K_SelectFieldType>(main), type);
+            await WaitUntil(() => fields.Items.Count == 1, "field added");
+        }
+        labels.SelectedIndex = 0;
+        Assert.Single(fields.Items);
+
+        Press(main, Key.S, RawInputModifiers.Control);
+        var store = await Dialog<K_DBStoreSettings>(main);
+        Named<ComboBox>(store, "storeDB_type").SelectedIndex = 2;
+        Named<TextBox>(store, "storeDB_db_filepath").Text = slf;
+        Click(store, "Создать файл");
+        Click(await MessageBox(main, "Проект сохранен"), "ОК");
+        await WaitUntil(() => Named<TextBlock>(main, "main_project_name").Text == "new.sld", "project opened");
+        var stored = Stored(slf);
+        Assert.Equal([FieldTypes.Text, FieldTypes.BarCode],
+            stored.shild.OrderBy(l => l.id).Select(l => Assert.Single(stored.fields, f => f.ShildID == l.id).fType));
     }
 }
