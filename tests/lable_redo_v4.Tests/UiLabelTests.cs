@@ -5,7 +5,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs E1 and E3: labels and fields added and deleted in F_LableWindow, then saved.</summary>
+/// <summary>Jobs E1 and E3: labels and fields added, copied and deleted in F_LableWindow, then saved.</summary>
 [Collection(UiCollection.Name)]
 public class UiLabelTests : UiSession
 {
@@ -33,6 +33,9 @@ public class UiLabelTests : UiSession
         var fields = Named<ListBox>(view, "field_list");
         await WaitUntil(() => fields.Items.Count == 1, "field added");
         Assert.Equal("Новая этикетка", labels.SelectedItem);
+        string name = (string)fields.Items[0]!;
+        Click(view, "Копировать поле");
+        Assert.Equal([name, name + "_копия"], fields.Items.Cast<string>());
         var newLabel = Stored(slf).shild.Single(s => s.shildName == "Новая этикетка");
 
         // Deleting a stored field asks, then saves the project (with the new field) and reopens the panel.
@@ -44,7 +47,9 @@ public class UiLabelTests : UiSession
         view = await WaitFor(() => Named<ContentControl>(main, "content_container").Content is F_LableWindow v && v != old ? v : null, "panel reopened");
         var stored = Stored(slf);
         Assert.DoesNotContain(stored.fields, f => f.ShildID == stored.shild[0].id);
-        Assert.Equal(FieldTypes.Text, Assert.Single(stored.fields, f => f.ShildID == newLabel.id).fType);
+        var added = stored.fields.Where(f => f.ShildID == newLabel.id).ToList();
+        Assert.Equal([name, name + "_копия"], added.Select(f => f.Name).Order());
+        Assert.All(added, f => Assert.Equal(FieldTypes.Text, f.fType));
 
         // E1: deleting a label.
         labels = Named<ListBox>(view, "lable_list");

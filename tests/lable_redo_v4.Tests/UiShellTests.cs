@@ -5,7 +5,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs S1 and S9: the main window's start screen, its panels and its closing.</summary>
+/// <summary>Jobs S1 and S9: the main window's start screen, its panels, the unsaved-changes prompt and closing.</summary>
 [Collection(UiCollection.Name)]
 public class UiShellTests : UiSession
 {
@@ -72,5 +72,34 @@ public class UiShellTests : UiSession
         await WaitUntil(() => !main.IsVisible, "main window closed");
         var saved = ReadCfg();
         Assert.Equal((false, 1400, 800), (saved.IsFullScreen, saved.LastScreenSize_X, saved.LastScreenSize_Y));
+    }
+
+    [AvaloniaFact]
+    public async Task UnsavedChangesAreDiscardedOrSavedWhenSwitchingPanels()
+    {
+        var (main, slf) = await OpenSavedProject();
+        async Task<F_ProductWindow> ProductsWithAdded(string name)
+        {
+            Click(Named<Button>(main, "product_icon_button"));
+            var view = await Panel<F_ProductWindow>(main);
+            Click(view, "Добавить");
+            var add = await Dialog<K_ProductSettings>(main);
+            Named<TextBox>(add, "settings_product_name").Text = name;
+            Click(add, "Сохранить");
+            await WaitUntil(() => Named<ListBox>(view, "product_list").Items.Contains(name), "product added");
+            Click(Named<Button>(main, "lable_icon_button"));
+            return view;
+        }
+
+        var old = await ProductsWithAdded("Отброшенный");
+        Click(await MessageBox(main, "несохраненные изменения"), "Нет");
+        await Panel<F_LableWindow>(main);
+        var shown = await ProductsWithAdded("Сохранённый");
+        Assert.NotSame(old, shown);
+        Assert.Equal(["Товар 1", "Сохранённый"], Named<ListBox>(shown, "product_list").Items.Cast<string>());
+        Click(await MessageBox(main, "несохраненные изменения"), "Да");
+        await Panel<F_LableWindow>(main);
+        await WaitUntil(() => Stored(slf).productions.Count == 2, "saved");
+        Assert.Equal(["Сохранённый", "Товар 1"], Stored(slf).productions.Select(p => p.Name).Order());
     }
 }

@@ -6,7 +6,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs T1 and T2: orders listed in F_TaskWindow, created and edited through K_CreateOrder.</summary>
+/// <summary>Jobs T1-T3: orders listed in F_TaskWindow, created and edited through K_CreateOrder, deleted.</summary>
 [Collection(UiCollection.Name)]
 public class UiTaskTests : UiSession
 {
@@ -18,7 +18,7 @@ public class UiTaskTests : UiSession
     }
 
     [AvaloniaFact]
-    public async Task OrdersAreListedCreatedAndEdited()
+    public async Task OrdersAreListedCreatedEditedAndDeleted()
     {
         var (main, slf) = await OpenSavedProject(thenStore: (sql, project) =>
         {
@@ -64,5 +64,12 @@ public class UiTaskTests : UiSession
         await WaitUntil(() => ((F_TaskWindowViewModel)view.DataContext!).Orders.Any(o => o.OrderName == "Заказ 2б"), "order edited");
         var edited = Assert.Single(StoredOrders(slf), o => o.ID == created.ID);
         Assert.Equal(("Заказ 2б", "партия А"), (edited.OrderName, edited.OrderField1));
+
+        // T3: the first order deleted.
+        orders.SelectedItem = ((F_TaskWindowViewModel)view.DataContext!).Orders.Single(o => o.OrderName == "Заказ 1");
+        Click(view, "Удалить");
+        Click(await MessageBox(main, "Удалить задание \"Заказ 1\"?"), "Да");
+        await WaitUntil(() => ((F_TaskWindowViewModel)view.DataContext!).Orders.Count == 1, "order deleted");
+        Assert.Equal("Заказ 2б", Assert.Single(StoredOrders(slf)).OrderName);
     }
 }
