@@ -43,8 +43,7 @@ public class UiLabelTests : UiSession
         await WaitUntil(() => fields.Items.Count == 1 && (string)fields.Items[0]! != "", "first label's field");
         Click(Named<Button>(view, "shild_field_delete_btn"));
         Click(await MessageBox(main, "удалить поле"), "Да");
-        var old = view;
-        view = await WaitFor(() => Named<ContentControl>(main, "content_container").Content is F_LableWindow v && v != old ? v : null, "panel reopened");
+        view = await Reopened(main, view);
         var stored = Stored(slf);
         Assert.DoesNotContain(stored.fields, f => f.ShildID == stored.shild[0].id);
         var added = stored.fields.Where(f => f.ShildID == newLabel.id).ToList();
@@ -58,8 +57,8 @@ public class UiLabelTests : UiSession
         Click(await MessageBox(main, "Удалить этикетку Этикетка 1?"), "Да");
         Assert.Equal(["Новая этикетка"], labels.Items.Cast<string>());
         Click(main, "Сохранить проект");
-        await WaitUntil(() => Stored(slf).shild.Count == 1, "label deleted in the file");
-        Assert.Equal(newLabel.id, Stored(slf).shild[0].id);
+        await Reopened(main, view);
+        Assert.Equal(newLabel.id, Assert.Single(Stored(slf).shild).id);
     }
 
     [AvaloniaFact]

@@ -41,17 +41,14 @@ public class UiProductTests : UiSession
         await WaitUntil(() => list.Items.Count == 2, "product deleted");
 
         Click(main, "Сохранить проект");
-        await WaitUntil(() => Stored(slf).productions.Count == 2, "project saved");
+        view = await Reopened(main, view);
         var stored = Stored(slf);
         var label = Assert.Single(stored.shild);
         Assert.Equal(["Сыр", "Товар 1 новый"], stored.productions.Select(p => p.Name).Order());
         var edited = stored.productions.Single(p => p.Name == "Товар 1 новый");
         Assert.Equal((1200, label.id), (edited.Price, edited.ShildResumeID));
         Assert.Equal("04600000000031", stored.productions.Single(p => p.Name == "Сыр").GTIN);
-
         // The panel is rebuilt from the stored project.
-        var old = view;
-        view = await WaitFor(() => Named<ContentControl>(main, "content_container").Content is F_ProductWindow v && v != old ? v : null, "panel rebuilt");
         Assert.Equal(["Товар 1 новый", "Сыр"], Named<ListBox>(view, "product_list").Items.Cast<string>());
     }
 }

@@ -126,7 +126,11 @@ public abstract class UiSession : IDisposable
     protected static Task<T> Panel<T>(MainWindow main) where T : Control =>
         WaitFor(() => Named<ContentControl>(main, "content_container").Content as T, typeof(T).Name);
 
-    protected static Task<Control> Panel<T>(MainWindow main, Type view) =>
+    /// <summary>The panel of the same kind built anew, as MainWindow does once a save has finished.</summary>
+    protected static Task<T> Reopened<T>(MainWindow main, T old) where T : Control =>
+        WaitFor(() => Named<ContentControl>(main, "content_container").Content is T v && v != old ? v : null, typeof(T).Name + " rebuilt");
+
+    protected static Task<Control> Panel(MainWindow main, Type view) =>
         WaitFor(() => Named<ContentControl>(main, "content_container").Content is Control c && c.GetType() == view ? c : null, view.Name);
 
     /// <summary>

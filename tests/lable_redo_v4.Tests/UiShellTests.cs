@@ -57,7 +57,7 @@ public class UiShellTests : UiSession
         {
             Click(Named<Button>(main, button));
             Click(await MessageBox(main, "несохраненные изменения"), "Нет");
-            await Panel<Control>(main, view);
+            await Panel(main, view);
             Assert.False(Named<Button>(main, button).IsEnabled);
         }
 
@@ -99,7 +99,6 @@ public class UiShellTests : UiSession
         Assert.Equal(["Товар 1", "Сохранённый"], Named<ListBox>(shown, "product_list").Items.Cast<string>());
         Click(await MessageBox(main, "несохраненные изменения"), "Да");
         await Panel<F_LableWindow>(main);
-        await WaitUntil(() => Stored(slf).productions.Count == 2, "saved");
         Assert.Equal(["Сохранённый", "Товар 1"], Stored(slf).productions.Select(p => p.Name).Order());
     }
 }
