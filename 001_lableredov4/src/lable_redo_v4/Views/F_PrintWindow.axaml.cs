@@ -134,7 +134,12 @@ namespace lable_redo_v4.Views
             int number = 1;
             while (mShild.printer.Any(p => !p.isDeleted && p.Name == $"Принтер {number}"))
                 number++;
-            mShild.printer.Add(new PrinterClass { Name = $"Принтер {number}", Model = PrinterModelCatalog.DefaultModelName });
+            var printer = new PrinterClass { Name = $"Принтер {number}", Model = PrinterModelCatalog.DefaultModelName };
+            // As with new labels: without a database each new printer takes its own id below 0, so
+            // labels keep pointing at the right one until StoreNewData relinks them by old id.
+            if (mSql == null)
+                printer.id = mShild.printer.Select(p => p.id).Append(0).Min() - 1;
+            mShild.printer.Add(printer);
             Fill_PrinterList(mShild.printer.Count - 1);
         }
 
