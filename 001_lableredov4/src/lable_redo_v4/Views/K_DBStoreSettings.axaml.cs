@@ -882,13 +882,9 @@ namespace lable_redo_v4.Views
 					try
 					{
 						var mode = isCreateMode ? "create-db" : "create-connection-file";
-						var builder = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder
-						{
-							Server = tServerName,
-							UserID = tLogin,
-							Password = tPwd,
-							CharacterSet = "utf8mb4"
-						};
+						// The server may be host:port, as the project's own connection takes it.
+						var builder = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(
+							new MySQL_ConnectString(tServerName, "", tLogin, tPwd).GetConnectionString());
 						var connectionString = builder.ConnectionString;
 
 						using (MySql.Data.MySqlClient.MySqlConnection sqConnection = new MySql.Data.MySqlClient.MySqlConnection(connectionString))
