@@ -206,7 +206,8 @@ namespace lable_redo_v4.Views
 						mSQL = new SQL_Data(this.mParent, "");
 					}
 
-					if(storeDB_name?.Text?.ToUpper() == mSQL.GetSqlInfo().DBFile.ToUpper() &&
+					// Only a copy can land on the open project's own database; a connection file to it is fine.
+					if(isCreateMode && storeDB_name?.Text?.ToUpper() == mSQL.GetSqlInfo().DBFile.ToUpper() &&
 						_dbType == mSQL.GetSqlInfo().DBType)
 					{
 						if (storeDB_adress?.Text?.ToUpper() == mSQL.GetSqlInfo().DBServer.ToUpper())
