@@ -1,10 +1,12 @@
 using System.Diagnostics;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using lable_redo_v4.Views;
@@ -19,6 +21,36 @@ public class UiTestApp
     public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
+
+/// <summary>
+/// A window's file pickers as a user answers them: the next one with the given file, later ones
+/// by cancelling, as the headless platform's own (no-op) pickers do. Avalonia's storage
+/// interfaces are not implementable in code, hence the proxy over the no-op provider.
+/// </summary>
+public class FilePickers : DispatchProxy
+{
+    static readonly Assembly Base = typeof(IStorageProvider).Assembly;
+    readonly object noop = Activator.CreateInstance(Base.GetType("Avalonia.Platform.Storage.NoopStorageProvider")!, true)!;
+    string? next;
+
+    public static void Answer(TopLevel window, string path)
+    {
+        var pickers = DispatchProxy.Create<IStorageProvider, FilePickers>();
+        ((FilePickers)(object)pickers).next = path;
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, pickers);
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    {
+        if (next == null || method!.Name is not ("OpenFilePickerAsync" or "SaveFilePickerAsync"))
+            return method!.Invoke(noop, args);
+        var file = (IStorageFile)Activator.CreateInstance(Base.GetType("Avalonia.Platform.Storage.FileIO.BclStorageFile")!, new FileInfo(next))!;
+        next = null;
+        return method.Name == "SaveFilePickerAsync"
+            ? Task.FromResult<IStorageFile?>(file)
+            : Task.FromResult<IReadOnlyList<IStorageFile>>([file]);
+    }
 }
 
 /// <summary>
@@ -92,6 +124,9 @@ public abstract class UiSession : IDisposable
         Assert.True(data != null, log);
         return data!;
     }
+
+    /// <summary>The next file picker the window opens is answered with this file, as a user picks it.</summary>
+    protected static void PickFile(TopLevel window, string path) => FilePickers.Answer(window, path);
 
     /// <summary>Windows owned by the main window and by its dialogs, oldest first.</summary>
     protected static IEnumerable<Window> OpenWindows(Window owner) =>
