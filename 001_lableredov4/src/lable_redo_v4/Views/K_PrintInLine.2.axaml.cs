@@ -74,25 +74,26 @@ namespace lable_redo_v4.Views
 
         /// <summary>
         /// Saves the current selection and numbers for the open tab. Text that is not a number
-        /// stops the save with a message, and values stored before that point stay changed.
+        /// stops the save with a message and returns false, and values stored before that point
+        /// stay changed.
         /// </summary>
-        private void StoreLoadFile()
+        private bool StoreLoadFile()
         {
             int s = 0;
 
             switch (openedWindow)
             {
                 default:
-                    return;
+                    return false;
                 case Common.PrintOpenWindow.InLine:
                     mLocalStored.DcLastPrinterID = printersList_Copies[printinline_printers.SelectedIndex].ID;
                     mLocalStored.DcLastProductID = productsList_Copies[printinline_products.SelectedIndex].ID;
                     mLocalStored.DcLastShildID = shildsList_Copies[printinline_shilds.SelectedIndex].ID;
                     s = 0;
-                    if (!int.TryParse(printinline_count.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return; }
+                    if (!int.TryParse(printinline_count.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return false; }
                     mLocalStored.DcLastPrintCopies = s;
                     s = 0;
-                    if (!int.TryParse(printinline_bufer.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return; }
+                    if (!int.TryParse(printinline_bufer.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return false; }
                     mLocalStored.DcLastPrinterBufferSize = s;
                     break;
                 case Common.PrintOpenWindow.InLineQC:
@@ -100,10 +101,10 @@ namespace lable_redo_v4.Views
                     mLocalStored.QsLastProductID = productsList_Copies[printinline_qc_products.SelectedIndex].ID;
                     mLocalStored.QsLastShildID = shildsList_Copies[printinline_qc_shilds.SelectedIndex].ID;
                     s = 0;
-                    if (!int.TryParse(printinline_qc_count.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return; }
+                    if (!int.TryParse(printinline_qc_count.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return false; }
                     mLocalStored.QsLastPrintCopies = s;
                     s = 0;
-                    if (!int.TryParse(printinline_qc_bufer.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return; }
+                    if (!int.TryParse(printinline_qc_bufer.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return false; }
                     mLocalStored.QsLastPrinterBufferSize = s;
                     break;
                 // The file mode has no copy count, because the number of loaded codes decides it.
@@ -112,10 +113,11 @@ namespace lable_redo_v4.Views
                     mLocalStored.PpLastProductID = productsList_Copies[printfromfile_qc_products.SelectedIndex].ID;
                     mLocalStored.PpLastShildID = shildsList_Copies[printfromfile_qc_shilds.SelectedIndex].ID;
                     s = 0;
-                    if (!int.TryParse(printfromfile_qc_bufer.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return; }
+                    if (!int.TryParse(printfromfile_qc_bufer.Text, out s)) { Common.Common_Class.MessageBoxShow(mParent, "Количество может содержать только цифры"); return false; }
                     mLocalStored.PpLastPrinterBufferSize = s;
                     break;
             }
+            return true;
         }
         #endregion
 

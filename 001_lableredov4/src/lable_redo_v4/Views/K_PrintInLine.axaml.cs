@@ -347,7 +347,8 @@ public partial class K_PrintInLine : Window
             return;
         // Runs once the selection is checked, so the entered values are saved even when the print
         // request is rejected later; IsChanged is set for the same reason.
-        StoreLoadFile();
+        if (!StoreLoadFile())
+            return;
         IsChanged = true;
 
         // The combo box position is mapped through the copy list to the position in the mShild
@@ -378,7 +379,8 @@ public partial class K_PrintInLine : Window
 
         if (printinline_qc_printers.SelectedIndex < 0 || printinline_qc_printers.SelectedIndex >= printersList_Copies.Count || printinline_qc_shilds.SelectedIndex < 0 || printinline_qc_shilds.SelectedIndex >= shildsList_Copies.Count || printinline_qc_products.SelectedIndex < 0 || printinline_qc_products.SelectedIndex >= productsList_Copies.Count)
             return;
-        StoreLoadFile();
+        if (!StoreLoadFile())
+            return;
         IsChanged = true;
 
         int printerIndex = printersList_Copies[printinline_qc_printers.SelectedIndex].index;
@@ -403,7 +405,8 @@ public partial class K_PrintInLine : Window
 
         if (printfromfile_qc_printers.SelectedIndex < 0 || printfromfile_qc_printers.SelectedIndex >= printersList_Copies.Count || printfromfile_qc_shilds.SelectedIndex < 0 || printfromfile_qc_shilds.SelectedIndex >= shildsList_Copies.Count || printfromfile_qc_products.SelectedIndex < 0 || printfromfile_qc_products.SelectedIndex >= productsList_Copies.Count)
             return;
-        StoreLoadFile();
+        if (!StoreLoadFile())
+            return;
         IsChanged = true;
         int printerIndex = printersList_Copies[printfromfile_qc_printers.SelectedIndex].index;
         int shildIndex = shildsList_Copies[printfromfile_qc_shilds.SelectedIndex].index;
