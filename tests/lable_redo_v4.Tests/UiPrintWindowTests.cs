@@ -95,11 +95,14 @@ public class UiPrintWindowTests : UiSession
         Assert.Equal((overwrite ? "127.0.0.8" : "127.0.0.7", 3), (stored.IP, stored.Density));
     }
 
-    [AvaloniaFact]
-    public async Task PrintInLine_PrintsTheCountAndEndsWhenThePrinterIsEmpty()
+    /// <summary>TSC and Godex printers report their buffer in their own ways.</summary>
+    [AvaloniaTheory]
+    [InlineData("TSC", "PRINT 1")]
+    [InlineData("GODEX", "E")]
+    public async Task PrintInLine_PrintsTheCountAndEndsWhenThePrinterIsEmpty(string model, string labelEnd)
     {
-        using var printer = new PrinterStandIn(tsc: true);
-        var (main, _) = await OpenWithPrinter(printer, "TSC", PrintModes.Text);
+        using var printer = new PrinterStandIn(tsc: model == "TSC");
+        var (main, _) = await OpenWithPrinter(printer, model, PrintModes.Text);
         int dayCount = main.mParam.GlobalCountForDay;
         var w = await PrintInLine(main, "3", "2");
 
@@ -109,11 +112,24 @@ public class UiPrintWindowTests : UiSession
 
         Assert.Equal((3, 0), (printer.Printed, printer.InBuffer));
         var lines = printer.Lines;
-        Assert.Equal(3, lines.Count(l => l == "PRINT 1"));
-        Assert.Equal(3, lines.Count(l => l.StartsWith("TEXT ") && l.Contains("Текст 'с кавычкой'")));
+        Assert.Equal(3, lines.Count(l => l == labelEnd));
+        Assert.Equal(3, lines.Count(l => l.Contains("Текст 'с кавычкой'")));
         Assert.Equal(dayCount + 3, main.mParam.GlobalCountForDay);
         Click(w, "Выход");
         await WaitUntil(() => !w.IsVisible, "print window closed");
+    }
+
+    [AvaloniaFact]
+    public async Task PrintInLine_CountThatIsNotANumberPrintsNothing()
+    {
+        using var printer = new PrinterStandIn(tsc: true);
+        var (main, _) = await OpenWithPrinter(printer, "TSC", PrintModes.Text);
+        var w = await PrintInLine(main, "3x", "5");
+
+        Click(w, "Печать");
+        Click(await MessageBox(main, "Количество может содержать только цифры"), "ОК");
+        Assert.True(Named<Button>(w, "printinline_button_print").IsVisible);
+        Assert.Empty(printer.Lines);
     }
 
     [AvaloniaFact]
