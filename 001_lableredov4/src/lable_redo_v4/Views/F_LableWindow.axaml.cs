@@ -157,6 +157,10 @@ public partial class F_LableWindow : UserControl
                 selectionStep = 7;
                 if (currField != null)
                 {
+                    // The field selected in the list is the preview's selected field too, as
+                    // FieldList_SelectionChanged makes it; only that one is moved by the keys.
+                    foreach (FieldClass field in mShild.fields) field.isSelected = false;
+                    currField.isSelected = true;
                     // Открыть доп параметры полей
                     Open_ExtraFields(currField);
                 }
