@@ -571,6 +571,9 @@ public partial class F_LableWindow : UserControl
         // either way.
         if (selectedFile != null)
         {
+            // Addin is the image row of the field; one without a picture has none (a new field
+            // carries FieldClass's default 5), so the store must insert the picture, not update.
+            if (editedField.image == null) editedField.Addin = 0;
             editedField.imageName = selectedFile.Name;
             await using (var stream = await selectedFile.OpenReadAsync())
             {
