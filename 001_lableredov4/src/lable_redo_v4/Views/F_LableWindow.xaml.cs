@@ -276,6 +276,12 @@ public partial class F_LableWindow : UserControl
             // Positions are clamped at zero. For example, Xmm 2 with deltaX -5 gives 0.
             mShild.fields[globalIndex].Xmm = Math.Max(0, mShild.fields[globalIndex].Xmm + deltaX);
             mShild.fields[globalIndex].Ymm = Math.Max(0, mShild.fields[globalIndex].Ymm + deltaY);
+            // The position boxes show the moved field, since moves here start from their values.
+            if (fieldIndex == field_list.SelectedIndex)
+            {
+                field_position_x.Text = mShild.fields[globalIndex].Xmm.ToString();
+                field_position_y.Text = mShild.fields[globalIndex].Ymm.ToString();
+            }
             
             RedrawShild();
         }
