@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Dialogs;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -13,12 +14,16 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>The program's own builder and App (resources, styles, themes) on the headless platform, drawn with Skia.</summary>
+/// <summary>
+/// The program's own builder and App (resources, styles, themes) on the headless platform, drawn with Skia;
+/// file dialogs are Avalonia's own (the headless platform has none), so a test can type a path into them.
+/// </summary>
 public class UiTestApp
 {
     public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp()
         .UseSkia()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+        .UseManagedSystemDialogs();
 }
 
 /// <summary>
