@@ -164,7 +164,6 @@ public class UiLabelEditorTests : UiSession
         Assert.Equal(["ARIAL", "ARIALNB"], Named<ComboBox>(view, "text_field_font").Items.Cast<string>());
         Named<ComboBox>(view, "text_field_font").SelectedIndex = 1;
         Named<ComboBox>(view, "text_field_binding").SelectedIndex = 0;
-        // Hidden. The stored isUse is not checked: SQL_SQLite.ReadFields reads every field back with 1.
         Click(Named<CheckBox>(view, "field_is_show"));
 
         fields.SelectedIndex = 2;
@@ -180,7 +179,7 @@ public class UiLabelEditorTests : UiSession
         Click(main, "Сохранить проект");
         await Reopened(main, view);
         var stored = Stored(slf).fields.OrderBy(f => f.id).ToList();
-        Assert.Equal(("Надпись", 90, "ARIALNB", "CENTER"), (stored[0].Name, stored[0].Angle, stored[0].FontName, stored[0].sFormat));
+        Assert.Equal(("Надпись", 90, "ARIALNB", "CENTER", 0), (stored[0].Name, stored[0].Angle, stored[0].FontName, stored[0].sFormat, stored[0].isUse));
         Assert.Equal(lines, stored[1].Content);
         Assert.Equal(1, stored[2].Wmm);
     }

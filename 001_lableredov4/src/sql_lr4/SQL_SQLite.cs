@@ -2620,8 +2620,6 @@ internal class SQL_SQLite {
                     }
                 }
 
-                // isUse is forced to 1, whatever the column held.
-                fldRecord.isUse = 1; // Пока не сделаем интерфейс снятия полей с этикетки
                 fldLst.Add(fldRecord);
             }
         }
