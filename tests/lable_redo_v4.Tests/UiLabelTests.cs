@@ -85,13 +85,7 @@ public class UiLabelTests : UiSession
         labels.SelectedIndex = 0;
         Assert.Single(fields.Items);
 
-        Press(main, Key.S, RawInputModifiers.Control);
-        var store = await Dialog<K_DBStoreSettings>(main);
-        Named<ComboBox>(store, "storeDB_type").SelectedIndex = 2;
-        Named<TextBox>(store, "storeDB_db_filepath").Text = slf;
-        Click(store, "Создать файл");
-        Click(await MessageBox(main, "Проект сохранен"), "ОК");
-        await WaitUntil(() => Named<TextBlock>(main, "main_project_name").Text == "new.sld", "project opened");
+        await SaveNewProjectToFile(main, slf);
         var stored = Stored(slf);
         Assert.Equal([FieldTypes.Text, FieldTypes.BarCode],
             stored.shild.OrderBy(l => l.id).Select(l => Assert.Single(stored.fields, f => f.ShildID == l.id).fType));

@@ -27,13 +27,7 @@ public class UiPrintTests : UiSession
             Named<ComboBox>(view, "lable_printer").SelectedIndex = printer;
         }
 
-        Press(main, Key.S, RawInputModifiers.Control);
-        var store = await Dialog<K_DBStoreSettings>(main);
-        Named<ComboBox>(store, "storeDB_type").SelectedIndex = 2;
-        Named<TextBox>(store, "storeDB_db_filepath").Text = slf;
-        Click(store, "Создать файл");
-        Click(await MessageBox(main, "Проект сохранен"), "ОК");
-        await WaitUntil(() => Named<TextBlock>(main, "main_project_name").Text == "new.sld", "project opened");
+        await SaveNewProjectToFile(main, slf);
         var stored = Stored(slf);
         var printers = stored.printer.OrderBy(p => p.id).Select(p => p.id).ToList();
         Assert.Equal([printers[1], printers[0]], stored.shild.OrderBy(l => l.id).Select(l => l.PrinterID));

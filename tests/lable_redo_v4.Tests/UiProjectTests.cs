@@ -19,13 +19,7 @@ public class UiProjectTests : UiSession
         await Panel<F_PrintWindow>(main);
 
         // Ctrl+S on a project with no database asks where to store it.
-        Press(main, Key.S, RawInputModifiers.Control);
-        var store = await Dialog<K_DBStoreSettings>(main);
-        Named<ComboBox>(store, "storeDB_type").SelectedIndex = 2;
-        Named<TextBox>(store, "storeDB_db_filepath").Text = slf;
-        Click(store, "Создать файл");
-        Click(await MessageBox(main, "Проект сохранен"), "ОК");
-        await WaitUntil(() => Named<TextBlock>(main, "main_project_name").Text == "project.sld", "project opened");
+        await SaveNewProjectToFile(main, slf);
         Assert.Equal(["", slf, "", "", "SQLite"], File.ReadAllLines(sld));
         Assert.True(File.Exists(slf));
 

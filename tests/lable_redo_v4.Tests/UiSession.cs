@@ -122,6 +122,19 @@ public abstract class UiSession : IDisposable
         return (main, slf);
     }
 
+    /// <summary>Ctrl+S on a project with no database: stored as a SQLite file through K_DBStoreSettings, then opened.</summary>
+    protected static async Task SaveNewProjectToFile(MainWindow main, string slf)
+    {
+        Press(main, Key.S, RawInputModifiers.Control);
+        var store = await Dialog<K_DBStoreSettings>(main);
+        Named<ComboBox>(store, "storeDB_type").SelectedIndex = 2;
+        Named<TextBox>(store, "storeDB_db_filepath").Text = slf;
+        Click(store, "Создать файл");
+        Click(await MessageBox(main, "Проект сохранен"), "ОК");
+        string sld = Path.ChangeExtension(Path.GetFileName(slf), ".sld");
+        await WaitUntil(() => Named<TextBlock>(main, "main_project_name").Text == sld, "project opened");
+    }
+
     /// <summary>The project as stored in the file, read the way the program reads it.</summary>
     protected static DataBaseClass Stored(string slf)
     {
