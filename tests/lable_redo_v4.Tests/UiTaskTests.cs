@@ -6,7 +6,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs T1-T3: orders listed in F_TaskWindow, created and edited through K_CreateOrder, deleted.</summary>
+/// <summary>Jobs T1-T4: orders listed in F_TaskWindow, created and edited through K_CreateOrder, deleted; the line list edited.</summary>
 [Collection(UiCollection.Name)]
 public class UiTaskTests : UiSession
 {
@@ -71,5 +71,34 @@ public class UiTaskTests : UiSession
         Click(await MessageBox(main, "Удалить задание \"Заказ 1\"?"), "Да");
         await WaitUntil(() => ((F_TaskWindowViewModel)view.DataContext!).Orders.Count == 1, "order deleted");
         Assert.Equal("Заказ 2б", Assert.Single(StoredOrders(slf)).OrderName);
+    }
+
+    [AvaloniaFact]
+    public async Task LineListIsEditedFromTheOrderWindow()
+    {
+        var (main, slf) = await OpenSavedProject(thenStore: (sql, _) => Assert.True(sql.UpdateLineInfo(new LineInfoClass(3))));
+        Click(Named<Button>(main, "task_icon_button"));
+        var view = await Panel<F_TaskWindow>(main);
+        Click(view, "Создать");
+        var create = await Dialog<K_CreateOrder>(main);
+
+        // T4: a line added, the first one renamed and renumbered, then the new one deleted.
+        Click(create, "Линии");
+        var edit = await WaitFor(() => OpenWindows(main).OfType<K_EditLineList>().FirstOrDefault(), "K_EditLineList");
+        var lines = (K_EditLineListViewModel)edit.DataContext!;
+        Click(edit, "Добавить");
+        Assert.Equal([3, 4], lines.Lines.Select(l => l.Number));
+        lines.Lines[0].Number = 5;
+        lines.Lines[0].Discribtion = "Упаковка";
+        Click(edit, "Сохранить");
+        var stored = new sql_lr4.SQL_Data(null!, slf).ReadLineInfo()!;
+        Assert.Equal([(5, "Упаковка"), (4, "")], stored.Select(l => (l.LineId, l.LineInfo)));
+
+        Named<DataGrid>(edit, "editline_list").SelectedIndex = 1;
+        Click(edit, "Удалить");
+        Click(await MessageBox(main, "Удалить линию 4?"), "Да");
+        await WaitUntil(() => lines.Lines.Count == 1, "line deleted");
+        Assert.Equal(5, Assert.Single(new sql_lr4.SQL_Data(null!, slf).ReadLineInfo()!).LineId);
+        Click(edit, "Закрыть");
     }
 }
