@@ -24,14 +24,14 @@ public class UiIntegrationTests : UiSession
         var row = (L_AccountSettings.StaffRow)grid.SelectedItem!;
         (row.LineId, row.Login, row.FullName, row.Permission) = (7, "ivanov", "Иванов И.И.", 2);
         Click(accounts, "Сохранить");
-        await WaitUntil(() => StoredStaff(slf).Count == 1, "staff saved");
+        await WaitUntil(() => grid.ItemsSource!.Cast<object>().SingleOrDefault() is { } saved && saved != row, "list reloaded");
         Assert.Equal((7, "Иванов И.И.", 2), StoredStaff(slf).Select(s => (s.LineId, s.FullName, s.Permission)).Single());
 
         // Another user renames the same record; this window's change to that field is a conflict.
         var other = StoredStaff(slf);
+        row = (L_AccountSettings.StaffRow)grid.ItemsSource!.Cast<object>().Single();
         other[0].FullName = "Иванов Иван";
         Assert.True(new sql_lr4.SQL_Data(null!, slf).UpdateStaff(other, false).Success);
-        row = (L_AccountSettings.StaffRow)grid.ItemsSource!.Cast<object>().Single();
         row.FullName = "Иванов И.";
         Click(accounts, "Сохранить");
         Click(await MessageBox(main, "изменён в БД другим пользователем"), "Да");
