@@ -64,9 +64,9 @@ public class UiCodeFileTests : UiSession
         $"(01){Gtin}(21)SNa(91)ffd0(92)dGVzdA==",
     ];
 
-    async Task<(MainWindow main, string slf, F_QCWindow qc)> OpenCodes()
+    async Task<(MainWindow main, string slf, F_QCWindow qc)> OpenCodes(Action<sql_lr4.SQL_Data, DataBaseClass>? thenStore = null)
     {
-        var (main, slf) = await OpenSavedProject();
+        var (main, slf) = await OpenSavedProject(thenStore: thenStore);
         Click(Named<Button>(main, "qc_icon_button"));
         var qc = await Panel<F_QCWindow>(main);
         Assert.Equal("0", Named<TextBlock>(qc, "qc_stat_all").Text);
@@ -82,18 +82,28 @@ public class UiCodeFileTests : UiSession
             codes.Select(c => $"{c.s21_SN} {c.s91_CriptoKey} {c.s92_CriptoTail}").Order());
     }
 
+    /// <summary>The panel, opened straight after the project, lists the project's order, and the codes are bound to it.</summary>
     [AvaloniaFact]
-    public async Task LoadCodesFromFile_StoresEachCodeOnceAndSkipsJunk()
+    public async Task LoadCodesFromFile_StoresEachCodeOnceForTheOrderAndSkipsJunk()
     {
-        var (main, slf, qc) = await OpenCodes();
+        long orderId = 0;
+        var (main, slf, qc) = await OpenCodes((sql, project) =>
+            orderId = sql.UpdateOrders(new OrderClass(0) { OrderNum = 1, OrderName = "Заказ 1", LineID = 7, ProductionId = project.productions[0].ID }, false));
         string csv = Path.Combine(Dir, "codes.csv");
         File.WriteAllLines(csv, CodeLines);
 
+        var orders = Named<ComboBox>(qc, "qc_order");
+        Assert.Equal(["Все задания", "1 Заказ 1"], orders.Items);
+        orders.SelectedIndex = 1;
         PickCodeFile(main, csv);
         Click(qc, "Загрузить коды из файла");
         await MessageBox(main, "Из файла codes.csv прочитано кодов: 3, не распознано строк: 1.");
 
         AssertStored(qc, slf);
+        using var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + slf);
+        db.Open();
+        using var cmd = new Microsoft.Data.Sqlite.SqliteCommand("select distinct OrderId || ' ' || LineId from sCripto", db);
+        Assert.Equal($"{orderId} 7", cmd.ExecuteScalar());
     }
 
     /// <summary>

@@ -187,12 +187,12 @@ public abstract class UiSession : IDisposable
         WaitFor(() => Named<ContentControl>(main, "content_container").Content is Control c && c.GetType() == view ? c : null, view.Name);
 
     /// <summary>
-    /// A user's click: once the button is drawn where it stands (waited for up to 5 s), the mouse
+    /// A user's click: once the control is drawn where it stands (waited for up to 5 s), the mouse
     /// goes down and up over its middle.
     /// </summary>
-    protected static void Click(Button button)
+    protected static void Click(Control control)
     {
-        var top = TopLevel.GetTopLevel(button)!;
+        var top = TopLevel.GetTopLevel(control)!;
         var clock = Stopwatch.StartNew();
         Point point;
         while (true)
@@ -200,10 +200,10 @@ public abstract class UiSession : IDisposable
             top.UpdateLayout();
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             Dispatcher.UIThread.RunJobs();
-            point = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), top)!.Value;
-            if (top.InputHitTest(point) is Visual hit && (hit == button || button.IsVisualAncestorOf(hit)))
+            point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), top)!.Value;
+            if (top.InputHitTest(point) is Visual hit && (hit == control || control.IsVisualAncestorOf(hit)))
                 break;
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(5), $"button is covered or not shown: {button.Bounds} in {top}");
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(5), $"control is covered or not shown: {control.Bounds} in {top}");
             Thread.Sleep(10);
         }
         top.MouseDown(point, MouseButton.Left);

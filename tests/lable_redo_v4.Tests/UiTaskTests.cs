@@ -1,6 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using lable_redo_v4.ViewModels;
 using lable_redo_v4.Views;
 
@@ -44,7 +46,11 @@ public class UiTaskTests : UiSession
         Named<TextBox>(create, "createorder_order_name").Text = "Заказ 2";
         Named<ComboBox>(create, "createorder_line_cb").SelectedIndex = 0;
         var product = Named<AutoCompleteBox>(create, "createorder_product_cb");
-        product.SelectedItem = product.ItemsSource!.Cast<KeyValuePair<long, string>>().Single(p => p.Value == "Товар 1");
+        Click(product);
+        var list = product.GetVisualDescendants().OfType<Popup>().Single().Child!;
+        Click(await WaitFor(() => list.GetVisualDescendants().OfType<ListBoxItem>().FirstOrDefault(i => i.Content is KeyValuePair<long, string> { Value: "Товар 1" }), "product list"));
+        Assert.Equal("Товар 1", product.Text);
+        Assert.False(product.IsDropDownOpen);
         Click(create, "Редактировать доп. поля");
         var extra = await WaitFor(() => OpenWindows(main).OfType<K_OrderDopParam>().FirstOrDefault(), "K_OrderDopParam");
         extra.GetLogicalDescendants().OfType<TextBox>().First().Text = "партия А";
@@ -82,21 +88,21 @@ public class UiTaskTests : UiSession
         Click(view, "Создать");
         var create = await Dialog<K_CreateOrder>(main);
 
-        // T4: a line added, the first one renamed and renumbered, then the new one deleted.
+        // T4: the first line renamed and renumbered, a line added (the edit is kept), saved, then the new one deleted.
         Click(create, "Линии");
         var edit = await WaitFor(() => OpenWindows(main).OfType<K_EditLineList>().FirstOrDefault(), "K_EditLineList");
         var lines = (K_EditLineListViewModel)edit.DataContext!;
-        Click(edit, "Добавить");
-        Assert.Equal([3, 4], lines.Lines.Select(l => l.Number));
         lines.Lines[0].Number = 5;
         lines.Lines[0].Discribtion = "Упаковка";
+        Click(edit, "Добавить");
+        Assert.Equal([(5, "Упаковка"), (6, "")], lines.Lines.Select(l => (l.Number, l.Discribtion)));
         Click(edit, "Сохранить");
         var stored = new sql_lr4.SQL_Data(null!, slf).ReadLineInfo()!;
-        Assert.Equal([(5, "Упаковка"), (4, "")], stored.Select(l => (l.LineId, l.LineInfo)));
+        Assert.Equal([(5, "Упаковка"), (6, "")], stored.Select(l => (l.LineId, l.LineInfo)));
 
         Named<DataGrid>(edit, "editline_list").SelectedIndex = 1;
         Click(edit, "Удалить");
-        Click(await MessageBox(main, "Удалить линию 4?"), "Да");
+        Click(await MessageBox(main, "Удалить линию 6?"), "Да");
         await WaitUntil(() => lines.Lines.Count == 1, "line deleted");
         Assert.Equal(5, Assert.Single(new sql_lr4.SQL_Data(null!, slf).ReadLineInfo()!).LineId);
         Click(edit, "Закрыть");

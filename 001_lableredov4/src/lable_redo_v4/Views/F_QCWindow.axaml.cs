@@ -41,6 +41,7 @@ namespace lable_redo_v4.Views
             // While the project is still loading nothing here may be changed or printed.
             qc_window_content.IsEnabled = !dbIsLoading;
 
+            mSql?.ReadOrders(ref mShild, false);
             Fill_ProductList(mParam.LastProductIndexSelected);
             if (mSql == null)
                 qc_status.Text = "Нет подключения к базе данных.";

@@ -506,8 +506,9 @@ namespace lable_redo_v4.Views
         private void ProductSearch_GotFocus(object? sender, GotFocusEventArgs args)
         {
             // MinimumPrefixLength is 0, so opening the drop-down on focus lists every product. It
-            // is only opened when there is something to list.
-            createorder_product_cb.IsDropDownOpen = ProductCopies.Count > 0;
+            // is only opened when there is something to list, and only on a click or Tab: the focus
+            // that the box takes back itself after a pick in the list leaves the list closed.
+            createorder_product_cb.IsDropDownOpen = ProductCopies.Count > 0 && args.NavigationMethod != NavigationMethod.Unspecified;
         }
 
         private void ProductSearch_SelectionChanged(object? sender, SelectionChangedEventArgs args)

@@ -45,6 +45,8 @@ namespace lable_redo_v4.Views
         private void AddLine_Clicked(object? sender, RoutedEventArgs args)
         {
             if (mSql == null) return;
+            // Edits not saved yet are stored first, as the grid is read again from the database.
+            StoreEdits();
             int number = lines.Count == 0 ? 1 : lines.Max(l => l.LineId) + 1;
             mSql.UpdateLineInfo(new LineInfoClass(number));
             FillLines();
@@ -63,15 +65,20 @@ namespace lable_redo_v4.Views
         private void SaveLines_Clicked(object? sender, RoutedEventArgs args)
         {
             if (mSql == null) return;
+            StoreEdits();
+            FillLines();
+        }
+
+        private void StoreEdits()
+        {
             var rows = viewModel.Lines.ToList();
             for (int i = 0; i < rows.Count && i < lines.Count; i++)
             {
                 if (lines[i].LineId == rows[i].Number && lines[i].LineInfo == rows[i].Discribtion) continue;
                 lines[i].LineId = rows[i].Number;
                 lines[i].LineInfo = rows[i].Discribtion ?? "";
-                mSql.UpdateLineInfo(lines[i]);
+                mSql!.UpdateLineInfo(lines[i]);
             }
-            FillLines();
         }
 
         private void Close_Clicked(object? sender, RoutedEventArgs args)
