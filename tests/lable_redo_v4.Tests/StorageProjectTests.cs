@@ -90,6 +90,39 @@ public class StorageProjectTests(StorageServers servers)
         Assert.Equal((20, "A", "Новый текст"), (final.productions[0].Price, final.productions[0].Comment, final.fields[0].Content));
     }
 
+    /// <summary>
+    /// A label that A deleted (with its field) while B renamed it: B's save is refused with a
+    /// deleted-record conflict; overwritten, the label is stored again under its id, so the product
+    /// still points at it, and its field comes back.
+    /// </summary>
+    [Theory]
+    [InlineData(SqlTypes.SQLite)]
+    [InlineData(SqlTypes.PgSQL)]
+    public void OverwriteStoresAgainARecordThatAnotherUserDeleted(SqlTypes type)
+    {
+        string[] sld = servers.NewStorage(type);
+        CreateProject(sld, NewProject());
+        var userA = StorageServers.Open(sld);
+        var a = userA.RestoreData(out string log)!;
+        var userB = StorageServers.Open(sld);
+        var b = userB.RestoreData(out log)!;
+
+        a.shild[0].isDeleted = a.fields[0].isDeleted = true;
+        Assert.True(userA.StoreData(ref a, false, out log).Success, log);
+        Assert.Empty(Reload(sld).shild);
+
+        b.shild[0].shildName = "Этикетка Б";
+        var refused = userB.StoreData(ref b, false, out log);
+        Assert.True(Assert.Single(refused.Conflicts).IsDeleted);
+        Assert.True(userB.StoreData(ref b, false, out log, overwriteConflicts: true).Success, log);
+
+        var final = Reload(sld);
+        var label = Assert.Single(final.shild);
+        Assert.Equal(("Этикетка Б", b.shild[0].id, b.shild[0].PrinterID), (label.shildName, label.id, label.PrinterID));
+        Assert.Equal(label.id, final.productions[0].ShildID);
+        Assert.Equal(("Текст 'с кавычкой'", label.id), (Assert.Single(final.fields).Content, final.fields[0].ShildID));
+    }
+
     [Theory]
     [InlineData(SqlTypes.SQLite)]
     [InlineData(SqlTypes.PgSQL)]

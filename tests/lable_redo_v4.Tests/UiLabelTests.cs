@@ -84,6 +84,10 @@ public class UiLabelTests : UiSession
         }
         labels.SelectedIndex = 0;
         Assert.Single(fields.Items);
+        // E3: a copy of the field, deleted before the first save, is not stored.
+        Click(view, "Копировать поле");
+        Click(Named<Button>(view, "shild_field_delete_btn"));
+        Assert.Single(fields.Items);
 
         await SaveNewProjectToFile(main, slf);
         var stored = Stored(slf);

@@ -72,17 +72,20 @@ namespace sql_lr4
             return false;
         }
 
+        // The server is given as an IPv4 address with an optional ":port"; SqlClient takes "host,port".
+        private string DataSource => _server.Replace(':', ',');
+
         public string GetConnectionString(int timeout)
         {
             if (timeout < 1)        //- отменяет  waitOne(timeout)
                 timeout = 1;
-            return "Data Source=" + _server + "; Database=" + _base + "; User Id=" + _user + "; Password=" + _pwd + "; Application Name="+ _app +
+            return "Data Source=" + DataSource + "; Database=" + _base + "; User Id=" + _user + "; Password=" + _pwd + "; Application Name="+ _app +
                 string.Format(";Connection Timeout={0}", timeout) + ";TrustServerCertificate=true;";
         }
 
         public string GetConnectionStringNoDB()
         {
-            return "Data Source=" + _server + "; Database=master; User Id=" + _user + "; Password=" + _pwd + "; Application Name=" + _app +
+            return "Data Source=" + DataSource + "; Database=master; User Id=" + _user + "; Password=" + _pwd + "; Application Name=" + _app +
                 string.Format(";Connection Timeout={0}", 5) + ";TrustServerCertificate=true;";
         }
 

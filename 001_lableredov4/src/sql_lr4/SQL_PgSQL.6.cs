@@ -498,7 +498,8 @@ namespace sql_lr4
         /// <summary>
         /// Records changed here since RestoreData are compared with the database as SQLite does:
         /// another user's changes of other fields are taken over, the same fields changed there or
-        /// a deleted record are conflicts. Returns false when there are conflicts.
+        /// a deleted record are conflicts; with overwriteConflicts a deleted record is stored again.
+        /// Returns false when there are conflicts.
         /// </summary>
         private bool CheckStoreConflicts(NpgsqlConnection sqConnection, DataBaseClass mShild, bool overwriteConflicts, DatabaseSaveResult saveResult)
         {
@@ -507,20 +508,44 @@ namespace sql_lr4
             Common.GFonts.FillGogexIndex(ref dbFields, restored.gfonts ?? new List<Common.GFonts>());
             var dbPrinters = ReadPrinters(sqConnection) ?? new List<PrinterClass>();
             foreach (var item in mShild.printer.Where(p => p.id > 0 && !p.isDeleted))
-                SQL_SQLite.CheckStoreConflict(item, restored.printer.FirstOrDefault(p => p.id == item.id), dbPrinters.FirstOrDefault(p => p.id == item.id),
-                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Принтер", item.Name, item.id, Guid.Empty);
+                if (SQL_SQLite.CheckStoreConflict(item, restored.printer.FirstOrDefault(p => p.id == item.id), dbPrinters.FirstOrDefault(p => p.id == item.id),
+                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Принтер", item.Name, item.id, Guid.Empty))
+                    RowRestore(sqConnection, "sPrinter", item.id, Guid.Empty);
             var dbProductions = ReadProduction(sqConnection) ?? new List<ProductionClass>();
             foreach (var item in (mShild.productions ?? new List<ProductionClass>()).Where(p => p.ID > 0 && !p.isDeleted))
-                SQL_SQLite.CheckStoreConflict(item, restored.productions?.FirstOrDefault(p => p.ID == item.ID), dbProductions.FirstOrDefault(p => p.ID == item.ID),
-                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Продукт", item.Name, item.ID, item.UniqueId);
+                if (SQL_SQLite.CheckStoreConflict(item, restored.productions?.FirstOrDefault(p => p.ID == item.ID), dbProductions.FirstOrDefault(p => p.ID == item.ID),
+                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Продукт", item.Name, item.ID, item.UniqueId))
+                    RowRestore(sqConnection, "sProduction", item.ID, item.UniqueId);
             var dbShilds = ReadShilds(sqConnection) ?? new List<ShildClass>();
+            var restoredShilds = new HashSet<long>();
             foreach (var item in (mShild.shild ?? new List<ShildClass>()).Where(p => p.id > 0 && !p.isDeleted))
-                SQL_SQLite.CheckStoreConflict(item, restored.shild?.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
-                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId);
-            foreach (var item in (mShild.fields ?? new List<FieldClass>()).Where(p => p.id > 0 && !p.isDeleted))
-                SQL_SQLite.CheckStoreConflict(item, restored.fields?.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
-                    (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId);
+                if (SQL_SQLite.CheckStoreConflict(item, restored.shild?.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
+                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId))
+                {
+                    RowRestore(sqConnection, "sShilds", item.id, item.UniqueId);
+                    restoredShilds.Add(item.id);
+                }
+            // A field stored again, or one of a label stored again whose row is gone too, is inserted anew.
+            foreach (var item in (mShild.fields ?? new List<FieldClass>()).Where(p => p.id > 0 && !p.isDeleted).ToList())
+                if (SQL_SQLite.CheckStoreConflict(item, restored.fields?.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
+                    (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId)
+                    || restoredShilds.Contains(item.ShildID) && dbFields.All(p => p.id != item.id))
+                    item.id = 0;
             return saveResult.Conflicts.Count == 0;
+        }
+
+        /// <summary>
+        /// Puts a deleted row back under its own id (and UUID, where the record has one), so that
+        /// links to it stay valid; the update pass of StoreData then writes the record into it.
+        /// </summary>
+        private static void RowRestore(NpgsqlConnection sqConnection, string table, long id, Guid uniqueId)
+        {
+            using var command = new NpgsqlCommand(uniqueId == Guid.Empty
+                ? $"insert into {table} (id) overriding system value values (@id)"
+                : $"insert into {table} (id, UniqueID) overriding system value values (@id, @uuid)", sqConnection);
+            command.Parameters.AddWithValue("@id", (int)id);
+            command.Parameters.AddWithValue("@uuid", uniqueId);
+            command.ExecuteNonQuery();
         }
 
         /// <summary>

@@ -1000,7 +1000,8 @@ internal class SQL_SQLite {
     /// Проверка перед сохранением: запись, изменённая здесь (по отношению к базовой копии), сверяется с
     /// её текущим состоянием в файле. Если другой пользователь изменил те же поля или удалил запись,
     /// добавляется конфликт; изменения других полей переносятся в mShild, чтобы не затереть их.
-    /// С overwriteConflicts конфликты не фиксируются, совпадающие поля остаются нашими.
+    /// С overwriteConflicts конфликты не фиксируются, совпадающие поля остаются нашими, а удалённая
+    /// запись сохраняется снова.
     /// Возвращает false, если есть конфликты.
     /// </summary>
     private bool CheckStoreConflicts(Microsoft.Data.Sqlite.SqliteConnection sqConnection, lable_redo_v4.DataBaseClass mShild,
@@ -1010,35 +1011,48 @@ internal class SQL_SQLite {
 
         var dbPrinters = ReadPrinters(sqConnection);
         foreach (var item in mShild.printer.Where(p => p.id > 0 && !p.isDeleted))
-            CheckStoreConflict(item, mShildRestored.printer.FirstOrDefault(p => p.id == item.id), dbPrinters.FirstOrDefault(p => p.id == item.id),
-                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Принтер", item.Name, item.id, Guid.Empty);
+            if (CheckStoreConflict(item, mShildRestored.printer.FirstOrDefault(p => p.id == item.id), dbPrinters.FirstOrDefault(p => p.id == item.id),
+                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Принтер", item.Name, item.id, Guid.Empty))
+                RowRestore(sqConnection, "sPrinter", item.id);
         var dbProductions = ReadProduction(sqConnection);
         foreach (var item in mShild.productions.Where(p => p.ID > 0 && !p.isDeleted))
-            CheckStoreConflict(item, mShildRestored.productions.FirstOrDefault(p => p.ID == item.ID), dbProductions.FirstOrDefault(p => p.ID == item.ID),
-                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Продукт", item.Name, item.ID, item.UniqueId);
+            if (CheckStoreConflict(item, mShildRestored.productions.FirstOrDefault(p => p.ID == item.ID), dbProductions.FirstOrDefault(p => p.ID == item.ID),
+                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Продукт", item.Name, item.ID, item.UniqueId))
+                RowRestore(sqConnection, "sProduction", item.ID);
         var dbShilds = ReadShilds(sqConnection) ?? [];
+        var restoredShilds = new HashSet<long>();
         foreach (var item in mShild.shild.Where(p => p.id > 0 && !p.isDeleted))
-            CheckStoreConflict(item, mShildRestored.shild.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
-                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId);
-        foreach (var item in mShild.fields.Where(p => p.id > 0 && !p.isDeleted))
-            CheckStoreConflict(item, mShildRestored.fields.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
-                (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId);
+            if (CheckStoreConflict(item, mShildRestored.shild.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
+                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId)) {
+                RowRestore(sqConnection, "sShilds", item.id);
+                restoredShilds.Add(item.id);
+            }
+        // A field stored again, or one of a label stored again whose row is gone too, is inserted anew.
+        foreach (var item in mShild.fields.Where(p => p.id > 0 && !p.isDeleted).ToList())
+            if (CheckStoreConflict(item, mShildRestored.fields.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
+                (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId)
+                || restoredShilds.Contains(item.ShildID) && dbFields.All(p => p.id != item.id))
+                item.id = 0;
 
         return saveResult.Conflicts.Count == 0;
     }
 
-    internal static void CheckStoreConflict<T>(T current, T? original, T? stored, Func<T, T, bool> isEqual, bool overwriteConflicts,
+    /// <summary>
+    /// Returns true when the record's row was deleted and overwriteConflicts is set: the record is
+    /// then stored again, and the caller puts its row back.
+    /// </summary>
+    internal static bool CheckStoreConflict<T>(T current, T? original, T? stored, Func<T, T, bool> isEqual, bool overwriteConflicts,
         Common.DatabaseSaveResult saveResult, string recordType, string recordName, long recordDbId, Guid recordId) where T : class {
         // Без базовой копии или без собственных изменений сверять нечего.
         if (original == null || isEqual(current, original))
-            return;
+            return false;
 
         if (stored == null) {
             if (!overwriteConflicts) {
                 var conflict = new Common.DatabaseSaveConflict { RecordType = recordType, RecordName = recordName, RecordDbId = recordDbId, RecordId = recordId, IsDeleted = true };
                 saveResult.Conflicts.Add(conflict);
             }
-            return;
+            return overwriteConflicts;
         }
 
         var members = typeof(T).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
@@ -1061,6 +1075,17 @@ internal class SQL_SQLite {
             conflict.Fields.AddRange(overlap);
             saveResult.Conflicts.Add(conflict);
         }
+        return false;
+    }
+
+    /// <summary>
+    /// Puts a deleted row back under its own id, so that links to it stay valid; the update pass of
+    /// StoreData then writes the record into it.
+    /// </summary>
+    private static void RowRestore(Microsoft.Data.Sqlite.SqliteConnection sqConnection, string table, long id) {
+        using var command = new Microsoft.Data.Sqlite.SqliteCommand($"insert into {table} (id) values (@id)", sqConnection);
+        command.Parameters.AddWithValue("@id", id);
+        command.ExecuteNonQuery();
     }
 
     // Служебные признаки окна в БД не хранятся и не сравниваются.

@@ -260,9 +260,9 @@ public partial class F_LableWindow : UserControl
         }
     }
     /// <summary>
-    /// Fields are only flagged isDeleted and never removed from mShild.fields. This keeps the
-    /// OriginalIndex values in fieldsList_Copies and the keys in barcodeTestPreviewFields valid for
-    /// the remaining fields.
+    /// Fields are flagged isDeleted, which keeps the OriginalIndex values in fieldsList_Copies and
+    /// the keys in barcodeTestPreviewFields valid for the remaining fields. A project with no
+    /// database stores every listed field on its first save, so there the field is dropped.
     /// </summary>
     private void DeleteField()
     {
@@ -277,6 +277,8 @@ public partial class F_LableWindow : UserControl
         // The preview set is keyed by the field's index in mShild.fields, so the deleted field's
         // entry is dropped here.
         barcodeTestPreviewFields.Remove(originalFieldIndex);
+        if (mSql == null)
+            RemoveFields(field => field.isDeleted);
         Open_ShildFields(shildsList_Copies[lable_list.SelectedIndex].OriginalIndex);
         RedrawShild();
         ConsoleOut.WriteLine("Поле удалено: " + fieldName);

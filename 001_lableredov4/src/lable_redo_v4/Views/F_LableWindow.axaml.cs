@@ -716,7 +716,8 @@ public partial class F_LableWindow : UserControl
 
     /// <summary>
     /// Marks the selected label and its fields deleted; the project store removes them from the
-    /// database.
+    /// database. A project with no database stores every listed item on its first save, so there
+    /// the label and its fields are dropped from the lists.
     /// </summary>
     private void DeleteShild()
     {
@@ -727,7 +728,14 @@ public partial class F_LableWindow : UserControl
         }
 
         long shildId = mShild.shild[shildIndex].id;
-        mShild.shild[shildIndex].isDeleted = true;
+        string shildName = mShild.shild[shildIndex].shildName;
+        if (mSql == null)
+        {
+            mShild.shild.RemoveAt(shildIndex);
+            RemoveFields(field => field.ShildID == shildId);
+        }
+        else
+            mShild.shild[shildIndex].isDeleted = true;
         if (mShild.fields != null)
         {
             for (int i = 0; i < mShild.fields.Count; i++)
@@ -751,7 +759,20 @@ public partial class F_LableWindow : UserControl
             Fill_ShildInfo(-1);
             RedrawShild();
         }
-        Common.ConsoleOut.WriteLine("Этикетка удалена: " + mShild.shild[shildIndex].shildName);
+        Common.ConsoleOut.WriteLine("Этикетка удалена: " + shildName);
+    }
+
+    /// <summary>
+    /// Drops the matching fields from mShild.fields; the barcode test previews of the other fields
+    /// follow them to their new indices.
+    /// </summary>
+    private void RemoveFields(Predicate<FieldClass> match)
+    {
+        var previews = barcodeTestPreviewFields.Select(i => mShild.fields[i]).ToList();
+        mShild.fields.RemoveAll(match);
+        barcodeTestPreviewFields.Clear();
+        foreach (var field in previews.Where(mShild.fields.Contains))
+            barcodeTestPreviewFields.Add(mShild.fields.IndexOf(field));
     }
 
     /// <summary>

@@ -154,8 +154,9 @@ namespace lable_redo_v4.Views
             var answer = await Common_Class.MessageBoxShowAsync(mParent, $"Удалить принтер \"{mShild.printer[index].Name}\"?", "Удаление принтера", MessageBoxButtons.YesNo, MessageBoxType.Question);
             if (answer != MessageBoxResult.Yes)
                 return;
-            // A printer that was never saved has no row to delete and is simply dropped.
-            if (mShild.printer[index].id == 0)
+            // A printer that was never saved (id 0, or its own id below 0 in a project with no
+            // database) has no row to delete and is simply dropped.
+            if (mShild.printer[index].id <= 0)
                 mShild.printer.RemoveAt(index);
             else
                 mShild.printer[index].isDeleted = true;
