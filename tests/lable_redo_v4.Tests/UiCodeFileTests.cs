@@ -1,12 +1,7 @@
-#pragma warning disable CS0618 // ISystemDialogImpl: the old dialog service these windows use
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Platform;
 using Avalonia.Headless.XUnit;
-using Avalonia.Platform.Storage;
 using Common;
 using lable_redo_v4.Services.CodeFiles;
 using lable_redo_v4.Views;
@@ -22,38 +17,6 @@ namespace lable_redo_v4.Tests;
 public class UiCodeFileTests : UiSession
 {
     const string Gtin = "04600000000017";
-
-    /// <summary>
-    /// These windows pick files through the old OpenFileDialog, whose service Avalonia binds once
-    /// per process (SystemDialog's static constructor); each headless test has its own services.
-    /// </summary>
-    public UiCodeFileTests()
-    {
-        const BindingFlags all = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", all)!.GetValue(null)!;
-        if (locator.GetType().GetMethod("GetService", all, [typeof(Type)])!.Invoke(locator, [typeof(ISystemDialogImpl)]) != null)
-            return;
-        var bind = locator.GetType().GetMethod("Bind", all)!.MakeGenericMethod(typeof(ISystemDialogImpl)).Invoke(locator, null)!;
-        bind.GetType().GetMethod("ToSingleton", all)!.MakeGenericMethod(typeof(ISystemDialogImpl).Assembly
-            .GetType("Avalonia.Controls.Platform.SystemDialogImpl")!).Invoke(bind, null);
-    }
-
-    /// <summary>
-    /// PickFile for the old OpenFileDialog, which asks the window's pickers whether they can open
-    /// a file before it opens one.
-    /// </summary>
-    static void PickCodeFile(TopLevel window, string path)
-    {
-        var pickers = DispatchProxy.Create<IStorageProvider, OpeningPickers>();
-        typeof(FilePickers).GetField("next", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(pickers, path);
-        typeof(TopLevel).GetField("_storageProvider", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, pickers);
-    }
-
-    public class OpeningPickers : FilePickers
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.Name == "get_CanOpen" ? true : base.Invoke(method, args);
-    }
 
     /// <summary>Two codes with key and tail, the first one twice, and a line that is no code.</summary>
     static readonly string[] CodeLines =
@@ -95,7 +58,7 @@ public class UiCodeFileTests : UiSession
         var orders = Named<ComboBox>(qc, "qc_order");
         Assert.Equal(["Все задания", "1 Заказ 1"], orders.Items);
         orders.SelectedIndex = 1;
-        PickCodeFile(main, csv);
+        PickFileInOldDialog(main, csv);
         Click(qc, "Загрузить коды из файла");
         await MessageBox(main, "Из файла codes.csv прочитано кодов: 3, не распознано строк: 1.");
 
@@ -161,7 +124,7 @@ public class UiCodeFileTests : UiSession
 
         Click(await Panel<F_PrintWindow>(main), "Печать ЧЗ из файла");
         var w = await Dialog<K_PrintInLine>(main);
-        PickCodeFile(w, csv);
+        PickFileInOldDialog(w, csv);
         Click(Named<Button>(w, "storeDB_search"));
         await WaitUntil(() => Named<TextBox>(w, "printfromfile_qc_available").Text == "3", "codes read");
         Assert.Equal(csv, Named<TextBox>(w, "printfromfile_qc_filename").Text);

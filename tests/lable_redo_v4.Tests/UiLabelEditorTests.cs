@@ -287,6 +287,63 @@ public class UiLabelEditorTests : UiSession
         Assert.Equal(File.ReadAllBytes(png), image.image);
     }
 
+    /// <summary>
+    /// A 10 x 6 mm image field on the label of a saved project whose printer is the stand-in,
+    /// selected; its picture is black above and white below.
+    /// </summary>
+    async Task<(MainWindow main, F_LableWindow view)> OpenImageField(PrinterStandIn printer, string model)
+    {
+        using var bitmap = new SkiaSharp.SKBitmap(24, 16);
+        bitmap.Erase(SkiaSharp.SKColors.White);
+        using (var canvas = new SkiaSharp.SKCanvas(bitmap))
+            canvas.DrawRect(0, 0, 24, 8, new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Black });
+        byte[] png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
+        var (main, _, view) = await OpenLabels(p =>
+        {
+            (p.printer[0].IP, p.printer[0].Model) = (printer.IP, model);
+            p.fields.Add(new FieldClass(FieldTypes.Image, 0) { Wmm = 10, Hmm = 6, image = png, imageName = "logo.png" });
+        });
+        Named<ListBox>(view, "field_list").SelectedIndex = 1;
+        return (main, view);
+    }
+
+    /// <summary>The graphic the printer stored: the picture at the field's size in dots (8 a mm).</summary>
+    static void AssertGraphic(byte[] bmp)
+    {
+        using var graphic = SkiaSharp.SKBitmap.Decode(bmp);
+        Assert.Equal((80, 48), (graphic.Width, graphic.Height));
+        Assert.Equal((SkiaSharp.SKColors.Black, SkiaSharp.SKColors.White), (graphic.GetPixel(40, 10), graphic.GetPixel(40, 40)));
+    }
+
+    /// <summary>E8/R6: "Файл загрузки" writes a file that, sent to the label's TSC printer, stores the picture.</summary>
+    [AvaloniaFact]
+    public async Task AnImageIsWrittenToALoadFileForTheLabelsTscPrinter()
+    {
+        using var printer = new PrinterStandIn(tsc: true);
+        var (main, view) = await OpenImageField(printer, "TSC");
+        string file = System.IO.Path.Combine(Dir, "logo.tsc");
+        PickFileInOldDialog(main, file);
+        ScrollAndClick(ButtonOf(view, "Файл загрузки"));
+        Click(await MessageBox(main, "Файл печати создан."), "ОК");
+
+        using (var tcp = new System.Net.Sockets.TcpClient(printer.IP, 9100))
+            tcp.GetStream().Write(File.ReadAllBytes(file));
+        await WaitUntil(() => printer.Files.ContainsKey("LOGO.BMP"), "graphic stored");
+        AssertGraphic(printer.Files["LOGO.BMP"]);
+    }
+
+    /// <summary>E8/R6: "В принтер" stores the picture in the label's Godex printer.</summary>
+    [AvaloniaFact]
+    public async Task AnImageIsSentToTheLabelsGodexPrinter()
+    {
+        using var printer = new PrinterStandIn(tsc: false);
+        var (main, view) = await OpenImageField(printer, "GODEX");
+        ScrollAndClick(ButtonOf(view, "В принтер"));
+        await MessageBox(main, "Загрузка изображения завершена");
+        await WaitUntil(() => printer.Files.ContainsKey("LOGO"), "graphic stored");
+        AssertGraphic(printer.Files["LOGO"]);
+    }
+
     [AvaloniaFact]
     public async Task TheFullScreenPreviewSelectsAndMovesFieldsOfTheEditor()
     {

@@ -1,7 +1,9 @@
+#pragma warning disable CS0618 // ISystemDialogImpl: the old dialog service some windows use
 using System.Diagnostics;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Platform;
 using Avalonia.Dialogs;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -145,6 +147,33 @@ public abstract class UiSession : IDisposable
 
     /// <summary>The next file picker the window opens is answered with this file, as a user picks it.</summary>
     protected static void PickFile(TopLevel window, string path) => FilePickers.Answer(window, path);
+
+    /// <summary>
+    /// PickFile for the old Open/SaveFileDialog, which asks the window's pickers whether they can
+    /// open or save a file first. Avalonia binds that dialog's service once per process
+    /// (SystemDialog's static constructor) while each headless test has its own services, so it is
+    /// bound here.
+    /// </summary>
+    protected static void PickFileInOldDialog(TopLevel window, string path)
+    {
+        const BindingFlags all = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", all)!.GetValue(null)!;
+        if (locator.GetType().GetMethod("GetService", all, [typeof(Type)])!.Invoke(locator, [typeof(ISystemDialogImpl)]) == null)
+        {
+            var bind = locator.GetType().GetMethod("Bind", all)!.MakeGenericMethod(typeof(ISystemDialogImpl)).Invoke(locator, null)!;
+            bind.GetType().GetMethod("ToSingleton", all)!.MakeGenericMethod(typeof(ISystemDialogImpl).Assembly
+                .GetType("Avalonia.Controls.Platform.SystemDialogImpl")!).Invoke(bind, null);
+        }
+        var pickers = DispatchProxy.Create<IStorageProvider, OldDialogPickers>();
+        typeof(FilePickers).GetField("next", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(pickers, path);
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, pickers);
+    }
+
+    public class OldDialogPickers : FilePickers
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.Name is "get_CanOpen" or "get_CanSave" ? true : base.Invoke(method, args);
+    }
 
     /// <summary>Windows owned by the main window and by its dialogs, oldest first.</summary>
     protected static IEnumerable<Window> OpenWindows(Window owner) =>

@@ -237,6 +237,23 @@ namespace Printers
         }
 
         /// <summary>
+        /// Stores one BMP graphic in the Godex memory under the given name (~EB,name,size followed
+        /// by the file).
+        /// </summary>
+        public bool GodexDownloadBmp(byte[] data, string name)
+        {
+            if (data == null || string.IsNullOrWhiteSpace(name)) return false;
+            try
+            {
+                return send(GodexGraphicCommand(data, name));
+            }
+            finally
+            {
+                closeport();
+            }
+        }
+
+        /// <summary>
         /// Fonts in the Godex memory (~MDIRF), one entry a line such as "M:ARIAL.TTF". Null when
         /// the printer does not answer.
         /// </summary>
@@ -290,35 +307,32 @@ namespace Printers
         /// <summary>
         /// Writes the same bytes TscDownloadBmp sends into a file, to be sent to the printer later.
         /// </summary>
-        public static bool TscDownloadbmp(byte[] data, string name, string filePath)
-        {
-            try
-            {
-                if (data == null || string.IsNullOrWhiteSpace(name)) return false;
-                File.WriteAllBytes(filePath, TscDownloadCommand(data, name));
-                return true;
-            }
-            catch (Exception ex)
-            {
-                Common.Logging.LogCatch(ex, $"TscDownloadbmp: {filePath}");
-                return false;
-            }
-        }
+        public static bool TscDownloadbmp(byte[] data, string name, string filePath) =>
+            !string.IsNullOrWhiteSpace(name) && WriteCommandFile(data, () => TscDownloadCommand(data, name), filePath, "TscDownloadbmp");
 
         /// <summary>
         /// Writes the same bytes the instance GodexDownloadFont sends into a file.
         /// </summary>
-        public static bool GodexDownloadFont(byte[] data, char slot, string fontName, string filePath)
+        public static bool GodexDownloadFont(byte[] data, char slot, string fontName, string filePath) =>
+            WriteCommandFile(data, () => GodexDownloadCommand(data, slot, fontName), filePath, "GodexDownloadFont");
+
+        /// <summary>
+        /// Writes the same bytes the instance GodexDownloadBmp sends into a file.
+        /// </summary>
+        public static bool GodexDownloadBmp(byte[] data, string name, string filePath) =>
+            !string.IsNullOrWhiteSpace(name) && WriteCommandFile(data, () => GodexGraphicCommand(data, name), filePath, "GodexDownloadBmp");
+
+        static bool WriteCommandFile(byte[] data, Func<byte[]> command, string filePath, string caller)
         {
             try
             {
                 if (data == null) return false;
-                File.WriteAllBytes(filePath, GodexDownloadCommand(data, slot, fontName));
+                File.WriteAllBytes(filePath, command());
                 return true;
             }
             catch (Exception ex)
             {
-                Common.Logging.LogCatch(ex, $"GodexDownloadFont: {filePath}");
+                Common.Logging.LogCatch(ex, $"{caller}: {filePath}");
                 return false;
             }
         }
@@ -338,19 +352,19 @@ namespace Printers
             printerClient = null;
         }
 
-        static byte[] TscDownloadCommand(byte[] data, string name)
-        {
-            var command = new List<byte>(data.Length + 64);
-            command.AddRange(Encoding.ASCII.GetBytes($"DOWNLOAD F,\"{name.Trim()}\",{data.Length},"));
-            command.AddRange(data);
-            command.AddRange(CRLF_byte);
-            return command.ToArray();
-        }
+        static byte[] TscDownloadCommand(byte[] data, string name) =>
+            DownloadCommand($"DOWNLOAD F,\"{name.Trim()}\",{data.Length},", data);
 
-        static byte[] GodexDownloadCommand(byte[] data, char slot, string fontName)
+        static byte[] GodexDownloadCommand(byte[] data, char slot, string fontName) =>
+            DownloadCommand($"~T,{char.ToUpperInvariant(slot)},{data.Length},{fontName.Trim()}\r\n", data);
+
+        static byte[] GodexGraphicCommand(byte[] data, string name) =>
+            DownloadCommand($"~EB,{name.Trim()},{data.Length}\r\n", data);
+
+        static byte[] DownloadCommand(string header, byte[] data)
         {
             var command = new List<byte>(data.Length + 64);
-            command.AddRange(Encoding.ASCII.GetBytes($"~T,{char.ToUpperInvariant(slot)},{data.Length},{fontName.Trim()}\r\n"));
+            command.AddRange(Encoding.ASCII.GetBytes(header));
             command.AddRange(data);
             command.AddRange(CRLF_byte);
             return command.ToArray();

@@ -619,13 +619,62 @@ public partial class F_LableWindow : UserControl
         // An empty selection yields null.
         return files.FirstOrDefault();
     }
-    private void ImageCreateLoadFile_Clicked(object? sender, RoutedEventArgs args)
+    /// <summary>
+    /// Writes the selected image field's picture to a file that stores it as a graphic in the
+    /// label's printer, as K_InstallFonts does for a font.
+    /// </summary>
+    private async void ImageCreateLoadFile_Clicked(object? sender, RoutedEventArgs args)
     {
         ConsoleOut.WriteLine("Изображение: создать файл загрузки");
+        if (ImageGraphic() is not (var printer, var bmp, var name)) return;
+        var model = printer.GetPrinterModel();
+        var file = await K_InstallFonts.AskLoadFilePath(mParent, model);
+        if (file == null) return;
+        if (model == Printers.PrinterModels.TSC ? Printers.PrinterDriverIP.TscDownloadbmp(bmp, name + ".BMP", file) : Printers.PrinterDriverIP.GodexDownloadBmp(bmp, name, file))
+            MessageBoxShow(mParent, "Файл печати создан.", "Создание файла печати", MessageBoxButtons.Ok, MessageBoxType.Information);
+        else
+            MessageBoxShow(mParent, "Ошибка создания файла");
     }
-    private void ImageLoadToPrinter_Clicked(object? sender, RoutedEventArgs args)
+    /// <summary>Sends the selected image field's picture to the label's printer as a stored graphic.</summary>
+    private async void ImageLoadToPrinter_Clicked(object? sender, RoutedEventArgs args)
     {
         ConsoleOut.WriteLine("Изображение: загрузить в принтер");
+        if (ImageGraphic() is not (var printer, var bmp, var name)) return;
+        var model = printer.GetPrinterModel();
+        if (model != Printers.PrinterModels.TSC && model != Printers.PrinterModels.GODEX)
+        {
+            MessageBoxShow(mParent, "Неизвестный принтер.");
+            return;
+        }
+        var driver = new Printers.PrinterDriverIP(printer);
+        if (await Task.Run(() => model == Printers.PrinterModels.TSC ? driver.TscDownloadBmp(bmp, name + ".BMP") : driver.GodexDownloadBmp(bmp, name)))
+            MessageBoxShow(mParent, "Загрузка изображения завершена", "Запись изображения", MessageBoxButtons.Ok, MessageBoxType.Success);
+        else
+            MessageBoxShow(mParent, "Не удалось загрузить изображение!", "Запись изображения", MessageBoxButtons.Ok, MessageBoxType.Error);
+    }
+    /// <summary>
+    /// The selected image field's picture as the label's printer stores it: the field's one-bit
+    /// bitmap, as it is printed, in a BMP file named after the picture. Null, after a message,
+    /// without a printer or a picture.
+    /// </summary>
+    private (PrinterClass printer, byte[] bmp, string name)? ImageGraphic()
+    {
+        int shildIndex = GetSelectedShildOriginalIndex();
+        if (mShild == null || shildIndex < 0 || field_list.SelectedIndex < 0 || field_list.SelectedIndex >= fieldsList_Copies.Count) return null;
+        var field = mShild.fields[fieldsList_Copies[field_list.SelectedIndex].OriginalIndex];
+        var printer = mShild.printer?.FirstOrDefault(p => p.id == mShild.shild[shildIndex].PrinterID);
+        if (printer == null)
+        {
+            MessageBoxShow(mParent, "Не выбран принтер");
+            return null;
+        }
+        var info = field.image == null ? null : GetByteArrayFromBitmap(field.image, field.Wmm * printer.PPM, field.Hmm * printer.PPM, field.Angle, true);
+        if (info?.data == null)
+        {
+            MessageBoxShow(mParent, "Не загружено изображение");
+            return null;
+        }
+        return (printer, info.ToBmp(), Path.GetFileNameWithoutExtension(field.imageName).ToUpper());
     }
     private void OnPointerPressed(object? sender, PointerPressedEventArgs e)
     {

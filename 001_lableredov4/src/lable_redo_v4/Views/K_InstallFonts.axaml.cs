@@ -583,38 +583,10 @@ public partial class K_InstallFonts : Window
 			Common.Common_Class.MessageBoxShow(mParent, "Ошибка данных файла шрифта");
 			return;
 		}
-		var dialog = new SaveFileDialog
-		{
-			Title = "Выберите файл",
-		};
-		dialog.Directory = ((mParent.mParam != null) && (mParent.mParam.LastWorkDir != "") && (Directory.Exists(mParent.mParam.LastWorkDir))) ?
-			mParent.mParam.LastWorkDir : ApplicationPaths.BaseDirectory;
-		if (pm == PrinterModels.TSC)
-			dialog.Filters.Add(new FileDialogFilter
-			{
-				Name = "TSC files",
-				Extensions = { "tsc" }
-			});
-		else
-			dialog.Filters.Add(new FileDialogFilter
-			{
-				Name = "Godex files",
-				Extensions = { "gdx" }
-			});
-		dialog.Filters.Add(new FileDialogFilter
-		{
-			Name = "All files",
-			Extensions = { "*" }
-		});
-		var result = await dialog.ShowAsync(mParent);
-		if (result == null || result.Length <= 0)
+		var result = await AskLoadFilePath(mParent, pm);
+		if (result == null)
 		{
 			return;
-		}
-		// Remembers the chosen folder for the next save dialog.
-		if ((mParent.mParam.LastStorePrintFileDirectory != Path.GetDirectoryName(result)))
-		{
-			mParent.mParam.LastStorePrintFileDirectory = Path.GetDirectoryName(result);
 		}
 		if (pm == PrinterModels.TSC)
 		{
@@ -643,6 +615,48 @@ public partial class K_InstallFonts : Window
 				Common.Common_Class.MessageBoxShow(mParent, "Ошибка создания файла");
 		}
 		return;
+	}
+
+	/// <summary>
+	/// Asks where to write a load file for a printer of the given model: *.tsc for TSC, *.gdx for
+	/// any other. Remembers the folder; null when cancelled.
+	/// </summary>
+	internal static async Task<string?> AskLoadFilePath(MainWindow mParent, PrinterModels pm)
+	{
+		var dialog = new SaveFileDialog
+		{
+			Title = "Выберите файл",
+		};
+		dialog.Directory = ((mParent.mParam != null) && (mParent.mParam.LastWorkDir != "") && (Directory.Exists(mParent.mParam.LastWorkDir))) ?
+			mParent.mParam.LastWorkDir : ApplicationPaths.BaseDirectory;
+		if (pm == PrinterModels.TSC)
+			dialog.Filters.Add(new FileDialogFilter
+			{
+				Name = "TSC files",
+				Extensions = { "tsc" }
+			});
+		else
+			dialog.Filters.Add(new FileDialogFilter
+			{
+				Name = "Godex files",
+				Extensions = { "gdx" }
+			});
+		dialog.Filters.Add(new FileDialogFilter
+		{
+			Name = "All files",
+			Extensions = { "*" }
+		});
+		var result = await dialog.ShowAsync(mParent);
+		if (result == null || result.Length <= 0)
+		{
+			return null;
+		}
+		// Remembers the chosen folder for the next save dialog.
+		if ((mParent.mParam.LastStorePrintFileDirectory != Path.GetDirectoryName(result)))
+		{
+			mParent.mParam.LastStorePrintFileDirectory = Path.GetDirectoryName(result);
+		}
+		return result;
 	}
 
 	/// <summary>

@@ -1,16 +1,19 @@
+// Stand-in for a TSC (TSPL) or Godex (EZPL) label printer, a device that isn't here. The label
+// program's printing is tried against it (Program.cs) and the tests use it.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
-namespace lable_redo_v4.Tests;
+namespace Printers.StandIn;
 
 /// <summary>
-/// A TSC (TSPL) or Godex (EZPL) printer on its own loopback address, port 9100 (the port the
-/// program uses). It takes parallel connections, counts labels into a buffer that drains one label
-/// per tick unless paper is out or the printer is paused, clears the buffer, answers the status
-/// queries, keeps font files and the last full-page bitmap, and records the other command lines.
+/// A TSC (TSPL) or Godex (EZPL) printer on the given or its own loopback address, port 9100 (the
+/// port the program uses). It takes parallel connections, counts labels into a buffer that drains
+/// one label per tick unless paper is out or the printer is paused, clears the buffer, answers the
+/// status queries, keeps font and graphic files and the last full-page bitmap, and records the
+/// other command lines. Received is told each command line, with a binary payload as its length.
 /// </summary>
-sealed class PrinterStandIn : IDisposable
+public sealed class PrinterStandIn : IDisposable
 {
     static int nextAddress;
     readonly TcpListener listener;
@@ -27,14 +30,15 @@ sealed class PrinterStandIn : IDisposable
     /// <summary>Last bitmap: TSC BITMAP payload, or the Godex ~G rows joined.</summary>
     public byte[] Bitmap = Array.Empty<byte>();
     public int BitmapWidthBytes, BitmapHeight;
+    public Action<string>? Received;
 
-    public PrinterStandIn(bool tsc, int drainMs = 30)
+    public PrinterStandIn(bool tsc, int drainMs = 30, string? address = null)
     {
         this.tsc = tsc;
         for (int attempt = 0; ; attempt++)
         {
             int n = Interlocked.Increment(ref nextAddress);
-            string ip = $"127.91.{Environment.ProcessId % 250}.{n % 250 + 1}";
+            string ip = address ?? $"127.91.{Environment.ProcessId % 250}.{n % 250 + 1}";
             var l = new TcpListener(IPAddress.Parse(ip), 9100);
             try { l.Start(); listener = l; IP = ip; break; }
             catch (SocketException) when (attempt < 20) { }
@@ -83,8 +87,9 @@ sealed class PrinterStandIn : IDisposable
                 if (b < 0) return;
                 if (b == 0x1B)
                 {
-                    input.ReadByte();
-                    Escape((char)input.ReadByte(), net);
+                    char prefix = (char)input.ReadByte(), command = (char)input.ReadByte();
+                    Received?.Invoke($"<ESC>{prefix}{command}");
+                    Escape(command, net);
                     continue;
                 }
                 if (graphic && b == 'G')
@@ -92,6 +97,7 @@ sealed class PrinterStandIn : IDisposable
                     int wb = input.ReadByte();
                     var row = Read(input, wb);
                     Read(input, 2);
+                    Received?.Invoke($"G <{wb} bytes>");
                     lock (gate) { Bitmap = Bitmap.Concat(row).ToArray(); BitmapWidthBytes = wb; BitmapHeight++; }
                     continue;
                 }
@@ -101,6 +107,7 @@ sealed class PrinterStandIn : IDisposable
                 while (b != '\n' && !(payload = Payload(line, input))) line.Add((byte)(b = Read(input, 1)[0]));
                 if (payload) continue;
                 string text = Encoding.UTF8.GetString(line.ToArray()).TrimEnd('\r', '\n');
+                Received?.Invoke(text);
                 if (text == "~G") { lock (gate) { Bitmap = Array.Empty<byte>(); BitmapHeight = 0; } graphic = true; }
                 else Command(text, input, net);
             }
@@ -125,18 +132,21 @@ sealed class PrinterStandIn : IDisposable
             int wb = int.Parse(parts[2]), h = int.Parse(parts[3]);
             var data = Read(input, wb * h);
             lock (gate) { Bitmap = data; BitmapWidthBytes = wb; BitmapHeight = h; lines.Add(text); }
+            Received?.Invoke($"{text} <{data.Length} bytes>");
             return true;
         }
         if (tsc && text.StartsWith("DOWNLOAD F,") && parts.Length == 4)
         {
             var data = Read(input, int.Parse(parts[2]));
             lock (gate) files[parts[1].Trim('"')] = data;
+            Received?.Invoke($"{text} <{data.Length} bytes>");
             return true;
         }
         if (!tsc && text.Length > 1 && text[0] == 'Q' && char.IsDigit(text[1]) && text.EndsWith('\r'))
         {
-            Read(input, int.Parse(parts[2]) * int.Parse(parts[3].TrimEnd('\r')));
+            var data = Read(input, int.Parse(parts[2]) * int.Parse(parts[3].TrimEnd('\r')));
             lock (gate) lines.Add(text.TrimEnd('\r'));
+            Received?.Invoke($"{text.TrimEnd('\r')} <{data.Length} bytes>");
             return true;
         }
         return false;
@@ -180,10 +190,11 @@ sealed class PrinterStandIn : IDisposable
         else if (text == "~S,STATUS") Reply(net, $"{status:00},00000\r\n");
         else if (text == "~MDIRF") Reply(net, string.Concat(Files.Keys.Select(k => k + "\r\n")));
         else if (text.StartsWith("~MDELF,")) lock (gate) foreach (var k in files.Keys.Where(k => k[0] == parts[1][0]).ToList()) files.Remove(k);
-        else if (text.StartsWith("~T,"))
+        else if (text.StartsWith("~T,") || text.StartsWith("~EB,"))
         {
             var data = Read(input, int.Parse(parts[2]));
-            lock (gate) files[$"{parts[1]}:{parts[3]}.TTF"] = data;
+            lock (gate) files[text[1] == 'T' ? $"{parts[1]}:{parts[3]}.TTF" : parts[1]] = data;
+            Received?.Invoke($"<{data.Length} bytes>");
         }
         else if (text.StartsWith("^P")) lock (gate) { copies = int.Parse(text[2..]); lines.Add(text); }
         else if (text == "E") lock (gate) { inBuffer += copies; lines.Add(text); }
