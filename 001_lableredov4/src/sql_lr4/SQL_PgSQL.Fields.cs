@@ -19,13 +19,11 @@ namespace sql_lr4
         /// </summary>
         static int FieldUpdate(MainWindow mParent, lable_redo_v4.FieldClass pc, NpgsqlConnection sqConnection, bool isUpdateUuid, bool failFast = false)
         {
-            string kk = "";
-            string? kk_val = null;
+            object? kk_val = null;
             long ix = pc.id;
 
-            // Базовые шаблоны
-            string a_str_min = "update sFields set {0} = {2} where id = {1}";
-            string a_str_text = "update sFields set {0} = @value where id = {1}";
+            // Базовый шаблон: значение и id идут параметрами
+            string a_str_value = "update sFields set {0} = @value where id = @id";
 
             List<string> fieldList = new();
             NpgsqlCommand sqCommand = new();
@@ -45,65 +43,58 @@ namespace sql_lr4
                 {
                     try
                     {
-                        kk = "";
                         kk_val = null;
                         switch (s.ToUpper())
                         {
                             case "SHILDNUM":
-                                kk = string.Format(a_str_min, s, ix, pc.ShildID);
+                                kk_val = pc.ShildID;
                                 break;
                             case "ISUSE":
-                                kk = string.Format(a_str_min, s, ix, pc.isUse);
+                                kk_val = pc.isUse;
                                 break;
                             case "TYPE":
-                                kk = string.Format(a_str_min, s, ix, (int)pc.fType);
+                                kk_val = (int)pc.fType;
                                 break;
                             case "ADDIN":
-                                kk = string.Format(a_str_min, s, ix, pc.Addin);
+                                kk_val = pc.Addin;
                                 break;
                             case "FIELDNAME":
-                                kk = string.Format(a_str_text, s, ix);
                                 kk_val = $"{pc.Name}";
                                 break;
                             case "X":
-                                kk = string.Format(a_str_min, s, ix, pc.Xmm);
+                                kk_val = pc.Xmm;
                                 break;
                             case "Y":
-                                kk = string.Format(a_str_min, s, ix, pc.Ymm);
+                                kk_val = pc.Ymm;
                                 break;
                             case "W":
-                                kk = string.Format(a_str_min, s, ix, pc.Wmm);
+                                kk_val = pc.Wmm;
                                 break;
                             case "H":
-                                kk = string.Format(a_str_min, s, ix, pc.Hmm);
+                                kk_val = pc.Hmm;
                                 break;
                             case "ANGLE":
-                                kk = string.Format(a_str_min, s, ix, pc.Angle);
+                                kk_val = pc.Angle;
                                 break;
                             case "SFORMAT":
-                                kk = string.Format(a_str_text, s, ix);
                                 kk_val = $"{pc.sFormat}";
                                 break;
                             case "SFONTSIZE":
-                                kk = string.Format(a_str_min, s, ix, pc.FontSize);
+                                kk_val = pc.FontSize;
                                 break;
                             case "SFONTNAME":
-                                kk = string.Format(a_str_text, s, ix);
                                 kk_val = $"{pc.FontName}";
                                 break;
                             case "CONTENT":
-                                kk = string.Format(a_str_text, s, ix);
                                 kk_val = $"{pc.Content}";
                                 break;
                         }
-                        if (kk != "")
+                        if (kk_val != null)
                         {
-                            sqCommand.CommandText = kk;
+                            sqCommand.CommandText = string.Format(a_str_value, s);
                             sqCommand.Parameters.Clear();
-                            if (kk_val != null)
-                            {
-                                sqCommand.Parameters.AddWithValue("@value", kk_val);
-                            }
+                            sqCommand.Parameters.AddWithValue("@value", kk_val);
+                            sqCommand.Parameters.AddWithValue("@id", ix);
                             sqCommand.ExecuteNonQuery();
                         }
                     }

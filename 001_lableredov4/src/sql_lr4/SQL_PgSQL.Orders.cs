@@ -54,17 +54,19 @@ namespace sql_lr4
                 if (LineId > 0)
                 {
                     squery = OrderId > 0
-                        ? string.Format("SELECT * FROM sOrders where  ID = {0} and (LineId=0 or LineId={1}) {2} order by id", OrderId, LineId, sIsOnlyOpened)
-                        : string.Format("SELECT * FROM sOrders where  (LineId=0 or LineId={0}) {1} order by id", LineId, sIsOnlyOpened);
+                        ? string.Format("SELECT * FROM sOrders where  ID = @orderId and (LineId=0 or LineId=@lineId) {0} order by id", sIsOnlyOpened)
+                        : string.Format("SELECT * FROM sOrders where  (LineId=0 or LineId=@lineId) {0} order by id", sIsOnlyOpened);
                 }
                 else
                 {
                     squery = OrderId > 0
-                        ? string.Format("SELECT * FROM sOrders where  ID = {0}  {1} order by id", OrderId, sIsOnlyOpened)
+                        ? string.Format("SELECT * FROM sOrders where  ID = @orderId  {0} order by id", sIsOnlyOpened)
                         : string.Format("SELECT * FROM sOrders   {0} order by id", isOnlyOpened ? "where isClosed = 0 " : "");
                 }
 
                 NpgsqlCommand cmd = new NpgsqlCommand(squery, sqConnection);
+                cmd.Parameters.AddWithValue("@orderId", OrderId);
+                cmd.Parameters.AddWithValue("@lineId", LineId);
                 List<OrderClass> data = new List<OrderClass>();
                 using (NpgsqlDataReader reader = cmd.ExecuteReader())
                 {
