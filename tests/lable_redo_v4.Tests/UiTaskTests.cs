@@ -106,5 +106,6 @@ public class UiTaskTests : UiSession
         await WaitUntil(() => lines.Lines.Count == 1, "line deleted");
         Assert.Equal(5, Assert.Single(new sql_lr4.SQL_Data(null!, slf).ReadLineInfo()!).LineId);
         Click(edit, "Закрыть");
+        await WaitUntil(() => Named<ComboBox>(create, "createorder_line_cb").Items.Cast<int>().SequenceEqual([5]), "order's line list");
     }
 }

@@ -539,6 +539,10 @@ namespace lable_redo_v4.Views
         {
             var win = new K_EditLineList(mParent, mShild, mParam, mSql);
             await win.ShowDialog(mParent);
+            // The line list offers the lines as edited, with the chosen one kept.
+            var lineId = createorder_line_cb.SelectedItem;
+            FillLines();
+            createorder_line_cb.SelectedItem = lineId;
         }
 
         private async void EditDopParams_Clicked(Object sender, RoutedEventArgs args)
