@@ -506,32 +506,9 @@ namespace sql_lr4
             var restored = mShildRestored!;
             var dbFields = ReadFields(sqConnection) ?? new List<FieldClass>();
             Common.GFonts.FillGogexIndex(ref dbFields, restored.gfonts ?? new List<Common.GFonts>());
-            var dbPrinters = ReadPrinters(sqConnection) ?? new List<PrinterClass>();
-            foreach (var item in mShild.printer.Where(p => p.id > 0 && !p.isDeleted))
-                if (SQL_SQLite.CheckStoreConflict(item, restored.printer.FirstOrDefault(p => p.id == item.id), dbPrinters.FirstOrDefault(p => p.id == item.id),
-                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Принтер", item.Name, item.id, Guid.Empty))
-                    RowRestore(sqConnection, "sPrinter", item.id, Guid.Empty);
-            var dbProductions = ReadProduction(sqConnection) ?? new List<ProductionClass>();
-            foreach (var item in (mShild.productions ?? new List<ProductionClass>()).Where(p => p.ID > 0 && !p.isDeleted))
-                if (SQL_SQLite.CheckStoreConflict(item, restored.productions?.FirstOrDefault(p => p.ID == item.ID), dbProductions.FirstOrDefault(p => p.ID == item.ID),
-                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Продукт", item.Name, item.ID, item.UniqueId))
-                    RowRestore(sqConnection, "sProduction", item.ID, item.UniqueId);
-            var dbShilds = ReadShilds(sqConnection) ?? new List<ShildClass>();
-            var restoredShilds = new HashSet<long>();
-            foreach (var item in (mShild.shild ?? new List<ShildClass>()).Where(p => p.id > 0 && !p.isDeleted))
-                if (SQL_SQLite.CheckStoreConflict(item, restored.shild?.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
-                    (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId))
-                {
-                    RowRestore(sqConnection, "sShilds", item.id, item.UniqueId);
-                    restoredShilds.Add(item.id);
-                }
-            // A field stored again, or one of a label stored again whose row is gone too, is inserted anew.
-            foreach (var item in (mShild.fields ?? new List<FieldClass>()).Where(p => p.id > 0 && !p.isDeleted).ToList())
-                if (SQL_SQLite.CheckStoreConflict(item, restored.fields?.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
-                    (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId)
-                    || restoredShilds.Contains(item.ShildID) && dbFields.All(p => p.id != item.id))
-                    item.id = 0;
-            return saveResult.Conflicts.Count == 0;
+            return SQL_SQLite.CheckRecordConflicts(mShild, restored, ReadPrinters(sqConnection) ?? new List<PrinterClass>(),
+                ReadProduction(sqConnection) ?? new List<ProductionClass>(), ReadShilds(sqConnection) ?? new List<ShildClass>(), dbFields,
+                overwriteConflicts, saveResult, (table, id, uniqueId) => RowRestore(sqConnection, table, id, uniqueId));
         }
 
         /// <summary>

@@ -1009,27 +1009,36 @@ internal class SQL_SQLite {
         var dbFields = ReadFields(sqConnection) ?? [];
         Common.GFonts.FillGogexIndex(ref dbFields, mShildRestored.gfonts ?? []);
 
-        var dbPrinters = ReadPrinters(sqConnection);
+        return CheckRecordConflicts(mShild, mShildRestored, ReadPrinters(sqConnection), ReadProduction(sqConnection), ReadShilds(sqConnection) ?? [],
+            dbFields, overwriteConflicts, saveResult, (table, id, _) => RowRestore(sqConnection, table, id));
+    }
+
+    /// <summary>
+    /// The conflict check of every record changed here (CheckStoreConflict), against the rows read
+    /// from the database, for the back ends that check conflicts. rowRestore(table, id, UUID) puts
+    /// back the row of a record stored again; a field stored again, or one of a label stored again
+    /// whose row is gone too, is inserted anew. Returns false when there are conflicts.
+    /// </summary>
+    internal static bool CheckRecordConflicts(lable_redo_v4.DataBaseClass mShild, lable_redo_v4.DataBaseClass restored,
+        List<lable_redo_v4.PrinterClass> dbPrinters, List<lable_redo_v4.ProductionClass> dbProductions, List<lable_redo_v4.ShildClass> dbShilds,
+        List<lable_redo_v4.FieldClass> dbFields, bool overwriteConflicts, Common.DatabaseSaveResult saveResult, Action<string, long, Guid> rowRestore) {
         foreach (var item in mShild.printer.Where(p => p.id > 0 && !p.isDeleted))
-            if (CheckStoreConflict(item, mShildRestored.printer.FirstOrDefault(p => p.id == item.id), dbPrinters.FirstOrDefault(p => p.id == item.id),
+            if (CheckStoreConflict(item, restored.printer.FirstOrDefault(p => p.id == item.id), dbPrinters.FirstOrDefault(p => p.id == item.id),
                 (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Принтер", item.Name, item.id, Guid.Empty))
-                RowRestore(sqConnection, "sPrinter", item.id);
-        var dbProductions = ReadProduction(sqConnection);
-        foreach (var item in mShild.productions.Where(p => p.ID > 0 && !p.isDeleted))
-            if (CheckStoreConflict(item, mShildRestored.productions.FirstOrDefault(p => p.ID == item.ID), dbProductions.FirstOrDefault(p => p.ID == item.ID),
+                rowRestore("sPrinter", item.id, Guid.Empty);
+        foreach (var item in (mShild.productions ?? []).Where(p => p.ID > 0 && !p.isDeleted))
+            if (CheckStoreConflict(item, restored.productions?.FirstOrDefault(p => p.ID == item.ID), dbProductions.FirstOrDefault(p => p.ID == item.ID),
                 (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Продукт", item.Name, item.ID, item.UniqueId))
-                RowRestore(sqConnection, "sProduction", item.ID);
-        var dbShilds = ReadShilds(sqConnection) ?? [];
+                rowRestore("sProduction", item.ID, item.UniqueId);
         var restoredShilds = new HashSet<long>();
-        foreach (var item in mShild.shild.Where(p => p.id > 0 && !p.isDeleted))
-            if (CheckStoreConflict(item, mShildRestored.shild.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
+        foreach (var item in (mShild.shild ?? []).Where(p => p.id > 0 && !p.isDeleted))
+            if (CheckStoreConflict(item, restored.shild?.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
                 (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId)) {
-                RowRestore(sqConnection, "sShilds", item.id);
+                rowRestore("sShilds", item.id, item.UniqueId);
                 restoredShilds.Add(item.id);
             }
-        // A field stored again, or one of a label stored again whose row is gone too, is inserted anew.
-        foreach (var item in mShild.fields.Where(p => p.id > 0 && !p.isDeleted).ToList())
-            if (CheckStoreConflict(item, mShildRestored.fields.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
+        foreach (var item in (mShild.fields ?? []).Where(p => p.id > 0 && !p.isDeleted).ToList())
+            if (CheckStoreConflict(item, restored.fields?.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
                 (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId)
                 || restoredShilds.Contains(item.ShildID) && dbFields.All(p => p.id != item.id))
                 item.id = 0;
