@@ -203,7 +203,7 @@ internal sealed class Program
                 Console.WriteLine("Удаление пропущено");
             }
             //копирование временного в целевой 
-            CopyDirectory(new DirectoryInfo(_updateFilesDir), new DirectoryInfo(_targetDir));
+            CopyDirectory(new DirectoryInfo(_updateFilesDir), new DirectoryInfo(_targetDir), _updaterDir);
         }
         catch (Exception ex2)
         {
@@ -214,7 +214,7 @@ internal sealed class Program
         return result;
     }
 
-    public static void CopyDirectory(DirectoryInfo source, DirectoryInfo target)
+    public static void CopyDirectory(DirectoryInfo source, DirectoryInfo target, string skipDir = null)
     {
         if (!Directory.Exists(target.FullName))
         {
@@ -240,6 +240,14 @@ internal sealed class Program
 
         foreach (DirectoryInfo directory in source.GetDirectories())
         {
+            // The updater's own folder is kept as it is, as in the clearing pass: its running files
+            // can't be replaced.
+            if (Path.Combine(target.FullName, directory.Name).ToLower() == skipDir?.ToLower())
+            {
+                Console.WriteLine(string.Format("Пропущен каталог {0}", directory.Name));
+                continue;
+            }
+
             // CreateSubdirectory returns the existing folder if it is already there, and the
             // recursion then overwrites matching files inside it.
             DirectoryInfo destDir = target.CreateSubdirectory(directory.Name);

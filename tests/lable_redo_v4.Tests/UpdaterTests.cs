@@ -24,7 +24,10 @@ public class UpdaterTests : IDisposable
         File.WriteAllText(Path.Combine(Target, "cfg.xml"), "user settings");
         File.WriteAllText(Path.Combine(Target, "project.sld"), "sld");
         File.WriteAllText(Path.Combine(Target, "Fonts", "old.ttf"), "font");
+        File.WriteAllText(Path.Combine(UpdaterDir, "updater"), "running updater");
         Directory.CreateDirectory(Path.Combine(Update, "Assets"));
+        Directory.CreateDirectory(Path.Combine(Update, "updater"));
+        File.WriteAllText(Path.Combine(Update, "updater", "updater"), "packaged updater");
         File.WriteAllText(Path.Combine(Update, "new.dll"), "new");
         File.WriteAllText(Path.Combine(Update, "Assets", "a.svg"), "svg");
         File.WriteAllText(Path.Combine(Update, "packaged.cfg"), "packaged");
@@ -65,7 +68,7 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public void FullUpdateClearsTargetCopiesUpdateAndStartsProgram()
+    public void FullUpdateClearsTargetCopiesUpdateButNotTheUpdatersFolderAndStartsProgram()
     {
         MakeFolders(withUpdateInfo: false);
         RunUpdater(UpdaterDir, Target, Update, Launch, Lock);
@@ -77,6 +80,7 @@ public class UpdaterTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(Target, "Log")));
         Assert.True(Directory.Exists(Path.Combine(Target, "LostData")));
         Assert.True(File.Exists(Path.Combine(UpdaterDir, "st.txt")));
+        Assert.Equal("running updater", File.ReadAllText(Path.Combine(UpdaterDir, "updater")));
         Assert.Equal("new", File.ReadAllText(Path.Combine(Target, "new.dll")));
         Assert.True(File.Exists(Path.Combine(Target, "Assets", "a.svg")));
         Assert.False(File.Exists(Path.Combine(Target, "packaged.cfg")));
