@@ -91,36 +91,46 @@ public class StorageProjectTests(StorageServers servers)
     }
 
     /// <summary>
-    /// A label that A deleted (with its field) while B renamed it: B's save is refused with a
-    /// deleted-record conflict; overwritten, the label is stored again under its id, so the product
-    /// still points at it, and its field comes back.
+    /// A label that A deleted (with its fields) while B renamed it, or changed only a field of it:
+    /// B's save is refused with a deleted-record conflict; overwritten, the label is stored again
+    /// under its id and UUID with B's values, so the product still points at it, and its fields
+    /// come back.
     /// </summary>
     [Theory]
-    [InlineData(SqlTypes.SQLite)]
-    [InlineData(SqlTypes.PgSQL)]
-    public void OverwriteStoresAgainARecordThatAnotherUserDeleted(SqlTypes type)
+    [InlineData(SqlTypes.SQLite, false)]
+    [InlineData(SqlTypes.PgSQL, false)]
+    [InlineData(SqlTypes.SQLite, true)]
+    [InlineData(SqlTypes.PgSQL, true)]
+    public void OverwriteStoresAgainARecordThatAnotherUserDeleted(SqlTypes type, bool fieldOnly)
     {
         string[] sld = servers.NewStorage(type);
-        CreateProject(sld, NewProject());
+        var project = NewProject();
+        project.fields.Add(new FieldClass(FieldTypes.Text, 0) { Content = "Второе поле" });
+        CreateProject(sld, project);
         var userA = StorageServers.Open(sld);
         var a = userA.RestoreData(out string log)!;
         var userB = StorageServers.Open(sld);
         var b = userB.RestoreData(out log)!;
 
-        a.shild[0].isDeleted = a.fields[0].isDeleted = true;
+        a.shild[0].isDeleted = a.fields[0].isDeleted = a.fields[1].isDeleted = true;
         Assert.True(userA.StoreData(ref a, false, out log).Success, log);
         Assert.Empty(Reload(sld).shild);
 
-        b.shild[0].shildName = "Этикетка Б";
+        if (fieldOnly)
+            b.fields[0].Xmm = 15;
+        else
+            b.shild[0].shildName = "Этикетка Б";
         var refused = userB.StoreData(ref b, false, out log);
         Assert.True(Assert.Single(refused.Conflicts).IsDeleted);
         Assert.True(userB.StoreData(ref b, false, out log, overwriteConflicts: true).Success, log);
 
         var final = Reload(sld);
         var label = Assert.Single(final.shild);
-        Assert.Equal(("Этикетка Б", b.shild[0].id, b.shild[0].PrinterID), (label.shildName, label.id, label.PrinterID));
+        Assert.Equal((b.shild[0].shildName, b.shild[0].id, b.shild[0].UniqueId, b.shild[0].PrinterID, b.shild[0].shildWidth),
+            (label.shildName, label.id, label.UniqueId, label.PrinterID, label.shildWidth));
         Assert.Equal(label.id, final.productions[0].ShildID);
-        Assert.Equal(("Текст 'с кавычкой'", label.id), (Assert.Single(final.fields).Content, final.fields[0].ShildID));
+        Assert.Equal([("Текст 'с кавычкой'", label.id, fieldOnly ? 15 : 5), ("Второе поле", label.id, 5)],
+            final.fields.OrderBy(f => f.id).Select(f => (f.Content, f.ShildID, f.Xmm)));
     }
 
     [Theory]

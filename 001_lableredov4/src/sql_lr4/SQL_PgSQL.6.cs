@@ -508,7 +508,14 @@ namespace sql_lr4
             Common.GFonts.FillGogexIndex(ref dbFields, restored.gfonts ?? new List<Common.GFonts>());
             return SQL_SQLite.CheckRecordConflicts(mShild, restored, ReadPrinters(sqConnection) ?? new List<PrinterClass>(),
                 ReadProduction(sqConnection) ?? new List<ProductionClass>(), ReadShilds(sqConnection) ?? new List<ShildClass>(), dbFields,
-                overwriteConflicts, saveResult, (table, id, uniqueId) => RowRestore(sqConnection, table, id, uniqueId));
+                overwriteConflicts, saveResult, (table, id, uniqueId) =>
+                {
+                    RowRestore(sqConnection, table, id, uniqueId);
+                    // A label brought back by its field alone is unchanged here, so the update
+                    // pass would leave its row empty.
+                    if (table == "sShilds")
+                        _ = ShildUpdate(mParent, mShild.shild.First(p => p.id == id), sqConnection, false);
+                });
         }
 
         /// <summary>

@@ -1010,14 +1010,21 @@ internal class SQL_SQLite {
         Common.GFonts.FillGogexIndex(ref dbFields, mShildRestored.gfonts ?? []);
 
         return CheckRecordConflicts(mShild, mShildRestored, ReadPrinters(sqConnection), ReadProduction(sqConnection), ReadShilds(sqConnection) ?? [],
-            dbFields, overwriteConflicts, saveResult, (table, id, _) => RowRestore(sqConnection, table, id));
+            dbFields, overwriteConflicts, saveResult, (table, id, _) => {
+                RowRestore(sqConnection, table, id);
+                // A label brought back by its field alone is unchanged here, so the update pass
+                // would leave its row empty.
+                if (table == "sShilds")
+                    ShildUpdate(mParent, mShild.shild.First(p => p.id == id), sqConnection);
+            });
     }
 
     /// <summary>
     /// The conflict check of every record changed here (CheckStoreConflict), against the rows read
     /// from the database, for the back ends that check conflicts. rowRestore(table, id, UUID) puts
-    /// back the row of a record stored again; a field stored again, or one of a label stored again
-    /// whose row is gone too, is inserted anew. Returns false when there are conflicts.
+    /// back the row of a record stored again, and writes a label whole; a field stored again, or one
+    /// of a label stored again whose row is gone too, is inserted anew. Returns false when there are
+    /// conflicts.
     /// </summary>
     internal static bool CheckRecordConflicts(lable_redo_v4.DataBaseClass mShild, lable_redo_v4.DataBaseClass restored,
         List<lable_redo_v4.PrinterClass> dbPrinters, List<lable_redo_v4.ProductionClass> dbProductions, List<lable_redo_v4.ShildClass> dbShilds,
@@ -1033,14 +1040,19 @@ internal class SQL_SQLite {
         var restoredShilds = new HashSet<long>();
         foreach (var item in (mShild.shild ?? []).Where(p => p.id > 0 && !p.isDeleted))
             if (CheckStoreConflict(item, restored.shild?.FirstOrDefault(p => p.id == item.id), dbShilds.FirstOrDefault(p => p.id == item.id),
-                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId)) {
+                (a, b) => a.Compare(b), overwriteConflicts, saveResult, "Этикетка", item.shildName, item.id, item.UniqueId))
+                restoredShilds.Add(item.id);
+        var fieldsStoredAgain = (mShild.fields ?? []).Where(p => p.id > 0 && !p.isDeleted).Where(item =>
+            CheckStoreConflict(item, restored.fields?.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
+                (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId)).ToList();
+        // A field stored again whose label row is gone too brings that label back.
+        foreach (var item in (mShild.shild ?? []).Where(p => p.id > 0 && !p.isDeleted))
+            if (restoredShilds.Contains(item.id) || fieldsStoredAgain.Any(p => p.ShildID == item.id) && dbShilds.All(p => p.id != item.id)) {
                 rowRestore("sShilds", item.id, item.UniqueId);
                 restoredShilds.Add(item.id);
             }
         foreach (var item in (mShild.fields ?? []).Where(p => p.id > 0 && !p.isDeleted).ToList())
-            if (CheckStoreConflict(item, restored.fields?.FirstOrDefault(p => p.id == item.id), dbFields.FirstOrDefault(p => p.id == item.id),
-                (a, b) => a.Compare(b) && a.CompareImage(b), overwriteConflicts, saveResult, "Поле", item.Name, item.id, item.UniqueId)
-                || restoredShilds.Contains(item.ShildID) && dbFields.All(p => p.id != item.id))
+            if (fieldsStoredAgain.Contains(item) || restoredShilds.Contains(item.ShildID) && dbFields.All(p => p.id != item.id))
                 item.id = 0;
 
         return saveResult.Conflicts.Count == 0;
