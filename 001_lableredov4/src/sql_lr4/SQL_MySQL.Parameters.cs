@@ -211,7 +211,6 @@ internal partial class SQL_MySQL
 
     public Common.DatabaseSaveResult UpdateShildParameters(ShildClass original, ShildClass current, bool overwriteConflicts)
     {
-        var result = new Common.DatabaseSaveResult();
         var editableColumns = new List<(string Column, object OriginalValue, object CurrentValue)>();
         if (original.shildName != current.shildName)
         {
@@ -232,75 +231,27 @@ internal partial class SQL_MySQL
         {
             editableColumns.Add(("Gap", original.shildGap, current.shildGap));
         }
-        if (editableColumns.Count == 0)
-        {
-            result.Success = true;
-            return result;
-        }
 
         try
         {
-            using (var connection = new MySqlConnection(ConnectionString.GetConnectionString()))
+            var result = UpdateRowParameters("sShilds", "ShildName", current.id, original.shildName, editableColumns, overwriteConflicts, out bool isDeleted);
+            if (result.Success)
             {
-                connection.Open();
-                using (var transaction = connection.BeginTransaction())
+                if (editableColumns.Count > 0 && mShildRestored?.shild != null)
                 {
-                    var assignments = string.Join(", ",
-                        editableColumns.Select(column => $"{column.Column} = @New{column.Column}"));
-                    var concurrencyClause = overwriteConflicts
-                        ? ""
-                        : " AND " + string.Join(" AND ", editableColumns.Select(column => $"({column.Column} <=> @Old{column.Column})"));
-                    using (var command = new MySqlCommand(
-                               $"UPDATE sShilds SET {assignments} WHERE id = @Id{concurrencyClause}",
-                               connection,
-                               transaction))
+                    var restoredIndex = mShildRestored.shild.FindIndex(item => item.id == current.id);
+                    if (restoredIndex >= 0)
                     {
-                        command.Parameters.AddWithValue("@Id", current.id);
-                        foreach (var column in editableColumns)
-                        {
-                            command.Parameters.AddWithValue($"@New{column.Column}", column.CurrentValue);
-                            if (!overwriteConflicts)
-                            {
-                                command.Parameters.AddWithValue($"@Old{column.Column}", column.OriginalValue);
-                            }
-                        }
-
-                        if (command.ExecuteNonQuery() != 0)
-                        {
-                            transaction.Commit();
-                            if (mShildRestored?.shild != null)
-                            {
-                                var restoredIndex = mShildRestored.shild.FindIndex(item => item.id == current.id);
-                                if (restoredIndex >= 0)
-                                {
-                                    mShildRestored.shild[restoredIndex] = current.Copy(false);
-                                }
-                            }
-                            result.Success = true;
-                            return result;
-                        }
-
-                        using var currentCommand = new MySqlCommand(
-                            "SELECT ShildName FROM sShilds WHERE id = @Id", connection, transaction);
-                        currentCommand.Parameters.AddWithValue("@Id", current.id);
-                        var currentValue = currentCommand.ExecuteScalar();
-                        result.Conflicts.Add(new Common.DatabaseSaveConflict
-                        {
-                            RecordDbId = current.id,
-                            RecordName = original.shildName,
-                            IsDeleted = currentValue == null
-                        });
-                        result.Conflicts[^1].Fields.AddRange(editableColumns.Select(column => column.Column));
-                        if (currentValue == null && mShildRestored?.shild != null)
-                        {
-                            mShildRestored.shild.RemoveAll(item => item.id == current.id);
-                            mShildRestored.fields?.RemoveAll(field => field.ShildID == current.id);
-                        }
-                        transaction.Rollback();
-                        return result;
+                        mShildRestored.shild[restoredIndex] = current.Copy(false);
                     }
                 }
             }
+            else if (isDeleted && mShildRestored?.shild != null)
+            {
+                mShildRestored.shild.RemoveAll(item => item.id == current.id);
+                mShildRestored.fields?.RemoveAll(field => field.ShildID == current.id);
+            }
+            return result;
         }
         catch (Exception ex)
         {
@@ -360,7 +311,6 @@ internal partial class SQL_MySQL
 
     public Common.DatabaseSaveResult UpdatePrinterParameters(PrinterClass original, PrinterClass current, bool overwriteConflicts)
     {
-        var result = new Common.DatabaseSaveResult();
         var editableColumns = new List<(string Column, object OriginalValue, object CurrentValue)>();
         if (original.Name != current.Name)
         {
@@ -406,75 +356,26 @@ internal partial class SQL_MySQL
         {
             editableColumns.Add(("Action", original.PrintMode, current.PrintMode));
         }
-        if (editableColumns.Count == 0)
-        {
-            result.Success = true;
-            return result;
-        }
 
         try
         {
-            using (var connection = new MySqlConnection(ConnectionString.GetConnectionString()))
+            var result = UpdateRowParameters("sPrinter", "PrinterName", current.id, original.Name, editableColumns, overwriteConflicts, out bool isDeleted);
+            if (result.Success)
             {
-                connection.Open();
-                using (var transaction = connection.BeginTransaction())
+                if (editableColumns.Count > 0 && mShildRestored?.printer != null)
                 {
-                    var assignments = string.Join(", ",
-                        editableColumns.Select(item => $"{item.Column} = @New{item.Column}"));
-                    var concurrencyClause = overwriteConflicts
-                        ? ""
-                        : " AND " + string.Join(" AND ", editableColumns.Select(item =>
-                            $"({item.Column} <=> @Old{item.Column})"));
-                    using (var command = new MySqlCommand(
-                               $"UPDATE sPrinter SET {assignments} WHERE id = @Id{concurrencyClause}",
-                               connection,
-                               transaction))
+                    var restoredIndex = mShildRestored.printer.FindIndex(item => item.id == current.id);
+                    if (restoredIndex >= 0)
                     {
-                        command.Parameters.AddWithValue("@Id", current.id);
-                        foreach (var item in editableColumns)
-                        {
-                            command.Parameters.AddWithValue($"@New{item.Column}", item.CurrentValue);
-                            if (!overwriteConflicts)
-                            {
-                                command.Parameters.AddWithValue($"@Old{item.Column}", item.OriginalValue);
-                            }
-                        }
-
-                        if (command.ExecuteNonQuery() != 0)
-                        {
-                            transaction.Commit();
-                            if (mShildRestored?.printer != null)
-                            {
-                                var restoredIndex = mShildRestored.printer.FindIndex(item => item.id == current.id);
-                                if (restoredIndex >= 0)
-                                {
-                                    mShildRestored.printer[restoredIndex] = current.Copy();
-                                }
-                            }
-                            result.Success = true;
-                            return result;
-                        }
-
-                        using var currentCommand = new MySqlCommand(
-                            "SELECT PrinterName FROM sPrinter WHERE id = @Id", connection, transaction);
-                        currentCommand.Parameters.AddWithValue("@Id", current.id);
-                        var currentValue = currentCommand.ExecuteScalar();
-                        result.Conflicts.Add(new Common.DatabaseSaveConflict
-                        {
-                            RecordDbId = current.id,
-                            RecordName = original.Name,
-                            IsDeleted = currentValue == null
-                        });
-                        result.Conflicts[^1].Fields.AddRange(editableColumns.Select(item => item.Column));
-                        if (currentValue == null)
-                        {
-                            mShildRestored?.printer?.RemoveAll(item => item.id == current.id);
-                        }
-                        transaction.Rollback();
-                        return result;
+                        mShildRestored.printer[restoredIndex] = current.Copy();
                     }
                 }
             }
+            else if (isDeleted)
+            {
+                mShildRestored?.printer?.RemoveAll(item => item.id == current.id);
+            }
+            return result;
         }
         catch (Exception ex)
         {
@@ -533,6 +434,75 @@ internal partial class SQL_MySQL
         {
             Common.Logging.LogSqlCatch(ex, "MySQL: ReloadPrinterParameters");
             return null;
+        }
+    }
+
+    /// <summary>
+    /// One UPDATE of the given columns of row id in one transaction. Without overwriteConflicts
+    /// each column must still hold its original value; when no row is hit the result carries a
+    /// conflict and isDeleted tells whether the row is gone. No column to write is a success.
+    /// </summary>
+    private Common.DatabaseSaveResult UpdateRowParameters(string table, string nameColumn, long id, string recordName,
+        List<(string Column, object OriginalValue, object CurrentValue)> editableColumns, bool overwriteConflicts, out bool isDeleted)
+    {
+        var result = new Common.DatabaseSaveResult();
+        isDeleted = false;
+        if (editableColumns.Count == 0)
+        {
+            result.Success = true;
+            return result;
+        }
+
+        using (var connection = new MySqlConnection(ConnectionString.GetConnectionString()))
+        {
+            connection.Open();
+            using (var transaction = connection.BeginTransaction())
+            {
+                var assignments = string.Join(", ",
+                    editableColumns.Select(item => $"{item.Column} = @New{item.Column}"));
+                var concurrencyClause = overwriteConflicts
+                    ? ""
+                    : " AND " + string.Join(" AND ", editableColumns.Select(item =>
+                        $"({item.Column} <=> @Old{item.Column})"));
+                using (var command = new MySqlCommand(
+                           $"UPDATE {table} SET {assignments} WHERE id = @Id{concurrencyClause}",
+                           connection,
+                           transaction))
+                {
+                    command.Parameters.AddWithValue("@Id", id);
+                    foreach (var item in editableColumns)
+                    {
+                        command.Parameters.AddWithValue($"@New{item.Column}", item.CurrentValue);
+                        if (!overwriteConflicts)
+                        {
+                            command.Parameters.AddWithValue($"@Old{item.Column}", item.OriginalValue);
+                        }
+                    }
+
+                    if (command.ExecuteNonQuery() != 0)
+                    {
+                        transaction.Commit();
+                        result.Success = true;
+                        return result;
+                    }
+                }
+
+                using (var currentCommand = new MySqlCommand(
+                           $"SELECT {nameColumn} FROM {table} WHERE id = @Id", connection, transaction))
+                {
+                    currentCommand.Parameters.AddWithValue("@Id", id);
+                    isDeleted = currentCommand.ExecuteScalar() == null;
+                }
+                result.Conflicts.Add(new Common.DatabaseSaveConflict
+                {
+                    RecordDbId = id,
+                    RecordName = recordName,
+                    IsDeleted = isDeleted
+                });
+                result.Conflicts[^1].Fields.AddRange(editableColumns.Select(item => item.Column));
+                transaction.Rollback();
+                return result;
+            }
         }
     }
 }
