@@ -30,7 +30,7 @@ public class UiProductTests : UiSession
         Click(view, "Изменить");
         var edit = await Dialog<K_ProductSettings>(main);
         Named<TextBox>(edit, "settings_product_name").Text = "Товар 1 новый";
-        Named<TextBox>(edit, "settings_price").Text = "12";
+        Named<TextBox>(edit, "settings_price").Text = "33.10";
         Click(edit, "Сохранить");
         await WaitUntil(() => Named<TextBlock>(view, "product_name").Text == "Товар 1 новый", "product edited");
         Named<ComboBox>(view, "product_shild_resume").SelectedIndex = 1;
@@ -46,7 +46,7 @@ public class UiProductTests : UiSession
         var label = Assert.Single(stored.shild);
         Assert.Equal(["Сыр", "Товар 1 новый"], stored.productions.Select(p => p.Name).Order());
         var edited = stored.productions.Single(p => p.Name == "Товар 1 новый");
-        Assert.Equal((1200, label.id), (edited.Price, edited.ShildResumeID));
+        Assert.Equal((3310, label.id), (edited.Price, edited.ShildResumeID));
         Assert.Equal("04600000000031", stored.productions.Single(p => p.Name == "Сыр").GTIN);
         // The panel is rebuilt from the stored project.
         Assert.Equal(["Товар 1 новый", "Сыр"], Named<ListBox>(view, "product_list").Items.Cast<string>());

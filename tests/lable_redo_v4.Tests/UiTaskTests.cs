@@ -45,6 +45,7 @@ public class UiTaskTests : UiSession
         Named<TextBox>(create, "createorder_order_num").Text = "2";
         Named<TextBox>(create, "createorder_order_name").Text = "Заказ 2";
         Named<ComboBox>(create, "createorder_line_cb").SelectedIndex = 0;
+        Named<TextBox>(create, "createorder_box_weight").Text = "16,3";
         var product = Named<AutoCompleteBox>(create, "createorder_product_cb");
         Click(product);
         var list = product.GetVisualDescendants().OfType<Popup>().Single().Child!;
@@ -58,7 +59,7 @@ public class UiTaskTests : UiSession
         Click(create, "Сохранить");
         await WaitUntil(() => ((F_TaskWindowViewModel)view.DataContext!).Orders.Count == 2, "order created");
         var created = StoredOrders(slf).Single(o => o.OrderName == "Заказ 2");
-        Assert.Equal((2, 7, "партия А"), (created.OrderNum, created.LineID, created.OrderField1));
+        Assert.Equal((2, 7, "партия А", 16300), (created.OrderNum, created.LineID, created.OrderField1, created.WeightBox));
 
         // T2: the new order edited.
         orders.SelectedItem = ((F_TaskWindowViewModel)view.DataContext!).Orders.Single(o => o.OrderName == "Заказ 2");

@@ -335,17 +335,17 @@ namespace lable_redo_v4.Views
             // Weights are typed in kilograms with either a comma or a dot and stored as integer
             // thousandths. For example "12,5" becomes 12500. The cast truncates toward zero, so
             // "1,2345" becomes 1234. Blank or unparsable text leaves the OrderClass value unset.
-            if (createorder_order_weight_max != null && createorder_order_weight_max.Text != null && createorder_order_weight_max.Text != "" && float.TryParse(createorder_order_weight_max.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float max))
+            if (createorder_order_weight_max != null && createorder_order_weight_max.Text != null && createorder_order_weight_max.Text != "" && decimal.TryParse(createorder_order_weight_max.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal max))
             {
-                curOrder.WeightTotal = (int)(max * 1000.0F);
+                curOrder.WeightTotal = (int)(max * 1000);
             }
-            if (createorder_box_weight != null && createorder_box_weight.Text != null && createorder_box_weight.Text != "" && float.TryParse(createorder_box_weight.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float min_box))
+            if (createorder_box_weight != null && createorder_box_weight.Text != null && createorder_box_weight.Text != "" && decimal.TryParse(createorder_box_weight.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal min_box))
             {
-                curOrder.WeightBox = (int)(min_box * 1000.0F);
+                curOrder.WeightBox = (int)(min_box * 1000);
             }
-            if (createorder_box_weight_max != null && createorder_box_weight_max.Text != null && createorder_box_weight_max.Text != "" && float.TryParse(createorder_box_weight_max.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float max_box))
+            if (createorder_box_weight_max != null && createorder_box_weight_max.Text != null && createorder_box_weight_max.Text != "" && decimal.TryParse(createorder_box_weight_max.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal max_box))
             {
-                curOrder.WeightBoxMax = (int)(max_box * 1000.0F);
+                curOrder.WeightBoxMax = (int)(max_box * 1000);
             }
             if (createorder_count_in_box != null && createorder_count_in_box.Text != null && createorder_count_in_box.Text != "" && Int32.TryParse(createorder_count_in_box.Text, out int count_in_box))
             {

@@ -197,12 +197,12 @@ public partial class K_ProductSettings : Window
         {
             if (settings_price.Text != null)
             {
-                bool res = float.TryParse(settings_price.Text, out float _price);
+                bool res = decimal.TryParse(settings_price.Text, out decimal _price);
                 if (res)
                 {
                     // The int cast truncates toward zero rather than rounding, so 12.5 becomes
                     // 1250.
-                    ProductCopy.Price = (int)((float)_price * 100);
+                    ProductCopy.Price = (int)(_price * 100);
                 }
                 else
                 {
