@@ -10,19 +10,6 @@ namespace lable_redo_v4.Tests;
 [Collection(UiCollection.Name)]
 public class UiDatabaseTests : UiSession
 {
-    /// <summary>Adds a product in F_ProductWindow without saving it.</summary>
-    async Task<F_ProductWindow> ProductsWithAdded(MainWindow main, string name)
-    {
-        Click(Named<Button>(main, "product_icon_button"));
-        var view = await Panel<F_ProductWindow>(main);
-        Click(view, "Добавить");
-        var add = await Dialog<K_ProductSettings>(main);
-        Named<TextBox>(add, "settings_product_name").Text = name;
-        Click(add, "Сохранить");
-        await WaitUntil(() => Named<ListBox>(view, "product_list").Items.Contains(name), "product added");
-        return view;
-    }
-
     [AvaloniaFact]
     public async Task CopyHoldsTheProjectWithItsChangesAndIsOpenedInstead()
     {

@@ -137,6 +137,19 @@ public abstract class UiSession : IDisposable
         await WaitUntil(() => Named<TextBlock>(main, "main_project_name").Text == sld, "project opened");
     }
 
+    /// <summary>Adds a product in F_ProductWindow without saving it.</summary>
+    protected static async Task<F_ProductWindow> ProductsWithAdded(MainWindow main, string name)
+    {
+        Click(Named<Button>(main, "product_icon_button"));
+        var view = await Panel<F_ProductWindow>(main);
+        Click(view, "Добавить");
+        var add = await Dialog<K_ProductSettings>(main);
+        Named<TextBox>(add, "settings_product_name").Text = name;
+        Click(add, "Сохранить");
+        await WaitUntil(() => Named<ListBox>(view, "product_list").Items.Contains(name), "product added");
+        return view;
+    }
+
     /// <summary>The project as stored in the file, read the way the program reads it.</summary>
     protected static DataBaseClass Stored(string slf)
     {

@@ -78,23 +78,12 @@ public class UiShellTests : UiSession
     public async Task UnsavedChangesAreDiscardedOrSavedWhenSwitchingPanels()
     {
         var (main, slf) = await OpenSavedProject();
-        async Task<F_ProductWindow> ProductsWithAdded(string name)
-        {
-            Click(Named<Button>(main, "product_icon_button"));
-            var view = await Panel<F_ProductWindow>(main);
-            Click(view, "Добавить");
-            var add = await Dialog<K_ProductSettings>(main);
-            Named<TextBox>(add, "settings_product_name").Text = name;
-            Click(add, "Сохранить");
-            await WaitUntil(() => Named<ListBox>(view, "product_list").Items.Contains(name), "product added");
-            Click(Named<Button>(main, "lable_icon_button"));
-            return view;
-        }
-
-        var old = await ProductsWithAdded("Отброшенный");
+        var old = await ProductsWithAdded(main, "Отброшенный");
+        Click(Named<Button>(main, "lable_icon_button"));
         Click(await MessageBox(main, "несохраненные изменения"), "Нет");
         await Panel<F_LableWindow>(main);
-        var shown = await ProductsWithAdded("Сохранённый");
+        var shown = await ProductsWithAdded(main, "Сохранённый");
+        Click(Named<Button>(main, "lable_icon_button"));
         Assert.NotSame(old, shown);
         Assert.Equal(["Товар 1", "Сохранённый"], Named<ListBox>(shown, "product_list").Items.Cast<string>());
         Click(await MessageBox(main, "несохраненные изменения"), "Да");
