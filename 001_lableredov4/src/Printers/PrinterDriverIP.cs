@@ -118,7 +118,7 @@ namespace Printers
         }
 
         /// <summary>
-        /// Stores one font file in the TSC flash under the given name.
+        /// Stores one file (a font, or an image field's graphic) in the TSC flash under the given name.
         /// </summary>
         public bool TscDownloadBmp(byte[] data, string name)
         {
