@@ -52,11 +52,16 @@ namespace Common
             // Unlike the overload above, this shows the dialog even when the parent is hidden.
             K_MessageBox mMessageBox = new K_MessageBox(msg, caption, btn, er);
 
-            mMessageBox.ShowDialog(_parent);
-            // Polls every 100 ms until the dialog sets a result. Because it blocks the calling
-            // thread, calling it with isWait on the UI thread stops the UI from processing the
-            // dialog, so the loop never ends.
-            if (isWait)
+            Task dialogTask = mMessageBox.ShowDialog(_parent);
+            // On the UI thread a nested dispatcher loop runs until the dialog closes; on other
+            // threads it polls every 100 ms until the dialog sets a result.
+            if (isWait && Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+            {
+                using var cts = new System.Threading.CancellationTokenSource();
+                dialogTask.ContinueWith(_ => cts.Cancel());
+                Avalonia.Threading.Dispatcher.UIThread.MainLoop(cts.Token);
+            }
+            else if (isWait)
             {
                 do
                 {
