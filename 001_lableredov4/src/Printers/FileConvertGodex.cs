@@ -507,13 +507,13 @@ namespace Printers
 
 
                                     int dir = field.Angle == 0 ? 0 : field.Angle == 90 ? 1 : field.Angle == 180 ? 2 : 3;
-                                    // The length sent is a count of characters. FontSize is used
+                                    // The length sent is a count of encoded bytes. FontSize is used
                                     // as the module size.
                                     dataTex = string.Format("W{0},{1},5,2,L,0,{2},{3},{5}\r{4}\r\n",
                                                                     field.Xmm * PPM,
                                                                     field.Ymm * PPM,
                                                                     field.FontSize,
-                                                                    dContent.Length,
+                                                                    encoding.GetByteCount(dContent),
                                                                     dContent,
                                                                     dir
                                                                     );
