@@ -325,8 +325,8 @@ namespace Printers
                                 {
                                     var strContent = fd.Content.Replace(";(", "(");
                                     // The data gets a B prefix and a 4-digit length counted in
-                                    // UTF-16 chars, for example "ABC" becomes "B0003ABC".
-                                    strContent = string.Format("B{0:0000}{1}", strContent.Length, strContent);
+                                    // UTF-8 bytes, for example "ABC" becomes "B0003ABC".
+                                    strContent = string.Format("B{0:0000}{1}", enc.GetByteCount(strContent), strContent);
                                     sfmt = string.Format(@"QRCODE  {0},{1},L,{2},M,{4},M2,S1,""{3}""" + "\r\n",
                                         fd.Xmm * PPM, fd.Ymm * PPM, fd.FontSize, strContent, fd.Angle);
                                     prePrint.AddRange(enc.GetBytes(sfmt));
