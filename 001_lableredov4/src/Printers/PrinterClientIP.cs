@@ -282,6 +282,7 @@ namespace Printers
             {
                 Common.Logging.LogCatch(ex, $"Godex_GetPrinterFullStatus {IPName}");
                 trycount = -2;
+                NeedToReconnect = true;
             }
 
             // Whenever no valid reply was parsed, result is null. The caller must check result,
