@@ -611,7 +611,6 @@ namespace ShildConverter
                                 string skc_sscc;
                                 field = f.Copy();
                                 field.Content = ReplaceMarkerWithLength(field.Content, prod, ord, new GS1_Content(gs1.GlobalCount), weigth, "CODE-128", Common.PrintTarget.Local, false, out errorLog);
-                                shild.Fields.Add(field);
                                 // A 17-digit SSCC gets its check digit added and an 18-digit one
                                 // is kept. Any other length prints empty, as does a failed check
                                 // digit.
@@ -1181,15 +1180,15 @@ namespace ShildConverter
                 {
                 if(marker.Contains("&gtin&"))
                     {
-                    // EAN-13 needs 12 digits. A GTIN longer than 12 drops its first character and
-                    // keeps the next 12. For example, "04601234567890" gives "460123456789". A
+                    // EAN-13 needs 12 digits. A GTIN longer than 12 keeps the 12 characters before
+                    // its last one. For example, "04601234567890" gives "460123456789". A
                     // shorter one is padded with zeros on the left.
-                    sResult = String.Format("{0}", mProd.GTIN.Length > 12 ? mProd.GTIN.Substring(1, 12) : mProd.GTIN.PadLeft(12, '0'));
+                    sResult = String.Format("{0}", mProd.GTIN.Length > 12 ? mProd.GTIN.Substring(mProd.GTIN.Length - 13, 12) : mProd.GTIN.PadLeft(12, '0'));
                     }
 
                 if(marker.Contains("&gtin2&"))
                     {
-                    sResult = String.Format("{0}", mProd.GTIN_2.Length > 12 ? mProd.GTIN_2.Substring(1, 12) : mProd.GTIN_2.PadLeft(12, '0'));
+                    sResult = String.Format("{0}", mProd.GTIN_2.Length > 12 ? mProd.GTIN_2.Substring(mProd.GTIN_2.Length - 13, 12) : mProd.GTIN_2.PadLeft(12, '0'));
                     }
 
                 if(marker.Contains("&gtin_заказа&"))
