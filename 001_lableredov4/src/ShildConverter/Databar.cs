@@ -9,6 +9,8 @@ namespace ShildConverter
     {
         public static bool GetDatabar(string sData, int mult, int _segments, SKPaint text1, out SKBitmap bResult, bool isSelected)
         {
+            SKBitmap sKBitmap = null;
+            SKCanvas canvas = null;
             try
             {
                 // Parentheses become square brackets before encoding; ";(" collapses to a single
@@ -37,8 +39,8 @@ namespace ShildConverter
                     StrokeWidth = 1,
                 };
                 width = (int)height;
-                SKBitmap sKBitmap = new SKBitmap(i * mult, width * mult, false);
-                SKCanvas canvas = new SKCanvas(sKBitmap);
+                sKBitmap = new SKBitmap(i * mult, width * mult, false);
+                canvas = new SKCanvas(sKBitmap);
                 canvas.Clear(SKColors.Transparent);
                 int Startx, Starty;
                 Startx = 0;
@@ -71,6 +73,7 @@ namespace ShildConverter
                 // Создание нового Bitmap с учетом размера текста
                 var resultBitmap = new SKBitmap((int)Math.Max(sKBitmap.Width, textWidth), sKBitmap.Height + textHeight, SKColorType.Rgba8888, SKAlphaType.Premul);
                 // Рисуем текст под databar'ом
+                canvas.Dispose();
                 canvas = new SKCanvas(resultBitmap);
                 canvas.Clear(SKColors.Transparent);
                 canvas.DrawBitmap(sKBitmap, 0, 0); // Сначала рисуем databar
@@ -86,6 +89,11 @@ namespace ShildConverter
                 // A zero-size bitmap is returned on failure so the out value is never null.
                 bResult = new SKBitmap(0, 0, false);
                 return false;
+            }
+            finally
+            {
+                canvas?.Dispose();
+                sKBitmap?.Dispose();
             }
         }
     }
