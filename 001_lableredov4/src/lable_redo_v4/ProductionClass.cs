@@ -726,7 +726,13 @@ namespace lable_redo_v4
                 // tail "tail".
                 if (idx92 <= idx91 + 2 || idx92 >= rest.Length) return false;
                 gs1.s91_CriptoKey = rest.Substring(idx91 + 2, idx92 - idx91 - 2);
-                gs1.s92_CriptoTail = rest.Substring(idx92 + 2);
+                if (csvIdx93 < 0 && idx93 >= 0 && idx93 < idx92 + 2) idx93 = rest.IndexOf("93", idx92 + 2, StringComparison.Ordinal);
+                if (idx93 >= idx92 + 2)
+                {
+                    gs1.s92_CriptoTail = rest.Substring(idx92 + 2, idx93 - idx92 - 2);
+                    gs1.s93_CriptoCode = rest.Substring(idx93 + 2);
+                }
+                else gs1.s92_CriptoTail = rest.Substring(idx92 + 2);
             }
             else if (idx93 > 0)
             {
