@@ -47,8 +47,8 @@ public partial class F_LableWindow : UserControl
         }
         if (mShild == null) return;
 
-        // fieldSelectedIndex is -1 when no field is selected, so this assumes that a field is
-        // selected whenever mShild.fields is set.
+        // fieldSelectedIndex is -1 when no field is selected, and then there is no field to split.
+        if (mShild.fields != null && fieldSelectedIndex < 0) return;
         FieldClass field = mShild.fields != null ? mShild.fields[fieldSelectedIndex] : new FieldClass();
 
         // The canvas is sized in printer dots: label millimetres times PPM, so a 58×40 label at
