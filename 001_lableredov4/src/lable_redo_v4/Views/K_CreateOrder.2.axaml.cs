@@ -398,6 +398,16 @@ public partial class K_CreateOrder : Window
         if (index < 0)
             return;
         var currentOrder = mShild.orders[index];
+        dopParams[0] = currentOrder.OrderField1;
+        dopParams[1] = currentOrder.OrderField2;
+        dopParams[2] = currentOrder.OrderField3;
+        dopParams[3] = currentOrder.OrderField4;
+        dopParams[4] = currentOrder.OrderField5;
+        dopParams[5] = currentOrder.OrderField6;
+        dopParams[6] = currentOrder.OrderField7;
+        dopParams[7] = currentOrder.OrderField8;
+        dopParams[8] = currentOrder.OrderField9;
+        dopParams[9] = currentOrder.OrderField10;
         createorder_order_num.Text = currentOrder.OrderNum.ToString();
         createorder_order_name.Text = currentOrder.OrderName;
         createorder_order_date.Text = currentOrder.OrderDate;
@@ -483,6 +493,16 @@ public partial class K_CreateOrder : Window
         // A new order edits a fresh OrderClass. An existing order passes its stored instance, and
         // if the order can't be found the dialog is not opened.
         OrderClass order = new OrderClass();
+        order.OrderField1 = dopParams[0];
+        order.OrderField2 = dopParams[1];
+        order.OrderField3 = dopParams[2];
+        order.OrderField4 = dopParams[3];
+        order.OrderField5 = dopParams[4];
+        order.OrderField6 = dopParams[5];
+        order.OrderField7 = dopParams[6];
+        order.OrderField8 = dopParams[7];
+        order.OrderField9 = dopParams[8];
+        order.OrderField10 = dopParams[9];
         if (orderId != -1)
         {
             int index = -1;
