@@ -273,6 +273,8 @@ namespace lable_redo_v4.Views
 					else
 						DBType = "";
 
+					if (DBType == "") return;
+
 					if (DBType != "")
 					{
 						try
@@ -437,6 +439,7 @@ namespace lable_redo_v4.Views
 					var fileContainer = Path.GetDirectoryName(dialog_result);
 
 					DBType = dialog_result != null ? await DBStore_Settings(filePath, "", dialog_result, "", "") : "";
+					if (DBType == "") return;
 					if (DBType != "")
 					{
 						isFreshDbCreated = false;
@@ -779,6 +782,7 @@ namespace lable_redo_v4.Views
 			catch (Exception e)
 			{
 				Common.ConsoleOut.WriteLine("Ошибка при сохранении файла: " + e.Message);
+				Common.Common_Class.MessageBoxShow(mParent, "Ошибка при сохранении файла: " + e.Message);
 				return "";
 			}
 		}
@@ -890,7 +894,7 @@ namespace lable_redo_v4.Views
 
 						using (MySql.Data.MySqlClient.MySqlConnection sqConnection = new MySql.Data.MySqlClient.MySqlConnection(connectionString))
 						{
-							sqConnection.OpenAsync().Wait(500);
+							await sqConnection.OpenAsync();
 							if (sqConnection.State != System.Data.ConnectionState.Open)
 							{
 								Common.Logging.LogCatch(
@@ -944,7 +948,7 @@ namespace lable_redo_v4.Views
 						builder.Database = tDBName;
 						using (MySql.Data.MySqlClient.MySqlConnection dbConnection = new MySql.Data.MySqlClient.MySqlConnection(builder.ConnectionString))
 						{
-							dbConnection.OpenAsync().Wait(500);
+							await dbConnection.OpenAsync();
 							if (dbConnection.State != System.Data.ConnectionState.Open)
 							{
 								Common.Logging.LogCatch(
@@ -1002,7 +1006,7 @@ namespace lable_redo_v4.Views
 
 						using (Npgsql.NpgsqlConnection sqConnection = new Npgsql.NpgsqlConnection(PG_C.GetConnectionString()))
 						{
-							sqConnection.OpenAsync().Wait(500);
+							await sqConnection.OpenAsync();
 							if (sqConnection.State != System.Data.ConnectionState.Open)
 							{
 								var mode = isCreateMode ? "create-db" : "create-connection-file";
@@ -1042,7 +1046,7 @@ namespace lable_redo_v4.Views
 							{
 								var escaped = tDBName.Replace("\"", "\"\"");
 								Npgsql.NpgsqlCommand createDB = new Npgsql.NpgsqlCommand(
-								$"CREATE DATABASE  \"{escaped}\" WITH OWNER = postgres ENCODING = 'UTF8'  CONNECTION LIMIT = -1",
+								$"CREATE DATABASE  \"{escaped}\" WITH ENCODING = 'UTF8'  CONNECTION LIMIT = -1",
 								sqConnection);
 								createDB.ExecuteNonQuery();
 							}
@@ -1053,7 +1057,7 @@ namespace lable_redo_v4.Views
 
 						using (Npgsql.NpgsqlConnection sqConnection = new Npgsql.NpgsqlConnection(PG_C.GetConnectionString()))
 						{
-							sqConnection.OpenAsync().Wait(500);
+							await sqConnection.OpenAsync();
 							if (sqConnection.State != System.Data.ConnectionState.Open)
 							{
 								var mode = isCreateMode ? "create-db" : "create-connection-file";
