@@ -534,6 +534,11 @@ namespace lable_redo_v4.Views
 						checkBoxMode = "eeeeeewwwwww";
 					else if (format_ean_dopgtin.IsChecked == true)
 						checkBoxMode = "tttttttttttt";
+					if (checkBoxMode == "")
+					{
+						result = "";
+						break;
+					}
 
 					string prefix = format_ean13p5.Text?.Trim() ?? "";
 					if (string.IsNullOrEmpty(prefix))
