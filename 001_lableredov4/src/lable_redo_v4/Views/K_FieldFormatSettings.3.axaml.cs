@@ -193,6 +193,7 @@ public partial class K_FieldFormatSettings : Window
                     if (markersListCopy[i].index == uncheckIDs[j])
                     {
                         markersListCopy.RemoveAt(i);
+                        break;
                     }
                 }
             }
