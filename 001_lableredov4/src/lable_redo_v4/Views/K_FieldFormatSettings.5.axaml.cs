@@ -326,12 +326,12 @@ namespace lable_redo_v4.Views
                 .Where(match => match.Success)
                 .Select(match => match.Value)
                 .ToList();
-            // Checks run in order. An empty list or (01)(21)(92) selects 0. (01)(21)(91)(93)
+            // Checks run in order. An empty list or (01)(21)(93) selects 0. (01)(21)(91)(92)
             // selects 1. Any other list holding (21), (91), (92) or (93) selects 2. Everything
             // else selects 3.
             bool isEmpty = codes.Count == 0;
-            bool isShort = codes.Count >= 3 && codes[0] == "(01)" && codes[1] == "(21)" && codes[2] == "(92)";
-            bool isFull = codes.Count >= 4 && codes[0] == "(01)" && codes[1] == "(21)" && codes[2] == "(91)" && codes[3] == "(93)";
+            bool isShort = codes.Count >= 3 && codes[0] == "(01)" && codes[1] == "(21)" && codes[2] == "(93)";
+            bool isFull = codes.Count >= 4 && codes[0] == "(01)" && codes[1] == "(21)" && codes[2] == "(91)" && codes[3] == "(92)";
             bool hasCsMarkers = codes.Contains("(21)") || codes.Contains("(91)") || codes.Contains("(92)") || codes.Contains("(93)");
             if (isShort | isEmpty) ((SelectingItemsControl)format_gs1_qc).SelectedIndex = 0;
             else if (isFull) ((SelectingItemsControl)format_gs1_qc).SelectedIndex = 1;
@@ -439,6 +439,11 @@ namespace lable_redo_v4.Views
                         else if (format_ean_dopean.IsChecked == true) eanTemplate = "eeeeeeeeeeee";
                         else if (format_ean_dopean_weight.IsChecked == true) eanTemplate = "eeeeeewwwwww";
                         else if (format_ean_dopgtin.IsChecked == true) eanTemplate = "tttttttttttt";
+                        if (string.IsNullOrEmpty(eanTemplate))
+                        {
+                            Common_Class.MessageBoxShow(mParent, "Выберите шаблон EAN");
+                            return;
+                        }
                         // The add-on is trimmed before it is checked and appended.
                         string prefix = format_ean13p5.Text?.Trim() ?? "";
                         if (string.IsNullOrEmpty(prefix))
