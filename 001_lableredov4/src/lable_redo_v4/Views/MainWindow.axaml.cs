@@ -289,6 +289,7 @@ namespace lable_redo_v4.Views
                     return;
                 }
             }
+            openProjectRequestId++;
             mShild = new DataBaseClass();
             if (mShild.gfonts != null)
                 GFonts.CreateFonts(ref mShild.gfonts);
@@ -330,6 +331,11 @@ namespace lable_redo_v4.Views
         private async void OpenProject_Clicked(object sender, RoutedEventArgs args)
         {
             //Открыть проект
+            if (mShild != null && !await CheckForChangesAsync())
+            {
+                ConsoleOut.WriteLine("Переключение отменено.");
+                return;
+            }
             OpenProject();
         }
 
@@ -706,12 +712,13 @@ namespace lable_redo_v4.Views
         {
             var result = await MessageBoxShowAsync(this, "У Вас остались несохраненные изменения." + Environment.NewLine + "Сохранить БД?", "Изменения не сохранены", K_MessageBox.MessageBoxButtons.YesNoCancel, K_MessageBox.MessageBoxType.Question, true);
 
-            // Yes always returns true, whatever the outcome of the save.
+            // Yes returns false when the database save fails.
             if (result == K_MessageBox.MessageBoxResult.Yes)
             {
                 if (mSQL != null)
                 {
-                    await GlobalStore(true, false);
+                    if (!await GlobalStore(true, false))
+                        return false;
                 }
                 else if (mShild != null && mParam != null)
                 {
