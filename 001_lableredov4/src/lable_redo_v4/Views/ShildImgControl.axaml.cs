@@ -367,6 +367,7 @@ public partial class ShildImgControl : UserControl
         if (isSelectedMove == false)
         {
             // Cleared so that a drag with nothing selected has no stale layer to shift.
+            shildSelectedBitmap?.Dispose();
             shildSelectedBitmap = null;
             var imageInfo = new SKImageInfo(canvasWidth, canvasHeight);
             var clipRect = new Size(canvasWidth, canvasHeight);
@@ -440,6 +441,7 @@ public partial class ShildImgControl : UserControl
                 using (var image = surface.Snapshot())
                 using (var stream = new MemoryStream(SaveSkImageToByteArray(image, SKEncodedImageFormat.Png)))
                 {
+                    shildBitmap?.Dispose();
                     shildBitmap = new Bitmap(stream);
                     context.DrawImage(shildBitmap, new Rect(0, 0, canvasWidth, canvasHeight));
                 }
