@@ -236,6 +236,9 @@ namespace sql_lr4
             bool overwriteConflicts)
         {
             DatabaseSaveResult saveResult = new DatabaseSaveResult();
+            // Ids handed out by inserts are cleared again when the transaction is not committed.
+            List<Action> undoInserts = new List<Action>();
+            bool committed = false;
             try
             {
                 // All writes below share one ambient transaction. Any return before Complete, or
@@ -353,6 +356,8 @@ namespace sql_lr4
                                 if (!mShild.printer[i].isDeleted)
                                 {
                                     mShild.printer[i].id = PrinterInsert(mParent, mShild.printer[i], sqConnection);
+                                    PrinterClass printerNew = mShild.printer[i];
+                                    undoInserts.Add(() => printerNew.id = 0);
                                     // A negative id means the insert failed. It is reset to 0 so
                                     // the object still reads as unsaved, and returning here rolls
                                     // back the whole save.
@@ -443,6 +448,8 @@ namespace sql_lr4
                                 if (!mShild.productions[i].isDeleted)
                                 {
                                     mShild.productions[i].ID = ProductionInsert(mParent, mShild.productions[i], sqConnection, false);
+                                    ProductionClass prodNew = mShild.productions[i];
+                                    undoInserts.Add(() => prodNew.ID = 0);
                                     if (mShild.productions[i].ID < 0)
                                     {
                                         // Reset to 0 so the object still reads as unsaved after
@@ -515,6 +522,8 @@ namespace sql_lr4
                                 if (!mShild.shild[i].isDeleted)
                                 {
                                     mShild.shild[i].id = ShildInsert(mParent, mShild.shild[i], sqConnection, false);
+                                    ShildClass shildNew = mShild.shild[i];
+                                    undoInserts.Add(() => shildNew.id = 0);
                                     if (mShild.shild[i].id < 0)
                                     {
                                         mShild.shild[i].id = 0;
@@ -533,6 +542,9 @@ namespace sql_lr4
                                                 {
                                                     fieldFX.ShildID = mShild.shild[i].id;
                                                     mShild.fields.Add(fieldFX);
+                                                    List<FieldClass> shildFields = mShild.fields;
+                                                    FieldClass fieldAdded = fieldFX;
+                                                    undoInserts.Add(() => { fieldAdded.ShildID = 0; shildFields.Remove(fieldAdded); });
                                                 }
                                             }
                                         }
@@ -627,6 +639,8 @@ namespace sql_lr4
                                                     sqConnection,
                                                     mShild.fields[i].imageName, Guid.Empty,
                                                     mShild.fields[i].image);
+                                                FieldClass imageFieldUpd = mShild.fields[i];
+                                                undoInserts.Add(() => imageFieldUpd.Addin = 0);
                                             }
                                         }
                                     }
@@ -670,9 +684,13 @@ namespace sql_lr4
                                                 mShild.fields[i].imageName,
                                                 Guid.Empty,
                                                 mShild.fields[i].image);
+                                            FieldClass imageFieldNew = mShild.fields[i];
+                                            undoInserts.Add(() => imageFieldNew.Addin = 0);
                                         }
                                     }
                                     mShild.fields[i].id = FieldInsert(mParent, mShild.fields[i], sqConnection, false);
+                                    FieldClass fieldNew = mShild.fields[i];
+                                    undoInserts.Add(() => fieldNew.id = 0);
                                     if (mShild.fields[i].id < 0)
                                     {
                                         mShild.fields[i].id = 0;
@@ -686,12 +704,20 @@ namespace sql_lr4
                         transcation.Complete();
                     }
                 }
+                committed = true;
             }
             catch (Exception ex)
             {
                 Logging.LogSqlCatch(ex, "MSSQL: StoreData");
                 Dispatcher.UIThread.InvokeAsync(() => Common_Class.MessageBoxShow(mParent, ex.Message));
                 return DatabaseSaveResult.Fail(ex.Message);
+            }
+            finally
+            {
+                if (!committed)
+                {
+                    foreach (Action undo in undoInserts) undo();
+                }
             }
             // The snapshot is refreshed only after a committed save, so the next save compares
             // against what is now stored. A failed or stopped save keeps the old snapshot.
