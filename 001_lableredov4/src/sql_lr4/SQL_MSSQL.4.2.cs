@@ -114,7 +114,7 @@ namespace sql_lr4
                     {
                         // Must use the same condition that produced cnt above, or a different set
                         // of rows would be deleted.
-                        string isUseText = isMark ? " isUsed = -7" : " isUsed <= 0";
+                        string isUseText = (isMark ? " isUsed = -7" : " isUsed <= 0") + (isNotUse ? " and isUsed <= 0" : "") + (isNotChecked ? " and isCheck = 0" : "");
                         if (isAll)
                             sSQL = $"delete from sCripto where{isUseText} and gtin = @gtin and Serial = @serial COLLATE Latin1_General_CS_AS and CRIPTO91 = @s91 COLLATE Latin1_General_CS_AS and CRIPTO92 = @s92 COLLATE Latin1_General_CS_AS and CRIPTO93 = @s93 COLLATE Latin1_General_CS_AS";
                         else
