@@ -138,6 +138,7 @@ namespace sql_lr4
                 // part-way leaves earlier groups deleted and returns -2.
                 foreach ((GS1_Content crp, bool discar, bool everyDelete, int entriesToDel) in replicas) {
                     string selectors = discar ? "isUsed = -7" : "isUsed <= 0";
+                    if (isNotChecked) selectors += " and isCheck=0";
                     // everyDelete removes all matching rows. Otherwise TOP with order by id takes
                     // the lowest ids first, so the copy with the highest id survives.
                     if (everyDelete) {
