@@ -189,7 +189,10 @@ namespace sql_lr4
                     if (values != "")
                     {
                         query = $@"insert into sBoxCodes   (BoxNum, OrderId,EAN13,ITF14,GS1_128,GS1_DataBar,SSCC, QRCode, Code_128, LineId, OrderUUID) values  {values}";
-                        SQL_ExecTransaction(connection, parameters, query, IsolationLevel.ReadUncommitted, "WriteBoxCodesProcess (2)");
+                        if (!SQL_ExecTransaction(connection, parameters, query, IsolationLevel.ReadUncommitted, "WriteBoxCodesProcess (2)"))
+                        {
+                            return -1;
+                        }
                     }
 
                     return RecordCount;
