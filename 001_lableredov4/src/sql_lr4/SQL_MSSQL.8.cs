@@ -206,7 +206,7 @@ namespace sql_lr4
 
             // The temporary column is added nullable so it can be created on a filled table before
             // any value is copied.
-            string sqlAdd = string.Format("ALTER TABLE {0} ADD {1} {2} NULL", table.tName, tmpCol, field.fType);
+            string sqlAdd = string.Format("IF COL_LENGTH('{0}', '{1}') IS NULL ALTER TABLE {0} ADD {1} {2} NULL", table.tName, tmpCol, field.fType);
             if (!SQL_ExecTransaction(sqConnection, null, sqlAdd, System.Data.IsolationLevel.ReadUncommitted,
                                      string.Format("MsMigrateColumnType.AddTmp {0}.{1}", table.tName, field.fName)))
                 return false;
@@ -769,6 +769,7 @@ SqlCommand sqlCommand;
                             Logging.LogSqlCatch(string.Format("Create field {0} = {1}\r\n", field.fName, err), "CreateOrTestDB");
                         }
 
+                        if (!isInit)
                         foreach (string fq in table.listFieldInitQuery)
                         {
                             err = SQL_Exec(sqlCommand, fq);
@@ -855,8 +856,8 @@ SqlCommand sqlCommand;
                     }
 
 
-                    // For a new table, the init queries have already run once in the branch above,
-                    // so with isInit they run a second time here.
+                    // For a new table, the branch above skips the init queries when isInit is set,
+                    // so with isInit they run once, here.
                     if (isInit)
                     {
                         foreach (string fq in table.listFieldInitQuery)
