@@ -834,6 +834,7 @@ namespace sql_lr4
                             Common.Logging.LogSqlCatch(string.Format("Create field {0} = {1}\r\n", field.fName, isSucc), "CreateOrTestDB");
                         }
 
+                        if (!isInit)
                         foreach (string sql in table.listFieldInitQuery)
                         {
                             isSucc = SQL_Exec(sqCommand, sql);
