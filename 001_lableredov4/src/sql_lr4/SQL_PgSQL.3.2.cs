@@ -167,7 +167,7 @@ internal partial class SQL_PgSQL
             var queryCommand = new Npgsql.NpgsqlCommand(strQuery, sqConnection);
             // The parameter values here must use the same case rules as the insert below.
             // Otherwise a font that was just stored would not be found by this duplicate check.
-            queryCommand.Parameters.AddWithValue("@filename", FontTscName.ToLower());
+            queryCommand.Parameters.AddWithValue("@filename", FontFile.ToLower());
             queryCommand.Parameters.AddWithValue("@tscname", FontTscName.ToUpper());
             queryCommand.Parameters.AddWithValue("@godexname", FontGodexName.ToUpper());
             using (var dataReader = queryCommand.ExecuteReader(System.Data.CommandBehavior.Default))
@@ -186,7 +186,7 @@ internal partial class SQL_PgSQL
             var strSql =
                 $"INSERT INTO sGFonts(fileName, TSC_Name, Godex_Name,isUser, fontData) values(@filename,@tscname,@godexname,{(isUser ? 1 : 0)}, @fontdata)";
             var sqlCommand = new Npgsql.NpgsqlCommand(strSql, sqConnection);
-            sqlCommand.Parameters.AddWithValue("@filename", FontTscName.ToLower());
+            sqlCommand.Parameters.AddWithValue("@filename", FontFile.ToLower());
             sqlCommand.Parameters.AddWithValue("@tscname", FontTscName.ToUpper());
             sqlCommand.Parameters.AddWithValue("@godexname", FontGodexName.ToUpper());
             // The bytea parameter is sized to the full array length, so the whole font file is
