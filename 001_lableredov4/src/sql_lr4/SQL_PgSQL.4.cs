@@ -406,7 +406,7 @@ namespace sql_lr4
 
         /// <summary>
         /// Return codes are -7 for a null or empty list, -1 for a connection failure or exception,
-        /// and 0 otherwise.
+        /// -9 for a failed insert, and 0 otherwise.
         /// </summary>
         public int WriteBoxCodesProcess(Settings mParam, List<BoxBarCodes> resultBoxCodes)
         {
@@ -466,7 +466,10 @@ namespace sql_lr4
                     {
                         QueryCode = string.Format("insert into sBoxCodes   (BoxNum, OrderId,EAN13,ITF14,GS1_128,GS1_DataBar,SSCC, QRCode, Code_128, LineId, OrderUUID) values  {0}", FullQuery);
 
-                        SQL_ExecTransaction(conn, Parss, QueryCode, IsolationLevel.ReadUncommitted, "WriteBoxCodesProcess (2)");
+                        if (!SQL_ExecTransaction(conn, Parss, QueryCode, IsolationLevel.ReadUncommitted, "WriteBoxCodesProcess (2)"))
+                        {
+                            return -9;
+                        }
                     }
                     return countprocess;
                 }
