@@ -435,10 +435,11 @@ namespace sql_lr4
                                     }
                                     // запись образа в db
                                     else
-                                    if (mShild.fields[i].imageName != "" && mShild.fields[i].image != null)
+                                    if (mShild.fields[i].Addin <= 0 && mShild.fields[i].imageName != "" && mShild.fields[i].image != null)
                                     {
-                                        // Otherwise a new image row is created when a name and
-                                        // bytes are present, and its id goes into Addin.
+                                        // Otherwise, when no image row exists yet, a new one is
+                                        // created if a name and bytes are present, and its id goes
+                                        // into Addin.
                                         mShild.fields[i].Addin = ImageInsert(mParent, sqConnection, mShild.fields[i].imageName, Guid.Empty, mShild.fields[i].image);
                                     }
                                 }
