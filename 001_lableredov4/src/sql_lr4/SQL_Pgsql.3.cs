@@ -211,7 +211,7 @@ partial class SQL_PgSQL
             var strSelectCount =
                     "select count(id) from sGFonts where fileName like @fileName or TSC_Name like @tscName or Godex_Name like @godexName ";
             var sqr_cnt = new NpgsqlCommand(strSelectCount, sqlConnection);
-            sqr_cnt.Parameters.AddWithValue("@fileName", FontTscName.ToLower());
+            sqr_cnt.Parameters.AddWithValue("@fileName", FontFile.ToLower());
             sqr_cnt.Parameters.AddWithValue("@tscName", FontTscName.ToUpper());
             sqr_cnt.Parameters.AddWithValue("@godexName", FontGodexName.ToUpper());
             using (var reader = sqr_cnt.ExecuteReader())
@@ -232,7 +232,7 @@ partial class SQL_PgSQL
                 string.Format("INSERT INTO sGFonts(fileName, TSC_Name, Godex_Name,isUser, fontData) values(@fileName,@tscName,@godexName,{0}, @fontdata)",
                 isUser ? 1 : 0),
                 sqlConnection);
-            sqr_ins.Parameters.AddWithValue("@fileName", FontTscName.ToLower());
+            sqr_ins.Parameters.AddWithValue("@fileName", FontFile.ToLower());
             sqr_ins.Parameters.AddWithValue("@tscName", FontTscName.ToUpper());
             sqr_ins.Parameters.AddWithValue("@godexName", FontGodexName.ToUpper());
 
