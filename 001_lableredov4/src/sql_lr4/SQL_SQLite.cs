@@ -2498,7 +2498,7 @@ internal class SQL_SQLite {
                 case "CURRENTBOXID":
                     cmdText = string.Format(cmdInt, fName, sqlIndex, pc.CurrentBoxId);
                     break;
-                case "CURRENTPALLETTIDID":
+                case "CURRENTPALLETTID":
                     cmdText = string.Format(cmdInt, fName, sqlIndex, pc.CurrentPallettId);
                     break;
                 case "CURRENTBOXCNT":
@@ -3532,7 +3532,7 @@ internal class SQL_SQLite {
                 foreach ((var gs, var inl_used, var used_in_resulting_doc, var deleted_cnt) in rows) {
                     // The clause picks the same class of rows the count was taken from: the -7
                     // rows when the group had any, otherwise the rows with isUsed <= 0.
-                    var isUsedClause = inl_used ? "isUsed = -7" : "isUsed <= 0";
+                    var isUsedClause = (inl_used ? "isUsed = -7" : "isUsed <= 0") + (isNotChecked ? " and isCheck = 0" : "");
                     // When a row outside the clause survives, every matching row inside the clause
                     // can go, so no LIMIT is used. Otherwise one row must survive: ordering by id
                     // and limiting to deleted_cnt removes the lowest ids. Example: ids 10, 11 and
