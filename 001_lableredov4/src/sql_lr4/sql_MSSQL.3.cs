@@ -400,11 +400,15 @@ namespace sql_lr4
                 {
                     string cmd = "";
                     // DATA_TYPE holds the type name alone, such as "int", so the comparison is
-                    // done in upper case. Only int gets default 0. Every other type, bigint and
-                    // uniqueidentifier included, gets an empty-string default.
+                    // done in upper case. Only int gets default 0 and uniqueidentifier gets
+                    // NEWID(). Every other type, bigint included, gets an empty-string default.
                     if (lTypeF[i].ToUpper() == "INT")
                     {
                         cmd = string.Format("alter table sShilds ADD DEFAULT 0 FOR {0}", lFields[i]);
+                    }
+                    else if (lTypeF[i].ToUpper() == "UNIQUEIDENTIFIER")
+                    {
+                        cmd = string.Format("alter table sShilds ADD DEFAULT NEWID() FOR {0}", lFields[i]);
                     }
                     else
                     {
@@ -610,10 +614,10 @@ namespace sql_lr4
                 sql_cmnd.Parameters.AddWithValue("@shildName", sdata.shildName ?? "");
                 sql_cmnd.ExecuteNonQuery();
 
-                // IDENT_CURRENT returns the last identity value generated for sShilds by any
-                // session or scope, not only by the insert just above. CONVERT to BIGINT makes the
+                // @@IDENTITY returns the last identity value generated on this connection's
+                // session, so inserts by other clients do not affect it. CONVERT to BIGINT makes the
                 // column type fixed for GetValueLong.
-                sql_cmnd = new SqlCommand("SELECT  CONVERT(BIGINT,IDENT_CURRENT('sShilds'))", sqConnection);
+                sql_cmnd = new SqlCommand("SELECT  CONVERT(BIGINT,@@IDENTITY)", sqConnection);
                 using (SqlDataReader indata = sql_cmnd.ExecuteReader())
                 {
                     if (indata.Read())
@@ -646,7 +650,7 @@ namespace sql_lr4
             }
             try
             {
-                // If IDENT_CURRENT returned no row, ret stays 0. No update is made, and 0 is
+                // If @@IDENTITY returned no row, ret stays 0. No update is made, and 0 is
                 // returned instead of an id.
                 if (ret > 0)
                 {
@@ -808,7 +812,7 @@ namespace sql_lr4
                         case "CURRENTBOXCNT":
                             cmd = string.Format(formatDigit, f, index, pc.CurrentBoxCnt);
                             break;
-                        case "CURRENTPALLETTIDID":
+                        case "CURRENTPALLETTID":
                             cmd = string.Format(formatDigit, f, index, pc.CurrentPallettId);
                             break;
                         case "CURRENTPALLETTCNT":
