@@ -35,7 +35,7 @@ namespace sql_lr4
                     // Names are case-folded the same way here and in the insert, file name lower
                     // and printer names upper, so the lookup compares against values stored with
                     // the same case.
-                    checkCommand.Parameters.AddWithValue("@fileName", FontTscName.ToLower());
+                    checkCommand.Parameters.AddWithValue("@fileName", FontFile.ToLower());
                     checkCommand.Parameters.AddWithValue("@tscName", FontTscName.ToUpper());
                     checkCommand.Parameters.AddWithValue("@godexName", FontGodexName.ToUpper());
                     using (SqlDataReader reader0 = checkCommand.ExecuteReader())
@@ -50,7 +50,7 @@ namespace sql_lr4
                     // isUser is written as a literal 1 or 0, never as caller text.
                     SqlCommand myCommand = new SqlCommand(String.Format("INSERT INTO sGFonts(fileName, TSC_Name, Godex_Name,isUser,fontData ) values(@fileName,@tscName,@godexName,{0}, @Myfontdata)",
                     isUser ? 1 : 0), sqConnection);
-                    myCommand.Parameters.AddWithValue("@fileName", FontTscName.ToLower());
+                    myCommand.Parameters.AddWithValue("@fileName", FontFile.ToLower());
                     myCommand.Parameters.AddWithValue("@tscName", FontTscName.ToUpper());
                     myCommand.Parameters.AddWithValue("@godexName", FontGodexName.ToUpper());
                     // The image parameter is sized from the array; a null array throws here and
