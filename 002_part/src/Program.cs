@@ -30,6 +30,7 @@ internal sealed class Program
         string launchProg = args[2];
         string lockFile = args[3];
 
+        bool updated = false;
         try
         {
             int num = 8;
@@ -56,7 +57,8 @@ internal sealed class Program
             File.AppendAllText("st.txt", "Programm stopped" + "\r\n");
             // The current directory is passed as the updater's own folder so that the clearing
             // pass keeps it.
-            if (!PerformUpdate(updateFilesDir, targetDir, Directory.GetCurrentDirectory()))
+            updated = PerformUpdate(updateFilesDir, targetDir, Directory.GetCurrentDirectory());
+            if (!updated)
             {
                 File.AppendAllText("st.txt", "Обновлено с ошибками" + "\r\n");
                 Console.WriteLine("Обновлено с ошибками");
@@ -72,11 +74,14 @@ internal sealed class Program
             Console.ReadKey();
         }
 
-        File.AppendAllText("st.txt", "Удаление временного каталога" + "\r\n");
-        Console.WriteLine("Удаление временного каталога");
-        // This runs after the try block whether the update succeeded, failed or threw, but not
-        // after the early return above.
-        Directory.Delete(updateFilesDir, recursive: true);
+        // The temp folder is removed only after a successful update, so a failed one can be
+        // retried; this is skipped after the early return above.
+        if (updated)
+        {
+            File.AppendAllText("st.txt", "Удаление временного каталога" + "\r\n");
+            Console.WriteLine("Удаление временного каталога");
+            Directory.Delete(updateFilesDir, recursive: true);
+        }
         Thread.Sleep(2000);
         if (launchProg == null)
         {
