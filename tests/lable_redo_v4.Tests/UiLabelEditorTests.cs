@@ -216,6 +216,12 @@ public class UiLabelEditorTests : UiSession
         Click(format, "Сохранить");
         await WaitUntil(() => !format.IsVisible, "format closed");
         Assert.Equal("(01)&gtin&:14(21)&серия_чз&;(93)&код93&", Named<TextBox>(view, "barcode_field_mean").Text);
+        // Opened again, the saved (01)(21)(93) set is read back as the simple ЧЗ set.
+        ScrollAndClick(ButtonOf(view, "Формат"));
+        format = await Dialog<K_FieldFormatSettings>(main);
+        Assert.Equal(0, Named<ComboBox>(format, "format_gs1_qc").SelectedIndex);
+        Click(format, "Сохранить");
+        await WaitUntil(() => !format.IsVisible, "format closed");
 
         Click(main, "Сохранить проект");
         await Reopened(main, view);

@@ -363,14 +363,14 @@ namespace lable_redo_v4.Views
                 .ToList();
 
             bool isEmpty = content.Count == 0;
-            bool matchesPattern1 = content.Count >= 3 && content[0] == "(01)" && content[1] == "(21)" && content[2] == "(92)";
-            bool matchesPattern2 = content.Count >= 4 && content[0] == "(01)" && content[1] == "(21)" && content[2] == "(91)" && content[3] == "(93)";
+            bool matchesPattern1 = content.Count >= 3 && content[0] == "(01)" && content[1] == "(21)" && content[2] == "(93)";
+            bool matchesPattern2 = content.Count >= 4 && content[0] == "(01)" && content[1] == "(21)" && content[2] == "(91)" && content[3] == "(92)";
 
             bool conditionF = content.Contains("(21)") || content.Contains("(91)") ||
                               content.Contains("(92)") || content.Contains("(93)");
 
-            // The tests run in priority order. Empty content or (01)(21)(92) at the start gives 0.
-            // (01)(21)(91)(93) gives 1. Any other use of (21), (91), (92) or (93) gives 2.
+            // The tests run in priority order. Empty content or (01)(21)(93) at the start gives 0.
+            // (01)(21)(91)(92) gives 1. Any other use of (21), (91), (92) or (93) gives 2.
             // Everything else gives 3.
             if (matchesPattern1 || isEmpty)
             {
