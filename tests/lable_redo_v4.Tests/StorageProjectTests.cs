@@ -76,8 +76,9 @@ public class StorageProjectTests(StorageServers servers)
         Assert.True(userA.isDBChanged(a));
         Assert.Equal((10, "A", "Новый текст"), (a.productions[0].Price, a.productions[0].Comment, a.fields[0].Content));
 
-        // B edits the same product field from the old copy: the save is refused with a conflict.
+        // B edits the same product field from the old copy, and adds a printer: the save is refused with a conflict.
         b.productions[0].Price = 20;
+        b.printer.Add(new PrinterClass { Name = "Принтер 2", Model = "TSC TE200", IP = "127.0.0.1" });
         var refused = userB.StoreData(ref b, false, out log);
         Assert.False(refused.Success);
         Assert.Equal("Товар 1", Assert.Single(refused.Conflicts).RecordName);
@@ -88,6 +89,7 @@ public class StorageProjectTests(StorageServers servers)
         Assert.True(overwritten.Success, log);
         var final = Reload(sld);
         Assert.Equal((20, "A", "Новый текст"), (final.productions[0].Price, final.productions[0].Comment, final.fields[0].Content));
+        Assert.Equal(["Принтер 1", "Принтер 2"], final.printer.Select(p => p.Name).Order());
     }
 
     /// <summary>

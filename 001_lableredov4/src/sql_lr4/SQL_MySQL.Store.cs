@@ -393,6 +393,9 @@ namespace sql_lr4
         public DatabaseSaveResult StoreData(ref DataBaseClass mShild, bool isForcedUpdate, bool overwriteConflicts)
         {
             DatabaseSaveResult saveResult = new DatabaseSaveResult();
+            // Ids handed out by inserts are cleared again when the transaction is not committed.
+            List<Action> undoInserts = new List<Action>();
+            bool committed = false;
             if (mShild?.printer == null || mShild.productions == null || mShild.shild == null || mShild.fields == null ||
                 mShildRestored?.printer == null || mShildRestored.productions == null || mShildRestored.shild == null || mShildRestored.fields == null)
             {
@@ -492,6 +495,8 @@ namespace sql_lr4
                                 if (!mShild.printer[i].isDeleted)
                                 {
                                     mShild.printer[i].id = PrinterInsert(mParent, mShild.printer[i], sqConnection);
+                                    PrinterClass printerNew = mShild.printer[i];
+                                    undoInserts.Add(() => printerNew.id = 0);
                                     if (mShild.printer[i].id < 0)
                                     {
                                         mShild.printer[i].id = 0;
@@ -572,6 +577,8 @@ namespace sql_lr4
                                 if (!mShild.productions[i].isDeleted)
                                 {
                                     mShild.productions[i].ID = ProductionInsert(mParent, mShild.productions[i], sqConnection, false);
+                                    ProductionClass prodNew = mShild.productions[i];
+                                    undoInserts.Add(() => prodNew.ID = 0);
                                     if (mShild.productions[i].ID < 0)
                                     {
                                         mShild.productions[i].ID = 0;
@@ -636,6 +643,8 @@ namespace sql_lr4
                                 if (!mShild.shild[i].isDeleted)
                                 {
                                     mShild.shild[i].id = ShildInsert(mParent, mShild.shild[i], sqConnection, false);
+                                    ShildClass shildNew = mShild.shild[i];
+                                    undoInserts.Add(() => shildNew.id = 0);
                                     if (mShild.shild[i].id < 0)
                                     {
                                         mShild.shild[i].id = 0;
@@ -652,6 +661,9 @@ namespace sql_lr4
                                                 {
                                                     fieldFX.ShildID = mShild.shild[i].id;
                                                     mShild.fields.Add(fieldFX);
+                                                    List<FieldClass> shildFields = mShild.fields;
+                                                    FieldClass fieldAdded = fieldFX;
+                                                    undoInserts.Add(() => { fieldAdded.ShildID = 0; shildFields.Remove(fieldAdded); });
                                                 }
                                             }
                                         }
@@ -724,6 +736,8 @@ namespace sql_lr4
                                             if ((mShild.fields[i].imageName != "") && (mShild.fields[i].image != null))
                                             {
                                                 mShild.fields[i].Addin = ImageInsert(mParent, sqConnection, mShild.fields[i].imageName, Guid.Empty, mShild.fields[i].image);
+                                                FieldClass imageFieldUpd = mShild.fields[i];
+                                                undoInserts.Add(() => imageFieldUpd.Addin = 0);
                                             }
                                         }
                                     }
@@ -755,9 +769,13 @@ namespace sql_lr4
                                         if ((mShild.fields[i].imageName != "") && (mShild.fields[i].image != null))
                                         {
                                             mShild.fields[i].Addin = ImageInsert(mParent, sqConnection, mShild.fields[i].imageName, Guid.Empty, mShild.fields[i].image);
+                                            FieldClass imageFieldNew = mShild.fields[i];
+                                            undoInserts.Add(() => imageFieldNew.Addin = 0);
                                         }
                                     }
                                     mShild.fields[i].id = FieldInsert(mParent, mShild.fields[i], sqConnection, false);
+                                    FieldClass fieldNew = mShild.fields[i];
+                                    undoInserts.Add(() => fieldNew.id = 0);
                                     if (mShild.fields[i].id < 0)
                                     {
                                         mShild.fields[i].id = 0;
@@ -767,6 +785,7 @@ namespace sql_lr4
                             }
                         }
                         transaction.Commit();
+                        committed = true;
                     }
                 }
             }
@@ -775,6 +794,13 @@ namespace sql_lr4
                 Logging.LogSqlCatch(ex, "MySQL: StoreData");
                 Dispatcher.UIThread.InvokeAsync(() => Common_Class.MessageBoxShow(mParent, ex.Message));
                 return DatabaseSaveResult.Fail(ex.Message);
+            }
+            finally
+            {
+                if (!committed)
+                {
+                    foreach (Action undo in undoInserts) undo();
+                }
             }
             // The snapshot is refreshed only after a committed save.
             mShildRestored = DataBaseClass.Copy(mShild);
