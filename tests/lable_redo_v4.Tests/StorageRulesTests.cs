@@ -125,6 +125,16 @@ public class StorageRulesTests(StorageServers servers)
         Assert.Equal(1, sql.DeleteCriptoCodesFromDB(true, product.ID, 0));
         stat = sql.GetCriptoStatistic(product.GTIN, 0)!;
         Assert.Equal((1, 0, 1), (stat.All, stat.Used, stat.Free));
+
+        // Not-checked only: of SN5's two unchecked copies one goes, and the checked copy loaded first stays.
+        var checkedCode = CodeTable(product, "SN5");
+        checkedCode.Rows[0]["isCheck"] = 1;
+        Assert.True(sql.WriteCriptoCodesForOrder(checkedCode, order1, Guid.Empty, 7));
+        Assert.True(sql.WriteCriptoCodesForOrder(CodeTable(product, "SN5"), order2, Guid.Empty, 7));
+        Assert.True(sql.WriteCriptoCodesForOrder(CodeTable(product, "SN5"), 0, Guid.Empty, 0));
+        Assert.Equal(1, sql.DeleteDoubleCodes(false, true, true));
+        stat = sql.GetCriptoStatistic(product.GTIN, 0)!;
+        Assert.Equal((3, 1), (stat.All, stat.Checked));
     }
 
     [Theory]

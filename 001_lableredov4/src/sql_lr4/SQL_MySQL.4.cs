@@ -154,8 +154,9 @@ namespace sql_lr4
                     foreach (var rEl in resQ) {
                         var NullUsed = rEl.content;
                         // The delete must hit the same rows that were counted: the -7 copies for
-                        // groups that have one, and isUsed <= 0 rows for the rest.
-                        var converted = rEl.bFlag ? "isUsed = -7" : "isUsed <= 0";
+                        // groups that have one, and isUsed <= 0 rows for the rest; with
+                        // isNotChecked, unchecked ones only.
+                        var converted = (rEl.bFlag ? "isUsed = -7" : "isUsed <= 0") + (isNotChecked ? " and isCheck = 0" : "");
                         if (rEl.isCleared)
                         {
                             QCommand = string.Format("delete from sCripto where {0} and gtin = @gtin and Serial = @serial and CRIPTO91 = @s91 and CRIPTO92 = @s92 and CRIPTO93 = @s93", converted);

@@ -487,7 +487,7 @@ namespace sql_lr4
                     int delCount = 0;
                     foreach ((GS1_Content crp, bool discard, bool everyDelete, int entriesToDel) in replicas)
                     {
-                        string selectors = discard ? "isUsed = -7" : "isUsed <= 0";
+                        string selectors = (discard ? "isUsed = -7" : "isUsed <= 0") + (isNotChecked ? " and isCheck = 0" : "");
                         string match = "GTIN = @gtin and Serial = @serial and CRIPTO91 = @s91 and CRIPTO92 = @s92 and CRIPTO93 = @s93";
                         // Without everyDelete the lowest ids go, so the copy with the highest id stays.
                         cmd = new NpgsqlCommand(everyDelete
