@@ -52,13 +52,13 @@ public class StorageLineResultsTests(StorageServers servers)
         // SaveLineInfo_Clicked: the listed line edited from the form and written by its ID.
         var edited = lines[0];
         (edited.LineId, edited.LineInfo, edited.IP_Address) = (3, "Линия 'А'", "127.0.0.1:5432");
-        (edited.TypeDB, edited.DBase, edited.Login, edited.Pwd) = ("PGSQL", "line_db", "operator", "p'w");
+        (edited.TypeDB, edited.DBase, edited.Login, edited.Pwd, edited.CurrentPallettId) = ("PGSQL", "line_db", "operator", "p'w", 77);
         Assert.True(sql.UpdateLineInfo(edited));
         lines = sql.ReadLineInfo()!.OrderBy(l => l.LineId).ToList();
         Assert.Equal([2, 3], lines.Select(l => l.LineId));
         var saved = lines[1];
-        Assert.Equal((edited.ID, "Линия 'А'", "127.0.0.1:5432", "PGSQL", "line_db", "operator", "p'w"),
-            (saved.ID, saved.LineInfo, saved.IP_Address, saved.TypeDB, saved.DBase, saved.Login, saved.Pwd));
+        Assert.Equal((edited.ID, "Линия 'А'", "127.0.0.1:5432", "PGSQL", "line_db", "operator", "p'w", 77L),
+            (saved.ID, saved.LineInfo, saved.IP_Address, saved.TypeDB, saved.DBase, saved.Login, saved.Pwd, saved.CurrentPallettId));
         Assert.Equal("", lines[0].LineInfo);
 
         // DeleteLine_Clicked: by database ID; a line already gone is reported.

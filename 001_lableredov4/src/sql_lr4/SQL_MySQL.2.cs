@@ -427,7 +427,7 @@ namespace sql_lr4
                             case "LINESTATUS": myQuery = BindTextValue(sqCommand, query3, fl, ind, pc.LineStatus); break;
                             case "CURRENTORDERID": myQuery = string.Format(query2, fl, ind, pc.CurrentOrderId); break;
                             case "CURRENTBOXID": myQuery = string.Format(query2, fl, ind, pc.CurrentBoxId); break;
-                            case "CURRENTPALLETTIDID": myQuery = string.Format(query2, fl, ind, pc.CurrentPallettId); break;
+                            case "CURRENTPALLETTID": myQuery = string.Format(query2, fl, ind, pc.CurrentPallettId); break;
                             case "CURRENTBOXCNT": myQuery = string.Format(query2, fl, ind, pc.CurrentBoxCnt); break;
                             case "CURRENTPALLETTCNT": myQuery = string.Format(query2, fl, ind, pc.CurrentPallettCnt); break;
                             case "CURRENTWEIGHT": myQuery = string.Format(query2, fl, ind, pc.CurrentWeight); break;

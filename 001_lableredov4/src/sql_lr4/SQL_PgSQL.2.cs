@@ -731,9 +731,7 @@ namespace sql_lr4
                             case "CURRENTBOXID":
                                 a_str = string.Format(a_str_min, s, ix, pc.CurrentBoxId);
                                 break;
-                            // The case must equal the upper-cased column name exactly; a column
-                            // spelled any other way is not written.
-                            case "CURRENTPALLETTIDID":
+                            case "CURRENTPALLETTID":
                                 a_str = string.Format(a_str_min, s, ix, pc.CurrentPallettId);
                                 break;
                             case "CURRENTBOXCNT":
