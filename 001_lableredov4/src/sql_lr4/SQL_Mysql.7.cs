@@ -639,7 +639,7 @@ namespace sql_lr4
                             case "CURRENTBOXID":
                                 sql = string.Format(template, item, Index, pc.CurrentBoxId);
                                 break;
-                            case "CURRENTPALLETTIDID":
+                            case "CURRENTPALLETTID":
                                 sql = string.Format(template, item, Index, pc.CurrentPallettId);
                                 break;
                             case "CURRENTBOXCNT":
