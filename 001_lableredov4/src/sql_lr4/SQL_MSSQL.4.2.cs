@@ -550,11 +550,11 @@ namespace sql_lr4
                         Common.Logging.LogSqlCatch($"Connection error MSSQL: {ConnectionString.GetConnectionLog()}", "InsertFont");
                         return -1;
                     }
-                    // fileName is compared with the lowercased TSC name, not with FontFile. Any
+                    // fileName is compared with the lowercased FontFile. Any
                     // single match on file name, TSC name or Godex name counts as already present.
                     string sSQL = "select count(id) from sGFonts where fileName like @fname or TSC_Name like @tsc or Godex_Name like @godex ";
                     SqlCommand sCount = new SqlCommand(sSQL, sqlConnect);
-                    sCount.Parameters.AddWithValue("@fname", FontTscName.ToLower());
+                    sCount.Parameters.AddWithValue("@fname", FontFile.ToLower());
                     sCount.Parameters.AddWithValue("@tsc", FontTscName.ToUpper());
                     sCount.Parameters.AddWithValue("@godex", FontGodexName.ToUpper());
                     using (SqlDataReader sReader = sCount.ExecuteReader())
@@ -573,7 +573,7 @@ namespace sql_lr4
                     // data array throws here and the method returns -1.
                     SqlCommand sCommand = new SqlCommand(sSQL, sqlConnect) { Parameters = { new SqlParameter("@Myfontdata", SqlDbType.Image, data.Length) } };
                     sCommand.Parameters["@Myfontdata"].Value = data;
-                    sCommand.Parameters.AddWithValue("@fname", FontTscName.ToLower());
+                    sCommand.Parameters.AddWithValue("@fname", FontFile.ToLower());
                     sCommand.Parameters.AddWithValue("@tsc", FontTscName.ToUpper());
                     sCommand.Parameters.AddWithValue("@godex", FontGodexName.ToUpper());
                     // 0 means exactly one row was inserted, and -2 means any other row count.

@@ -594,7 +594,7 @@ namespace sql_lr4
                     MySqlCommand chkCommand = new MySqlCommand("select count(id) from sGFonts where fileName like @fname or TSC_Name like @tsc or Godex_Name like @godex ", sqConnection);
                     // The check uses the same lower/upper-cased values as the insert below, so the
                     // two compare alike.
-                    chkCommand.Parameters.AddWithValue("@fname", FontTscName.ToLower());
+                    chkCommand.Parameters.AddWithValue("@fname", FontFile.ToLower());
                     chkCommand.Parameters.AddWithValue("@tsc", FontTscName.ToUpper());
                     chkCommand.Parameters.AddWithValue("@godex", FontGodexName.ToUpper());
                     using (MySqlDataReader rdr = chkCommand.ExecuteReader())
@@ -610,7 +610,7 @@ namespace sql_lr4
                     }
 
                     MySqlCommand sqCommand = new MySqlCommand($"INSERT INTO sGFonts(fileName, TSC_Name, Godex_Name,isUser, fontData) values(@fname,@tsc,@godex,{(isUser ? 1 : 0)}, @fontdata)", sqConnection);
-                    sqCommand.Parameters.AddWithValue("@fname", FontTscName.ToLower());
+                    sqCommand.Parameters.AddWithValue("@fname", FontFile.ToLower());
                     sqCommand.Parameters.AddWithValue("@tsc", FontTscName.ToUpper());
                     sqCommand.Parameters.AddWithValue("@godex", FontGodexName.ToUpper());
                     // The blob size is taken from data, so a null data throws and the method

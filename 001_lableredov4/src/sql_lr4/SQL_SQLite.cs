@@ -3907,10 +3907,10 @@ internal class SQL_SQLite {
                     sqConnection.Open();
                     if (sqConnection.State != System.Data.ConnectionState.Open)
                         return -1;
-                    // The file-name column is matched against FontTscName in lower case, and the
+                    // The file-name column is matched against FontFile in lower case, and the
                     // TSC and Godex names in upper case, all with LIKE.
                     using (var rd = new Microsoft.Data.Sqlite.SqliteCommand(
-                               $"select count(id) from sGFonts where fileName like '{SqlStr(FontTscName.ToLower())}' or TSC_Name like '{SqlStr(FontTscName.ToUpper())}' " +
+                               $"select count(id) from sGFonts where fileName like '{SqlStr(FontFile.ToLower())}' or TSC_Name like '{SqlStr(FontTscName.ToUpper())}' " +
                                $"or Godex_Name like '{SqlStr(FontGodexName.ToUpper())}' ", sqConnection).ExecuteReader()) {
                         if (rd.HasRows && rd.Read()) {
                             var Count = getInt(rd, 0);
@@ -3919,11 +3919,11 @@ internal class SQL_SQLite {
                         }
                     }
                     try {
-                        // fileName is stored as FontTscName in lower case, the form the check
+                        // fileName is stored as FontFile in lower case, the form the check
                         // above searches for.
                         Microsoft.Data.Sqlite.SqliteCommand sqCommand = new(
                             $"INSERT INTO " +
-                            $"sGFonts(fileName, TSC_Name, Godex_Name,isUser, fontData) values('{SqlStr(FontTscName.ToLower())}'" +
+                            $"sGFonts(fileName, TSC_Name, Godex_Name,isUser, fontData) values('{SqlStr(FontFile.ToLower())}'" +
                             $",'{SqlStr(FontTscName.ToUpper())}','{SqlStr(FontGodexName.ToUpper())}',{(isUser ? 1 : 0)}, @Myfontdata)", sqConnection)
                         {
                             Parameters = { { "@Myfontdata", Microsoft.Data.Sqlite.SqliteType.Blob, data.Length } }
