@@ -317,6 +317,7 @@ namespace sql_lr4
                             Common.Logging.LogSqlCatch($"Create field {field.fName} = {isSucc}\r\n", "CreateOrTestDB");
                         }
 
+                        if (!isInit)
                         foreach (string sql in table.listFieldInitQuery)
                         {
                             isSucc = MySQL_Exec(sqCommand, sql);

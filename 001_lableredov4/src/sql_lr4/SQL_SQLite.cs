@@ -178,8 +178,8 @@ internal class SQL_SQLite {
                                 , "CreateOrTestDB T2");
                         }
 
-                        // For a new table with isInit set, listFieldInitQuery runs here and again
-                        // after the check below, so those queries run twice.
+                        // With isInit set, listFieldInitQuery runs after the check below instead.
+                        if (!isInit)
                         foreach (var query in tableItem.listFieldInitQuery) {
                             result = Sqlite_Exec(sqCommand, query, "CreateOrTestDB T3");
                         }
