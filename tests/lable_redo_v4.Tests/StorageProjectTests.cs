@@ -156,4 +156,27 @@ public class StorageProjectTests(StorageServers servers)
         Assert.Equal("Товар 2", stored.Name);
         Assert.True(stored.ID > 0);
     }
+
+    /// <summary>F_LableWindow: an image field moved, its picture unchanged, keeps its image row.</summary>
+    [Theory]
+    [InlineData(SqlTypes.SQLite)]
+    [InlineData(SqlTypes.PgSQL)]
+    [InlineData(SqlTypes.MySQL)]
+    public void AMovedImageFieldKeepsItsImage(SqlTypes type)
+    {
+        string[] sld = servers.NewStorage(type);
+        var created = NewProject();
+        created.fields.Add(new FieldClass(FieldTypes.Image, 0) { imageName = "logo.png", image = [1, 2, 3] });
+        CreateProject(sld, created);
+        var sql = StorageServers.Open(sld);
+        var project = sql.RestoreData(out string log)!;
+        var image = project.fields.Single(f => f.fType == FieldTypes.Image);
+        int imageId = image.Addin;
+
+        image.Xmm = 15;
+        Assert.True(sql.StoreData(ref project, false, out log).Success, log);
+
+        var stored = Reload(sld).fields.Single(f => f.fType == FieldTypes.Image);
+        Assert.Equal((15, imageId, "logo.png"), (stored.Xmm, stored.Addin, stored.imageName));
+    }
 }

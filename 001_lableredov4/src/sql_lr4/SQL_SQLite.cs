@@ -956,13 +956,13 @@ internal class SQL_SQLite {
                         if (mShild.fields[i].isUpdate) {
                             if (mShild.fields[i].fType == lable_redo_v4.FieldTypes.Image) {
                                 // A changed picture with an existing image row is rewritten in
-                                // place. Otherwise, when a name and data are present, a new image
-                                // row is inserted and Addin takes its id before FieldUpdate writes
-                                // it.
+                                // place. Without an image row, when a name and data are present, a
+                                // new one is inserted and Addin takes its id before FieldUpdate
+                                // writes it.
                                 if (mShild.fields[i].Addin > 0 && mShild.fields[i].isImageUpdate)
                                     ImageUpdate(mParent, sqConnection, mShild.fields[i].imageName,
                                         mShild.fields[i].image, mShild.fields[i].Addin);
-                                else if (mShild.fields[i].imageName != "" && mShild.fields[i].image != null)
+                                else if (mShild.fields[i].Addin <= 0 && mShild.fields[i].imageName != "" && mShild.fields[i].image != null)
                                     mShild.fields[i].Addin = ImageInsert(mParent, sqConnection,
                                         mShild.fields[i].imageName, mShild.fields[i].image);
                             }
