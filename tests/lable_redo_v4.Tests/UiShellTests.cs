@@ -65,6 +65,10 @@ public class UiShellTests : UiSession
         Click(Named<Button>(main, "product_icon_button"));
         Click(await MessageBox(main, "несохраненные изменения"), "Отмена");
         Assert.IsType<F_PrintWindow>(Named<ContentControl>(main, "content_container").Content);
+        // Opening another project asks first too.
+        Click(main, "Открыть проект");
+        Click(await MessageBox(main, "несохраненные изменения"), "Отмена");
+        Assert.IsType<F_PrintWindow>(Named<ContentControl>(main, "content_container").Content);
 
         main.Width = 1400;
         main.Close();
