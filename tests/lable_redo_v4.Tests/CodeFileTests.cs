@@ -37,6 +37,7 @@ public class CodeFileTests : IDisposable
     [InlineData("\"0104601234567893215ab\"\"cD" + GS + "93Ab1c\"", true, "5ab\"cD", "", "", "Ab1c")]
     [InlineData("(01)04601234567893(21)5abcDEF(91)ffd0(92)dGVzdA==", true, "5abcDEF", "ffd0", "dGVzdA==", "")]
     [InlineData("0104601234567893215abcDEF93Ab1c", true, "5abcDEF", "", "", "Ab1c")]
+    [InlineData("0104601234567893215abcDEF91ffd092dGVzdA==93Ab1c", true, "5abcDEF", "ffd0", "dGVzdA==", "Ab1c")]
     [InlineData("0104601234567893215abcDEF" + GS + "93Ab1c", false, "5abcDEF", "", "", "Ab1c")]
     [InlineData("0104601234567893215abcDEF" + GS + "91ffd0" + GS + "92dGVzdA==", false, "5abcDEF", "ffd0", "dGVzdA==", "")]
     public void CodeLine_GivesGtinSerialAndCryptoParts(string line, bool isCsv, string serial, string key91, string tail92, string code93)
