@@ -6,7 +6,7 @@ using ZXing;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Job E7: the label preview as F_LableWindow.RedrawShild fills it (ConvertDataFromProd with the
+/// The label preview as F_LableWindow.RedrawShild fills it (ConvertDataFromProd with the
 /// test order) and ShildImgControl.Render draws it (DrawGrid, then DrawFields on the screen
 /// scale), read back with ZXing; and the render-error message of BarCodes.TestForBarCodeError.
 /// </summary>

@@ -84,7 +84,7 @@ public sealed class FtpServer : IDisposable
 }
 
 /// <summary>
-/// Job Q3: code files taken from an FTP and an FTPS server the way K_QCRemoteCodeLoad takes them:
+/// Code files taken from an FTP and an FTPS server the way K_QCRemoteCodeLoad takes them:
 /// the source for the chosen type lists the folder by mask, then reads the picked file.
 /// </summary>
 public class CodeFileFtpTests : IClassFixture<FtpServer>

@@ -5,7 +5,7 @@ using ShildConverter;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs Q2 and Q3: ЧЗ code lines read the way F_QCWindow.StoreCodes reads them (CheckDataMatrix,
+/// ЧЗ code lines read the way F_QCWindow.StoreCodes reads them (CheckDataMatrix,
 /// then TryDecodeCsvCode), and code files taken from an SMB folder the way K_QCRemoteCodeLoad
 /// takes them (the SMB source reads a mounted folder, here a local one). FTP and FTPS: CodeFileFtpTests.
 /// </summary>

@@ -5,7 +5,7 @@ using SkiaSharp;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Job R7: a label converted to TSPL (FileConvertTSC) or EZPL (FileConvertGodex) in text mode,
+/// A label converted to TSPL (FileConvertTSC) or EZPL (FileConvertGodex) in text mode,
 /// through the calls the print threads make (LabelTestData.PrintJob): the commands for text with
 /// quotes, a text area of two lines, a turned frame, an image with its raw bits and a QR code.
 /// </summary>

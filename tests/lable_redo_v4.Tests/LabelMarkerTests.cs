@@ -3,7 +3,7 @@ using ShildConverter;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Job E6: field contents written with K_FieldFormatSettings' markers, GS1 AIs and EAN templates,
+/// Field contents written with K_FieldFormatSettings' markers, GS1 AIs and EAN templates,
 /// filled by DataConvert.ConvertDataFromProd as the preview and the print threads call it; and the
 /// check digits the codes rest on.
 /// </summary>

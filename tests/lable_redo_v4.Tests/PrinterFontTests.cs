@@ -5,7 +5,7 @@ using Printers;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Job R6: the PrinterDriverIP calls K_InstallFonts makes to upload fonts to a TSC or Godex
+/// The PrinterDriverIP calls K_InstallFonts makes to upload fonts to a TSC or Godex
 /// printer, list and delete them there, and to write a load file.
 /// </summary>
 public class PrinterFontTests : IDisposable

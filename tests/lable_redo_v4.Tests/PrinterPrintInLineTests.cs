@@ -6,7 +6,7 @@ using ZXing;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs R2, R4 and R7: print in line to a printer stand-in, through the calls K_PrintInLine makes
+/// Print in line to a printer stand-in, through the calls K_PrintInLine makes
 /// (its window needs a display), and the printer status and buffer clearing they rest on.
 /// </summary>
 public class PrinterPrintInLineTests : IDisposable
@@ -145,7 +145,7 @@ public class PrinterPrintInLineTests : IDisposable
     }
 
     /// <summary>
-    /// Job R4: PrintFromFile_OpenFileClicked keeps the CSV lines CheckDataMatrix accepts, and
+    /// PrintFromFile_OpenFileClicked keeps the CSV lines CheckDataMatrix accepts, and
     /// PrintCodesQSFromFile prints one label per code with the code in its DataMatrix.
     /// </summary>
     [Theory]

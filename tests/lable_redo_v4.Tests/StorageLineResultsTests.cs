@@ -3,7 +3,7 @@ using sql_lr4;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs L1, L4 and L6: the project's line list as F_IntegrationWindow keeps it, the user list sent
+/// The project's line list as F_IntegrationWindow keeps it, the user list sent
 /// to a PostgreSQL line as K_SynkLines sends it, and a line's results taken into the project as
 /// K_GetTasksData takes them, through SQL_Data as those screens call it.
 /// </summary>

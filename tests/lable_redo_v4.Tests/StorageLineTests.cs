@@ -3,7 +3,7 @@ using sql_lr4;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs L3 and L5: references and orders with free ЧЗ codes sent from the project storage (each
+/// References and orders with free ЧЗ codes sent from the project storage (each
 /// back end) to a PostgreSQL line database, the way K_SynkLines and K_SendTasksData call SQL_Data.
 /// </summary>
 [Collection(StorageCollection.Name)]

@@ -3,7 +3,7 @@ using sql_lr4;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs B1-B3 (with S2-S6, P1): a project stored, opened and saved through SQL_Data as the screens
+/// A project stored, opened and saved through SQL_Data as the screens
 /// call it, on a SQLite file and on PostgreSQL and MariaDB servers on 127.0.0.1.
 /// </summary>
 [Collection(StorageCollection.Name)]

@@ -98,13 +98,13 @@ public class StorageRulesTests(StorageServers servers)
         long order1 = sql.UpdateOrders(WindowOrder(0, 1, "Заказ 1", project), false);
         long order2 = sql.UpdateOrders(WindowOrder(0, 2, "Заказ 2", project), false);
 
-        // Q2: loaded into an order (twice: the second load adds nothing), into another order and into none.
+        // Loaded into an order (twice: the second load adds nothing), into another order and into none.
         Assert.True(sql.WriteCriptoCodesForOrder(CodeTable(product, "SN1", "SN2"), order1, Guid.Empty, 7));
         Assert.True(sql.WriteCriptoCodesForOrder(CodeTable(product, "SN1", "SN2"), order1, Guid.Empty, 7));
         Assert.True(sql.WriteCriptoCodesForOrder(CodeTable(product, "SN3"), order2, Guid.Empty, 7));
         Assert.True(sql.WriteCriptoCodesForOrder(CodeTable(product, "SN3", "SN4"), 0, Guid.Empty, 0));
 
-        // Q1: per order the codes of no order count too; per product all of them.
+        // Per order the codes of no order count too; per product all of them.
         var stat = sql.GetCriptoStatistic(product.GTIN, order1)!;
         Assert.Equal((4, 0, 4), (stat.All, stat.Used, stat.Free));
         Assert.Equal(5, sql.GetCriptoStatistic(product.GTIN, 0)!.All);

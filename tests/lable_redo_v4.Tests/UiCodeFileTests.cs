@@ -9,7 +9,7 @@ using lable_redo_v4.Views;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs Q2, Q3 and R4 from the main window: ЧЗ codes loaded from a local CSV file and from an SMB
+/// From the main window: ЧЗ codes loaded from a local CSV file and from an SMB
 /// folder (a local one) into the database through F_QCWindow, and printed from a CSV file through
 /// K_PrintInLine to a printer stand-in.
 /// </summary>

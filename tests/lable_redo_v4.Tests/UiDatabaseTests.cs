@@ -6,7 +6,7 @@ using Npgsql;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs S5 and S6 on a SQLite project: a copy saved to a new file, the project refreshed from its file.</summary>
+/// <summary>On a SQLite project: a copy saved to a new file, the project refreshed from its file.</summary>
 [Collection(UiCollection.Name)]
 public class UiDatabaseTests : UiSession
 {
@@ -65,7 +65,7 @@ public class UiDatabaseTests : UiSession
 }
 
 /// <summary>
-/// Jobs S7 (with S2) and D1 on PostgreSQL and MariaDB servers: a new project saved through
+/// On PostgreSQL and MariaDB servers: a new project saved through
 /// K_DBStoreSettings, which creates its database on the server, then opened through an .sld
 /// written by the same dialog for the existing database, and shown in the database panel.
 /// </summary>

@@ -4,7 +4,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Job L2: the staff list edited in L_AccountSettings, opened from the integration panel.</summary>
+/// <summary>The staff list edited in L_AccountSettings, opened from the integration panel.</summary>
 [Collection(UiCollection.Name)]
 public class UiIntegrationTests : UiSession
 {

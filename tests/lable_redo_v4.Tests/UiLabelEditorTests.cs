@@ -10,7 +10,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs E2 and E4–E9: a label's parameters and fields edited in F_LableWindow and its dialogs.</summary>
+/// <summary>A label's parameters and fields edited in F_LableWindow and its dialogs.</summary>
 [Collection(UiCollection.Name)]
 public class UiLabelEditorTests : UiSession
 {
@@ -321,7 +321,7 @@ public class UiLabelEditorTests : UiSession
         Assert.Equal((SkiaSharp.SKColors.Black, SkiaSharp.SKColors.White), (graphic.GetPixel(40, 10), graphic.GetPixel(40, 40)));
     }
 
-    /// <summary>E8/R6: "Файл загрузки" writes a file that, sent to the label's TSC printer, stores the picture.</summary>
+    /// <summary>"Файл загрузки" writes a file that, sent to the label's TSC printer, stores the picture.</summary>
     [AvaloniaFact]
     public async Task AnImageIsWrittenToALoadFileForTheLabelsTscPrinter()
     {
@@ -338,7 +338,7 @@ public class UiLabelEditorTests : UiSession
         AssertGraphic(printer.Files["LOGO.BMP"]);
     }
 
-    /// <summary>E8/R6: "В принтер" stores the picture in the label's Godex printer.</summary>
+    /// <summary>"В принтер" stores the picture in the label's Godex printer.</summary>
     [AvaloniaFact]
     public async Task AnImageIsSentToTheLabelsGodexPrinter()
     {

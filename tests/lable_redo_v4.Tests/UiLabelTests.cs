@@ -5,7 +5,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs E1 and E3: labels and fields added, copied and deleted in F_LableWindow, then saved.</summary>
+/// <summary>Labels and fields added, copied and deleted in F_LableWindow, then saved.</summary>
 [Collection(UiCollection.Name)]
 public class UiLabelTests : UiSession
 {
@@ -27,7 +27,7 @@ public class UiLabelTests : UiSession
         Named<TextBox>(view, "lable_search_text").Text = "";
         await WaitUntil(() => labels.Items.Count == 2, "search cleared");
 
-        // E3: a text field on the new label; the new label is stored first to get its id.
+        // A text field on the new label; the new label is stored first to get its id.
         Click(Named<Button>(view, "shild_field_add_btn"));
         Click(await Dialog<K_SelectFieldType>(main), "Текст");
         var fields = Named<ListBox>(view, "field_list");
@@ -50,7 +50,7 @@ public class UiLabelTests : UiSession
         Assert.Equal([name, name + "_копия"], added.Select(f => f.Name).Order());
         Assert.All(added, f => Assert.Equal(FieldTypes.Text, f.fType));
 
-        // E1: deleting a label.
+        // Deleting a label.
         labels = Named<ListBox>(view, "lable_list");
         labels.SelectedIndex = labels.Items.Cast<string>().ToList().IndexOf("Этикетка 1");
         Click(view, "Удалить");
@@ -84,7 +84,7 @@ public class UiLabelTests : UiSession
         }
         labels.SelectedIndex = 0;
         Assert.Single(fields.Items);
-        // E3: a copy of the field, deleted before the first save, is not stored.
+        // A copy of the field, deleted before the first save, is not stored.
         Click(view, "Копировать поле");
         Click(Named<Button>(view, "shild_field_delete_btn"));
         Assert.Single(fields.Items);

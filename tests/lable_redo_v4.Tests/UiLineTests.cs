@@ -7,7 +7,7 @@ using sql_lr4;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs L1 and L3-L6 as a user drives them from the integration panel, with the project on a
+/// The line work as a user drives it from the integration panel, with the project on a
 /// PostgreSQL server and a PostgreSQL line database beside it.
 /// </summary>
 [Collection(UiCollection.Name)]
@@ -120,7 +120,7 @@ public class UiLineTests(StorageServers servers) : UiSession, IClassFixture<Stor
         var view = await Integration(main);
         var lineDb = StorageServers.Open(lineSld);
 
-        // L3: products, labels and fields, and the fonts the line lacks.
+        // Products, labels and fields, and the fonts the line lacks.
         var sync = await SyncWindow(main, view, "Обновить список продуктов и\u00A0этикеток на\u00A0линии");
         Click(await MessageBox(main, "Обновить списки продуктов и этикеток на внешнем устройстве?"), "Да");
         Click(await MessageBox(main, "Обнаружены отличия в списке шрифтов"), "Да");
@@ -135,7 +135,7 @@ public class UiLineTests(StorageServers servers) : UiSession, IClassFixture<Stor
         Assert.Equal((Assert.Single(project.gfonts).FileName, "A"), (font.FileName, font.GodexName));
         Assert.Equal(0, lineDb.GetLineWork(LineId));
 
-        // L4: the line's users.
+        // The line's users.
         sync = await SyncWindow(main, view, "Отправить список пользователей на\u00A0линию");
         Click(await MessageBox(main, "Синхронизировать список пользователей с линией?"), "Да");
         Click(await MessageBox(main, "Добавлено: 1; обновлено: 0; удалено: 0."), "×");
@@ -160,7 +160,7 @@ public class UiLineTests(StorageServers servers) : UiSession, IClassFixture<Stor
         var view = await Integration(main);
         var lineDb = StorageServers.Open(lineSld);
 
-        // L5: the order ticked in K_SendTasksData, sent with its free codes.
+        // The order ticked in K_SendTasksData, sent with its free codes.
         await SyncWindow(main, view, "Отправить задания на\u00A0линию");
         var send = await Dialog<K_SendTasksData>(main);
         var row = Assert.Single(((K_UnloadTasksViewModel)send.DataContext!).Orders);
@@ -186,7 +186,7 @@ public class UiLineTests(StorageServers servers) : UiSession, IClassFixture<Stor
         Assert.True(lineDb.WriteResultThread(param, [new Results { OrderUUID = sent.UniqueId, LineId = LineId, OrderId = sent.ID, CameraData = "код 1", Weight = 500, BoxNum = 1, PallettNum = 1, DateWork = "13.12.2026" }]));
         Assert.True(lineDb.WriteRejectThread(param, [new Rejecting { OrderUUID = sent.UniqueId, LineId = LineId, OrderId = sent.ID, ErrorCode = 3, Code = "нечитаемый", WorkDate = "13.12.2026" }]));
 
-        // L6: taken back through K_GetTasksData; taken again, the earlier copy is replaced.
+        // Taken back through K_GetTasksData; taken again, the earlier copy is replaced.
         for (int take = 0; take < 2; take++)
         {
             await SyncWindow(main, view, "Получить результаты с\u00A0линии");

@@ -6,7 +6,7 @@ using lable_redo_v4.Views;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs R1 and E1: printers added in F_PrintWindow and chosen for labels, then saved; in a project
+/// Printers added in F_PrintWindow and chosen for labels, then saved; in a project
 /// with no database a deleted printer or label is not stored by the first save.
 /// </summary>
 [Collection(UiCollection.Name)]

@@ -7,7 +7,7 @@ using lable_redo_v4.Views;
 namespace lable_redo_v4.Tests;
 
 /// <summary>
-/// Jobs R1, R2, R3, R5, R6 and Q1 from the main window: printer parameters in F_PrintWindow, print
+/// From the main window: printer parameters in F_PrintWindow, print
 /// in line through K_PrintInLine to a printer stand-in, fonts through K_InstallFonts, and the ЧЗ
 /// code panel F_QCWindow.
 /// </summary>

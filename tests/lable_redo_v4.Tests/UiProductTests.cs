@@ -4,7 +4,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs P1 and P2 (with S4's save button): products added, edited and deleted in F_ProductWindow.</summary>
+/// <summary>Products added, edited and deleted in F_ProductWindow, then saved.</summary>
 [Collection(UiCollection.Name)]
 public class UiProductTests : UiSession
 {
@@ -25,7 +25,7 @@ public class UiProductTests : UiSession
         await WaitUntil(() => list.Items.Count == 3, "product added");
         Assert.Equal("Сыр", list.SelectedItem);
 
-        // P2: the first product renamed and bound to the label.
+        // The first product renamed and bound to the label.
         list.SelectedIndex = 0;
         Click(view, "Изменить");
         var edit = await Dialog<K_ProductSettings>(main);

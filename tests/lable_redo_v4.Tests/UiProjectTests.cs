@@ -5,7 +5,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs S2, S3, S4 and D1: a project made, saved to a SQLite file and opened again.</summary>
+/// <summary>A project made, saved to a SQLite file and opened again.</summary>
 [Collection(UiCollection.Name)]
 public class UiProjectTests : UiSession
 {

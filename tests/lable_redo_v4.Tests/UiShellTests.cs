@@ -5,7 +5,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs S1 and S9: the main window's start screen, its panels, the unsaved-changes prompt and closing.</summary>
+/// <summary>The main window's start screen, its panels, the unsaved-changes prompt and closing.</summary>
 [Collection(UiCollection.Name)]
 public class UiShellTests : UiSession
 {

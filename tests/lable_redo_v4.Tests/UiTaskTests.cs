@@ -8,7 +8,7 @@ using lable_redo_v4.Views;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Jobs T1-T4: orders listed in F_TaskWindow, created and edited through K_CreateOrder, deleted; the line list edited.</summary>
+/// <summary>Orders listed in F_TaskWindow, created and edited through K_CreateOrder, deleted; the line list edited.</summary>
 [Collection(UiCollection.Name)]
 public class UiTaskTests : UiSession
 {
@@ -39,7 +39,7 @@ public class UiTaskTests : UiSession
         orders.SelectedIndex = 0;
         await WaitUntil(() => ((F_TaskWindowViewModel)view.DataContext!).CurrentOrders.Any(p => p.PropertyValue == "ООО Ромашка"), "order details");
 
-        // T2: a new order with an extra field.
+        // A new order with an extra field.
         Click(view, "Создать");
         var create = await Dialog<K_CreateOrder>(main);
         Named<TextBox>(create, "createorder_order_num").Text = "2";
@@ -61,7 +61,7 @@ public class UiTaskTests : UiSession
         var created = StoredOrders(slf).Single(o => o.OrderName == "Заказ 2");
         Assert.Equal((2, 7, "партия А", 16300), (created.OrderNum, created.LineID, created.OrderField1, created.WeightBox));
 
-        // T2: the new order edited.
+        // The new order edited.
         orders.SelectedItem = ((F_TaskWindowViewModel)view.DataContext!).Orders.Single(o => o.OrderName == "Заказ 2");
         Click(view, "Редактировать");
         var edit = await Dialog<K_CreateOrder>(main);
@@ -72,7 +72,7 @@ public class UiTaskTests : UiSession
         var edited = Assert.Single(StoredOrders(slf), o => o.ID == created.ID);
         Assert.Equal(("Заказ 2б", "партия А"), (edited.OrderName, edited.OrderField1));
 
-        // T3: the first order deleted.
+        // The first order deleted.
         orders.SelectedItem = ((F_TaskWindowViewModel)view.DataContext!).Orders.Single(o => o.OrderName == "Заказ 1");
         Click(view, "Удалить");
         Click(await MessageBox(main, "Удалить задание \"Заказ 1\"?"), "Да");
@@ -89,7 +89,7 @@ public class UiTaskTests : UiSession
         Click(view, "Создать");
         var create = await Dialog<K_CreateOrder>(main);
 
-        // T4: the first line renamed and renumbered, a line added (the edit is kept), saved, then the new one deleted.
+        // The first line renamed and renumbered, a line added (the edit is kept), saved, then the new one deleted.
         Click(create, "Линии");
         var edit = await WaitFor(() => OpenWindows(main).OfType<K_EditLineList>().FirstOrDefault(), "K_EditLineList");
         var lines = (K_EditLineListViewModel)edit.DataContext!;

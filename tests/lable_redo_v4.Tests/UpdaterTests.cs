@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace lable_redo_v4.Tests;
 
-/// <summary>Job U1: the updater run from its command line, on folders that each test makes.</summary>
+/// <summary>The updater run from its command line, on folders that each test makes.</summary>
 public class UpdaterTests : IDisposable
 {
     readonly string root = Directory.CreateTempSubdirectory("updater-test-").FullName;
