@@ -33,25 +33,25 @@ internal sealed class Program
         bool updated = false;
         try
         {
-            int num = 8;
-            int num2 = 1000;
+            int lockChecks = 8;
+            int lockCheckDelayMs = 1000;
             // Polls up to 8 times, 1000 ms apart, so the wait is about 7 s. On the last try the
             // method returns, which skips both the update and the temp-folder deletion below.
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < lockChecks; i++)
             {
                 if (!CheckIfAppIsRunning(lockFile))
                 {
                     break;
                 }
 
-                if (i == num - 1)
+                if (i == lockChecks - 1)
                 {
                     Console.WriteLine("Приложение уже запущено");
                     File.AppendAllText("st.txt", "Приложение все еще запущено" + "\r\n");
                     return;
                 }
 
-                Thread.Sleep(num2);
+                Thread.Sleep(lockCheckDelayMs);
             }
 
             File.AppendAllText("st.txt", "Programm stopped" + "\r\n");

@@ -239,12 +239,12 @@ namespace Printers
                             }
                             step++;
 
-                            var ttt = System.Text.Encoding.Default.GetString(buffer, 0, receivedCount);
+                            var reply = System.Text.Encoding.Default.GetString(buffer, 0, receivedCount);
 
                             // Commas are separators too, so the LABEL and STATUS replies flatten
                             // into one list. Index 0 is the label count and index 1 is the status
                             // code.
-                            string[] bufferstrings = ttt.Split(
+                            string[] bufferstrings = reply.Split(
                                         new Char[] { '\r', '\n', ',' }, StringSplitOptions.RemoveEmptyEntries
                                     );
 

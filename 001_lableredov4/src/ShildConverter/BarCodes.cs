@@ -253,15 +253,15 @@ namespace ShildConverter
         /// <param name="data">данные в формате "(00)123456789543219870" строки лейбла</param>
         /// <param name="Mult">растять в пикселях (необходимо для снижения ошибки квантования</param>
         /// <param name="HeightPt">высота кода в пикселях</param>
-        /// <param name="text1">шрифт текста лейбла</param>
+        /// <param name="textPaint">шрифт текста лейбла</param>
         /// <param name="bResult">выходной Bitmap</param>
-        public static bool CreateCodeGS1_128(string data, int Mult, int HeightPt, SKPaint text1, out SKBitmap bResult, bool isSelected)
+        public static bool CreateCodeGS1_128(string data, int Mult, int HeightPt, SKPaint textPaint, out SKBitmap bResult, bool isSelected)
         {
             bResult = null;
             try
             {
-                float textLen = (text1 != null) ? text1.MeasureText(data) : 0.0f;
-                var fontMetr = (text1 != null) ? text1.FontMetrics : new SKFontMetrics();
+                float textLen = (textPaint != null) ? textPaint.MeasureText(data) : 0.0f;
+                var fontMetr = (textPaint != null) ? textPaint.FontMetrics : new SKFontMetrics();
                 // Вариант ZXing
                 ZXing.BarcodeWriter<SKBitmap> writer = new ZXing.BarcodeWriter<SKBitmap>();
                 writer.Format = ZXing.BarcodeFormat.CODE_128;
@@ -301,16 +301,16 @@ namespace ShildConverter
                 }
                 ret.Pixels = pix;
 
-                int fontMetrLen = (text1 != null) ? (int)(fontMetr.Bottom - fontMetr.Top) : 0;
+                int fontMetrLen = (textPaint != null) ? (int)(fontMetr.Bottom - fontMetr.Top) : 0;
                 // The output is made wide enough for the bars or the caption, whichever is longer.
                 // The caption baseline is put at -Top below the bars, so the ascent clears them.
                 SKBitmap ret1 = new SKBitmap((int)Math.Max(ret.Width, textLen), (ret.Height + fontMetrLen), SKColorType.Bgra8888, SKAlphaType.Opaque);
                 SKCanvas canvas = new SKCanvas(ret1);
                 canvas.Clear(SKColors.Transparent);
                 canvas.DrawBitmap(ret, 0, 0);
-                if (text1 != null)
+                if (textPaint != null)
                 {
-                    canvas.DrawText(data, 0, ret.Height - fontMetr.Top, text1);
+                    canvas.DrawText(data, 0, ret.Height - fontMetr.Top, textPaint);
                 }
 
                 bResult = ret1;
@@ -329,13 +329,13 @@ namespace ShildConverter
         /// <param name="data">данные в формате "(00)123456789543219870" строки лейбла</param>
         /// <param name="Mult">растять в пикселях (необходимо для снижения ошибки квантования</param>
         /// <param name="HeightPt">высота кода в пикселях</param>
-        /// <param name="text1">шрифт текста лейбла</param>
+        /// <param name="textPaint">шрифт текста лейбла</param>
         /// <param name="bResult">выходной Bitmap</param>
-        public static bool CreateCodeCode_128(string data, int Mult, int HeightPt, SKPaint text1, out SKBitmap bResult, bool isSelected)
+        public static bool CreateCodeCode_128(string data, int Mult, int HeightPt, SKPaint textPaint, out SKBitmap bResult, bool isSelected)
         {
             bResult = null;
-            float textLen = (text1 != null) ? text1.MeasureText(data) : 0.0f;
-            var fontMetr = (text1 != null) ? text1.FontMetrics : new SKFontMetrics();
+            float textLen = (textPaint != null) ? textPaint.MeasureText(data) : 0.0f;
+            var fontMetr = (textPaint != null) ? textPaint.FontMetrics : new SKFontMetrics();
                 
                 // Вариант ZXing
             try
@@ -368,14 +368,14 @@ namespace ShildConverter
                 }
                 ret.Pixels = pix;
 
-                int fontMetrLen = (text1 != null) ? (int)(fontMetr.Bottom - fontMetr.Top) : 0;
+                int fontMetrLen = (textPaint != null) ? (int)(fontMetr.Bottom - fontMetr.Top) : 0;
                 SKBitmap ret1 = new SKBitmap((int)Math.Max(ret.Width, textLen), ret.Height + fontMetrLen, SKColorType.Bgra8888, SKAlphaType.Opaque);
                 SKCanvas canvas = new SKCanvas(ret1);
                 canvas.Clear(SKColors.Transparent);
                 canvas.DrawBitmap(ret, 0, 0);
-                if (text1 != null)
+                if (textPaint != null)
                 {
-                    canvas.DrawText(data, 0, ret.Height - fontMetr.Top, text1);
+                    canvas.DrawText(data, 0, ret.Height - fontMetr.Top, textPaint);
                 }
 
                 bResult = ret1;
@@ -389,7 +389,7 @@ namespace ShildConverter
             }
         }
 
-        public static bool CreateCodeSSCC(string data, int Mult, int HeightPt, SKPaint text1, out SKBitmap bResult, bool isSelected)
+        public static bool CreateCodeSSCC(string data, int Mult, int HeightPt, SKPaint textPaint, out SKBitmap bResult, bool isSelected)
         {
             bResult = null;
             try
@@ -409,13 +409,13 @@ namespace ShildConverter
                 // encoding an empty string makes ZXing throw, which is caught and returns false.
                 string data1 = (data.Length == 18) ? "(00)" + data : "";
                 string data2 = (data.Length == 18) ? "00" + data : "";
-                float textLen = (text1 != null) ? text1.MeasureText(data1) : 0.0f;
-                var fontMetr = (text1 != null) ? text1.FontMetrics : new SKFontMetrics();
+                float textLen = (textPaint != null) ? textPaint.MeasureText(data1) : 0.0f;
+                var fontMetr = (textPaint != null) ? textPaint.FontMetrics : new SKFontMetrics();
 
                 // Данные 20-штук
                 ZXing.Common.BitMatrix? bitMatrix = writer.Encode(data2);
                 int w = bitMatrix.Width;
-                int fontMetrLen = (text1 != null) ? (int)(fontMetr.Bottom - fontMetr.Top) : 0;
+                int fontMetrLen = (textPaint != null) ? (int)(fontMetr.Bottom - fontMetr.Top) : 0;
                 writer.Options.Width = w * Mult;
                 bitMatrix = writer.Encode(data2);
                 SKBitmap ret = new SKBitmap(bitMatrix.Width, bitMatrix.Height, SKColorType.Bgra8888, SKAlphaType.Opaque);
@@ -435,9 +435,9 @@ namespace ShildConverter
                 SKCanvas canvas = new SKCanvas(ret1);
                 canvas.Clear(SKColors.Transparent);
                 canvas.DrawBitmap(ret, 0, 0);
-                if (text1 != null)
+                if (textPaint != null)
                 {
-                    canvas.DrawText(data1, 0, ret.Height - fontMetr.Top, text1);
+                    canvas.DrawText(data1, 0, ret.Height - fontMetr.Top, textPaint);
                 }
                 bResult = ret1;
                 

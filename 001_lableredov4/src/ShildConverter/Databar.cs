@@ -7,7 +7,7 @@ namespace ShildConverter
 {
     internal class Databar
     {
-        public static bool GetDatabar(string sData, int mult, int _segments, SKPaint text1, out SKBitmap bResult, bool isSelected)
+        public static bool GetDatabar(string sData, int mult, int _segments, SKPaint textPaint, out SKBitmap bResult, bool isSelected)
         {
             SKBitmap sKBitmap = null;
             SKCanvas canvas = null;
@@ -67,9 +67,9 @@ namespace ShildConverter
                 }
                 var sText = sData.Replace(";(", "(");
                 // Измерение ширины и высоты текста
-                var textWidth = text1?.MeasureText(sText) ?? 0;
-                var fontMetrics = text1?.FontMetrics ?? default;
-                var textHeight = (int)((text1 != null) ? fontMetrics.Bottom - fontMetrics.Top : 0);
+                var textWidth = textPaint?.MeasureText(sText) ?? 0;
+                var fontMetrics = textPaint?.FontMetrics ?? default;
+                var textHeight = (int)((textPaint != null) ? fontMetrics.Bottom - fontMetrics.Top : 0);
                 // Создание нового Bitmap с учетом размера текста
                 var resultBitmap = new SKBitmap((int)Math.Max(sKBitmap.Width, textWidth), sKBitmap.Height + textHeight, SKColorType.Rgba8888, SKAlphaType.Premul);
                 // Рисуем текст под databar'ом
@@ -79,7 +79,7 @@ namespace ShildConverter
                 canvas.DrawBitmap(sKBitmap, 0, 0); // Сначала рисуем databar
                 // The baseline sits at -Top below the barcode so the text's ascent starts exactly
                 // at its bottom edge.
-                if (text1 != null) canvas.DrawText(sText, new SKPoint(0, sKBitmap.Height - fontMetrics.Top), text1);
+                if (textPaint != null) canvas.DrawText(sText, new SKPoint(0, sKBitmap.Height - fontMetrics.Top), textPaint);
                 bResult = resultBitmap;
                 return true;
             }

@@ -279,8 +279,8 @@ namespace lable_redo_v4.Views
                                 // A failed batch is reported and logged, then the loop moves on to
                                 // the next batch. Its rows are not sent again, and the completion
                                 // message at the end still appears.
-                                var xx = mSql.WriteResultThread(mParam, listAdd);
-                                if (xx == false)
+                                var isWritten = mSql.WriteResultThread(mParam, listAdd);
+                                if (isWritten == false)
                                 {                            
                                     await Common.Common_Class.MessageBoxShowAsync(mParent, $@"Ошибка записи результатов для заказа",
                                         "Выгрузка", K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Error, true);
@@ -304,8 +304,8 @@ namespace lable_redo_v4.Views
                                     listAdd.AddRange(frc.listRejects.GetRange(rowcount, Math.Min(total, 100)));
                                     rowcount += Math.Min(total, 100);
                                 }
-                                var xx = mSql.WriteRejectThread(mParam, listAdd);
-                                if (xx == false)
+                                var isWritten = mSql.WriteRejectThread(mParam, listAdd);
+                                if (isWritten == false)
                                 {
                                     await Common.Common_Class.MessageBoxShowAsync(mParent, $@"Ошибка записи отбраковок для заказа",
                                         "Выгрузка", K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Error, true);
@@ -329,8 +329,8 @@ namespace lable_redo_v4.Views
                                     listAdd.AddRange(frc.listBoxes.GetRange(rowcount, Math.Min(total, 100)));
                                     rowcount += Math.Min(total, 100);
                                 }
-                                var xx = mSql.WriteResBoxesThread(mParam, listAdd, true);
-                                if (xx == false)
+                                var isWritten = mSql.WriteResBoxesThread(mParam, listAdd, true);
+                                if (isWritten == false)
                                 {
                                     await Common.Common_Class.MessageBoxShowAsync(mParent, $@"Ошибка записи коробов для заказа",
                                         "Выгрузка", K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Error, true);
@@ -354,8 +354,8 @@ namespace lable_redo_v4.Views
                                     listAdd.AddRange(frc.listPallett.GetRange(rowcount, Math.Min(total, 100)));
                                     rowcount += Math.Min(total, 100);
                                 }
-                                var xx = mSql.WriteResPallettThread(mParam, listAdd, true);
-                                if (xx == false)
+                                var isWritten = mSql.WriteResPallettThread(mParam, listAdd, true);
+                                if (isWritten == false)
                                 {
                                     await Common.Common_Class.MessageBoxShowAsync(mParent, $@"Ошибка записи палет для заказа",
                                         "Выгрузка", K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Error, true);
