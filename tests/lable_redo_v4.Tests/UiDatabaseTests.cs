@@ -108,6 +108,13 @@ public class UiServerDatabaseTests(StorageServers servers) : UiSession, IClassFi
         Assert.Equal(sld, File.ReadAllLines(Path.Combine(Dir, "project.sld")));
         Assert.Equal(1L, DatabaseCount(isPg, "lr4_ui_project"));
 
+        // A connection file that can't be written is reported, and the dialog stays open.
+        Click(main, "Создать проект");
+        Click(await Dialog<K_OpenProject>(main), "Существующая БД");
+        var unwritable = await Fill("/proc/connect.sld");
+        Click(await MessageBox(main, "Ошибка при сохранении файла"), "ОК");
+        Click(unwritable, "Отменить");
+
         // "Существующая БД": the dialog only writes the connection file, which is then opened.
         Click(main, "Создать проект");
         Click(await Dialog<K_OpenProject>(main), "Существующая БД");
