@@ -273,8 +273,6 @@ namespace lable_redo_v4.Views
 					else
 						DBType = "";
 
-					if (DBType == "") return;
-
 					if (DBType != "")
 					{
 						try
@@ -307,6 +305,7 @@ namespace lable_redo_v4.Views
 							return;
 						}
 					}
+					else return;
 
 					if (fileDir != null)
 					{
@@ -439,7 +438,6 @@ namespace lable_redo_v4.Views
 					var fileContainer = Path.GetDirectoryName(dialog_result);
 
 					DBType = dialog_result != null ? await DBStore_Settings(filePath, "", dialog_result, "", "") : "";
-					if (DBType == "") return;
 					if (DBType != "")
 					{
 						isFreshDbCreated = false;
@@ -449,6 +447,7 @@ namespace lable_redo_v4.Views
 							return;
 						}
 					}
+					else return;
 
 					if (fileContainer != null)
 					{
