@@ -65,6 +65,45 @@ public class LabelMarkerTests
         Assert.Equal(code, field!.Content);
     }
 
+    /// <summary>
+    /// Text markers that fail blank only their own fields: a later DataMatrix given a code from a file
+    /// and an EAN8 of fixed digits are still printed, and the label counts as converted.
+    /// </summary>
+    [Fact]
+    public void ConvertDataFromProd_AFailedTextMarkerLeavesLaterBarcodesAlone()
+    {
+        var db = LabelTestData.Project("127.0.0.1", "TSC");
+        ShildClass shild = db.shild[0].Copy(false);
+        string code = "0104601234567893215abcDEF" + GS + "93Ab1c";
+        List<FieldClass> fields = [new FieldClass(FieldTypes.Text, 1) { Content = "PLU &plu&:2" },
+            new FieldClass(FieldTypes.BarCode, 1) { sFormat = "GS1 DATAMATRIX", Content = "(01)(21);(93)" },
+            new FieldClass(FieldTypes.Text, 1) { Content = "PLU &plu&:2" },
+            new FieldClass(FieldTypes.BarCode, 1) { sFormat = "EAN8", Content = "1234567" }];
+
+        Assert.True(DataConvert.ConvertDataFromProd(ref shild, fields, db.productions[0], OrderClass.getTest(), 0, new Settings(), new GS1_Content(code), out string error));
+
+        Assert.Equal(["", code, "", "1234567"], shild.Fields.Select(f => f.Content));
+        Assert.Equal("", error);
+    }
+
+    /// <summary>An EAN13 takes the 12 digits before the check digit of a 13-digit GTIN too.</summary>
+    [Fact]
+    public void ConvertDataFromProd_PutsA13DigitGtinIntoAnEan13()
+    {
+        var db = LabelTestData.Project("127.0.0.1", "TSC");
+        var prod = db.productions[0];
+        prod.GTIN = "4601234567893";
+        var order = OrderClass.getTest();
+        order.OrderGTIN = "4607654321095";
+        ShildClass shild = db.shild[0].Copy(false);
+        List<FieldClass> fields = [new FieldClass(FieldTypes.BarCode, 1) { sFormat = "EAN13", Content = "&gtin&" },
+            new FieldClass(FieldTypes.BarCode, 1) { sFormat = "EAN13", Content = "&gtin_заказа&" }];
+
+        Assert.True(DataConvert.ConvertDataFromProd(ref shild, fields, prod, order, 0, new Settings(), null!, out _));
+
+        Assert.Equal(["460123456789", "460765432109"], shild.Fields.Select(f => f.Content));
+    }
+
     [Theory]
     [InlineData("EAN13", "&gtin&:14", "Маркерный EAN13 должен формировать 12 цифр.")]
     [InlineData("EAN13", "&plu&:2", "Ошибка маркера \"&plu&:2\"")]

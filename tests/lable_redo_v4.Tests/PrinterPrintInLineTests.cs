@@ -223,6 +223,8 @@ public class PrinterPrintInLineTests : IDisposable
 
         Assert.False(driver.driver_status(out byte[]? ans));
         Assert.Null(ans);
+        using var client = new PrinterClientIP("127.91.251.1", model);
+        Assert.False(model == "TSC" ? client.TSC_GetPrinterFullStatus(out _) : client.Godex_GetPrinterFullStatus(out _, out _));
     }
 
     [Theory]

@@ -124,6 +124,10 @@ public class UiCodeFileTests : UiSession
 
         Click(await Panel<F_PrintWindow>(main), "Печать ЧЗ из файла");
         var w = await Dialog<K_PrintInLine>(main);
+        // A chosen file that is gone by the time it is read is reported.
+        PickFileInOldDialog(w, csv + ".gone");
+        Click(Named<Button>(w, "storeDB_search"));
+        Click(await MessageBox(main, "Ошибка чтения файла."), "ОК");
         PickFileInOldDialog(w, csv);
         Click(Named<Button>(w, "storeDB_search"));
         await WaitUntil(() => Named<TextBox>(w, "printfromfile_qc_available").Text == "3", "codes read");

@@ -285,11 +285,10 @@ namespace Printers
                 NeedToReconnect = true;
             }
 
-            // Whenever no valid reply was parsed, result is null. The caller must check result,
-            // because the return value is true on this path too.
+            // Whenever no valid reply was parsed, result is null and the call fails.
             result = null;
 
-            return true;
+            return false;
         }
 
         /// <summary>

@@ -427,6 +427,7 @@ namespace ShildConverter
                                 if (field_old.sFormat.ToUpper().Contains("EAN8"))
                                 {
                                     field = field_old.Copy();
+                                    errorLog = "";
                                     field.Content = (field_old.Content.Contains('&')) ?
                                         ReplaceMarkerWithLength(field_old.Content, prod, ord, new lable_redo_v4.GS1_Content(gs1.GlobalCount), prod.FixWeight, "EAN8", Common.PrintTarget.Local, false, out errorLog)
                                         : field_old.Content;
@@ -559,6 +560,7 @@ namespace ShildConverter
                                     // A non-empty gs1.FullContent is printed as it is and the
                                     // template is ignored. Otherwise markers are filled with
                                     // isRemoveSkb true, so ';' separators become GS (U+001D).
+                                    errorLog = "";
                                     data = (gs1.FullContent == "") ? ReplaceMarkerWithLength(field_old.Content, prod, ord, gs1, prod.FixWeight, "GS1 DATAMATRIX", Common.PrintTarget.Local, true, out errorLog) : gs1.FullContent;
                                     if (errorLog != "")
                                     {
@@ -1110,15 +1112,15 @@ namespace ShildConverter
             if (BarCodeType.ToUpper().Contains("EAN13"))
             {
 
-                // EAN-13 needs 12 digits. A longer GTIN is cut to 12 characters starting from its
-                // second one, so "04601234567893" gives "460123456789". A shorter one is padded
-                // with zeros.
-                if (marker.Contains("&gtin&")) sResult = String.Format(@"{0}", mProd.GTIN.Length > 12 ? mProd.GTIN.Substring(1, 12) : mProd.GTIN.PadLeft(12, '0'));
-                if (marker.Contains("&gtin2&")) sResult = String.Format(@"{0}", mProd.GTIN_2.Length > 12 ? mProd.GTIN_2.Substring(1, 12) : mProd.GTIN_2.PadLeft(12, '0'));
+                // EAN-13 needs 12 digits. A longer GTIN keeps the 12 characters before its last
+                // (check) digit, so "04601234567893" and "4601234567893" give "460123456789". A
+                // shorter one is padded with zeros.
+                if (marker.Contains("&gtin&")) sResult = String.Format(@"{0}", mProd.GTIN.Length > 12 ? mProd.GTIN.Substring(mProd.GTIN.Length - 13, 12) : mProd.GTIN.PadLeft(12, '0'));
+                if (marker.Contains("&gtin2&")) sResult = String.Format(@"{0}", mProd.GTIN_2.Length > 12 ? mProd.GTIN_2.Substring(mProd.GTIN_2.Length - 13, 12) : mProd.GTIN_2.PadLeft(12, '0'));
                 // These two compare the whole marker, unlike the Contains tests; ":n" has already
                 // been stripped.
                 if (marker == "&gtin_заказа&")
-                    sResult = order.OrderGTIN.Length > 12 ? order.OrderGTIN.Substring(1, 12) : order.OrderGTIN.PadLeft(12, '0');
+                    sResult = order.OrderGTIN.Length > 12 ? order.OrderGTIN.Substring(order.OrderGTIN.Length - 13, 12) : order.OrderGTIN.PadLeft(12, '0');
                 else
                 if (marker == "&ean13_заказа&")
                     sResult = order.CustomEAN13;

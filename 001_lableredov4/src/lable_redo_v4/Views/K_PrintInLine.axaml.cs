@@ -453,6 +453,7 @@ public partial class K_PrintInLine : Window
         if (mShild == null || mShild.productions == null)
             return;
 
+        MaxFreeQSCount = 0;
         if ((prodIndex >= 0) && (prodIndex < (int)mShild.productions.Count()) && (mShild.productions[prodIndex].GTIN != null))
             if (mSql != null)
             {
@@ -508,9 +509,19 @@ public partial class K_PrintInLine : Window
         if (mParam != null)
             mParam.LastWorkDir = Path.GetDirectoryName(result[0]);
 
-        // The whole file is read at once on the UI thread; a read error surfaces as an exception
-        // in this async void handler.
-        string[] lines = File.ReadAllLines(result[0]);
+        // The whole file is read at once on the UI thread; a read error is reported and ends the
+        // choice.
+        string[] lines;
+        try
+        {
+            lines = File.ReadAllLines(result[0]);
+        }
+        catch (Exception ex)
+        {
+            Common.Logging.LogCatch(ex, "PrintFromFile_OpenFileClicked");
+            Common.Common_Class.MessageBoxShow(mParent, "Ошибка чтения файла. " + ex.Message, "Печать ЧЗ из файла");
+            return;
+        }
 
         List<string> codes = new List<string>();
         foreach (string line in lines)
