@@ -398,6 +398,9 @@ namespace ShildConverter
             {
                 try
                 {
+                    // Each field starts with no error, so a failed marker of an earlier text
+                    // field is not read as this field's error.
+                    errorLog = "";
                     if (field_old.ShildID == shild.id)
                         switch (field_old.fType)
                         {
@@ -427,7 +430,6 @@ namespace ShildConverter
                                 if (field_old.sFormat.ToUpper().Contains("EAN8"))
                                 {
                                     field = field_old.Copy();
-                                    errorLog = "";
                                     field.Content = (field_old.Content.Contains('&')) ?
                                         ReplaceMarkerWithLength(field_old.Content, prod, ord, new lable_redo_v4.GS1_Content(gs1.GlobalCount), prod.FixWeight, "EAN8", Common.PrintTarget.Local, false, out errorLog)
                                         : field_old.Content;
@@ -560,7 +562,6 @@ namespace ShildConverter
                                     // A non-empty gs1.FullContent is printed as it is and the
                                     // template is ignored. Otherwise markers are filled with
                                     // isRemoveSkb true, so ';' separators become GS (U+001D).
-                                    errorLog = "";
                                     data = (gs1.FullContent == "") ? ReplaceMarkerWithLength(field_old.Content, prod, ord, gs1, prod.FixWeight, "GS1 DATAMATRIX", Common.PrintTarget.Local, true, out errorLog) : gs1.FullContent;
                                     if (errorLog != "")
                                     {
